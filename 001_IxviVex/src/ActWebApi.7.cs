@@ -1,0 +1,272 @@
+using IxviVex.WebApi;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace IxviVex
+{
+	public partial class ActWebApi
+    {
+
+        /// <summary>
+        /// Downloads an attachment to the given file
+        /// </summary>
+        /// <param name="recordId"></param>
+        /// <returns>Filepath as a string, if fails then returns null</returns>
+        public async Task<string> GetAttachmentAsync(string parentRecordType, string recordId, string fileName)
+        {
+
+            await AuthoriseAsync();
+
+            using (HttpClient httpClient = new HttpClient())
+            {
+                httpClient
+                    .DefaultRequestHeaders
+                    .Accept
+                    .Clear();
+
+                httpClient
+                    .DefaultRequestHeaders
+                    .Accept
+                    .Add(new MediaTypeWithQualityHeaderValue("application/json"));
+
+                httpClient.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", BearerToken);
+
+                string requestUri = this.BaseUrl
+                    + this.BaseEndPoint
+                    + this.AttachmentEndPoint
+                    + "&parentrecordtype="
+                    + parentRecordType
+                    + "&parentrecordid="
+                    + recordId;
+
+                // The request sends no database-name header and takes no contact filter or paging;
+                // only the parent record type and id select the attachment.
+                HttpResponseMessage response = await httpClient.GetAsync(requestUri);
+
+                if (response.IsSuccessStatusCode)
+                {
+                    var fileBytes = await response.Content.ReadAsByteArrayAsync();
+                    // On success the response body is written to fileName, replacing any existing
+                    // file, and that same path is returned.
+                    if (fileBytes != null)
+                    {
+                        System.IO.File.WriteAllBytes(fileName, fileBytes);
+                        return fileName;
+                    }
+                    return null;
+                }
+                else
+                {
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
+                    {
+                        // 401 returned: reauthenticate session
+                        await this.AuthoriseAsync(forceReAuth: true);
+                        // The retry after re-authorising has no counter here, so a server that
+                        // keeps answering 401 keeps this method recursing; compare the
+                        // five-attempt limit used for activities.
+                        return await this.GetAttachmentAsync(parentRecordType, recordId, fileName);
+                    }
+                    return null;
+                }
+            }
+        }
+
+        #region Activities 
+
+        /// <summary>
+        /// Gets a single page of activities for a contact, or of tasks when no contact is given
+        /// </summary>
+        /// <returns>List<Activity></returns>
+        public async Task<List<Activity>> GetContactActivitiesSinglePageAsync( 
+            // the contactid
+            string contactId, 
+            // a parameter string that contains the filters
+            string filter,
+            // a parameter string that contains the sort order fields
+            string orderBy,
+            // a parameter string that contains the fields to be returned when selecting a single row of data
+            string select,
+            // a variable for the size of the result returned, the number of rows
+            int pageSize,
+            // a variable for the number of the page that needs to be returned
+            int requestPage,
+            // in extreme cases that we have a failure here we need a sensible retryControl
+            int retryCount
+            )
+        {
+
+            // This blocks on the authorisation task rather than awaiting it, so the calling thread
+            // is held until authorisation completes.
+            AuthoriseAsync().Wait();
+
+            using (HttpClient httpClient = new HttpClient())
+            {
+                // Despite its name, this holds the number of rows to skip, not a page number:
+                // requestPage 3 with pageSize 50 gives skip=150, so requestPage counts from zero.
+                int page = requestPage * pageSize;
+                var accumulator = new List<Activity>();
+
+                // Without a contact the tasks endpoint is used. Both forms end in "db=" with no
+                // value, so the parameters appended below follow an empty db value.
+                string requestUri = string.IsNullOrWhiteSpace(contactId)
+                    ? this.BaseUrl + this.BaseEndPoint + this.TasksEndPoint + "db="
+                    : this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint + "?contactid=" + contactId + "&db=";
+
+                string outBuffer = string.Format("&take={0}&skip={1}", pageSize, page);
+
+                // The paging parameters are always added, whether or not a filter is present; only
+                // the filter segment is optional.
+                if (!string.IsNullOrWhiteSpace(filter))
+                    requestUri = requestUri + "&filter=" + filter + outBuffer;
+                else
+                    requestUri = requestUri + outBuffer
+                        ;
+
+                if (!string.IsNullOrWhiteSpace(select))
+                    requestUri = requestUri + "&select=" + select;
+
+                if (!string.IsNullOrWhiteSpace(orderBy))
+                    requestUri = requestUri + "&orderby=" + orderBy;
+
+                // Only a trailing '?' is removed; a URI that already ends in paging parameters is
+                // left unchanged.
+                requestUri = requestUri.TrimEnd(new char[] { '?' });
+
+                httpClient
+                    .DefaultRequestHeaders
+                    .Accept
+                    .Clear();
+
+                httpClient
+                    .DefaultRequestHeaders
+                    .Accept
+                    .Add(new MediaTypeWithQualityHeaderValue("application/json"));
+
+                // The activities and tasks requests carry the database name as a header, which the
+                // attachment and contact requests do not send.
+                httpClient.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
+                httpClient.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", BearerToken);
+
+                HttpResponseMessage response = await httpClient.GetAsync(requestUri);
+                // The body is read before the status is checked, so it can be included in the
+                // exception message on failure.
+                string responseJson = await response.Content.ReadAsStringAsync();
+
+                if (response.IsSuccessStatusCode)
+                {
+                    var resultsPage = JsonConvert.DeserializeObject<List<Activity>>(responseJson);
+                    // A null result or an empty page both yield an empty list, so callers can stop
+                    // paging when the count is zero.
+                    if (resultsPage != null && resultsPage.Count > 0)
+                    {
+                        accumulator.AddRange(resultsPage);
+                    }
+                    return accumulator;
+                }
+                else
+                {
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
+                    {
+                        // Up to five re-authorise-and-retry rounds follow the first attempt; the
+                        // sixth 401 in a row throws instead of recursing again.
+                        if (retryCount < 5)
+                        {
+                            retryCount = retryCount + 1;
+                            // The wait grows with each attempt: 1 s, 2 s, 3 s, 4 s, then 5 s,
+                            // about 15 s in total before the final failure. Thread.Sleep blocks
+                            // the calling thread for that time.
+                            Thread.Sleep(1000 * retryCount);
+                            // 401 returned: reauthenticate session
+                            await this.AuthoriseAsync(forceReAuth: true);
+                            return await this.GetContactActivitiesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, retryCount);
+                        }
+                        else
+                        {
+                            throw new Exception(string.Format("HTTP error '{0}' received when requesting contacts", response.StatusCode));
+                        }
+                    }
+                    if (response.StatusCode == HttpStatusCode.NotFound)
+                    {
+                        // A 404 returns null rather than an empty list, so callers must test for
+                        // null separately from an empty page.
+                        return null;
+                    }
+                    throw new Exception(string.Format("HTTP error '{0}' received when requesting contacts. Error code {1}.", response.StatusCode, responseJson));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets a contact from the contacts endpoint
+        /// </summary>
+        /// <returns>Task<Contact></returns>
+        public async Task<Contact> GetContacts(
+            // the contactid
+            Guid contactId, 
+            // a parameter string that contains the filters
+            string filter, 
+            // a parameter string that contains the sort order fields
+            string orderBy, 
+            // a parameter string that contains the fields to be returned when selecting a single row of data
+            string select, 
+            // a variable for the size of the result returned, the number of rows
+            int pageSize,
+            // a variable for the number of the page that needs to be returned
+            int requestPage)
+        {
+            await AuthoriseAsync();
+
+            try
+            {
+                using (HttpClient httpClient = new HttpClient())
+                {
+                    httpClient.DefaultRequestHeaders.Accept.Clear();
+                    httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.BearerToken);
+
+                    // The filter, ordering, select and paging parameters are not added to this
+                    // URI, so the request is the same whatever they hold.
+                    string requestUri = this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint;
+
+                    HttpResponseMessage response = await httpClient.GetAsync(requestUri);
+
+                    if (response.IsSuccessStatusCode)
+                    {
+                        var responseJson = await response.Content.ReadAsStringAsync();
+                        DataTable results = JsonConvert.DeserializeObject<DataTable>(responseJson);
+                        // Only the first row is used; an empty result makes Rows[0] throw.
+                        return new Contact(results.Rows[0]);
+                    }
+                    else
+                    {
+                        // The session is renewed here, but the request is not retried, so the
+                        // caller still gets the exception and must call again.
+                        if (response.StatusCode == HttpStatusCode.Unauthorized)
+                        {
+                            // 401 returned: reauthenticate session
+                            await this.AuthoriseAsync(forceReAuth: true);
+                        }
+                        throw new Exception(string.Format("HTTP error '{0}' received when requesting contacts for user '{1}'", response.StatusCode, this.UserId));
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                throw exception;
+            }
+        }
+
+
+        #endregion
+
+    }
+}

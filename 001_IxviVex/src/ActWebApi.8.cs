@@ -1,0 +1,196 @@
+using IxviVex.WebApi;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace IxviVex
+{
+	public partial class ActWebApi
+	{
+		#region Contact
+
+		public async Task<Contact> GetContactAsync(Guid contactId)
+		{
+			if (contactId != Guid.Empty)
+			{
+				// Only a non-empty id reaches the string overload; Guid.Empty falls through to the
+				// exception below.
+				return GetContactAsync(contactId.ToString()).Result;
+			}
+
+			// Reached only for Guid.Empty.
+			throw new Exception($"Failed to retrieve contact {contactId}");
+		}
+
+		public async Task<Contact> GetContactAsync(string contactId)
+		{
+			if (!string.IsNullOrWhiteSpace(contactId))
+			{
+				string apiUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId;
+
+				using HttpClient client = new HttpClient();
+				client.DefaultRequestHeaders.Accept.Clear();
+				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+				client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
+				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(AuthorizationHeaderBearer, BearerToken);
+
+				var response = client.GetAsync(apiUrl).Result;
+
+				// The loop only reads each header key and value; the response is not changed.
+				foreach (var header in response.Headers)
+				{
+					_ = header.Key;
+					_ = header.Value;
+				}
+
+				string result = await response.Content.ReadAsStringAsync();
+				if (response.IsSuccessStatusCode)
+				{
+					return JsonConvert.DeserializeObject<Contact>(result);
+				}
+				else if (response.StatusCode == HttpStatusCode.Unauthorized)
+				{
+					// Forces a fresh token, then retries with no retry limit, so a lasting 401
+					// recurses until a failure other than 401 occurs.
+					await AuthoriseAsync(true);
+					return await GetContactAsync(contactId);
+
+				}
+				else
+				{
+					throw new Exception($"API request failed with status code: {response.StatusCode}, \r\n{result}");
+				}
+			}
+
+			throw new Exception($"Failed to retrieve contact {contactId}");
+		}
+
+		#endregion Contact
+
+		#region Histories
+
+		/// <summary>
+		/// Retrieves a single page of contact histories asynchronously with optional filtering, field selection, ordering, and pagination.
+		/// </summary>
+		/// <param name="contactId">The ID of the contact whose histories are to be retrieved. If null, empty, or whitespace, the documents endpoint is queried instead.</param>
+		/// <param name="filter">The filter criteria to apply when retrieving histories. If null or empty, no filtering is applied.</param>
+		/// <param name="orderBy">The ordering criteria to apply when retrieving histories. If null or empty, no ordering is applied.</param>
+		/// <param name="select">The fields to include in the response for each history entity. If null or empty, all fields are included.</param>
+		/// <param name="pageSize">The number of histories to include in a single page. Must be a positive integer.</param>
+		/// <param name="requestPage">The page number to retrieve. Must be a non-negative integer.</param>
+		/// <param name="skip">Not used.</param>
+		/// <param name="retryCount">The number of re-authorisation attempts already made.</param>
+		/// <returns>A task that represents the asynchronous operation. The task result contains a list of histories matching the specified criteria, or null if none were found.</returns>
+		/// <exception cref="Exception">Thrown when the API request fails with an unsuccessful status code.</exception>
+		public async Task<List<History>> GetContactHistoriesSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, int? skip, int retryCount = 0)
+		{
+			List<History> contactHistories = null;
+
+			HttpResponseMessage response = null;
+
+			// Blocks until the current authorisation finishes so BearerToken is set before the
+			// headers are built.
+			AuthoriseAsync(false).Wait();
+
+			using HttpClient client = new HttpClient();
+
+			// The page parameter is sent as an item offset, not a page number: requestPage 2 with
+			// pageSize 50 sends page=100.
+			int skipCount = requestPage * pageSize;
+			contactHistories = new List<History>();
+			List<History> contactHistories2 = null;
+
+			string apiUrl;
+			if (string.IsNullOrWhiteSpace(contactId))
+			{
+				// With no contact id the documents endpoint is queried with trackingentityid=null.
+				apiUrl = BaseUrl + BaseEndPoint + DocumentsEndPoint + "?trackingentityid=null";
+			}
+			else
+			{
+				apiUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId + "&traversal=Histories_Wise&top=20";
+			}
+
+			// Paging is appended after any filter, so the final order is filter, paging, select,
+			// orderby.
+			string odataPageSize = $"&per_page={pageSize}&page={skipCount}";
+
+			if (!string.IsNullOrWhiteSpace(filter))
+			{
+				apiUrl += $"&filter={filter}{odataPageSize}";
+			}
+			else
+			{
+				apiUrl += $"{odataPageSize}";
+			}
+
+			if (!string.IsNullOrWhiteSpace(select))
+			{
+				apiUrl += $"&select={select}";
+			}
+
+			if (!string.IsNullOrWhiteSpace(orderBy))
+			{
+				apiUrl += $"&orderby={orderBy}";
+			}
+
+			// Every path has already added a query string, so this trim changes nothing unless the
+			// URL ends in '?'.
+			apiUrl = apiUrl.TrimEnd('?');
+			client.DefaultRequestHeaders.Accept.Clear();
+			client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+			client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
+			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(AuthorizationHeaderBearer, BearerToken);
+
+			response = await client.GetAsync(apiUrl);
+
+			string result = await response.Content.ReadAsStringAsync();
+
+			if (response.IsSuccessStatusCode)
+			{
+				contactHistories2 = JsonConvert.DeserializeObject<List<History>>(result);
+				// A null or empty deserialised body leaves the result as an empty list, not null.
+				if (contactHistories2 != null && contactHistories2.Count > 0)
+				{
+					contactHistories.AddRange(contactHistories2);
+				}
+			}
+			else if (response.StatusCode == HttpStatusCode.Unauthorized)
+			{
+				// Gives up after five re-authorised retries, so at most six requests are made in
+				// total.
+				if (retryCount >= 5)
+				{
+					throw new Exception($"API Authorisation failed with status code: {response.StatusCode}");
+				}
+				retryCount++;
+				// Blocks the thread for a growing wait before retrying: 1 s, then 2 s, up to 5 s.
+				Thread.Sleep(1000 * retryCount);
+				await AuthoriseAsync(true);
+				// The retry passes null for skip; retryCount carries the attempt count into the
+				// next call.
+				return await GetContactHistoriesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, null, retryCount);
+			}
+			else if (response.StatusCode == HttpStatusCode.NotFound)
+			{
+				// A 404 gives null, which is different from the empty list returned for a
+				// successful response with no entries.
+				contactHistories = null;
+			}
+			else
+			{
+				throw new Exception($"API request failed with status code: {response.StatusCode}, \r\n{result}");
+
+			}
+
+			return contactHistories;
+		}
+
+		#endregion Histories
+	}
+}

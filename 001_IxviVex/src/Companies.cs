@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Act.Framework;
+using Act.Framework.Companies;
+using Act.Framework.Lookups;
+using Act.Framework.Contacts;
+using Act.Framework.Activities;
+using Act.Shared.Collections;
+
+
+namespace IxviVex
+{
+    /// <summary>
+    /// Data helper over Act! company records; the base class is built for RecordType.Company, so
+    /// field descriptors resolved through it are cast to CompanyFieldDescriptor.
+    /// </summary>
+    public class Companies : MutableEntities
+    {
+        public static string MenuURN = "IxviVex.getCompaniesList_1";
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Companies(ActLibrary actLibrary) : base(actLibrary, Act.Framework.RecordType.Company)
+        {
+        }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyFieldDescriptor getCompanyFieldDescriptor(string fieldName)
+        { return (CompanyFieldDescriptor)getFieldDescriptor(fieldName);}
+        public CompanyFieldDescriptor fdCompanyName { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {return (CompanyFieldDescriptor)getFieldDescriptor("Name");}}
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public string nextID(string fieldName, int defaultValue, int paddingCount, char paddingCharacter)
+        {
+            int nID = defaultValue;
+
+            CompanyList companies = null;
+            // Sorted descending so the first value that parses is taken as the largest. The sort
+            // works on the field's stored values, so if the field is text, "9" sorts above "10"
+            // and the result may not be the numeric maximum.
+            companies = actfwk.Companies.GetCompanies(new Act.Shared.Collections.SortCriteria[]{ 
+                    new Act.Shared.Collections.SortCriteria(ac.Companies.getCompanyFieldDescriptor(fieldName),ListSortDirection.Descending)});
+            
+            if(companies != null && companies.Count > 0)
+            { 
+                foreach(Company c in companies)
+                {
+                    // Records whose value is blank or not numeric are skipped, as is any exception
+                    // while reading one, so the search moves on to the next record.
+                    try
+                    {
+                        int parsedID;
+                        if(int.TryParse(ac.Companies.getField_String(c,fieldName,null,""), out parsedID))
+                        {
+                            nID = parsedID;
+                            // Only the first parsable value is used; the descending order is what
+                            // makes it the highest.
+                            break;
+                        }
+                    }
+                    catch { }
+                }
+            }
+            
+            // A stored value of int.MaxValue would wrap to a negative number here, because the
+            // addition is unchecked by default.
+            int nextID = nID + 1;
+
+            return nextID.ToString().PadLeft(paddingCount,paddingCharacter);
+
+        }
+
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getCompanyBy_Id(string idStr)
+        { return getCompanyBy_Id(new Guid(idStr)); }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getCompanyBy_Id(Guid id)
+        { try { return actfwk.Companies.GetCompaniesByID(null, new Guid[] { id })[0]; } catch { return null; } }
+
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getCompany(Contact actContact)
+        {
+            // A contact with no linked company carries Guid.Empty, so there is nothing to fetch.
+            if(actContact == null || actContact.CompanyID == Guid.Empty)
+                return null;
+
+            return getCompanyBy_Id(actContact.CompanyID);
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getCompany(string companyName)
+        {
+            // The loop runs at most once; the break makes it a single lookup that returns the
+            // first match or null.
+            while(true)
+            {
+                // LookupCompaniesReplace replaces the current lookup, so this changes which
+                // companies the Act! lookup holds.
+                CompanyList companies = actfwk.Lookups.LookupCompaniesReplace(companyName,OperatorEnum.Matches, fdCompanyName).GetCompanies(null);
+                if(companies != null && companies.Count > 0)
+                    return companies[0];
+
+                break;
+            }
+            return null;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getCompany(CompanyFieldDescriptor fd, string fieldValue)
+        {
+            while (true)
+            {
+                CompanyList companies = actfwk.Lookups.LookupCompaniesReplace(fieldValue,OperatorEnum.Matches, fd).GetCompanies(null);
+
+                if (companies != null)
+                {
+                    if (companies.Count > 0)
+                        return companies[0];
+                }
+
+                break;
+            }
+            return null;
+        }
+
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company getLinkedCompany(Contact c)
+        {
+            Company cc = null;
+            if (c.CompanyID != Guid.Empty)
+            {
+                CompanyList companies = actfwk.Companies.GetCompaniesByID(SortBy_CompanyName, new Guid[] {c.CompanyID});
+
+                if(companies != null && companies.Count > 0)
+                {
+                    return companies[0];
+                }
+            }
+            return cc;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public ContactList getLinkedContacts(CompanyList companies)
+        {
+            // Returns null, not an empty list, for null or empty input and when no contacts are
+            // found; callers must check for null.
+            if (companies == null || companies.Count == 0)
+                return null;
+
+            List<Guid> contactIDs = new List<Guid>();
+            foreach(Company c in companies)
+            {
+                ContactList clist = c.GetContacts(null);
+                if (clist == null || clist.Count == 0)
+                    continue;
+                foreach(Contact cc in clist)
+                {
+                    // A contact linked to several of the given companies is listed once, keeping
+                    // the order in which it was first found. The Contains check is linear, so the
+                    // cost grows with the square of the contact count.
+                    if (contactIDs.Contains(cc.ID))
+                        continue;
+                    contactIDs.Add(cc.ID);
+                }
+            }
+
+            if(contactIDs.Count > 0)
+                return actfwk.Contacts.GetContactsByID(null,contactIDs.ToArray());
+            else
+                return null;
+        }
+
+        #region Lookups
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList lookupCompanies(string fieldName, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
+        {
+            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
+            return lookupCompanies(fd,fieldValue,operater,sortByFieldName);
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList lookupCompanies(CompanyFieldDescriptor fd, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
+        {
+            // The sort field is always ascending; with no sort field given, the list is sorted by
+            // company name.
+            Act.Shared.Collections.SortCriteria[] s = (sortByFieldName != null) ?
+                new Act.Shared.Collections.SortCriteria[]{ new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName),ListSortDirection.Ascending)}
+                : SortBy_CompanyName;
+
+            return  actfwk.Lookups.LookupCompaniesReplace(fieldValue,operater,fd).GetCompanies(s);
+        }
+
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList getCompanies(string fieldName, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
+        {
+            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
+            return getCompanies(fd,fieldValues,operater,sortByFieldName);
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList getCompanies(CompanyFieldDescriptor fd, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
+        {
+            if (fd != null)
+            {
+                CriteriaColumn fieldColumn = actfwk.Lookups.GetCriteriaColumn(fd);
+                if (fieldColumn != null)
+                {
+                    List<Criteria> qcl = new List<Criteria>();
+                    foreach (string val in fieldValues)
+                    {
+                        // Every value is compared with Matches, so the operater parameter has no
+                        // effect here. Each criterion is joined to the next by Or.
+                        qcl.Add(new Criteria(LogicalOperator.Or, 0, 0, fieldColumn, OperatorEnum.Matches, val));
+                    }
+                    if (qcl.Count > 0)
+                    {
+                        Act.Shared.Collections.SortCriteria[] s = (sortByFieldName != null) ?
+                            new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName), ListSortDirection.Ascending) }
+                            : SortBy_CompanyName;
+                        // The last criterion must not be joined to anything, so its operator is
+                        // cleared to None.
+                        qcl[qcl.Count - 1].LogicalOperator = LogicalOperator.None;
+
+                        // An empty fieldValues array gives null rather than an empty list.
+                        return (CompanyList)actfwk.Lookups.LookupCompaniesReplace(qcl.ToArray()).GetCompanies(s);
+                    }
+                }
+            }
+            return null;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList lookupCompanies_DateRange(string fieldName, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
+        {
+            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
+            return lookupCompanies_DateRange(fd,fromDate,toDate,sortByFieldName);
+        }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList lookupCompanies_DateRange(CompanyFieldDescriptor fd, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
+        {
+            if(fd != null)
+            {
+                CriteriaColumn fieldColumn = actfwk.Lookups.GetCriteriaColumn(fd);
+
+                Criteria[] criteria = null;
+                // Dates are passed as yyyy-MM-dd, so the time of day is dropped. GreaterThan and
+                // LessThan exclude the end days: from 2020-01-01 to 2020-01-03 keeps only records
+                // dated 2020-01-02.
+                if(fromDate.HasValue && !toDate.HasValue)
+                    criteria  = new Criteria[]{ new Criteria(LogicalOperator.And,0,0,fieldColumn,OperatorEnum.GreaterThan,fromDate.Value.ToString("yyyy-MM-dd"))};
+                else if(!fromDate.HasValue && toDate.HasValue)
+                    criteria = new Criteria[]{ new Criteria(LogicalOperator.None,0,0,fieldColumn,OperatorEnum.LessThan,toDate.Value.ToString("yyyy-MM-dd"))};
+                else if(fromDate.HasValue && toDate.HasValue)
+                {
+                    // When both dates fall on the same day, a Matches on that day is used, because
+                    // the strict range between them would be empty.
+                    if(fromDate.Value.Date == toDate.Value.Date)
+                        criteria = new Criteria[]{ new Criteria(LogicalOperator.None,0,0,fieldColumn,OperatorEnum.Matches,fromDate.Value.ToString("yyyy-MM-dd"))};
+                    else
+                    criteria = new Criteria[]{ new Criteria(LogicalOperator.And, 0, 0, fieldColumn, OperatorEnum.GreaterThan, fromDate.Value.ToString("yyyy-MM-dd"))
+                                , new Criteria(LogicalOperator.None, 0, 0, fieldColumn, OperatorEnum.LessThan, toDate.Value.ToString("yyyy-MM-dd"))};
+                }
+
+                // With neither date given there are no criteria and the method returns null.
+                if(criteria != null)
+                {
+                    Act.Shared.Collections.SortCriteria[] s = (sortByFieldName != null) ?
+                        new Act.Shared.Collections.SortCriteria[]{ new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName),ListSortDirection.Ascending)}
+                        : SortBy_CompanyName;
+
+                    return  actfwk.Lookups.LookupCompaniesReplace(criteria).GetCompanies(s);
+                }
+            }
+            return null;
+        }
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public CompanyList getCompanies_EditedAfter(DateTime editDate)
+        {
+            // Returns companies whose edit date falls strictly after editDate's day, so edits
+            // later that same day are left out. The result is sorted by name.
+            return lookupCompanies_DateRange("Edit_date",editDate, null, "Name");
+        }
+        #endregion
+
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public Company new_Company(string _CompanyName)
+        {
+            // The record is saved by Update; until then it exists only in memory.
+            Company c2 = (Company)actfwk.Companies.CreateCompany();
+            c2.Name = _CompanyName;
+            c2.Update();
+
+           return c2; 
+        }
+
+
+        /// <summary>
+        /// A new array is built on each read, so callers may change it without affecting anyone
+        /// else.
+        /// </summary>
+        public SortCriteria[] SortBy_CompanyName
+        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
+            CompanyFieldDescriptor _fdName = fdCompanyName;
+            return new SortCriteria[]{ new SortCriteria(_fdName,ListSortDirection.Ascending) };
+        }}
+
+        public SortCriteria[] SortBy_CreateDate
+        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
+            return new SortCriteria[]{ new SortCriteria(getFieldDescriptor("Create_date"),ListSortDirection.Ascending) };
+        }}
+    }
+
+}

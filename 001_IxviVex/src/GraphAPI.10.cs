@@ -1,0 +1,109 @@
+using Microsoft.Graph;
+using Microsoft.Identity.Client;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using static IxviVex.scrOut;
+
+namespace IxviVex
+{
+    public partial class GraphAPI
+    {
+        private async Task<HttpResponseMessage> PostHttpResponseWithToken(string url, string json)
+        {
+            // This sets TLS 1.2 for the whole process, not only for this request.
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            HttpResponseMessage? response;
+            // The token must be validated before line 31 reads authResult.AccessToken.
+            await ValidateAccessToken();
+
+            HttpClient client = new HttpClient();
+            try
+            {
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
+                // Asks the service to return date and time values in this zone rather than UTC.
+                request.Headers.Add("Prefer", "outlook.timezone=\"Pacific Standard Time\"");
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+
+                response = await client.SendAsync(request);
+            }
+            catch(Exception Exce)
+            {
+                // Any exception while sending is swallowed here, so callers get null instead of an
+                // exception and must check for it.
+                response = null;
+            }
+
+            return response;
+        }
+
+        public async Task<BatchResponse> PostBatchResponseWithToken(BatchRequest batchRequest)
+        {
+#nullable enable
+            BatchResponse? batchResponse = null;
+
+            string url = $"{graphAPIEndpoint}/$batch";
+            // Null members are left out of the batch body, and dates are written in UTC with a
+            // literal Z suffix.
+            var json = JsonConvert.SerializeObject(batchRequest, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings
+            {
+                NullValueHandling = NullValueHandling.Ignore,
+                DateTimeZoneHandling = DateTimeZoneHandling.Utc,
+                DateFormatHandling = DateFormatHandling.IsoDateFormat,
+                DateFormatString = "yyyy-MM-ddTHH:mm:ssZ"
+            });
+            var result = new ResponseHandler(new Serializer());
+            HttpResponseMessage? response = await PostHttpResponseWithToken(url, json);
+            if (response != null)
+            {
+                if (response.IsSuccessStatusCode)
+                {
+                    string responseRaw = await response.Content.ReadAsStringAsync();
+                    batchResponse = JsonConvert.DeserializeObject<BatchResponse>(responseRaw);
+                }
+                else
+                {
+                    string error = await response.Content.ReadAsStringAsync();
+                }
+            }
+
+            // Stays null when the send failed or the status was not a success, so callers must
+            // handle a null reply.
+            return batchResponse;
+        }
+
+        /// <summary>
+        /// Updates the categories of a Graph Message
+        /// </summary>
+        /// <param name="message">Graph Message to update</param>
+        /// <returns>Updated Graph Message</returns>
+        public async Task<Message?> UpdateMessage(Message message, string removeCategory, string newCategory)
+        {
+            StringBuilder finalPatchBack = new StringBuilder();
+            finalPatchBack.Append($"\"categories\":[");
+            foreach (string item in message.Categories)
+                if (string.IsNullOrWhiteSpace(removeCategory) || !item.Equals(removeCategory, StringComparison.CurrentCultureIgnoreCase))
+                    finalPatchBack.Append($"\"{item}\",");
+            // newCategory is always appended last, with no comma after it, which closes the list
+            // cleanly.
+            finalPatchBack.Append($"\"{newCategory}\"");
+            finalPatchBack.Append($"]");
+
+            var resultX = new ResponseHandler(new Serializer());
+            var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), arg0: message.Id), finalPatchBack.ToString());
+            if (response.IsSuccessStatusCode)
+                return await resultX.HandleResponse<Message>(response);
+            else
+            {
+                string error = await response.Content.ReadAsStringAsync();
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,1152 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Act.Framework;
+using Act.Framework.ComponentModel;
+using Act.Framework.Companies;
+using Act.Framework.Contacts;
+using Act.Framework.Entities;
+using Act.Framework.Groups;
+using Act.Framework.Histories;
+using Act.Framework.Lookups;
+using Act.Framework.MutableEntities;
+using Act.Framework.SupplementalFiles;
+using Act.Framework.Users;
+using Act.Shared.Collections;
+using Message = Microsoft.Graph.Message;
+using Recipient = Microsoft.Graph.Recipient;
+
+namespace IxviVex
+{
+	/// <summary>
+	/// Files Graph messages as history records in the CRM database, linked to the contacts or
+	/// companies found for the message. GetActContacts or GetActCompanies and GetMyUser must run
+	/// before RecordHistory, because RecordHistory throws on missing lookups or a missing user.
+	/// Matches are kept in fields and replaced on each lookup, so one instance handles one message
+	/// at a time.
+	/// </summary>
+	[Serializable]
+	internal class QuavoRaActSDK : QuavoRaAct
+	{
+		private object currentUser;
+
+		private HistoryType htEmailReceived;
+
+		private HistoryType htEmailSent;
+
+		private ActLibrary library;
+
+		private QuavoRaSettings quavoRaSettings;
+
+		private string tempFolder;
+
+		private ContactList contactList;
+
+		private CompanyList companyList;
+
+		public object myUser
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return currentUser;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				currentUser = value;
+			}
+		}
+
+		public QuavoRaSettings s
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return quavoRaSettings;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				quavoRaSettings = value;
+			}
+		}
+
+		private ActLibrary al
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				// The library is opened on first access, and the history types are loaded then.
+				// The library is assigned before InitialiseDBObjects runs. If that step throws,
+				// later accesses return the open library without loading the types again.
+				if (library == null)
+				{
+					try
+					{
+						Logging.Write(string.Concat(new string[7]
+						{
+							Strings.Get(27684),
+							s.actUsername,
+							Strings.Get(27734),
+							s.actHost,
+							Strings.Get(27744),
+							s.actDatabase,
+							Strings.Get(27750)
+						}), null, false, false);
+						library = new ActLibrary(s.actDatabase, s.actHost, s.actUsername, s.actPassword, false);
+						Logging.WriteLine(Strings.Get(27758), false, true, false, false, null);
+						InitialiseDBObjects();
+					}
+					catch (Exception exception)
+					{
+						Logging.WriteLine(Strings.Get(27786), false, true, false, false, null);
+						// The failure is logged here and rethrown, so callers see the original
+						// error.
+						throw exception;
+					}
+				}
+				return library;
+			}
+		}
+
+		private ContactList actContacts
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return contactList;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				contactList = value;
+			}
+		}
+
+		private CompanyList actCompanies
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return companyList;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				companyList = value;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public QuavoRaActSDK(QuavoRaSettings settings)
+		{
+			s = settings;
+			// The temporary folder is placed under the executable's path and created once here.
+			// The filename helpers build names inside it.
+			tempFolder = Assembly.GetExecutingPath() + Strings.Get(27806);
+			if (!Directory.Exists(tempFolder))
+			{
+				Directory.CreateDirectory(tempFolder);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void ClearTempFolder()
+		{
+			// A missing or unset folder means there is nothing to clear.
+			if (string.IsNullOrWhiteSpace(tempFolder) || !Directory.Exists(tempFolder))
+			{
+				return;
+			}
+			string[] array = Directory.GetFiles(tempFolder);
+			if (array == null || array.Length == 0)
+			{
+				return;
+			}
+			StringBuilder stringBuilder = new StringBuilder();
+			int num = 0;
+			for (int i = 0; i < array.Length; i++)
+			{
+				string path = array[i];
+				try
+				{
+					File.Delete(path);
+					num++;
+				}
+				catch (Exception exception)
+				{
+					// Files that cannot be deleted, for example because they are still open, are
+					// collected and reported together after the loop. One failure does not stop
+					// the others.
+					stringBuilder.AppendLine(Path.GetFileName(path) + Strings.Get(27822) + Logging.InnerExceptionMessage(exception, true));
+				}
+			}
+			if (num > 0)
+			{
+				// The plural suffix is added for any count other than one.
+				Logging.WriteLine(string.Format(Strings.Get(27832), num, (num == 1) ? "" : Strings.Get(27940)), null, true, false, false, null);
+			}
+			if (stringBuilder.Length > 0)
+			{
+				Logging.WriteLine(Strings.Get(27946), null, true, false, false, null);
+				Logging.WriteLine(stringBuilder.ToString(), null, true, false, false, null);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void InitialiseDBObjects()
+		{
+			bool flag = false;
+			htEmailReceived = al.actfwk.Histories.GetHistoryType(s.emailReceivedHistory);
+			if (htEmailReceived != (HistoryType)null)
+			{
+				Logging.WriteLine(Strings.Get(28070) + htEmailReceived.Name + Strings.Get(28146), null, true, false, false, null);
+			}
+			else
+			{
+				Logging.WriteLine(Strings.Get(28152) + s.emailReceivedHistory + Strings.Get(28236), null, true, false, false, null);
+				flag = true;
+			}
+			htEmailSent = al.actfwk.Histories.GetHistoryType(s.emailSentHistory);
+			if (htEmailSent != (HistoryType)null)
+			{
+				Logging.WriteLine(Strings.Get(28242) + htEmailSent.Name + Strings.Get(28310), null, true, false, false, null);
+			}
+			else
+			{
+				Logging.WriteLine(Strings.Get(28316) + s.emailSentHistory + Strings.Get(28392), null, true, false, false, null);
+				flag = true;
+			}
+			// Both history types are looked up before throwing, so that every missing type gets
+			// its own log line.
+			if (flag)
+			{
+				throw new Exception(Strings.Get(28398));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void GetMyUser(string actUsername)
+		{
+			if (!string.IsNullOrWhiteSpace(actUsername))
+			{
+				myUser = al.Users.getUser(actUsername, (string)null, true);
+			}
+			// When the name is blank or no user is found, the framework's logged-on user is used
+			// instead. After this method, myUser is never null unless that user is null.
+			if (myUser != null)
+			{
+				Logging.WriteLine(Strings.Get(28578) + actUsername + Strings.Get(28608), null, true, false, false, null);
+				return;
+			}
+			Logging.WriteLine(string.Concat(new string[5]
+			{
+				Strings.Get(28458),
+				actUsername,
+				Strings.Get(28488),
+				al.actfwk.CurrentUser.UserLogOn,
+				Strings.Get(28572)
+			}), null, true, false, false, null);
+			myUser = al.actfwk.CurrentUser;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void ClearMyUser()
+		{
+			myUser = null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetEmailFilename()
+		{
+			// Without a temp folder, the library's temporary path is used. Its directory is
+			// created if needed.
+			if (!string.IsNullOrWhiteSpace(tempFolder))
+			{
+				return string.Format(Strings.Get(28614), tempFolder, Guid.NewGuid());
+			}
+			string text = ActLibrary.getTempFileName(string.Format(Strings.Get(28666), Guid.NewGuid()));
+			if (!Directory.Exists(Path.GetDirectoryName(text)))
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(text));
+			}
+			return text;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetAttachmentFilename(string filename)
+		{
+			if (!string.IsNullOrWhiteSpace(tempFolder))
+			{
+				// The folder path is joined by simple concatenation, so tempFolder must end with a
+				// separator.
+				return tempFolder + filename;
+			}
+			return ActLibrary.getTempFileName(filename);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetAttachmentZipFilename()
+		{
+			if (!string.IsNullOrWhiteSpace(tempFolder))
+			{
+				return string.Format(Strings.Get(28712), tempFolder, Guid.NewGuid());
+			}
+			return ActLibrary.getTempFileName(string.Format(Strings.Get(28764), Guid.NewGuid()));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetSingleAttachmentFilename(string fileExtension)
+		{
+			Guid guid = Guid.NewGuid();
+			// The GUID is formatted with the given format string, so file names stay unique for
+			// each call.
+			string value = guid.ToString(Strings.Get(28810));
+			string baseFilename = Strings.Get(28816) + value;
+			if (!string.IsNullOrWhiteSpace(tempFolder))
+			{
+				return getAttachmentFilename(tempFolder, baseFilename, tempFolder + baseFilename + fileExtension, value, 1);
+			}
+			return ActLibrary.getTempFileName(string.Format(Strings.Get(28844), Guid.NewGuid(), fileExtension));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool RecordHistory(Message m, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
+		{
+			// .Value throws InvalidOperationException when SentDateTime is null. This call sits
+			// outside any try, so that exception reaches the caller.
+			DateTimeOffset dateTimeOffset = m.SentDateTime.Value;
+			dateTimeOffset = dateTimeOffset.ToLocalTime();
+			DateTime dt = dateTimeOffset.DateTime;
+			string text = m.Body.Content;
+			// Header text is added only for plain-text details with headers enabled, so HTML
+			// bodies are left unchanged.
+			if (s.plainTextDetails && s.includeEmailHeaders)
+			{
+				text = GetEmailHeaderText(m) + Environment.NewLine + text;
+			}
+			return RecordHistory(dt, m.Subject, text, attachmentFilename, isRecieved, deleteAttachmentFiles);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string FormatRecordDetails(Message m)
+		{
+			string text = m.Body.Content;
+			if (s.plainTextDetails && s.includeEmailHeaders)
+			{
+				text = GetEmailHeaderText(m) + Environment.NewLine + text;
+			}
+			return text;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string GetEmailHeaderText(Message m)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			if (m.From != null && m.From.EmailAddress != null)
+			{
+				stringBuilder.AppendLine(string.Concat(new string[5]
+				{
+					Strings.Get(28888),
+					m.From.EmailAddress.Name,
+					Strings.Get(28904),
+					m.From.EmailAddress.Address,
+					Strings.Get(28912)
+				}));
+			}
+			if (m.ToRecipients != null && m.ToRecipients.Count() > 0)
+			{
+				stringBuilder.Append(Strings.Get(28918));
+				for (int i = 0; i < m.ToRecipients.Count(); i++)
+				{
+					Recipient recipient = m.ToRecipients.ElementAt(i);
+					if (recipient == null || recipient.EmailAddress == null)
+					{
+						continue;
+					}
+					// A separator goes before every recipient except the first index.
+					if (i > 0)
+					{
+						stringBuilder.Append(Strings.Get(28930));
+					}
+					stringBuilder.Append(recipient.EmailAddress.Name + Strings.Get(28938) + recipient.EmailAddress.Address + Strings.Get(28946));
+				}
+				stringBuilder.AppendLine();
+			}
+			if (m.CcRecipients != null && m.CcRecipients.Count() > 0)
+			{
+				stringBuilder.Append(Strings.Get(28952));
+				for (int j = 0; j < m.CcRecipients.Count(); j++)
+				{
+					Recipient recipient2 = m.CcRecipients.ElementAt(j);
+					if (recipient2 == null || recipient2.EmailAddress == null)
+					{
+						continue;
+					}
+					if (j > 0)
+					{
+						stringBuilder.Append(Strings.Get(28964));
+					}
+					stringBuilder.Append(recipient2.EmailAddress.Name + Strings.Get(28972) + recipient2.EmailAddress.Address + Strings.Get(28980));
+				}
+				stringBuilder.AppendLine();
+			}
+			if (m.BccRecipients != null && m.BccRecipients.Count() > 0)
+			{
+				stringBuilder.Append(Strings.Get(28986));
+				for (int k = 0; k < m.BccRecipients.Count(); k++)
+				{
+					Recipient recipient3 = m.BccRecipients.ElementAt(k);
+					if (recipient3 == null || recipient3.EmailAddress == null)
+					{
+						continue;
+					}
+					if (k > 0)
+					{
+						stringBuilder.Append(Strings.Get(29000));
+					}
+					stringBuilder.Append(recipient3.EmailAddress.Name + Strings.Get(29008) + recipient3.EmailAddress.Address + Strings.Get(29016));
+				}
+				stringBuilder.AppendLine();
+			}
+			// A closing line is added only when at least one header line was written. An empty
+			// header adds nothing.
+			if (stringBuilder.Length > 0)
+			{
+				stringBuilder.AppendLine(Strings.Get(29022));
+			}
+			return stringBuilder.ToString();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool RecordHistory(DateTime date, string subject, string bodyText, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
+		{
+			try
+			{
+				// A missing attachment is logged but does not stop the history from being created.
+				if (!string.IsNullOrWhiteSpace(attachmentFilename) && !File.Exists(attachmentFilename))
+				{
+					Logging.WriteLine(Strings.Get(29050) + attachmentFilename, null, true, false, false, null);
+				}
+				// These checks turn missing setup into one logged failure and a false return,
+				// rather than a null reference deep in CreateHistory.
+				if (al == null || al.actfwk == null)
+				{
+					throw new Exception(Strings.Get(29128));
+				}
+				if (isRecieved && htEmailReceived == (HistoryType)null)
+				{
+					throw new Exception(Strings.Get(29200));
+				}
+				if (!isRecieved && htEmailSent == (HistoryType)null)
+				{
+					throw new Exception(Strings.Get(29290));
+				}
+				if (myUser == null)
+				{
+					throw new Exception(Strings.Get(29372));
+				}
+				// Only the list that the link mode uses must be present. The other list may be
+				// null and is passed on as it is.
+				if (s.linkToCompanies)
+				{
+					if (actCompanies == null)
+					{
+						throw new Exception(Strings.Get(29442));
+					}
+				}
+				else if (actContacts == null)
+				{
+					throw new Exception(Strings.Get(29502));
+				}
+				HistoryManager histories = al.actfwk.Histories;
+				ContactList actContacts = this.actContacts;
+				CompanyList actCompanies = this.actCompanies;
+				Guid empty = Guid.Empty;
+				HistoryType ht = isRecieved ? htEmailReceived : htEmailSent;
+				bool saveAsDefault = false;
+				DateTime regardingDateTime = date;
+				DateTime notificationDateTime = date;
+				string regarding = subject;
+				// With subjectOnly set, the body is dropped and the details are stored empty.
+				string details = !s.subjectOnly ? bodyText : "";
+				Guid userId = ((User)myUser).ID;
+				// The current user's ID is passed for both user arguments.
+				History val = histories.CreateHistory(actContacts, (GroupList)null, actCompanies, empty, ht, saveAsDefault, regardingDateTime, notificationDateTime, regarding, details, (Attachment)null, ((User)myUser).ID, userId);
+				Logging.WriteLine(Strings.Get(29558), false, true, false, false, null);
+				// The history must be saved before attaching, because both attach paths use its
+				// ID.
+				val.Update();
+				if (!string.IsNullOrWhiteSpace(attachmentFilename) && File.Exists(attachmentFilename))
+				{
+					bool flag = false;
+					// A configured SQL connection string switches to copying the file into the
+					// database's attachment folder directly. Without one, the framework attachment
+					// API is used.
+					if (string.IsNullOrWhiteSpace(s.sqlConnection))
+					{
+						flag = AttachFile(val, attachmentFilename);
+					}
+					else
+					{
+						flag = AttachFileSQL(val, attachmentFilename);
+					}
+					// The temporary file is deleted only after a successful attach. A delete
+					// failure is logged and does not change the true result.
+					if (flag)
+					{
+						try
+						{
+							if (File.Exists(attachmentFilename))
+							{
+								Logging.Write(Strings.Get(29674) + attachmentFilename + Strings.Get(29718), null, false, false);
+								File.Delete(attachmentFilename);
+								Logging.Successful();
+							}
+						}
+						catch (Exception exception)
+						{
+							Logging.Failed(null);
+							Logging.WriteLine(exception, true, false);
+						}
+					}
+				}
+			}
+			catch (Exception exception2)
+			{
+				Logging.Write(string.Format(Strings.Get(29724), exception2.GetType(), exception2.Message), null, false, false);
+				Logging.Failed(null);
+				return false;
+			}
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool AttachFile(History h, string attachmentFilename)
+		{
+			bool result = false;
+			try
+			{
+				if (!File.Exists(attachmentFilename))
+				{
+					string msg = Strings.Get(29760) + attachmentFilename;
+					Logging.WriteLine(msg, null, true, true, false, null);
+					result = false;
+				}
+				else
+				{
+					Attachment attachment = null;
+					Logging.WriteLine(Strings.Get(29838) + attachmentFilename, null, true, false, false, null);
+					attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					try
+					{
+						h.Attachment = attachment;
+						h.Update();
+						Logging.WriteLine(string.Format(Strings.Get(29894), h.ID), null, true, false, false, null);
+						result = true;
+					}
+					catch (Exception ex)
+					{
+						Exception exception = ex;
+						string msg2 = Strings.Get(29966) + attachmentFilename;
+						Logging.WriteLine(msg2, null, true, true, false, null);
+						Logging.WriteLine(exception, true, false);
+						// If the history update fails, the attachment that was just created is
+						// disposed, so it is not left tied to nothing.
+						attachment.Dispose();
+						result = false;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Exception exception = ex;
+				string msg = Strings.Get(30014) + attachmentFilename;
+				Logging.WriteLine(msg, null, true, true, false, null);
+				Logging.WriteLine(exception, true, false);
+				result = false;
+			}
+			return result;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool AttachFileSQL(History h, string attachmentFilename)
+		{
+			bool result = false;
+			try
+			{
+				if (!File.Exists(attachmentFilename))
+				{
+					string msg = Strings.Get(30062) + attachmentFilename;
+					Logging.WriteLine(msg, null, true, true, false, null);
+					return false;
+				}
+				string systemFilename = Path.GetFileName(attachmentFilename);
+				string cmdText = Strings.Get(30140);
+				SqlConnection sqlConnection = new SqlConnection(s.sqlConnection);
+				sqlConnection.Open();
+				// The scalar must be a string path. Any other type gives null, and the path calls
+				// below then throw into the inner catch.
+				string text = new SqlCommand(cmdText, sqlConnection).ExecuteScalar() as string;
+				try
+				{
+					string systemFilename2 = string.Concat(new string[5]
+					{
+						Path.GetDirectoryName(text),
+						Strings.Get(30282),
+						Path.GetFileNameWithoutExtension(text),
+						Strings.Get(30288),
+						systemFilename
+					});
+					// This picks a file name not yet used in the attachment folder. If the plain
+					// file name is taken, the history ID is added, and then a counter, until a
+					// free name is found.
+					systemFilename2 = getAttachmentFilename(Path.GetDirectoryName(text) + Strings.Get(30348) + Path.GetFileNameWithoutExtension(text) + Strings.Get(30354), systemFilename, systemFilename2, h.ID.ToString(Strings.Get(30414)), 1);
+					if (File.Exists(attachmentFilename))
+					{
+						Logging.WriteLine(Strings.Get(30420) + systemFilename2, null, true, false, false, null);
+					}
+					// File.Copy without overwrite throws if the target exists. The name chosen
+					// above avoids that.
+					File.Copy(attachmentFilename, systemFilename2);
+					// The file name is escaped because it is formatted straight into the SQL text.
+					string escapedFilename = ActSQL.escapeValue(Path.GetFileName(systemFilename2));
+					new SqlCommand(string.Format(Strings.Get(30502), escapedFilename, escapedFilename, h.ID), sqlConnection).ExecuteNonQuery();
+					// The connection is closed only on success. On failure it is left to the catch
+					// blocks.
+					sqlConnection.Close();
+					Logging.WriteLine(string.Format(Strings.Get(30736), h.ID), null, true, false, false, null);
+					result = true;
+				}
+				catch (Exception ex)
+				{
+					Exception exception = ex;
+					string msg2 = Strings.Get(30808) + attachmentFilename;
+					Logging.WriteLine(msg2, null, true, true, false, null);
+					Logging.WriteLine(exception, true, false);
+					result = false;
+				}
+			}
+			catch (Exception ex)
+			{
+				Exception exception = ex;
+				string msg = Strings.Get(30856) + attachmentFilename;
+				Logging.WriteLine(msg, null, true, true, false, null);
+				Logging.WriteLine(exception, true, false);
+				result = false;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Returns newFilename if no such file exists. Otherwise it recurses: a name without the
+		/// history ID gets the ID added, and a name that already has it gets a counter. Recursion
+		/// ends at the first name that does not exist. An empty historyId always takes the second
+		/// branch.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public string getAttachmentFilename(string path, string baseFilename, string newFilename, string historyId, int number)
+		{
+			if (!File.Exists(newFilename))
+			{
+				return newFilename;
+			}
+			string text = Path.GetFileNameWithoutExtension(newFilename);
+			if (!string.IsNullOrWhiteSpace(historyId) && text.Contains(historyId))
+			{
+				// number++ passes the current value into the name and then hands on the next one.
+				// So the first numbered try uses 1, then 2, and so on.
+				return getAttachmentFilename(path, baseFilename, string.Format(Strings.Get(30904), path, Path.GetFileNameWithoutExtension(baseFilename), historyId, number++, Path.GetExtension(baseFilename)), historyId, number);
+			}
+			return getAttachmentFilename(path, baseFilename, string.Concat(new string[5]
+			{
+				path,
+				Path.GetFileNameWithoutExtension(baseFilename),
+				Strings.Get(30942),
+				historyId,
+				Path.GetExtension(baseFilename)
+			}), historyId, number);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void GetActContacts(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
+		{
+			// The result is cleared first, so a message with no matches never reuses the contacts
+			// from the previous message.
+			actContacts = null;
+			// Configured subject markers take priority over e-mail addresses. When either marker
+			// is set, addresses are ignored entirely.
+			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
+			{
+				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> list2 = new List<Criteria>();
+				Logging.Write(Strings.Get(30948), false, false, false);
+				if (list != null && list.Count > 0)
+				{
+					foreach (string fieldName in searchFieldnames)
+					{
+						foreach (string item in list)
+						{
+							// When a start marker is configured, the identifier is also searched
+							// with the marker put in front. For example, marker "#" and identifier
+							// "123" also search "#123".
+							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
+							{
+								string text = s.subjectIdentifierStart + item;
+								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
+							}
+							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							Logging.Write(fieldName + Strings.Get(31008) + item + Strings.Get(31018), false, false, false);
+						}
+					}
+				}
+				if (list2.Count > 0)
+				{
+					Logging.Write(string.Format(Strings.Get(31030), list2.Count), false, false, false);
+					// Every criterion is built with the same joining operator. The last one gets a
+					// different value because nothing follows it to join to.
+					list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
+					actContacts = al.actfwk.Lookups.LookupContactsReplace(list2.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+					return;
+				}
+				// No identifiers were found in the subject, so the contact list stays null.
+				Logging.Write(Strings.Get(31044), null, false, false);
+				return;
+			}
+			// The SQL path builds one condition for each pair of address and field, and joins them
+			// into a single query.
+			if (s.useSQL)
+			{
+				StringBuilder stringBuilder = new StringBuilder();
+				foreach (string emailAddress in emailAddresses)
+				{
+					if (string.IsNullOrWhiteSpace(emailAddress))
+					{
+						continue;
+					}
+					for (int i = 0; i < searchFieldnames.Length; i++)
+					{
+						if (stringBuilder.Length > 0)
+						{
+							stringBuilder.Append(Strings.Get(31116));
+						}
+						// Addresses are escaped because they are put directly into the SQL text.
+						stringBuilder.Append(Strings.Get(31122) + ActSQL.escapeValue(emailAddress) + Strings.Get(31128));
+					}
+				}
+				if (stringBuilder.Length <= 0)
+				{
+					Logging.Write(Strings.Get(31606), null, false, false);
+					return;
+				}
+				Logging.Write(string.Format(Strings.Get(31134), stringBuilder), false, false, false);
+				string query = string.Format(Strings.Get(31186), stringBuilder);
+				// Excluding user records uses a different query around the same conditions.
+				if (!includeUserRecords)
+				{
+					query = string.Format(Strings.Get(31350), stringBuilder);
+				}
+				try
+				{
+					SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(query, s.sqlConnection);
+					DataSet dataSet = new DataSet();
+					int rows = sqlDataAdapter.Fill(dataSet);
+					Logging.Write(string.Format(Strings.Get(31570), rows), false, false, false);
+					List<Guid> contactIds = new List<Guid>();
+					foreach (DataRow row in dataSet.Tables[0].Rows)
+					{
+						try
+						{
+							// Rows whose first column is not a GUID are skipped, and so are empty
+							// GUIDs. Bad rows never abort the lookup.
+							Guid contactId = new Guid(row[0].ToString());
+							if (contactId != Guid.Empty)
+							{
+								contactIds.Add(contactId);
+							}
+						}
+						catch
+						{
+						}
+					}
+					actContacts = al.actfwk.Contacts.GetContactsByID((SortCriteria[])null, contactIds.ToArray());
+				}
+				catch (Exception exception)
+				{
+					// On a query failure the error is logged and actContacts stays null.
+					Logging.Write(Strings.Get(31588) + exception.Message, false, false, false);
+				}
+				return;
+			}
+			List<Criteria> list3 = new List<Criteria>();
+			Logging.Write(Strings.Get(31674), false, false, false);
+			foreach (string emailAddress2 in emailAddresses)
+			{
+				if (string.IsNullOrWhiteSpace(emailAddress2))
+				{
+					continue;
+				}
+				foreach (string fieldName2 in searchFieldnames)
+				{
+					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress2));
+					Logging.Write(fieldName2 + Strings.Get(31712) + emailAddress2 + Strings.Get(31722), false, false, false);
+				}
+			}
+			if (list3.Count > 0)
+			{
+				Logging.Write(string.Format(Strings.Get(31734), list3.Count), false, false, false);
+				// As above, the final criterion's joining operator is reset before the lookup.
+				list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
+				actContacts = al.actfwk.Lookups.LookupContactsReplace(list3.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+				return;
+			}
+			Logging.Write(Strings.Get(31748), null, false, false);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int GetContactMatches()
+		{
+			// Returns zero for a null list as well as an empty one.
+			if (actContacts != null && actContacts.Count > 0)
+			{
+				return actContacts.Count;
+			}
+			return 0;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool AlreadyAttached(Message m, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
+		{
+			// Received mail is matched on its received time and sent mail on its sent time. Both
+			// times are converted to local time before the minute is truncated.
+			DateTimeOffset? dateTimeOffset = isReceived ? m.ReceivedDateTime : m.SentDateTime;
+			DateTimeOffset localTime = dateTimeOffset.Value.ToLocalTime();
+			DateTime sentTime = localTime.DateTime;
+			return AlreadyAttached(sentTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool AlreadyAttached(DateTime date, string subject, string emailBody, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
+		{
+			existingHistory = null;
+			HistorySortCriteria[] sort = new HistorySortCriteria[0];
+			IFilterCriteria[] filters = null;
+			bool flag = false;
+			int historyTypeId = isReceived ? htEmailReceived.HistoryTypeId : htEmailSent.HistoryTypeId;
+			// The time is cut to the whole minute, and the date filter uses it as both start and
+			// end. For example, 14:37:52.810 becomes 14:37:00. This lets a message match a history
+			// whose stored time lost its seconds.
+			DateTime minuteStart = new DateTime(date.Year, date.Month, date.Day, date.Hour, date.Minute, 0);
+			if (!string.IsNullOrWhiteSpace(subject))
+			{
+				filters = new IFilterCriteria[3]
+				{
+					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)5), (ComparisonFilterCriteria.Operation)0, (object)subject),
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+				};
+			}
+			else
+			{
+				filters = new IFilterCriteria[2]
+				{
+					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+				};
+				// With no subject there is nothing to compare on the regarding field. Entities are
+				// instead checked for a history with an empty regarding, and the body is not
+				// compared.
+				flag = true;
+			}
+			HistoryList val = null;
+			if (linkToCompany)
+			{
+				if (actCompanies != null && actCompanies.Count > 0)
+				{
+					List<Guid> list = new List<Guid>();
+					foreach (Company company in (DataList)actCompanies)
+					{
+						val = al.actfwk.Histories.GetHistories(sort, company, (AggregationType)1, filters, false);
+						if (flag)
+						{
+							if (val != null && val.Count > 0)
+							{
+								bool found = false;
+								foreach (History history in (DataList)val)
+								{
+									if (string.IsNullOrEmpty(history.Regarding))
+									{
+										found = true;
+										break;
+									}
+								}
+								if (!found)
+								{
+									list.Add(((Entity)company).ID);
+								}
+							}
+						}
+						else if (val == null || val.Count == 0)
+						{
+							list.Add(((Entity)company).ID);
+						}
+						else
+						{
+							foreach (History history2 in (DataList)val)
+							{
+								if (Converters.isEqualHTML(history2.Details, emailBody))
+								{
+									existingHistory = history2;
+									break;
+								}
+								list.Add(((Entity)company).ID);
+							}
+						}
+					}
+					// If any linked company has no matching history, this returns false. The
+					// caller then creates a new record, even though some companies may already
+					// have one.
+					if (list.Count > 0)
+					{
+						existingHistory = null;
+						hasAttachment = false;
+						return false;
+					}
+					if (existingHistory == null)
+					{
+						hasAttachment = false;
+						return false;
+					}
+					hasAttachment = ((History)existingHistory).Attachment != null;
+					return true;
+				}
+				// No companies were matched, so every history is searched with the same filters.
+				// The first hit is taken as the existing record.
+				val = al.actfwk.Histories.GetHistories(sort, filters);
+				if (val != null && val.Count > 0)
+				{
+					existingHistory = val[0];
+					hasAttachment = val[0].Attachment != null;
+					return true;
+				}
+				existingHistory = null;
+				hasAttachment = false;
+				return false;
+			}
+			if (actContacts != null && actContacts.Count > 0)
+			{
+				List<Guid> list2 = new List<Guid>();
+				foreach (Contact contact in (DataList)actContacts)
+				{
+					val = al.actfwk.Histories.GetHistories(sort, contact, filters);
+					if (flag)
+					{
+						if (val != null && val.Count > 0)
+						{
+							bool found2 = false;
+							foreach (History history3 in (DataList)val)
+							{
+								if (string.IsNullOrEmpty(history3.Regarding))
+								{
+									found2 = true;
+									break;
+								}
+							}
+							if (!found2)
+							{
+								list2.Add(((Entity)contact).ID);
+							}
+						}
+					}
+					else if (val == null || val.Count == 0)
+					{
+						list2.Add(((Entity)contact).ID);
+					}
+					else
+					{
+						foreach (History history4 in (DataList)val)
+						{
+							if (Converters.isEqualHTML(history4.Details, emailBody))
+							{
+								existingHistory = history4;
+								break;
+							}
+							list2.Add(((Entity)contact).ID);
+						}
+					}
+				}
+				// As above, a single contact without a matching history makes the whole message
+				// count as not yet recorded.
+				if (list2.Count > 0)
+				{
+					existingHistory = null;
+					hasAttachment = false;
+					return false;
+				}
+				if (existingHistory == null)
+				{
+					hasAttachment = false;
+					return false;
+				}
+				hasAttachment = ((History)existingHistory).Attachment != null;
+				return true;
+			}
+			// No contacts were matched, so every history is searched with the same filters. The
+			// first hit is taken as the existing record.
+			val = al.actfwk.Histories.GetHistories(sort, filters);
+			if (val != null && val.Count > 0)
+			{
+				existingHistory = val[0];
+				hasAttachment = val[0].Attachment != null;
+				return true;
+			}
+			existingHistory = null;
+			hasAttachment = false;
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void OpenActDatabase()
+		{
+			// Reading al forces the database to open and the history types to load. This reports
+			// connection errors early.
+			ActLibrary actLibrary = al;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool AttachToHistory(object actHistory, string attachmentFilename, bool deleteAttachmentFiles = false)
+		{
+			// Nothing is attempted for a non-history object or a missing file, and false is
+			// returned.
+			if (actHistory == null || !(actHistory is History) || string.IsNullOrWhiteSpace(attachmentFilename) || !File.Exists(attachmentFilename))
+			{
+				return false;
+			}
+			// Each failed attempt increments the counter. The third failure ends the loop, so at
+			// most three attempts are made.
+			int num2 = 0;
+			while (true)
+			{
+				try
+				{
+					Logging.Write(Strings.Get(31816) + attachmentFilename + Strings.Get(31858), false, false, false);
+					Attachment attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					al.actfwk.SupplementalFileManager.AddAttachment(attachment, ((History)actHistory).ID);
+					((History)actHistory).Update();
+					Logging.Successful();
+					try
+					{
+						// The file is deleted only on request. A delete failure returns false even
+						// though the attachment was already saved.
+						if (deleteAttachmentFiles)
+						{
+							File.Delete(attachmentFilename);
+						}
+					}
+					catch (Exception ex)
+					{
+						Exception ex2 = ex;
+						Logging.Write(Strings.Get(31864) + attachmentFilename + Strings.Get(31908), null, false, false);
+						Logging.Failed(null);
+						Logging.WriteLine(ex2, true, false);
+						return false;
+					}
+					return true;
+				}
+				catch (Exception ex3)
+				{
+					Exception ex4 = ex3;
+					num2++;
+					if (num2 > 2)
+					{
+						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex4, true), null, true, false, false, null);
+						return false;
+					}
+					Logging.WriteLine(Strings.Get(31924), null, true, false, false, null);
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void GetActCompanies(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
+		{
+			// The result is cleared first, so a message with no matches never reuses the companies
+			// from the previous message.
+			actCompanies = null;
+			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
+			{
+				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> list2 = new List<Criteria>();
+				Logging.Write(Strings.Get(31950), false, false, false);
+				if (list != null && list.Count > 0)
+				{
+					foreach (string fieldName in searchFieldnames)
+					{
+						foreach (string item in list)
+						{
+							if (!string.IsNullOrEmpty(s.subjectIdentifierStart))
+							{
+								string text = s.subjectIdentifierStart + item;
+								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								Logging.Write(fieldName + Strings.Get(31988) + text + Strings.Get(31998), false, false, false);
+							}
+							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							Logging.Write(fieldName + Strings.Get(32010) + item + Strings.Get(32020), false, false, false);
+						}
+					}
+				}
+				if (list2.Count <= 0)
+				{
+					Logging.Write(Strings.Get(32032), null, false, false);
+					return;
+				}
+				// As above, the final criterion's joining operator is reset before the lookup.
+				list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
+				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies((SortCriteria[])null);
+				return;
+			}
+			List<Criteria> list3 = new List<Criteria>();
+			Logging.Write(Strings.Get(32104), false, false, false);
+			foreach (string emailAddress in emailAddresses)
+			{
+				if (string.IsNullOrWhiteSpace(emailAddress))
+				{
+					continue;
+				}
+				foreach (string fieldName2 in searchFieldnames)
+				{
+					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress));
+					Logging.Write(fieldName2 + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
+				}
+			}
+			if (list3.Count <= 0)
+			{
+				Logging.Write(Strings.Get(32178), null, false, false);
+				return;
+			}
+			Logging.Write(string.Format(Strings.Get(32164), list3.Count), false, false, false);
+			// As above, the final criterion's joining operator is reset before the lookup.
+			list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
+			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies((SortCriteria[])null);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int GetCompanyMatches()
+		{
+			// Returns zero for a null list as well as an empty one.
+			if (actCompanies != null && actCompanies.Count > 0)
+			{
+				return actCompanies.Count;
+			}
+			return 0;
+		}
+	}
+}

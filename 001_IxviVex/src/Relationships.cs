@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using Act.Framework.Contacts;
+using Act.Framework.Associations;
+using Act.Framework.MutableEntities;
+
+using System.Runtime.CompilerServices;
+
+namespace IxviVex
+{
+	/// <summary>
+	/// Finds a contact's relationships by their Role text, where one Role may join several roles
+	/// with " &amp; ".
+	/// </summary>
+	public class Relationships
+	{
+		private readonly ActLibrary fn;
+		private ActLibrary al
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return fn;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public Relationships(ActLibrary actLibrary)
+		{
+			fn = actLibrary;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool relationshipExists(Contact _Contact, string _Role)
+		{
+			// Only an exact, case-sensitive match of the whole Role counts here, so "Parent &
+			// Guardian" does not match "Guardian".
+			Association[] associations = al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+			for (int i = 0; i < associations.Length; i++)
+			{
+				Association association = associations[i];
+				if ((association.Fields[StandardField.Role] as string) == _Role)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public Association[] getRelatedContacts(Contact _Contact)
+		{
+			return al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public Contact getRelatedContact(Contact _Contact, string _Role2)
+		{
+			// This is a plain substring match, so "Manager" also matches "Account Manager". The
+			// first match in association order wins.
+			Association[] associations = al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+			for (int j = 0; j < associations.Length; j++)
+			{
+				Association association = associations[j];
+				try
+				{
+					// Errors while reading an association are swallowed, and the loop moves on to
+					// the next one.
+					if (association.Fields[StandardField.Role] != null && association.Fields[StandardField.Role].ToString().Contains(_Role2))
+					{
+						// EntityTwo can be something other than a Contact, in which case the
+						// result is null.
+						return association.EntityTwo as Contact;
+					}
+				}
+				catch
+				{
+				}
+			}
+			return null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public List<Contact> getRelatedContacts(Contact _Contact, string _Role2)
+		{
+			List<Contact> list = new List<Contact>();
+			foreach (Association item in al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
+			{
+				// A match is the whole Role or one " & "-separated part of it. For example,
+				// "Parent & Guardian" matches both "Parent" and "Guardian", but not "Guard".
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || item.Fields[StandardField.Role].ToString().Contains(" & " + _Role2) || item.Fields[StandardField.Role].ToString().Contains(_Role2 + " & ")))
+				{
+					// A non-Contact EntityTwo adds a null entry to the list.
+					list.Add(item.EntityTwo as Contact);
+				}
+			}
+			return list;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public List<Association> getRelationships(Contact _Contact, string _Role2)
+		{
+			List<Association> list = new List<Association>();
+			foreach (Association item in al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
+			{
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || item.Fields[StandardField.Role].ToString().Contains(" & " + _Role2) || item.Fields[StandardField.Role].ToString().Contains(_Role2 + " & ")))
+				{
+					list.Add(item);
+				}
+			}
+			return list;
+		}
+	}
+}
