@@ -39,7 +39,7 @@ namespace IxviVex
                     // Rebuilt on every pass so that the advanced skipCount is used. Filter is
                     // placed before the paging terms and must already be query-string text, such
                     // as "$filter=...".
-                    string BaseEndPoint = $"{BaseUrl}{this.BaseEndPoint}{ContactEndPoint}";
+                    string BaseEndPoint = $"{this.BaseEndPoint}{ContactEndPoint}";
                     string strEndpoint = $"$top={pageSize}&$skip={skipCount}";
                     if (!string.IsNullOrWhiteSpace(Filter))
                     {
@@ -143,7 +143,7 @@ namespace IxviVex
         {
             if (field != null && field.picklist != null && !string.IsNullOrWhiteSpace(field.picklist.id))
             {
-                return await GetDropDownAsync(field.picklist.id);
+                return await GetDropDownAsync_ById(field.picklist.id);
             }
             return null;
         }

@@ -35,7 +35,7 @@ namespace IxviVex
 
         #region Notes
         public async Task<List<Note>> GetContactNoteSinglePageAsync(string contactId, string filter, string orderBy, string select,
-            int pageSize, int requestPage, int retryCount)
+            int pageSize, int requestPage, int retryCount = 0)
         {
             // Records to skip, with requestPage counted from zero: page 2 at a page size of 50
             // skips 100.

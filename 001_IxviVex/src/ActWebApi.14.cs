@@ -11,15 +11,6 @@ namespace IxviVex
 {
     public partial class ActWebApi
     {
-        // get a collection of group contacts
-        public async Task<List<Contact>> GetGroupContactsAsync(string groupId, DateTime? editedSince)
-        {
-            string filter = "";
-            if (editedSince != null)
-                filter = Uri.EscapeDataString(string.Format(EditSinceFilter, ((DateTime)editedSince).ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            return await GetGroupContactsAsync(groupId, filter, "");
-        }
-
         // get all the group contacts, fetched in batches
         public async Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter, string select)
         {

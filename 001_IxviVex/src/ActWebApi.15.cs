@@ -23,7 +23,7 @@ namespace IxviVex
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
 
-                string endPoint = BaseUrl + BaseEndPoint + HistoryTypeEndPoint + "?$filter=name eq '" + historyTypeName;
+                string endPoint = BaseEndPoint + HistoryTypeEndPoint + "?$filter=name eq '" + historyTypeName + "'";
 
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -123,7 +123,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     // The logon name is inserted as-is into a single-quoted OData filter literal.
-                    string endPoint = BaseUrl + BaseEndPoint + UsersEndPoint + $"?$filter=logonname eq '{userLogonName}'";
+                    string endPoint = BaseEndPoint + UsersEndPoint + $"?$filter=logonname eq '{userLogonName}'";
 
                     // The response is disposed when this block ends; the body is read and
                     // deserialized inside it, before disposal.

@@ -76,7 +76,7 @@ namespace IxviVex
 
             string bearerToken = await AuthoriseAsync();
 
-            HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseUrl + BaseEndPoint + UpdateEndPoint(recordType, recordId), bearerToken, recordChanges, datesUTC);
+            HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseUrl + BaseEndPoint + UpdateEndPoint(recordType, recordId), bearerToken, JsonConvert.SerializeObject(recordChanges, new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss" + (datesUTC ? "Z" : "") }));
 
             if (response == null) return false;
             // A null response is reported as failure rather than thrown.

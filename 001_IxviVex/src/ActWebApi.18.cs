@@ -13,57 +13,6 @@ namespace IxviVex
     public partial class ActWebApi
     {
 
-        /// <summary>
-        /// Sends only the non-null properties of the contact as a PATCH to the contact endpoint,
-        /// keyed by its id. Returns the contact as the server sends it back.
-        /// </summary>
-        public async Task<Contact> UpdateContactAsync(Contact EditedContact)
-        {
-            //authorise with the web api
-            var bearerToken = await AuthoriseAsync(false);
-            using (var httpClient = new HttpClient())
-            {
-                var uri = this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint + (char)47 + EditedContact.id;
-                //add the necessary headers to the request
-                httpClient.DefaultRequestHeaders.Accept.Clear();
-                httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(TextStrings.jsonMediaType));
-                // The header uses the BearerToken property, not the value AuthoriseAsync returned.
-                // The retry relies on AuthoriseAsync(true) refreshing that property.
-                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.BearerToken);
-
-                //serialise the body into a json string
-                var json = JsonConvert.SerializeObject(EditedContact, Newtonsoft.Json.Formatting.Indented,
-                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                HttpRequestMessage req = new HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), uri)
-                {
-                    Content = new StringContent(json, Encoding.UTF8, TextStrings.jsonMediaType)
-                };
-                //send the HTTP call
-                var response = httpClient.SendAsync(req).Result;
-                //get the response as a json string
-                var responseJson = response.Content.ReadAsStringAsync().Result;
-                //if the response is good then de-serialise the data into a Contact object
-                if (response.IsSuccessStatusCode)
-                {
-                    // The contact is replaced with the server's copy of the record, not the one
-                    // that was sent.
-                    EditedContact = JsonConvert.DeserializeObject<Contact>(responseJson);
-                    return EditedContact;
-                }
-                //the token was refused, so authorise again and retry
-                if (response.StatusCode == HttpStatusCode.Unauthorized)
-                {
-                    await AuthoriseAsync(true);
-                    // Signs in again with true, then repeats the whole update with the same
-                    // contact. Each refusal as unauthorized starts another round, so this only
-                    // ends on success or on a status other than unauthorized.
-                    return await UpdateContactAsync(EditedContact);
-                }
-                //throw an exception
-                throw new Exception(String.Format(TextStrings.genericError, response.StatusCode, responseJson));
-            }
-        }
-
         //Example Usage:  var result = UpdateRecord<MatterBase>("Matter", matter, matterId);
         public async Task<T> DynamicUpdateRecordAsync<T>(string entityName, T updateRecord, Guid recordId)
         {
@@ -129,52 +78,6 @@ namespace IxviVex
                 
                 payload.EnsureSuccessStatusCode(); 
                 return true; 
-            }
-        }
-
-        /// <summary>
-        /// Same PATCH as the contact update, but without the sign-in retry. An unauthorized reply
-        /// raises an exception like any other failure.
-        /// </summary>
-        public async Task<History> UpdateHistoryAsync(History editedHistory)
-        {
-            try
-            {
-                //authorise with the web api
-                var bearerToken = await AuthoriseAsync();
-                using (var httpClient = new HttpClient())
-                {
-                    var uri = this.BaseUrl + this.BaseEndPoint + this.HistoryEndPoint + (char)47 + editedHistory.id;
-                    //add the necessary headers to the request
-                    httpClient.DefaultRequestHeaders.Accept.Clear();
-                    httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(TextStrings.jsonMediaType));
-                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.BearerToken);
-
-                    //serialise the body into a json string
-                    var json = JsonConvert.SerializeObject(editedHistory, Newtonsoft.Json.Formatting.None,
-                        new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                    HttpRequestMessage req = new HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), uri)
-                    {
-                        Content = new StringContent(json, Encoding.UTF8, TextStrings.jsonMediaType)
-                    };
-                    //send the HTTP call
-                    var response = httpClient.SendAsync(req).Result;
-                    //get the response as a json string
-                    var responseJson = response.Content.ReadAsStringAsync().Result;
-                    //if the response is good then de-serialise the data into a History object
-                    if (response.IsSuccessStatusCode)
-                    {
-                        // The history entry returned is the one the server sends back.
-                        editedHistory = JsonConvert.DeserializeObject<History>(responseJson);
-                        return editedHistory;
-                    }
-                    //throw an exception
-                    throw new Exception(string.Format(TextStrings.genericError, response.StatusCode, responseJson));
-                }
-            }
-            catch (Exception ex)
-            {
-                throw ex;
             }
         }
 

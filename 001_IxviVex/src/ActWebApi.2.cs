@@ -131,6 +131,8 @@ namespace IxviVex
                 {
                     // because this is an anonymous type and not a class, I have get the properties from the anonymous type by using the array index property [] - Not sure why all the conversions are required here but 
                     String jsonResponse = await httpResponse.Content.ReadAsStringAsync();
+                    if (!httpResponse.IsSuccessStatusCode)
+                        throw new Exception(string.Format("Act API returned an error: {0} {1}", httpResponse.StatusCode, jsonResponse));
                     dynamic entityResponse = JsonConvert.DeserializeObject(jsonResponse);
                     dynamic link = entityResponse.links.First;
                     String uploadURL = link["href"].ToString();
@@ -264,44 +266,6 @@ namespace IxviVex
                     }
 
                     return fiFile.FullName;
-                }
-            }
-        }
-
-        public async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId, int retryCount = 0)
-        {
-            // DELETE request to delete an attachment
-            using (HttpClient client = GetHttpClient("DELETE", parentRecordType + "s/" + recordId))
-            {
-                try
-                {
-                    using (HttpResponseMessage finalResponse = await client.DeleteAsync(client.BaseAddress))
-                    {
-                        // Non-success codes throw here; only a message containing "deadlock" leads
-                        // to a retry.
-                        finalResponse.EnsureSuccessStatusCode();
-
-                        // A success code other than 204, such as 200, returns false.
-                        if ((int)finalResponse.StatusCode == 204) //HttpStatusCode.NoContent == 204
-                            return true;
-
-                        return false;
-                    }
-                }
-                catch (HttpRequestException ex)
-                {
-                    // sometimes this exception occurs, but its recoverable with retry
-                    // Response status code does not indicate success: 409 (Operation cannot be performed because it would result in a deadlock.)
-                    if (ex.Message.Contains("deadlock") && retryCount < 5)
-                    {
-                        // A deadlock failure is retried after 10 seconds, up to 5 times. That
-                        // makes 6 attempts in all and at least 50 seconds of waiting before the
-                        // exception is rethrown.
-                        await Task.Delay(10000);
-                        return await DeleteAttachmentAsync(parentRecordType, recordId, retryCount + 1);
-                    }
-
-                    throw;
                 }
             }
         }
@@ -492,31 +456,12 @@ namespace IxviVex
             return linkObject == null ? null : await GetAsync<WebApi.DropDown>(linkObject.pickList.href);
         }                   
 
-        public async Task<WebApi.DropDown> GetDropDownAsync(WebApi.Field field)
-        {
-            dynamic linkObject = getFieldValue(field, "_links");
-
-            return linkObject == null ? null : await GetAsync<WebApi.DropDown>(linkObject.pickList.href);
-        }
-
         public async Task<WebApi.DropDown> GetDropDownAsync_ById(String pickListId)
         {
             WebApi.DropDown DropDown = await GetAsync<WebApi.DropDown>("pickLists?pickListId=" + pickListId);
             return DropDown;
         }
 
-
-        public async Task<WebApi.DropDown> GetDropDownAsync(String pickListName)
-        {
-            WebApi.DropDown DropDown = await GetAsync<WebApi.DropDown>("pickLists?name=" + pickListName);
-            return DropDown;
-        }
-
-        /// <param name="dropDown">Retrieved from GetDropDownAsync method.</param>
-        public async Task<bool> UpdateDropDownAsync(WebApi.DropDown dropDown)
-        {
-            return await PutAsync(dropDown);
-        }        
 
         #region Helper Methods      
 

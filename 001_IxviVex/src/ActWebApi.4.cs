@@ -32,7 +32,7 @@ namespace IxviVex
                     // Null properties are left out of the JSON, so unset fields are not sent as
                     // explicit nulls.
                     json = JsonConvert.SerializeObject(NewContact, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                    HttpResponseMessage response = await client.PostAsync(requestUrl, new StringContent(json, Encoding.UTF8, "application/json"));
+                    HttpResponseMessage response = NewContact.CompanyID == Guid.Empty ? await client.PostAsync(requestUrl, new StringContent(json, Encoding.UTF8, "application/json")) : await client.PutAsync(requestUrl + NewContact.CompanyID, new StringContent(json, Encoding.UTF8, "application/json"));
                     // The body is read before the status check so it can still go into the error
                     // text if that check throws.
                     output = await response.Content.ReadAsStringAsync();
@@ -43,6 +43,7 @@ namespace IxviVex
                     if (response.IsSuccessStatusCode)
                     {
                         upsertContact = JsonConvert.DeserializeObject<Contact>(output);
+                        NewContact.CompanyID = upsertContact.CompanyID;
                     }
                     else
                     {
@@ -105,7 +106,7 @@ namespace IxviVex
         /// are turned into exceptions with a short cause: an invalid regarding link, a deleted
         /// contact, or an empty message.
         /// </summary>
-        public async Task<History> CreateHistoryAsync(History NewHistory, bool datesUTC)
+        public async Task<History> CreateHistoryAsync(History NewHistory, bool datesUTC = true)
         {
             History upsertHistory;
 
@@ -123,7 +124,9 @@ namespace IxviVex
                     Logging.WriteLine(("Http POST BaseUrl: " + BaseUrl));
                     Logging.WriteLine(("Http POST BaseEndPoint: " + BaseEndPoint));
                     Logging.WriteLine(("Http POST HistoryEndPoint: " + HistoryEndPoint));
-                    string requestUrl = $"{BaseUrl}{BaseEndPoint}{HistoryEndPoint}";
+                    string requestUrl = $"{BaseEndPoint}{HistoryEndPoint}";
+                    if (NewHistory.Contact != null) NewHistory.Contact = GetSearchAcc(NewHistory.Contact);
+                    NewHistory.AuthorText = ActUsername;
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
@@ -143,6 +146,7 @@ namespace IxviVex
                     if (response.IsSuccessStatusCode)
                     {
                         upsertHistory = JsonConvert.DeserializeObject<History>(output);
+                        NewHistory.ID = upsertHistory.ID;
                     }
                     else
                     {

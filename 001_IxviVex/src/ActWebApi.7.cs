@@ -14,71 +14,6 @@ namespace IxviVex
 	public partial class ActWebApi
     {
 
-        /// <summary>
-        /// Downloads an attachment to the given file
-        /// </summary>
-        /// <param name="recordId"></param>
-        /// <returns>Filepath as a string, if fails then returns null</returns>
-        public async Task<string> GetAttachmentAsync(string parentRecordType, string recordId, string fileName)
-        {
-
-            await AuthoriseAsync();
-
-            using (HttpClient httpClient = new HttpClient())
-            {
-                httpClient
-                    .DefaultRequestHeaders
-                    .Accept
-                    .Clear();
-
-                httpClient
-                    .DefaultRequestHeaders
-                    .Accept
-                    .Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
-                httpClient.DefaultRequestHeaders.Authorization =
-                    new AuthenticationHeaderValue("Bearer", BearerToken);
-
-                string requestUri = this.BaseUrl
-                    + this.BaseEndPoint
-                    + this.AttachmentEndPoint
-                    + "&parentrecordtype="
-                    + parentRecordType
-                    + "&parentrecordid="
-                    + recordId;
-
-                // The request sends no database-name header and takes no contact filter or paging;
-                // only the parent record type and id select the attachment.
-                HttpResponseMessage response = await httpClient.GetAsync(requestUri);
-
-                if (response.IsSuccessStatusCode)
-                {
-                    var fileBytes = await response.Content.ReadAsByteArrayAsync();
-                    // On success the response body is written to fileName, replacing any existing
-                    // file, and that same path is returned.
-                    if (fileBytes != null)
-                    {
-                        System.IO.File.WriteAllBytes(fileName, fileBytes);
-                        return fileName;
-                    }
-                    return null;
-                }
-                else
-                {
-                    if (response.StatusCode == HttpStatusCode.Unauthorized)
-                    {
-                        // 401 returned: reauthenticate session
-                        await this.AuthoriseAsync(forceReAuth: true);
-                        // The retry after re-authorising has no counter here, so a server that
-                        // keeps answering 401 keeps this method recursing; compare the
-                        // five-attempt limit used for activities.
-                        return await this.GetAttachmentAsync(parentRecordType, recordId, fileName);
-                    }
-                    return null;
-                }
-            }
-        }
-
         #region Activities 
 
         /// <summary>
@@ -99,7 +34,7 @@ namespace IxviVex
             // a variable for the number of the page that needs to be returned
             int requestPage,
             // in extreme cases that we have a failure here we need a sensible retryControl
-            int retryCount
+            int retryCount = 0
             )
         {
 
@@ -186,7 +121,7 @@ namespace IxviVex
                             // the calling thread for that time.
                             Thread.Sleep(1000 * retryCount);
                             // 401 returned: reauthenticate session
-                            await this.AuthoriseAsync(forceReAuth: true);
+                            await this.AuthoriseAsync(forceNew: true);
                             return await this.GetContactActivitiesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, retryCount);
                         }
                         else
@@ -253,7 +188,7 @@ namespace IxviVex
                         if (response.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             // 401 returned: reauthenticate session
-                            await this.AuthoriseAsync(forceReAuth: true);
+                            await this.AuthoriseAsync(forceNew: true);
                         }
                         throw new Exception(string.Format("HTTP error '{0}' received when requesting contacts for user '{1}'", response.StatusCode, this.UserId));
                     }

@@ -37,9 +37,9 @@ namespace IxviVex
 
                     string url;
                     if (string.IsNullOrWhiteSpace(contactId))
-                        url = BaseUrl + BaseEndPoint + HistoryEndPoint;
+                        url = BaseEndPoint + HistoryEndPoint;
                     else
-                        url = BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId + "/histories";
+                        url = BaseEndPoint + ContactEndPoint + contactId + "/histories";
 
                     // $skip counts records, not pages, so page advances by pageSize each time;
                     // with pageSize 50 the offsets run 0, 50, 100 until an empty page comes back.

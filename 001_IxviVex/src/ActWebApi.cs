@@ -29,12 +29,12 @@ namespace IxviVex
 
         private const string AttachmentEndPoint = "/eto/Attachment";
         private const string AuthoriseEndPoint = "/api/Auth";
-        private const string TasksEndPoint = "/eto/Task/Wizard";
+        private string TasksEndPoint => "/eto/Task/Wizard";
         /// <summary>
         /// This is the only endpoint with a trailing slash, so an ID can be appended directly, as
         /// in the get, delete and PUT calls.
         /// </summary>
-        private const string ContactEndPoint = "/eto/Company/";
+        private string ContactEndPoint => "/eto/Company/";
         private const string NotesEndPoint = "/eto/Notes";
         private const string DocumentsEndPoint = "/eto/Document";
         private const string GroupEndPoint = "/eto/CompanyGroup";
@@ -42,7 +42,7 @@ namespace IxviVex
         private const string AssociatedContactsEndPoint = "/eto/JCompanyGroup";
         private const string DropDownEndPoint = "/eto/Address/Autocomplete";
         private const string FieldEndPoint = "/eto/Field";
-        private const string HistoryEndPoint = "/eto/History";
+        private string HistoryEndPoint => "/eto/History";
         private const string HistoryTypeEndPoint = "/eto/HistoryType";
         private const string UserEndPoint = "/eto/User";
         private const string MyRecordEndPoint = "/eto/MyRecord";
@@ -99,6 +99,7 @@ namespace IxviVex
             if ((string)JSON["access_token"] != null)
             {
                 BearerToken = (string)JSON["access_token"];
+                HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 // expires_in is in seconds. For example, 1200 puts the expiry 20 minutes after the
                 // current UTC time. A missing expires_in converts to 0, which makes the expiry
                 // equal to the current time.
@@ -111,8 +112,8 @@ namespace IxviVex
                 // returned. The counter is raised only after each attempt returns.
                 if (RetryCount < 3)
                 {  //allow 3 tries for Authorise rather than just one
-                    Authorise();
                     RetryCount += 1;
+                    Authorise();
                 }
                 else
                 {
@@ -172,54 +173,6 @@ namespace IxviVex
             return ContactList;
         }
         #endregion
-
-        /// <summary>
-        /// Performs a Get Contact Web Api request asynchronously
-        /// </summary>
-        /// <param name="contactId">The GUID to locate (old value instead of updated value if)</param>
-        /// <returns>The contact from the Web Api database if it exists (otherwise null)</returns>
-        public Task<Contact> GetContactAsync(Guid contactId) => GetContactAsync(contactId.ToString());
-
-        public async Task<Contact> GetContactAsync(string contactId)
-        {
-
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + ContactEndPoint + contactId);
-
-            var ResponseContent = await Response.Content.ReadAsStringAsync();
-            dynamic ResponseJson;
-            Contact CC = null;
-            try
-            {
-                ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                CC = Json2CC(ResponseJson);
-            }
-            catch (Exception Ex)
-            {
-                Debug.Print(Ex.Message);
-            }
-
-            // Any failure to produce a contact, whether a bad status, a parse error or a null from
-            // FromJSON, leads to one sign-in without forcing a new token and one more GET. null is
-            // returned if both attempts fail.
-            if (CC is null)
-            {
-                await AuthoriseAsync();
-                Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + ContactEndPoint + contactId);
-
-                ResponseContent = await Response.Content.ReadAsStringAsync();
-                try
-                {
-                    ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    CC = Json2CC(ResponseJson);
-                }
-                catch (Exception Ex)
-                {
-                    Debug.Print(Ex.Message);
-                }
-            }
-
-            return CC;
-        }
 
         /// <summary>
         /// Performs a Delete Contact Web Api request asynchronously
@@ -320,79 +273,6 @@ namespace IxviVex
             }
 
             return FullContactList;
-        }
-
-        /// <summary>
-        /// Performs a Create New Contact Web Api request asynchronously
-        /// </summary>
-        /// <param name="NewContact">The new Contact to create, with zero ID, otherwise provide a contact with an ID to perform a replace</param>
-        /// <returns>The new Contact as stored in the Web Api database if it exists where the ID will be updated</returns>
-        public async Task<Contact> CreateContactAsync(Contact NewContact)
-        {
-            var Content = new StringContent(NewContact.ToJSON().ToString(), Encoding.UTF8, "application/json");
-
-            // Accept is changed on the default headers of the shared client. It therefore applies
-            // to every later request made through HttpClientManager, not only to this one.
-            HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Clear();
-            HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
-            HttpResponseMessage Response = null;
-            // An empty Guid means create, which is a POST to the endpoint. Any other ID replaces
-            // that contact with a PUT.
-            if (NewContact.CompanyID == new Guid())
-            {
-                Response = await HttpClientManager.Instance.HttpClient.PostAsync(BaseUrl + ContactEndPoint, Content);
-            }
-            else
-            {
-                Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + ContactEndPoint + NewContact.CompanyID, Content);
-            }
-
-            var ResponseContent = await Response.Content.ReadAsStringAsync();
-            dynamic ResponseJson;
-            Contact CC = null;
-            try
-            {
-                ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
-                {
-                    CC = Json2CC(ResponseJson);
-                    // The server's ID is written back into the caller's Contact, so after a create
-                    // the object holds its new ID.
-                    NewContact.CompanyID = CC.CompanyID;
-                }
-            }
-            catch (Exception Ex)
-            {
-                // A parse failure here shows a dialog, whereas the list methods only print the
-                // error.
-                MessageBox.Show("Exception Caught" + Ex.ToString());
-            }
-
-            // Any status other than 200 leads to one sign-in and a second send of the same content
-            // as a POST.
-            if ((int)Response.StatusCode != 200)
-            {
-                await AuthoriseAsync();
-                Response = await HttpClientManager.Instance.HttpClient.PostAsync(BaseUrl + ContactEndPoint, Content);
-
-                ResponseContent = await Response.Content.ReadAsStringAsync();
-                try
-                {
-                    ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
-                    {
-                        CC = Json2CC(ResponseJson);
-                        NewContact.CompanyID = CC.CompanyID;
-                    }
-                }
-                catch (Exception Ex)
-                {
-                    Debug.Print(Ex.Message);
-                }
-            }
-
-            return CC;
         }
 
 
@@ -613,19 +493,6 @@ namespace IxviVex
             return GetGroupContactsListAsync(groupId, PagingBuilder);
         }
 
-        public Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter = null, string select = null)
-        {
-            string Filters = "";
-
-            if (!string.IsNullOrWhiteSpace(filter))
-            {
-                Filters += "&filter=" + filter;
-            }
-
-
-            return GetGroupContactsListAsync(groupId, Filters);
-        }
-
         public Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter = null, string select = null, int startIndex = 0, int pageSize = 50)
         {
             string Filters = "";
@@ -733,66 +600,6 @@ namespace IxviVex
             return FullHistoryList;
         }
 
-        public async Task<List<History>> GetContactHistoriesSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, int? retryCount = null)
-        {
-            List<History> FullHistoryList = new List<History>();
-
-            //query build based on user inputs
-
-            int PageNo = 1;
-            bool EndFound = false;
-
-            string QueryBuilder = "";
-
-
-            if (contactId != string.Empty)
-            {
-                // The Company clause is added only when filter is not null. Pass an empty string
-                // to filter on contactId alone. A null filter sends an empty filter value.
-                if (!(filter is null))
-                {
-                    if (filter == string.Empty)
-                    {
-                        QueryBuilder += "(Company eq " + contactId + ")";
-                    }
-                    else
-                    {
-                        QueryBuilder += "(Company eq " + contactId + " and " + filter + ")";
-                    }
-                }
-            }
-            if (!(select is null))
-            {
-                if (select != string.Empty)
-                {
-                    QueryBuilder += "&$select=" + select;
-                }
-            }
-            int foundMatches = 0;
-            {
-                string orderByString = string.IsNullOrWhiteSpace(orderBy) ? "" : $"&orderby={orderBy}";
-                string query = $"&filter={QueryBuilder}{orderByString}&page={requestPage}&size={pageSize}";
-                var PageData = await GetHistoriesListAsync(query);
-                if (PageData.Count > 0)
-                {
-                    FullHistoryList.AddRange(PageData);
-                    PageNo += 1;
-                }
-                else
-                {
-                    EndFound = true;
-                    if (retryCount != null & retryCount > 1)
-                    {
-                        EndFound = false;
-                        retryCount -= 1;
-                    }
-                }
-                foundMatches += PageData.Count;
-
-            }
-            return FullHistoryList;
-        }
-
         public async Task<List<History>> GetContactDocumentSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, int retryCount = 0)
         {
             List<History> FullHistoryList = new List<History>();
@@ -843,162 +650,9 @@ namespace IxviVex
             return FullHistoryList;
         }
 
-        public async Task<List<Note>> GetContactNoteSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, int retryCount = 0)
-        {
-            List<Note> FullNoteList = new List<Note>();
-
-            //query build based on user inputs
-
-            int PageNo = 1;
-            bool EndFound = false;
-
-            string QueryBuilder = "";
-
-            if (contactId != string.Empty)
-            {
-                if (filter == string.Empty)
-                {
-                    QueryBuilder += "(Company eq " + contactId + ")";
-                }
-                else
-                {
-                    QueryBuilder += "(Company eq " + contactId + " and " + filter + ")";
-                }
-            }
-            else
-            {
-                // When contactId is empty, the query matches every note linked to some company,
-                // and filter is not used.
-                QueryBuilder += "(Company ne null)";
-            }
-            if (select != string.Empty)
-            {
-                QueryBuilder += "&$select=" + select;
-            }
-
-            int foundMatches = 0;
-            {
-                var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + NotesEndPoint + "?$filter=" + WebUtility.UrlEncode(QueryBuilder) + "&$orderby=" + WebUtility.UrlEncode(orderBy) + "&page=" + requestPage + "&size=" + pageSize);
-                var ResponseContent = Response.Content.ReadAsStringAsync().Result;
-                dynamic ResponseJson = null;
-
-
-                try
-                {
-                    ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-
-                    foreach (var I in ResponseJson.value)
-                    {
-                        Note TH = Note.FromJSON(this, I);
-
-                        if (TH != null) FullNoteList.Add(TH);
-                    }
-                    foundMatches += ResponseJson.value.Count;
-
-                    EndFound = foundMatches == Convert.ToInt64(ResponseJson.count);
-                }
-                catch (Exception Ex)
-                {
-
-                    MessageBox.Show(Ex.ToString(), "Exception Caught in ActApi");
-                }
-
-                if (!EndFound & retryCount > 1)
-                {
-                    EndFound = false;
-                    retryCount -= 1;
-                }
-
-            }
-            return FullNoteList;
-        }
-
-        /// <summary>
-        /// The method is not async. It waits on the request with .Result on the caller's thread and
-        /// hands back an already completed task, so awaiting it does not free the caller during the
-        /// request.
-        /// </summary>
-        public Task<List<Activity>> GetContactActivitiesSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, int retryCount = 0)
-        {
-            List<Activity> FullOutlookHistoryList = new List<Activity>();
-
-            string QueryBuilder = "";
-
-            if (contactId != string.Empty)
-            {
-                if (filter == string.Empty)
-                {
-                    QueryBuilder += "(Company eq " + contactId + ")";
-                }
-                else
-                {
-                    QueryBuilder += "(Company eq " + contactId + " and " + filter + ")";
-                }
-            }
-            else
-            {
-                // As in the notes query, an empty contactId selects every record with a company,
-                // and filter is ignored.
-                QueryBuilder += "(Company ne null)";
-            }
-
-            int foundMatches = 0;
-            //Activities
-            {
-
-                // The endpoint name comes from AppConstants and gets its leading slash here.
-                // filter and orderBy are URL-encoded, while page and size go in as numbers.
-                Task<HttpResponseMessage> ResponseTask = HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + "/" + AppConstants.Names.ActivitiesEndPoint + "?$filter=" + WebUtility.UrlEncode(QueryBuilder) + "&$orderby=" + WebUtility.UrlEncode(orderBy) + "&page=" + requestPage + "&size=" + pageSize);
-                HttpResponseMessage Response = ResponseTask.Result;
-                var ResponseContent = Response.Content.ReadAsStringAsync().Result;
-                dynamic ResponseJson = null;
-                try
-                {
-                    ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    foreach (var I in ResponseJson.value)
-                    {
-                        Activity AC = Activity.FromJSON(this, I);
-                        if (AC.IsHistorical)
-                        {
-                            // Activities flagged IsHistorical are parsed a second time as History
-                            // and stored in the Activity list. That only compiles if History
-                            // converts to Activity.
-                            History TH = Json2HP(I);
-                            if (!(TH is null))
-                            {
-                                FullOutlookHistoryList.Add(TH);
-                            }
-                        }
-                        else if(!(AC is null)) FullOutlookHistoryList.Add(AC);
-                    }
-                    foundMatches += ResponseJson.value.Count;
-
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show("Exception Caught in ActApi");
-                }
-
-
-            }
-            return Task.FromResult(FullOutlookHistoryList);
-        }
-
         #endregion
 
         #region WebApi History Type Methods
-
-        /// <summary>
-        /// Performs a Get GetHistoryType Queries Input asynchronously
-        /// </summary>
-        /// <param name="historyTypeName">The string that matching HistoryTypes have a foreign key for</param>
-        /// <returns>A HistoryType</returns>
-        public async Task<HistoryType> GetHistoryTypeAsync(string historyTypeName)
-        {
-            HistoryType HT = new HistoryType();
-
-            return HT;
-        }
 
         public async Task<List<HistoryType>> GetHistoryTypesAsync()
         {
@@ -1050,79 +704,6 @@ namespace IxviVex
         #endregion
 
         #region WebApi History Methods
-
-        /// <summary>
-        /// Performs a Create New History Web Api request asynchronously
-        /// </summary>
-        /// <param name="NewHistory">The new History to create</param>
-        /// <returns>The new History as stored in the Web Api database if it exists</returns>
-        public async Task<History> CreateHistoryAsync(History NewHistory, bool datesUTC = true)
-        {
-            NewHistory.ContactHistory.Clear();  //this defunct legacy historical field is excised to reduce server loading
-
-            //SearchAcc can no longer be an ID, resolve it to the stored SearchAcc
-            NewHistory.Contact = GetSearchAcc(NewHistory.Contact);
-            // The author is always set to the signed-in username, whatever the caller supplied.
-            NewHistory.AuthorText = ActUsername;
-
-
-            string RequestJson = NewHistory.ToJSON().ToString();
-
-
-            var Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
-
-            HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Clear();
-            HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
-
-
-            var Response = await HttpClientManager.Instance.HttpClient.PostAsync(BaseUrl + HistoryEndPoint, Content);
-
-            var ResponseContent = await Response.Content.ReadAsStringAsync();
-            dynamic ResponseJson;
-            History TH = null;
-            try
-            {
-                ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
-                {
-                    TH = Json2HP(ResponseJson);
-                    if (TH != null)
-                    {
-                        NewHistory.ID = TH.ID;
-                    }
-                }
-            }
-            catch (Exception Ex)
-            {
-                MessageBox.Show("Exception Caught" + Ex.ToString());
-                Debug.Print(Ex.Message);
-            }
-
-            // Any status other than 200 forces a new token and posts the same content once more.
-            if ((int)Response.StatusCode != 200)
-            {
-                await AuthoriseAsync(true);
-                Response = await HttpClientManager.Instance.HttpClient.PostAsync(BaseUrl + HistoryEndPoint, Content);
-
-                ResponseContent = await Response.Content.ReadAsStringAsync();
-                try
-                {
-                    ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
-                    {
-                        TH = Json2HP(ResponseJson);
-                        NewHistory.ID = TH.ID;
-                    }
-                }
-                catch (Exception Ex)
-                {
-                    MessageBox.Show(Ex.ToString(), "Exception Caught in");
-                }
-            }
-
-            return TH;
-        }
 
         #region WebApi History Helpers
 
@@ -1277,108 +858,6 @@ namespace IxviVex
             }
             return TH;
         }
-        #endregion
-
-        #region WebApi UpdateHistory Methods
-
-       #region CommandWidgetUsedByUserProfile
-       
-        
-        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = true)
-        {
-            // The body is built by hand, and the doubled braces in the interpolated string become
-            // single braces. For an ID g and text t it reads {"ID": "g","ExtraFields":
-            // {"Field261": "t"}}. lastDownloadedText is inserted as it stands, so it must not
-            // contain a double quote or a backslash, or the body stops being valid JSON.
-            var Content = new StringContent("{" + $"\"ID\": \"{historyChanges.ID.ToString()}\",\"ExtraFields\": {{\"Field261\": \"{historyChanges.lastDownloadedText}\"}}" + "}", Encoding.UTF8, "application/json");
-
-            try
-            {
-                HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Clear();
-                HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
-                var Response = await HttpClientManager.Instance.HttpClient.PatchAsync(BaseUrl + HistoryEndPoint + "/eto/History/" + historyChanges.ID, Content);
-
-
-
-                // Any 2xx status counts as success. Exceptions are printed and reported as false
-                // rather than thrown.
-                if (Response.IsSuccessStatusCode)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
-
-                }
-            }
-            catch (Exception EX)
-            {
-                Debug.Print(EX.Message);
-                return false;
-            }
-        }
-       
-       #endregion
-        
-        public async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = true, int? retryCount = null)
-        {
-            // The body is whatever recordChanges.ToString() returns. A JObject renders as JSON,
-            // but a plain object renders as its type name.
-            var Content = new StringContent(
-                recordChanges.ToString(),
-                Encoding.UTF8, "application/json");
-
-            try
-            {
-                HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Clear();
-                HttpClientManager.Instance.HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                // Any recordType other than "myrecord" is sent to the contact endpoint, including
-                // unknown values.
-                string EndPoint = recordType switch
-                {
-                    "contact" => ContactEndPoint,
-                    "myrecord" => MyRecordEndPoint,
-                    _ => ContactEndPoint,
-                };
-                var TokyoResponse = await HttpClientManager.Instance.HttpClient.PatchAsync(BaseUrl + EndPoint + recordId, Content);
-                if (TokyoResponse.IsSuccessStatusCode)
-                {
-                    return true;
-                }
-                else
-                {
-                    // Only 401 is retried. Every other failure status returns false without a
-                    // message.
-                    if (TokyoResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                    {
-                        // A null retryCount compares as false, so no retry is made and the dialog
-                        // is shown instead. A retryCount of 2 allows up to three PATCH attempts,
-                        // each after a fresh sign-in, and every recursive call builds new content.
-                        if (retryCount > 0)
-                        {
-                            await AuthoriseAsync();
-                            return await PatchRecordAsync(recordType, recordId, recordChanges, datesUTC, retryCount.Value - 1);
-                        }
-                        else
-                        {
-                            MessageBox.Show("No permission to update contact, HTTP Response: " + TokyoResponse.StatusCode.ToString());
-                        }
-                    }
-                }
-
-
-            }
-            catch (Exception EX)
-            {
-                Debug.Print(EX.Message);
-                return false;
-            }
-
-            return false;
-        }
-
         #endregion
     }
 }

@@ -325,6 +325,9 @@ namespace IxviVex
         {
             WriteLine("Cancelled", false);
         }
+        public static void WriteLine(string text, bool console, bool screen, bool verbose) => WriteLine(text, null, true, false, verbose, console || screen);
+        public static void WriteLogLine(string text) => WriteLine(text);
+        public static string ExceptionMessage(Exception ex) => InnerExceptionMessage(ex, true);
         public static void Failed(Exception ex = null)
         {
             if (ex == null)
