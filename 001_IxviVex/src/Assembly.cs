@@ -19,6 +19,35 @@ namespace IxviVex {
         private Guid id; // Id
         public System.Reflection.Assembly myAssembly;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Assembly(System.Reflection.Assembly assembly) {
+            myAssembly = assembly;
+            Version = getFileVersion(assembly);
+            if (assembly != null) {
+                Name = getAssemblyName(assembly);
+                Id = getAssemblyGuid(assembly);
+            }
+            SeparateVersion();
+        }
+
+        /// <summary>
+        /// Holds a version text alone, such as a database schema version.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Assembly(string version) {
+            Version = version;
+            SeparateVersion();
+        }
+
+        // This class hides System.Reflection.Assembly in namespace IxviVex: its callers mean the framework's.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static System.Reflection.Assembly GetExecutingAssembly() {
+            return System.Reflection.Assembly.GetExecutingAssembly();
+        }
+        public static System.Reflection.Assembly GetEntryAssembly() {
+            return System.Reflection.Assembly.GetEntryAssembly();
+        }
+
         /// <summary>
         /// Kept out of inlining so GetExecutingAssembly reports this file's assembly rather than a
         /// caller it was inlined into.

@@ -81,11 +81,11 @@ namespace IxviVex
 
             FilenameTemplate = file + "*" + ext;
 
-            Filename = path + @"\" + file + timestamp + ext;
+            Filename = Path.Combine(path, file + timestamp + ext);
 
             ErrorFilenameTemplate = file + "_Errors";
 
-            ErrorFilename = path + @"\" + file + timestamp + "_Errors" + ext;
+            ErrorFilename = Path.Combine(path, file + timestamp + "_Errors" + ext);
 
             Console.WriteLine("Log file: " + Filename);
         }

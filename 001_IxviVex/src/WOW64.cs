@@ -20,6 +20,11 @@ namespace IxviVex
             HKEY_USERS = 0x80000003,
             HKEY_CURRENT_CONFIG = 0x80000005
         }
+        public enum RegDataType
+        {
+            REG_NONE = 0, REG_SZ = 1, REG_EXPAND_SZ = 2, REG_BINARY = 3, REG_DWORD = 4,
+            REG_DWORD_BIG_ENDIAN = 5, REG_LINK = 6, REG_MULTI_SZ = 7, REG_QWORD = 11
+        }
         public enum RegView
         {
             /// <summary>

@@ -1,4 +1,3 @@
-using Act.Framework.Caching;
 using Newtonsoft.Json;
 using System;
 using System.IO;
