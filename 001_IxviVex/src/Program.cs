@@ -269,6 +269,7 @@ namespace IxviVex
             {
                 s.masterAccount.emailAccount = this.masterAccount.emailAccount;
                 s.masterAccount.useDefaultCredendials = masterAccount.useDefaultCredendials;
+                s.masterAccount.accessToken = masterAccount.accessToken;
                 // The same key string is used here and in Load. Changing it on either side alone
                 // makes the stored passwords fail to decrypt.
                 string p = Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4IxviVex");

@@ -45,19 +45,19 @@ namespace IxviVex
         public string emailReceivedHistory { get; set; } = "Received: Today";
 
         /// <summary>
-        /// Recognised values are INBOX, SENTITEMS and ARCHIVE, as checked by the Search methods
+        /// Recognised values are Inbox, Sent and Archive, as checked by the Search methods
         /// below.
         /// </summary>
-        public string[] emailFolders { get; set; } = { "INBOX", "SENTITEMS" };
+        public string[] emailFolders { get; set; } = { "Inbox", "Sent" };
         public string processCustomFolder { get; set; }
 
         /// <summary>
-        /// A null emailFolders array searches no folder at all. Entries must match the upper-case
-        /// names exactly.
+        /// A null emailFolders array searches no folder at all. Entries must match the names
+        /// exactly.
         /// </summary>
-        public bool SearchInbox() => emailFolders != null && Array.Exists(emailFolders, x => x == "INBOX");
-        public bool SearchSentItems() => emailFolders != null && Array.Exists(emailFolders, x => x == "SENTITEMS");
-        public bool SearchArchive() => emailFolders != null && Array.Exists(emailFolders, x => x == "ARCHIVE");
+        public bool SearchInbox() => emailFolders != null && Array.Exists(emailFolders, x => x == "Inbox");
+        public bool SearchSentItems() => emailFolders != null && Array.Exists(emailFolders, x => x == "Sent");
+        public bool SearchArchive() => emailFolders != null && Array.Exists(emailFolders, x => x == "Archive");
 
         public bool processSubfolders { get; set; } = true;
         public bool inboxAsSentItems { get; set; }
@@ -120,15 +120,15 @@ namespace IxviVex
             if (settings.encryptedPasswords)
             {
                 settings.actPassword =
-                    (string) Encryption.Decrypt(settings.actPassword, "QuavoRa4Act");
+                    (string) Encryption.Decrypt(settings.actPassword, "QuavoRa4IxviVex");
                 if (settings.masterAccount != null)
                     settings.masterAccount.emailPassword = Encryption.Decrypt(settings.masterAccount.emailPassword,
-                        "QuavoRa4Act");
+                        "QuavoRa4IxviVex");
                 // userCredentials has no default value. A file that has no userCredentials entry
                 // leaves it null when encryptedPasswords is true.
                 foreach (var user in settings.userCredentials)
                 {
-                    user.emailPassword = Encryption.Decrypt(user.emailPassword, "QuavoRa4Act");
+                    user.emailPassword = Encryption.Decrypt(user.emailPassword, "QuavoRa4IxviVex");
                 }
             }
 
@@ -144,7 +144,7 @@ namespace IxviVex
                 ewsPageSize = ewsPageSize,
                 actDatabase = actDatabase,
                 actHost = actHost,
-                actPassword = Encryption.Encrypt(actPassword, "QuavoRa4Act"),
+                actPassword = Encryption.Encrypt(actPassword, "QuavoRa4IxviVex"),
                 actUsername = actUsername,
                 useActWebApi = useActWebApi,
                 actWebApiUrl = actWebApiUrl,
@@ -191,7 +191,8 @@ namespace IxviVex
             {
                 globalSettings.masterAccount.emailAccount = masterAccount.emailAccount;
                 globalSettings.masterAccount.useDefaultCredendials = masterAccount.useDefaultCredendials;
-                var password = (string) Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4Act");
+                globalSettings.masterAccount.accessToken = masterAccount.accessToken;
+                var password = (string) Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4IxviVex");
                 globalSettings.masterAccount.emailPassword = password;
             }
 
@@ -205,7 +206,7 @@ namespace IxviVex
                     actUsername = userCredential.actUsername,
                     emailAccount = userCredential.emailAccount,
                     emailAddress = userCredential.emailAddress,
-                    emailPassword = Encryption.Encrypt(userCredential.emailPassword, "QuavoRa4Act"),
+                    emailPassword = Encryption.Encrypt(userCredential.emailPassword, "QuavoRa4IxviVex"),
                     lastRun = userCredential.lastRun,
                     accessToken = userCredential.accessToken,
                     lastStartDate = userCredential.lastStartDate,

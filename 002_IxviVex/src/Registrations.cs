@@ -19,7 +19,8 @@ namespace IxviVex
     /// </summary>
     class Registrations:RestAPI
     {
-        private static string baseUrl = "https://licensing.example/api/registrations";
+        // IXVIVEX_LICENSING_URL points the calls at another licensing server (the stand-in's /licensing).
+        private static string baseUrl => Environment.GetEnvironmentVariable("IXVIVEX_LICENSING_URL") ?? "https://licensing.example/api/registrations";
 
         public static async Task<Models.Registration> RegisterSerialNumber(string emailAddress, string serialNumber)
         {

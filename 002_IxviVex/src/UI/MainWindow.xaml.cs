@@ -1,12 +1,11 @@
-using ActCommon;
-using IxviVex;
+﻿using IxviVex;
 using IxviVex.Properties;
-using EmailSync_UI;
 using Microsoft.Identity.Client;
 using Microsoft.Win32.TaskScheduler;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -28,6 +27,43 @@ namespace IxviVex.UI
         QuavoRaSettings loadedSettings;
         IPublicClientApplication app;
         string settingsFilename;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // The importer's default settings file, beside the programs; a missing file starts
+            // from the defaults and is written on the first save.
+            settingsFilename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "QuavoRa.json");
+            loadedSettings = File.Exists(settingsFilename) ? QuavoRaSettings.Load(settingsFilename) : new QuavoRaSettings();
+            QuavoRaSettings l = loadedSettings;
+            UserCredentials master = new UserCredentials() { emailAddress = l.masterAccount?.emailAccount, accessToken = l.masterAccount?.accessToken, actUsername = l.masterAccount?.actUsername };
+
+            // The reverse of SaveSettings; the passwords go to their PasswordBox controls.
+            this.DataContext = new SettingsViewModel()
+            {
+                testMode = l.testMode, ewsPageSize = l.ewsPageSize, useOAuth = l.useOAuth, useGmail = l.useGmail, useBasicAuth = !l.useOAuth && !l.useGmail,
+                useActApi = l.useActWebApi, useActSdk = !l.useActWebApi, actWebApiUrl = l.actWebApiUrl, ewsUrl = l.ewsUrl, exchangeVersion = l.exchangeVersion,
+                includeAttachments = l.includeEmailAttachments, attachmentsViaSQL = l.attachmentsViaSQL, subjectOnly = l.subjectOnly, backDateMinutes = l.backDateMinutes,
+                actDatabaseName = l.actDatabase, actDatabaseHost = l.actHost, actUsername = l.actUsername, attachToActUsers = l.attachToActUsers, attachToActUsersIncoming = l.attachToActUsersIncoming,
+                processReceived = l.SearchInbox(), processSent = l.SearchSentItems(), processArchive = l.SearchArchive(), emailFolders = l.emailFolders,
+                emailReceivedHistory = l.emailReceivedHistory, emailSentHistory = l.emailSentHistory, ignoreDomains = ArrayToString(l.ignoreDomains, ';'), emailFields = ArrayToString(l.emailFields, ';'),
+                checkCategories = l.checkCategories, inActCategory = l.inActCategory, notInActCategory = l.notInActCategory, plainTextDetails = l.plainTextDetails,
+                processSubfolders = l.processSubfolders, subjectIdentifierStart = l.subjectIdentifierStart, subjectIdentifierEnd = l.subjectIdentifierEnd, supportEmail = l.supportEmail,
+                linkToCompanies = l.linkToCompanies, includeEmailHeaders = l.includeEmailHeaders, ignoreNotInActMessages = l.skipNotInActMessages, inboxAsSentItems = l.inboxAsSentItems,
+                processCustomFolder = l.processCustomFolder, attachEmail = l.attachEmailAsFile, ScheduledTaskName = l.windowsScheduledTaskName, onlyEmailISent = l.onlyEmailsISent,
+                sqlConnection = l.sqlConnection, backDateFirstRunDays = l.backDateFirstRunDays, masterAccount = master,
+                users = new ObservableCollection<UserCredentials>((l.userCredentials ?? new List<IxviVex.UserCredentials>()).Select(UserCredentials.FromSettings))
+            };
+            cmbExVerson.Text = l.exchangeVersion;
+            pwdActPassword.Password = l.actPassword;
+            pwdMasterPassword.Password = l.masterAccount?.emailPassword;
+
+            // The Microsoft 365 sign-in of the Authorise buttons, with the importer's client id and
+            // its token cache file beside the programs.
+            app = PublicClientApplicationBuilder.Create("YOUR_CLIENT_ID").WithDefaultRedirectUri().Build();
+            TokenCacheHelper.EnableSerialization(app.UserTokenCache);
+        }
 
         protected override void OnClosing(CancelEventArgs e)
         {
@@ -266,29 +302,7 @@ namespace IxviVex.UI
                 {
                     if (item is UserCredentials)
                     {
-                        UserCredentials user = item as UserCredentials;
-
-                        // A missing date is stored as today. If the text does not parse, TryParse
-                        // sets lastRun to its default value rather than keeping today.
-                        DateTimeOffset lastRun = DateTime.Today;
-                        if (!string.IsNullOrWhiteSpace(user.date))
-                        {
-                            DateTimeOffset.TryParse(user.date, out lastRun);
-                        }
-
-                        string emailPassword = user.emailPassword;
-
-                        loadedSettings.userCredentials.Add(new IxviVex.UserCredentials()
-                        {
-                            actUsername = user.actUsername,
-                            emailAccount = user.serverUsername,
-                            emailAddress = user.emailAddress,
-                            emailPassword = emailPassword,
-                            lastRun = lastRun,
-                            accessToken = user.accessToken,
-                            registrationToken = user.registrationToken,
-                            useDefaultCredendials = user.useDefaultCredentials
-                        });
+                        loadedSettings.userCredentials.Add((item as UserCredentials).ToSettings());
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using Owl.Tools.Diagnostics;
 using System;
 
 namespace IxviVex.UI

@@ -790,13 +790,13 @@ namespace IxviVex.UI
                         // run.
                         case TaskState.Unknown:
                         case TaskState.Disabled:
-                            return "QuavoRa4Act is disabled";
+                            return "QuavoRa4Act is disabled - Start";
                         // Queued, Ready and Running all count as set up. Any other state reaches
                         // the default branch and the final "not running" text.
                         case TaskState.Queued:
                         case TaskState.Ready:
                         case TaskState.Running:
-                            return "QuavoRa4Act running";
+                            return "QuavoRa4Act running - Stop";
                         default:
                             break;
                     }

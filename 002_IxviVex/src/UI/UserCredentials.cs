@@ -141,6 +141,50 @@ namespace IxviVex.UI
 
             }
         }
+        /// <summary>
+        /// The settings file's entry for this row, as SaveSettings stores it. A missing date is
+        /// stored as today. If the text does not parse, TryParse sets lastRun to its default value
+        /// rather than keeping today.
+        /// </summary>
+        public IxviVex.UserCredentials ToSettings()
+        {
+            DateTimeOffset lastRun = DateTime.Today;
+            if (!string.IsNullOrWhiteSpace(date))
+            {
+                DateTimeOffset.TryParse(date, out lastRun);
+            }
+
+            return new IxviVex.UserCredentials()
+            {
+                actUsername = actUsername,
+                emailAccount = serverUsername,
+                emailAddress = emailAddress,
+                emailPassword = emailPassword,
+                lastRun = lastRun,
+                accessToken = accessToken,
+                registrationToken = registrationToken,
+                useDefaultCredendials = useDefaultCredentials
+            };
+        }
+
+        /// <summary>
+        /// The row for a settings file entry, the reverse of ToSettings; the date keeps lastRun exactly.
+        /// </summary>
+        public static UserCredentials FromSettings(IxviVex.UserCredentials user)
+        {
+            return new UserCredentials()
+            {
+                actUsername = user.actUsername,
+                serverUsername = user.emailAccount,
+                emailAddress = user.emailAddress,
+                emailPassword = user.emailPassword,
+                date = user.lastRun?.ToString("o"),
+                accessToken = user.accessToken,
+                registrationToken = user.registrationToken,
+                useDefaultCredentials = user.useDefaultCredendials
+            };
+        }
+
         public string registrationStatus
         {
             get { return GetRegistrationStatus(); }
