@@ -113,7 +113,7 @@ namespace IxviVex.UI
             }
         }
         public bool isAuthorised => !string.IsNullOrEmpty(accessToken);
-        public string authoriseLabel => isAuthorised == false ? "Authorise" : "De-Authorise";
+        public string authoriseLabel => isAuthorised == false ? "Authorise" : "Forget Me";
 
         public string registrationToken
         {
