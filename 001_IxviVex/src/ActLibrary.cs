@@ -1,17 +1,12 @@
 using Act.Framework;
 using Act.Framework.Activities;
-using Act.Framework.Activities.ActivityTypes;
-using Act.Framework.Addresses;
 using Act.Framework.Associations;
 using Act.Framework.Companies;
 using Act.Framework.Contacts;
-using Act.Framework.DatabaseStructure;
 using Act.Framework.Groups;
 using Act.Framework.Histories;
-using Act.Framework.HistoryTypes;
 using Act.Framework.Opportunities;
 using Act.Framework.PickLists;
-using Act.Framework.Relationships;
 using Act.Framework.Roles;
 using Microsoft.Win32;
 using System;
@@ -30,7 +25,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using Gmail = Google.Apis.Gmail.v1.Data;
 
 // ReSharper disable RedundantNameQualifier
 
@@ -62,6 +56,22 @@ namespace IxviVex
             actfwk = new ActFramework();
             actfwk.LogOn(_PadFilename, _Username, _Password);
             initialiseMembers();
+        }
+
+        /// <summary>
+        /// constructor for the SDK connection: the database is the PAD file; the host is used by the Web API only
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ActLibrary(string _Database, string _Host, string _Username, string _Password, bool _UseHost)
+            : this(_Database, _Username, _Password)
+        {
+        }
+
+        /// <summary>
+        /// constructor for subclasses that log on later
+        /// </summary>
+        public ActLibrary()
+        {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

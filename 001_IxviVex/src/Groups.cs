@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 
-using Helper4Act;
-using Helper4Act.MutableEntities;
 
 using Act.Framework;
 using Act.Shared.Collections;

@@ -11,27 +11,16 @@ namespace IxviVex
     using Newtonsoft.Json;
     // ACT! API
     using Act.Framework;
-    using Act.Framework.Accounts;
     using Act.Framework.Opportunities;
     using Act.Framework.Companies;
     using Act.Framework.Contacts;
-    using Act.Framework.ContactPrimaryGroup;
-    using Act.Framework.Calendar;
     using Act.Framework.CustomEntities;
     using Act.Framework.Database;
-    using Act.Framework.DataTransfer;
-    using Act.Framework.Documents;
-    using Act.Framework.Exceptions;
     using Act.Framework.Groups;
-    using Act.Framework.ListDetail;
-    using Act.Framework.ListView;
     using Act.Framework.Lookups;
-    using Act.Framework.Merge;
     using Act.Framework.MutableEntities;
     using Act.Framework.Notes;
-    using Act.Framework.Utilities;
     using Act.Shared.Collections;
-    using Act.Shared.Utilities;
     using System.Net.Http;
     using System.Net.Http.Headers;
     using System.Runtime.CompilerServices;
@@ -43,6 +32,9 @@ namespace IxviVex
     /// </summary>
     public  class Opportunities : MutableEntities
     {
+        public Opportunities(ActLibrary actLibrary) : base(actLibrary, RecordType.Opportunity)
+        {
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal TotalDiscount(Opportunity opportunity)

@@ -9,6 +9,12 @@ namespace IxviVex
         ActLibrary ac;
         Act.Framework.ActFramework actfwk;
 
+        public Users(ActLibrary actLibrary)
+        {
+            ac = actLibrary;
+            actfwk = ac.actfwk;
+        }
+
         public Act.Framework.Contacts.Contact GetMyRecord(Act.Framework.Users.User user = null)
         {
             if (user == null) return GetMyRecord(actfwk.CurrentUser);

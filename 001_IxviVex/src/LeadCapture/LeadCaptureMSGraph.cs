@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Act.Framework;
 using Act.Framework.Activities;
 using Act.Framework.Contacts;
-using Act.Framework.Emails;
 using Act.Framework.Histories;
 using Act.Framework.Lookups;
 
