@@ -31,3 +31,4 @@ using System.Runtime.InteropServices;
 //
 [assembly: AssemblyVersion("18.0.0.95")]
 [assembly: AssemblyFileVersion("20.7.18.95")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("IxviVex.Tests")]

@@ -457,12 +457,12 @@ namespace IxviVex
 				// null and is passed on as it is.
 				if (s.linkToCompanies)
 				{
-					if (actCompanies == null)
+					if (this.actCompanies == null)
 					{
 						throw new Exception(Strings.Get(29442));
 					}
 				}
-				else if (actContacts == null)
+				else if (this.actContacts == null)
 				{
 					throw new Exception(Strings.Get(29502));
 				}
