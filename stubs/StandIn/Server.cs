@@ -1,0 +1,97 @@
+// Stand-in for the servers the programs call (Microsoft Graph, Gmail, the Act! Web API, the log e-mail service, the
+// licensing server): one HttpListener on 127.0.0.1 that hands each request to the route classes in turn.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace StandIn
+{
+    public class Server
+    {
+        readonly HttpListener listener = new HttpListener();
+
+        /// <param name="port">the port to listen on; 0 picks a free one</param>
+        public Server(int port, string mailRoot, string outbox, string actDatabase)
+        {
+            if (port == 0)
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Port = port;
+            MailRoot = mailRoot;
+            Outbox = outbox;
+            ActDatabase = actDatabase;
+        }
+
+        public int Port { get; }
+        public string MailRoot { get; }
+        public string Outbox { get; }
+        public string ActDatabase { get; }
+        public string Url => $"http://127.0.0.1:{Port}/";
+        /// <summary>The most items one page of a Graph collection holds, whatever $top asks (Graph's own cap is 1000).</summary>
+        public int MaxPageSize { get; set; } = 1000;
+
+        public void Start()
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(Listen);
+        }
+
+        public void Stop()
+        {
+            listener.Close();
+        }
+
+        async Task Listen()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try
+                {
+                    ctx = await listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                try
+                {
+                    if (!(GraphRoutes.Handle(this, ctx) || EmailRoutes.Handle(this, ctx) || LicensingRoutes.Handle(this, ctx)
+                        /* || GmailRoutes.Handle(this, ctx) */))
+                        Respond(ctx, 404, "{\"error\":\"no such route\"}");
+                }
+                catch (Exception ex)
+                {
+                    try { Respond(ctx, 500, JsonConvert.SerializeObject(new { error = ex.Message })); } catch (Exception) { }
+                }
+            }
+        }
+
+        public static string ReadBody(HttpListenerContext ctx)
+        {
+            using (StreamReader reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding ?? Encoding.UTF8))
+                return reader.ReadToEnd();
+        }
+
+        public static void Respond(HttpListenerContext ctx, int status, string body, string contentType = "application/json; charset=utf-8")
+            => Respond(ctx, status, Encoding.UTF8.GetBytes(body ?? ""), contentType);
+
+        public static void Respond(HttpListenerContext ctx, int status, byte[] body, string contentType)
+        {
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = contentType;
+            ctx.Response.ContentLength64 = body.Length;
+            ctx.Response.OutputStream.Write(body, 0, body.Length);
+            ctx.Response.Close();
+        }
+    }
+}
