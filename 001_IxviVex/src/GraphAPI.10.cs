@@ -9,40 +9,12 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static IxviVex.scrOut;
+using Message = Microsoft.Graph.Message;
 
 namespace IxviVex
 {
     public partial class GraphAPI
     {
-        private async Task<HttpResponseMessage> PostHttpResponseWithToken(string url, string json)
-        {
-            // This sets TLS 1.2 for the whole process, not only for this request.
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            HttpResponseMessage? response;
-            // The token must be validated before line 31 reads authResult.AccessToken.
-            await ValidateAccessToken();
-
-            HttpClient client = new HttpClient();
-            try
-            {
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
-                // Asks the service to return date and time values in this zone rather than UTC.
-                request.Headers.Add("Prefer", "outlook.timezone=\"Pacific Standard Time\"");
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-
-                response = await client.SendAsync(request);
-            }
-            catch(Exception Exce)
-            {
-                // Any exception while sending is swallowed here, so callers get null instead of an
-                // exception and must check for it.
-                response = null;
-            }
-
-            return response;
-        }
-
         public async Task<BatchResponse> PostBatchResponseWithToken(BatchRequest batchRequest)
         {
 #nullable enable
@@ -86,14 +58,14 @@ namespace IxviVex
         public async Task<Message?> UpdateMessage(Message message, string removeCategory, string newCategory)
         {
             StringBuilder finalPatchBack = new StringBuilder();
-            finalPatchBack.Append($"\"categories\":[");
+            finalPatchBack.Append($"{{\"categories\":[");
             foreach (string item in message.Categories)
                 if (string.IsNullOrWhiteSpace(removeCategory) || !item.Equals(removeCategory, StringComparison.CurrentCultureIgnoreCase))
                     finalPatchBack.Append($"\"{item}\",");
             // newCategory is always appended last, with no comma after it, which closes the list
             // cleanly.
             finalPatchBack.Append($"\"{newCategory}\"");
-            finalPatchBack.Append($"]");
+            finalPatchBack.Append($"]}}");
 
             var resultX = new ResponseHandler(new Serializer());
             var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), arg0: message.Id), finalPatchBack.ToString());

@@ -47,7 +47,7 @@ namespace IxviVex
 
                 // A mailbox with no categories at all falls to the else branch. It returns false
                 // without creating anything.
-                if (response != null && response.Value != null && response.Value.Count > 0)
+                if (response != null && response.Value != null)
                 {
                     Logging.Write($"Mailbox has {response.Value.Count} categories.");
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using GMAPI;
 using Microsoft.Graph;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;

@@ -53,7 +53,7 @@ namespace IxviVex
 
                         Logging.WriteLine();
 
-                        Logging.WriteLine(respStr, showTimestamp: true);
+                        Logging.WriteLine(respStr, timestamped: true);
 
                         // Parse the response and return mail folder
                         var graphResponse = await responseHandler.HandleResponse<MailFolderChildFoldersCollectionResponse>(httpResponse);

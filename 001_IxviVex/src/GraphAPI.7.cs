@@ -49,11 +49,11 @@ namespace IxviVex
                     // joined with "&". Without a date, "?" has to come first instead. A page size
                     // of 100 is only requested when a date is given.
                     if (includeAttachments)
-                        url += "&$expand=microsoft.graph.itemattachment/item";
+                        url += "&$expand=attachments";
                 }
                 else
                     if (includeAttachments)
-                    url += "?$expand=microsoft.graph.itemattachment/item";
+                    url += "?$expand=attachments";
             }
 
             streamWriter.WriteLine(string.Format("{0}, {1}", DateTime.Now, url));
@@ -64,7 +64,7 @@ namespace IxviVex
                 // An exception thrown here or during deserialisation is not caught in this method.
                 // The finally block still closes the log file before the exception travels on to
                 // the caller.
-                HttpResponseMessage httpResponse = await GetHttpResponseWithToken(url, plainTextBody, false);
+                HttpResponseMessage httpResponse = await GetHttpResponseWithToken(url, true, false, plainTextBody);
 
                 if (httpResponse.IsSuccessStatusCode)
                 {
@@ -175,8 +175,8 @@ namespace IxviVex
         {
             // The address is put together from these pieces plus the folder name. A name that
             // contains a quote ends up unescaped inside the filter text.
-            string[] implicitClientEndpoint = new string[] { "mail", "folders", "filter(displayname eq '" };
-            string urlComplement = "'" + ")$select=id,parentFolderID,displayname";
+            string[] implicitClientEndpoint = new string[] { "mail", "folders", "?$filter=displayname eq '" };
+            string urlComplement = "'" + "&$select=id,parentFolderID,displayname";
             MailFolderChildFoldersCollectionResponse folders = null;
 
             MailFolder responseResult = null;

@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using Objshare;
 
 using Microsoft.Graph;
 using Microsoft.Graph.Auth;
@@ -131,6 +130,8 @@ namespace IxviVex
 
             // Add Authorisation Header
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
+            // Asks the service to return date and time values in this zone rather than UTC.
+            requestMessage.Headers.Add("Prefer", "outlook.timezone=\"Pacific Standard Time\"");
 
             try
             {

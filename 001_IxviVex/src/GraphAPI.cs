@@ -55,7 +55,7 @@ namespace IxviVex
                 LapisTimerHelper.Start();
                 var categoryDeletionRequest =
                     string.Concat(
-                        "https://graph.microsoft.com/v1.0/me/contacts/" + emailContactId);
+                        graphAPIEndpoint + "/me/contacts/" + emailContactId);
 
                 // Only a contact carrying more than one category is a candidate for stripping;
                 // with zero or one category, or a null contact, control falls through to a full
@@ -87,7 +87,7 @@ namespace IxviVex
                         // list changed.
                         var emailObj = JsonConvert.SerializeObject(contact);
 
-                        var patchRequest = new HttpRequestMessage(HttpMethod.Patch, categoryDeletionRequest);
+                        var patchRequest = new HttpRequestMessage(new HttpMethod(HttpPatch), categoryDeletionRequest);
                         patchRequest.Headers.Authorization =
                             new AuthenticationHeaderValue("bearer", authResult.AccessToken);
 

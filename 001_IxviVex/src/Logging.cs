@@ -289,6 +289,8 @@ namespace IxviVex
             WriteLine("", false);
         }
 
+        public static void Log(string text) => WriteLine(text);
+
         public static void WriteLine(System.Exception ex, bool timestamped = true, bool includeStackTrace = false)
         {
             string message = formatText(InnerExceptionMessage(ex, true), timestamped);

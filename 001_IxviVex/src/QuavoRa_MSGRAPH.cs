@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Graph;
-using act.shared;
 
 namespace IxviVex
 {
@@ -25,6 +24,20 @@ namespace IxviVex
         private GraphAPI apiMSGraph;
         private GraphAPI apiMSGraph_MasterAccount = null;
         #endregion
+
+        public QuavoRa_MSGRAPH(QuavoRaAct actLibrary)
+        {
+            act = actLibrary;
+            s = act.s;
+            sentItemFolderNames = new List<string>();
+
+            // A master account with a stored token reads the mailboxes whose users have none of their own.
+            if (s.masterAccount != null && !string.IsNullOrWhiteSpace(s.masterAccount.accessToken))
+            {
+                apiMSGraph_MasterAccount = new GraphAPI();
+                usingMasterAccount = AuthenticateMasterAccount().Result;
+            }
+        }
 
         // email sync 
         public async Task<bool> SyncEmailAsync(UserCredentials userMailbox, bool reprocessMessages)
@@ -74,7 +87,7 @@ namespace IxviVex
                 // add the system category if necessary
                 if (!string.IsNullOrWhiteSpace(s.inActCategory))
                 {
-                    if (!await apiMSGraph.Add_OutlookCategory(s.inActCategory, "blue"))
+                    if (!await apiMSGraph.Add_OutlookCategory(s.inActCategory, "preset7"))
                     {
                         masterAccountFailed = true;
                     }
@@ -82,7 +95,7 @@ namespace IxviVex
 
                 if (!string.IsNullOrWhiteSpace(s.notInActCategory))
                 {
-                    if (!await apiMSGraph.Add_OutlookCategory(s.notInActCategory, "green"))
+                    if (!await apiMSGraph.Add_OutlookCategory(s.notInActCategory, "preset4"))
                     {
                         masterAccountFailed = true;
                     }

@@ -2,7 +2,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using Microsoft.Identity.Client;
-using Extensions;
 
 namespace IxviVex
 {

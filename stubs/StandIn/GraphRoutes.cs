@@ -53,15 +53,15 @@ namespace StandIn
                 switch ((method + " " + route).ToLowerInvariant())
                 {
                     case "get outlook/mastercategories":
-                        return Page(server, ctx, ReadMasterCategories(mailbox).Cast<JObject>().Where(c => Matches(ctx, f => (string)c[f])));
+                        return Page(server, ctx, ReadMasterCategories(mailbox).Cast<JObject>().Where(c => Matches(ctx, c)));
                     case "post outlook/mastercategories":
                         return AddMasterCategory(ctx, mailbox);
                     case "get mailfolders":
-                        return Page(server, ctx, Folders(mailbox, mailbox).Where(f => Matches(ctx, name => (string)f[name])));
+                        return Page(server, ctx, Folders(mailbox, mailbox).Where(f => Matches(ctx, f)));
                     case "get mailfolders/{id}":
                         return Respond(ctx, FolderJson(mailbox, FolderPath(mailbox, r[1])));
                     case "get mailfolders/{id}/childfolders":
-                        return Page(server, ctx, Folders(mailbox, FolderPath(mailbox, r[1])).Where(f => Matches(ctx, name => (string)f[name])));
+                        return Page(server, ctx, Folders(mailbox, FolderPath(mailbox, r[1])).Where(f => Matches(ctx, f)));
                     case "get mailfolders/{id}/messages":
                         return ListMessages(server, ctx, mailbox, FolderPath(mailbox, r[1]));
                     case "get messages/{id}":
@@ -160,7 +160,7 @@ namespace StandIn
         /// $filter: comparisons joined by "and"; a quoted value is compared as text (case-insensitive), any other as a
         /// date. A property the item lacks throws FormatException (400).
         /// </summary>
-        static bool Matches(HttpListenerContext ctx, Func<string, object> property)
+        static bool Matches(HttpListenerContext ctx, JObject item)
         {
             string filter = ctx.Request.QueryString["$filter"];
             if (string.IsNullOrWhiteSpace(filter))
@@ -170,11 +170,11 @@ namespace StandIn
                 Match m = clause.Match(part);
                 if (!m.Success)
                     throw new FormatException("The stand-in does not understand the filter " + part);
-                string name = char.ToLowerInvariant(m.Groups[1].Value[0]) + m.Groups[1].Value.Substring(1), value = m.Groups[3].Value;
-                object actual = property(name) ?? throw new FormatException("Could not find a property named '" + m.Groups[1].Value + "'.");
+                string value = m.Groups[3].Value;
+                string actual = (string)item.GetValue(m.Groups[1].Value, StringComparison.OrdinalIgnoreCase) ?? throw new FormatException("Could not find a property named '" + m.Groups[1].Value + "'.");
                 int c = value.StartsWith("'")
-                    ? string.Compare((string)actual, value.Trim('\'').Replace("''", "'"), StringComparison.OrdinalIgnoreCase)
-                    : DateTimeOffset.Parse((string)actual).CompareTo(DateTimeOffset.Parse(value));
+                    ? string.Compare(actual, value.Trim('\'').Replace("''", "'"), StringComparison.OrdinalIgnoreCase)
+                    : DateTimeOffset.Parse(actual).CompareTo(DateTimeOffset.Parse(value));
                 switch (m.Groups[2].Value.ToLowerInvariant())
                 {
                     case "eq": if (c != 0) return false; break;
@@ -246,7 +246,7 @@ namespace StandIn
         static bool ListMessages(Server server, HttpListenerContext ctx, string mailbox, string folder)
         {
             IEnumerable<JObject> messages = Directory.GetFiles(folder, "*.eml").Select(f => MessageJson(ctx, mailbox, f))
-                .Where(m => Matches(ctx, name => (string)m[name]))
+                .Where(m => Matches(ctx, m))
                 .OrderByDescending(m => DateTimeOffset.Parse((string)m["receivedDateTime"])).ThenBy(m => (string)m["id"]);
             return Page(server, ctx, messages);
         }
