@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Act.Framework.Utilities;
 
 namespace IxviVex
 {
