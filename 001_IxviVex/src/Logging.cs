@@ -252,9 +252,9 @@ namespace IxviVex
                 Console.Out.Write(text);
         }
 
-        public static void WriteLine(string text, bool? timestamped = null, bool includeInCurrentLog = true, bool? isError = false, bool? isVerbose = false, bool? toConsole = null)
+        public static void WriteLine(string text, bool? timestamped = null, bool includeInCurrentLog = true, bool? isError = false, bool? isVerbose = false, bool? toConsole = null, bool adjustIndent = true)
         {
-            string timestampedText = formatText(text, timestamped);
+            string timestampedText = formatText(text, adjustIndent ? timestamped : false);
 
             if (isVerbose ?? false)
             {
@@ -291,9 +291,9 @@ namespace IxviVex
 
         public static void Log(string text) => WriteLine(text);
 
-        public static void WriteLine(System.Exception ex, bool timestamped = true, bool includeStackTrace = false)
+        public static void WriteLine(System.Exception ex, bool timestamped = true, bool includeStackTrace = false, bool adjustIndent = true)
         {
-            string message = formatText(InnerExceptionMessage(ex, true), timestamped);
+            string message = formatText(InnerExceptionMessage(ex, true), timestamped && adjustIndent);
 
             if (wtr != null)
                 wtr.WriteLine(message);

@@ -604,7 +604,7 @@ namespace IxviVex
                     {
                         // The temp folder is per message id, so the attachments of different
                         // messages do not collide. It is null when attachments are not wanted.
-                        var tempDir = s.includeEmailAttachments ? Path.GetTempPath() + m.Id + @"\" : null;
+                        var tempDir = s.includeEmailAttachments ? Path.Combine(Path.GetTempPath(), m.Id) : null;
                         var attachments = new List<string>();
 
                         // Process email message contents and attachment(s) if required

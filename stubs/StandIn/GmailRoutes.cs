@@ -1,6 +1,7 @@
 // Stand-in for the Gmail REST API v1 server (gmail.googleapis.com): the users.labels and users.messages
 // calls the importer makes, served from the mailbox folder <mailRoot>/<address>/<folder>/<name>.eml.
-// Labels are the .eml.categories lines (ids "Label_" + base64url of the name) plus the system labels
+// Labels are the .eml.categories lines and the mailbox's masterCategories.json (shared with the Graph
+// routes; labels.create adds to it), ids "Label_" + base64url of the name, plus the system labels
 // INBOX (folder Inbox) and SENT (folder Sent Items). A message id is the base64url of its path in the
 // mailbox. "me" is the mailbox named by the bearer token, or the only mailbox under the root.
 using System;
@@ -16,12 +17,6 @@ namespace StandIn
 {
     public static class GmailRoutes
     {
-        /// <summary>Page size of messages.list when the request gives no maxResults (Gmail's is 100).</summary>
-        public static int PageSize = 100;
-
-        // Labels created through labels.create that no message carries yet, by mailbox folder.
-        static readonly Dictionary<string, List<string>> created = new Dictionary<string, List<string>>();
-
         public static bool Handle(Server server, HttpListenerContext ctx)
         {
             var seg = ctx.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
@@ -39,7 +34,7 @@ namespace StandIn
             {
                 case "GET labels": return Send(ctx, new JObject { ["labels"] = new JArray(Labels(box).Select(LabelJson)) });
                 case "POST labels": return Send(ctx, CreateLabel(box, (string)ReadBody(ctx)["name"]));
-                case "GET messages": return Send(ctx, List(box, ctx.Request.QueryString));
+                case "GET messages": return Send(ctx, List(box, ctx.Request.QueryString, server.MaxPageSize));
                 case "GET messages/*": return Send(ctx, Get(box, seg[5], ctx.Request.QueryString["format"]));
                 case "POST messages/*/modify": return Send(ctx, Modify(box, seg[5], ReadBody(ctx)));
                 case "GET messages/*/attachments/*": return Send(ctx, Attachment(box, seg[5], seg[7]));
@@ -63,9 +58,7 @@ namespace StandIn
         static List<string> Labels(string box)
         {
             var names = new List<string> { "INBOX", "SENT" };
-            lock (created)
-                if (created.TryGetValue(box, out var made))
-                    names.AddRange(made);
+            names.AddRange(MasterCategories(box).Select(c => (string)c["displayName"]));
             names.AddRange(Directory.EnumerateFiles(box, "*.eml.categories", SearchOption.AllDirectories).SelectMany(Categories));
             return names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
@@ -76,14 +69,14 @@ namespace StandIn
                 return Error(400, "Invalid label name");
             if (Labels(box).Contains(name, StringComparer.OrdinalIgnoreCase))
                 return Error(409, "Label name exists or conflicts");
-            lock (created)
-            {
-                if (!created.ContainsKey(box))
-                    created[box] = new List<string>();
-                created[box].Add(name);
-            }
+            var master = MasterCategories(box);
+            master.Add(new JObject { ["id"] = Guid.NewGuid().ToString(), ["displayName"] = name, ["color"] = "none" });
+            File.WriteAllText(Path.Combine(box, "masterCategories.json"), master.ToString());
             return LabelJson(name);
         }
+
+        static JArray MasterCategories(string box) =>
+            File.Exists(Path.Combine(box, "masterCategories.json")) ? JArray.Parse(File.ReadAllText(Path.Combine(box, "masterCategories.json"))) : new JArray();
 
         static IEnumerable<string> Categories(string categoriesFile) =>
             File.ReadAllLines(categoriesFile).Select(l => l.Trim()).Where(l => l.Length > 0);
@@ -110,7 +103,8 @@ namespace StandIn
         static DateTimeOffset Date(MimeMessage m, string file) =>
             m.Date != DateTimeOffset.MinValue ? m.Date : new DateTimeOffset(File.GetLastWriteTimeUtc(file));
 
-        static JObject List(string box, System.Collections.Specialized.NameValueCollection query)
+        // Newest first; maxResults (Gmail's default 100) is capped by the server's MaxPageSize.
+        static JObject List(string box, System.Collections.Specialized.NameValueCollection query, int maxPageSize)
         {
             var labelIds = query.GetValues("labelIds") ?? new string[0];
             DateTimeOffset after = DateTimeOffset.MinValue, before = DateTimeOffset.MaxValue;
@@ -129,7 +123,7 @@ namespace StandIn
                 .Where(x => x.date > after && x.date < before && labelIds.All(LabelIds(box, x.f).Contains))
                 .OrderByDescending(x => x.date).ThenBy(x => x.f, StringComparer.Ordinal).ToList();
             int start = int.TryParse(query["pageToken"], out var p) ? p : 0;
-            int size = int.TryParse(query["maxResults"], out var n) && n > 0 ? n : PageSize;
+            int size = Math.Min(int.TryParse(query["maxResults"], out var n) && n > 0 ? n : 100, maxPageSize);
             var result = new JObject
             {
                 ["messages"] = new JArray(all.Skip(start).Take(size).Select(x => new JObject { ["id"] = Id(box, x.f), ["threadId"] = Id(box, x.f) })),
@@ -251,12 +245,7 @@ namespace StandIn
 
         static bool Send(HttpListenerContext ctx, JObject json)
         {
-            var bytes = Encoding.UTF8.GetBytes(json.ToString());
-            ctx.Response.StatusCode = (int?)json["error"]?["code"] ?? 200;
-            ctx.Response.ContentType = "application/json; charset=UTF-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Server.Respond(ctx, (int?)json["error"]?["code"] ?? 200, json.ToString());
             return true;
         }
 

@@ -35,7 +35,7 @@ namespace StandIn
         public string Outbox { get; }
         public string ActDatabase { get; }
         public string Url => $"http://127.0.0.1:{Port}/";
-        /// <summary>The most items one page of a Graph collection holds, whatever $top asks (Graph's own cap is 1000).</summary>
+        /// <summary>The most items one page of a Graph collection (whatever $top asks; Graph's own cap is 1000) or a Gmail message list holds.</summary>
         public int MaxPageSize { get; set; } = 1000;
 
         public void Start()
@@ -66,7 +66,7 @@ namespace StandIn
                 try
                 {
                     if (!(GraphRoutes.Handle(this, ctx) || EmailRoutes.Handle(this, ctx) || LicensingRoutes.Handle(this, ctx)
-                        /* || GmailRoutes.Handle(this, ctx) */))
+                        || GmailRoutes.Handle(this, ctx)))
                         Respond(ctx, 404, "{\"error\":\"no such route\"}");
                 }
                 catch (Exception ex)
