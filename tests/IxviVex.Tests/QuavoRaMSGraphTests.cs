@@ -125,10 +125,10 @@ namespace IxviVex.Tests
         }
 
         /// <summary>
-        /// QuavoRaActSDK names the message file with a hidden string (empty here, see DESIGN.md); this gives it a name
-        /// and leaves everything else to the SDK.
+        /// QuavoRaActSDK names the message file and the attachments' zip with hidden strings (empty here, see DESIGN.md);
+        /// this gives them a name and leaves everything else to the SDK.
         /// </summary>
-        class EmailFileNamed : QuavoRaAct
+        internal class EmailFileNamed : QuavoRaAct
         {
             readonly QuavoRaActSDK sdk;
             readonly string filename;
@@ -150,7 +150,7 @@ namespace IxviVex.Tests
             public bool AttachToHistory(object h, string file, bool delete = false) => sdk.AttachToHistory(h, file, delete);
             public string GetAttachmentFilename(string name) => sdk.GetAttachmentFilename(name);
             public string GetSingleAttachmentFilename(string extension) => sdk.GetSingleAttachmentFilename(extension);
-            public string GetAttachmentZipFilename() => sdk.GetAttachmentZipFilename();
+            public string GetAttachmentZipFilename() => filename;
         }
     }
 }
