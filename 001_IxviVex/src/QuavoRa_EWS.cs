@@ -203,7 +203,8 @@ namespace IxviVex
                     WellKnownFolderName fw = WellKnownFolderName.Inbox;
 
                     if (folderName.Equals("Sent Items", StringComparison.CurrentCultureIgnoreCase)
-                        || folderName.Equals("SentItems", StringComparison.CurrentCultureIgnoreCase))
+                        || folderName.Equals("SentItems", StringComparison.CurrentCultureIgnoreCase)
+                        || folderName.Equals("Sent", StringComparison.CurrentCultureIgnoreCase))
                     {
                         isReceivedEmail = false;
                         fw = WellKnownFolderName.SentItems;

@@ -21,9 +21,9 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ExchangeService
     {
-        public ExchangeService(ExchangeVersion requestedServerVersion) { RequestedServerVersion = requestedServerVersion; }
+        // every version is served alike
+        public ExchangeService(ExchangeVersion requestedServerVersion) { }
 
-        public ExchangeVersion RequestedServerVersion { get; }
         public Uri Url { get; set; }
         public ExchangeCredentials Credentials { get; set; }
         public bool UseDefaultCredentials { get; set; }

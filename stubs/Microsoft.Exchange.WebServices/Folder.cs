@@ -16,7 +16,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public class Mailbox
     {
         public Mailbox(string smtpAddress) { Address = smtpAddress; }
-        public string Address { get; set; }
+        public string Address { get; }
     }
 
     public class FolderId
@@ -86,7 +86,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 throw new ArgumentException("The value must be greater than 0.", nameof(pageSize));
             PageSize = pageSize;
         }
-        public int PageSize { get; set; }
+        public int PageSize { get; }
         public int Offset { get; set; }
     }
 
@@ -111,13 +111,11 @@ namespace Microsoft.Exchange.WebServices.Data
         internal FindItemsResults(List<TItem> all, PagedView view)
         {
             Items = new Collection<TItem>(all.Skip(view.Offset).Take(view.PageSize).ToList());
-            TotalCount = all.Count;
             MoreAvailable = view.Offset + Items.Count < all.Count;
             NextPageOffset = MoreAvailable ? view.Offset + Items.Count : (int?)null;
         }
 
         public Collection<TItem> Items { get; }
-        public int TotalCount { get; }
         public int? NextPageOffset { get; }
         public bool MoreAvailable { get; }
 

@@ -11,8 +11,6 @@ using MimeKit.Utils;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
-    public enum BodyType { HTML, Text }
-
     public class ItemId
     {
         public ItemId(string uniqueId) { UniqueId = uniqueId; }
@@ -23,15 +21,14 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class MessageBody
     {
-        public MessageBody(BodyType bodyType, string text) { BodyType = bodyType; Text = text; }
-        public BodyType BodyType { get; set; }
-        public string Text { get; set; }
+        internal MessageBody(string text) { Text = text; }
+        public string Text { get; }
         public static implicit operator string(MessageBody messageBody) => messageBody?.Text;
     }
 
     public class MimeContent
     {
-        public byte[] Content { get; set; }
+        public byte[] Content { get; internal set; }
     }
 
     public class Item
@@ -48,10 +45,10 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public ItemId Id { get; private set; }
         public FolderId ParentFolderId { get; private set; }
-        public string Subject { get; set; }
+        public string Subject { get; private set; }
         public DateTime DateTimeSent { get; private set; }
         public DateTime DateTimeReceived { get; private set; }
-        public StringList Categories { get; set; }
+        public StringList Categories { get; private set; }
         public MessageBody Body { get; private set; }
         public MessageBody TextBody { get; private set; }
         public AttachmentCollection Attachments { get; private set; }
@@ -76,8 +73,8 @@ namespace Microsoft.Exchange.WebServices.Data
             if (File.Exists(path + ".categories"))
                 Categories.AddRange(File.ReadAllLines(path + ".categories").Select(c => c.Trim()).Where(c => c.Length > 0));
             string html = mime.HtmlBody, text = mime.TextBody ?? (html != null ? HtmlToText(html) : "");
-            Body = html != null ? new MessageBody(BodyType.HTML, html) : new MessageBody(BodyType.Text, text);
-            TextBody = new MessageBody(BodyType.Text, text);
+            Body = new MessageBody(html ?? text);
+            TextBody = new MessageBody(text);
             Attachments = new AttachmentCollection();
             foreach (MimePart part in mime.BodyParts.OfType<MimePart>())
                 if (part.IsAttachment || (part.ContentId != null && !(part is TextPart)))
@@ -124,8 +121,8 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal EmailMessage(ExchangeService service, string path, PropertySet propertySet) : base(service, path, propertySet) { }
 
-        public EmailAddress From { get; set; }
-        public EmailAddress Sender { get; set; }
+        public EmailAddress From { get; private set; }
+        public EmailAddress Sender { get; private set; }
         public EmailAddressCollection ToRecipients { get; private set; }
         public EmailAddressCollection CcRecipients { get; private set; }
         public EmailAddressCollection BccRecipients { get; private set; }
@@ -143,8 +140,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class EmailAddress
     {
-        public string Name { get; set; }
-        public string Address { get; set; }
+        public string Name { get; private set; }
+        public string Address { get; private set; }
         internal static EmailAddress Of(MailboxAddress a) => a == null ? null : new EmailAddress { Name = a.Name, Address = a.Address };
     }
 

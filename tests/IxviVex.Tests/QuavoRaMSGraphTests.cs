@@ -125,14 +125,14 @@ namespace IxviVex.Tests
         }
 
         /// <summary>
-        /// QuavoRaActSDK names the message file with a hidden string (empty here, see DESIGN.md); this gives it a name
-        /// and leaves everything else to the SDK.
+        /// QuavoRaActSDK names the message file and the zip with hidden strings (empty here, see DESIGN.md); this gives
+        /// them names and leaves everything else to the SDK.
         /// </summary>
-        class EmailFileNamed : QuavoRaAct
+        internal class EmailFileNamed : QuavoRaAct
         {
             readonly QuavoRaActSDK sdk;
-            readonly string filename;
-            public EmailFileNamed(QuavoRaActSDK sdk, string filename) { this.sdk = sdk; this.filename = filename; }
+            readonly string filename, zipFilename;
+            public EmailFileNamed(QuavoRaActSDK sdk, string filename, string zipFilename = null) { this.sdk = sdk; this.filename = filename; this.zipFilename = zipFilename; }
             public string GetEmailFilename() => filename;
             public QuavoRaSettings s { get => sdk.s; set => sdk.s = value; }
             public object myUser { get => sdk.myUser; set => sdk.myUser = value; }
@@ -150,7 +150,7 @@ namespace IxviVex.Tests
             public bool AttachToHistory(object h, string file, bool delete = false) => sdk.AttachToHistory(h, file, delete);
             public string GetAttachmentFilename(string name) => sdk.GetAttachmentFilename(name);
             public string GetSingleAttachmentFilename(string extension) => sdk.GetSingleAttachmentFilename(extension);
-            public string GetAttachmentZipFilename() => sdk.GetAttachmentZipFilename();
+            public string GetAttachmentZipFilename() => zipFilename ?? sdk.GetAttachmentZipFilename();
         }
     }
 }
