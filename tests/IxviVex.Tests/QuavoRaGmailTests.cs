@@ -105,7 +105,7 @@ namespace IxviVex.Tests
         {
             s.includeEmailAttachments = true;
             Mail("Inbox", "a", "ann@example.com", Me, "With files", attachments: new[] { "one", "two" });
-            Assert.True(Sync(new QuavoRaMSGraphTests.EmailFileNamed(new QuavoRaActSDK(s), Path.Combine(root, "files.zip"))));
+            Assert.True(Sync(new QuavoRaMSGraphTests.EmailFileNamed(new QuavoRaActSDK(s), null, Path.Combine(root, "files.zip"))));
             using (ZipArchive zip = ZipFile.OpenRead(StoredAttachment()))
                 Assert.Equal(new[] { "f0.txt", "f1.txt" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
         }
