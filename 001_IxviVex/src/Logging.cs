@@ -62,7 +62,7 @@ namespace IxviVex
             var ext = Path.GetExtension(filename);
             var path = Path.GetDirectoryName(filename);
 
-            if (!Directory.Exists(path))
+            if (path != "" && !Directory.Exists(path))
                 Directory.CreateDirectory(path);
 
             string timestamp;

@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 using System.IO;
-using Telritec;
-using Extensions;
 
 namespace IxviVex
 {
@@ -28,7 +26,7 @@ namespace IxviVex
             {
                 try
                 {
-                    Logging.SetFilename(@"IxviVex.log", logFileDateTime: true, logFileEnabled: true);
+                    Logging.SetFilename(@"IxviVex.log", DailyLogFiles: true, addTimestamp: true);
                     // The 14 here and in EndLogging below must stay the same value.
                     Logging.StartLogging(null, false, 14);
                     Logging.WriteToConsole = true;

@@ -148,9 +148,10 @@ namespace IxviVex
 		public QuavoRaActSDK(QuavoRaSettings settings)
 		{
 			s = settings;
-			// The temporary folder is placed under the executable's path and created once here.
-			// The filename helpers build names inside it.
-			tempFolder = Assembly.GetExecutingPath() + Strings.Get(27806);
+			// The temporary folder is a folder of the program's own under the system's temporary
+			// path (ClearTempFolder empties it), created once here. The filename helpers build
+			// names inside it.
+			tempFolder = Path.Combine(Path.GetTempPath(), Assembly.GetExecutingAssembly().GetName().Name) + Path.DirectorySeparatorChar + Strings.Get(27806);
 			if (!Directory.Exists(tempFolder))
 			{
 				Directory.CreateDirectory(tempFolder);

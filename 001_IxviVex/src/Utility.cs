@@ -53,13 +53,13 @@ namespace IxviVex
         public static async Task<string> SendEmail_ViaApi(String _To, String _Subject, string _BodyText, String productId)
         {
 
-            // A non-blank productId must parse as a Guid; otherwise new Guid throws before any
-            // request is sent. A blank or null one falls back to the fixed assembly Guid.
-            Guid testid = string.IsNullOrWhiteSpace(productId) ? getCurrentAssemblyGuid() : new Guid(productId);
+            // A productId that is not a Guid (such as a product name) falls back to the fixed
+            // assembly Guid.
+            Guid testid = Guid.TryParse(productId, out Guid productGuid) ? productGuid : getCurrentAssemblyGuid();
 
             using (var client = new HttpClient())
             {
-                String url = "https://live.cynenix.com/api/flow/email/sendemail/create/";
+                String url = Environment.GetEnvironmentVariable("IXVIVEX_EMAIL_URL") ?? "https://live.cynenix.com/api/flow/email/sendemail/create/";
 
                 var authenticationString = testid.ToString();
                 // The Basic credential is only the Guid text, with no user:password pair, encoded
