@@ -62,7 +62,7 @@ namespace IxviVex
             var ext = Path.GetExtension(filename);
             var path = Path.GetDirectoryName(filename);
 
-            if (!Directory.Exists(path))
+            if (path != "" && !Directory.Exists(path))
                 Directory.CreateDirectory(path);
 
             string timestamp;
@@ -81,11 +81,11 @@ namespace IxviVex
 
             FilenameTemplate = file + "*" + ext;
 
-            Filename = path + @"\" + file + timestamp + ext;
+            Filename = Path.Combine(path, file + timestamp + ext);
 
             ErrorFilenameTemplate = file + "_Errors";
 
-            ErrorFilename = path + @"\" + file + timestamp + "_Errors" + ext;
+            ErrorFilename = Path.Combine(path, file + timestamp + "_Errors" + ext);
 
             Console.WriteLine("Log file: " + Filename);
         }
@@ -252,9 +252,9 @@ namespace IxviVex
                 Console.Out.Write(text);
         }
 
-        public static void WriteLine(string text, bool? timestamped = null, bool includeInCurrentLog = true, bool? isError = false, bool? isVerbose = false, bool? toConsole = null)
+        public static void WriteLine(string text, bool? timestamped = null, bool includeInCurrentLog = true, bool? isError = false, bool? isVerbose = false, bool? toConsole = null, bool adjustIndent = true)
         {
-            string timestampedText = formatText(text, timestamped);
+            string timestampedText = formatText(text, adjustIndent ? timestamped : false);
 
             if (isVerbose ?? false)
             {
@@ -289,9 +289,11 @@ namespace IxviVex
             WriteLine("", false);
         }
 
-        public static void WriteLine(System.Exception ex, bool timestamped = true, bool includeStackTrace = false)
+        public static void Log(string text) => WriteLine(text);
+
+        public static void WriteLine(System.Exception ex, bool timestamped = true, bool includeStackTrace = false, bool adjustIndent = true)
         {
-            string message = formatText(InnerExceptionMessage(ex, true), timestamped);
+            string message = formatText(InnerExceptionMessage(ex, true), timestamped && adjustIndent);
 
             if (wtr != null)
                 wtr.WriteLine(message);

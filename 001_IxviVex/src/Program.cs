@@ -5,11 +5,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.ComponentModel.Design;
 using System.Xml;
-using Google.Apis.Services;
-using Google.Apis.Gmail.v1;
-using Google.Apis.Auth.OAuth2;
-using Microsoft.Exchange.WebServices.Data;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -274,6 +269,7 @@ namespace IxviVex
             {
                 s.masterAccount.emailAccount = this.masterAccount.emailAccount;
                 s.masterAccount.useDefaultCredendials = masterAccount.useDefaultCredendials;
+                s.masterAccount.accessToken = masterAccount.accessToken;
                 // The same key string is used here and in Load. Changing it on either side alone
                 // makes the stored passwords fail to decrypt.
                 string p = Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4IxviVex");

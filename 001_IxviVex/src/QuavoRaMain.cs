@@ -1,5 +1,4 @@
 using Act.Framework;
-using IxviVex.Shared;
 using IxviVex.UI;
 using System;
 using System.Collections.Generic;
@@ -279,7 +278,7 @@ namespace IxviVex
 					// lastRunDate.Value, which throws when there is no last run.
 					processingDate = lastRunDate.Value.AddMinutes((-1 * rewindMinutes.Value));
 				}
-				else
+				else if (!processingDate.HasValue)
 				{
 					Logging.Write("Processing will start from where the last run completed.");
 					processingDate = lastRunDate;
