@@ -66,7 +66,7 @@ namespace StandIn
                 try
                 {
                     if (!(GraphRoutes.Handle(this, ctx) || EmailRoutes.Handle(this, ctx) || LicensingRoutes.Handle(this, ctx)
-                        || GmailRoutes.Handle(this, ctx)))
+                        || GmailRoutes.Handle(this, ctx) || ActWebApiRoutes.Handle(this, ctx)))
                         Respond(ctx, 404, "{\"error\":\"no such route\"}");
                 }
                 catch (Exception ex)

@@ -96,6 +96,28 @@ namespace IxviVex.Tests
         }
 
         [Fact]
+        public void EwsSyncRecordsThroughTheWebApi()
+        {
+            string root = Path.Combine(Path.GetDirectoryName(db), "mail"), me = "me@mycorp.example";
+            foreach (string folder in new[] { "Inbox", "Sent Items" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, me, folder));
+                File.WriteAllText(Path.Combine(root, me, folder, "m.eml"), $"From: {(folder == "Inbox" ? "ann@example.com" : me)}\r\nTo: {(folder == "Inbox" ? me : "ann@example.com")}\r\n" +
+                    $"Subject: {folder}\r\nDate: Mon, 04 Mar 2024 10:00:00 +0000\r\nContent-Type: text/plain\r\n\r\nHello\r\n");
+            }
+            QuavoRaSettings s = Settings(server);
+            s.ewsUrl = new Uri(root).AbsoluteUri;
+            s.emailFields = new[] { "E-mail" };
+            s.emailFolders = new[] { "Inbox", "Sent" };
+            s.inActCategory = "In Act";
+            UserCredentials user = new UserCredentials { emailAddress = me, emailPassword = "pw", lastRun = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero) };
+            Assert.True(new QuavoRa_EWS(new QuavoRaActAPI(s)).SyncEmailAsync(user, false));
+            Assert.True(new QuavoRa_EWS(new QuavoRaActAPI(s)).SyncEmailAsync(user, false));
+            Assert.Equal(new[] { "1 Inbox", "2 Sent Items" }, Histories().Select(h => h["typeId"] + " " + h["regarding"]).OrderBy(x => x));
+            Assert.Equal("In Act", File.ReadAllText(Path.Combine(root, me, "Inbox", "m.eml.categories")).Trim());
+        }
+
+        [Fact]
         public void WrongPasswordIsRefused()
         {
             QuavoRaActAPI api = new QuavoRaActAPI(Settings(server, "wrong"));
