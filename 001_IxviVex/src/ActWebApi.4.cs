@@ -115,12 +115,6 @@ namespace IxviVex
             {
                 try
                 {
-                    // Makes sure there is a slash between BaseUrl and the endpoints. This changes
-                    // the shared BaseUrl, so later calls see the added slash.
-                    if (!BaseUrl.EndsWith("/"))
-                    {
-                        BaseUrl = $"{BaseUrl}/";
-                    }
                     Logging.WriteLine(("Http POST BaseUrl: " + BaseUrl));
                     Logging.WriteLine(("Http POST BaseEndPoint: " + BaseEndPoint));
                     Logging.WriteLine(("Http POST HistoryEndPoint: " + HistoryEndPoint));
