@@ -50,29 +50,53 @@ namespace IxviVex.Tests
             Assert.Empty(QuavoRaMain.GetSubjectLineIdentifiers("[", "]", ""));
         }
 
+        static void Main(params string[] args) =>
+            ((System.Threading.Tasks.Task)typeof(QuavoRa).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args })).Wait();
+
         [Fact]
-        public void MailboxesWithoutAReadableTokenAreRefused()
+        public void StartLogsAMissingSettingsFileAndSendsNothing()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var server = new StandIn.Server(0, dir, Path.Combine(dir, "outbox"), null);
+            server.Start();
+            try
+            {
+                Environment.SetEnvironmentVariable("IXVIVEX_EMAIL_URL", server.Url + "email/");
+                Main(Path.Combine(dir, "missing.json"));
+                Assert.Contains("Unable to locate settings file: " + Path.Combine(dir, "missing.json"), File.ReadAllText(Logging.Filename));
+                Assert.False(Directory.Exists(Path.Combine(dir, "outbox")));
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void MailboxesWithoutAReadableTokenAreRefusedAndTheLogIsMailed()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(dir, "mail"));
-            var settings = new QuavoRaSettings
+            var server = new StandIn.Server(0, Path.Combine(dir, "mail"), Path.Combine(dir, "outbox"), null);
+            server.Start();
+            try
             {
-                actDatabase = ActLibraryTests.WriteDatabase(@"{ ""users"": [ { ""logon"": ""chris"", ""password"": ""secret"" } ] }"),
-                actUsername = "chris", actPassword = "secret", ewsUrl = new Uri(Path.Combine(dir, "mail")).AbsoluteUri,
-                userCredentials = new List<UserCredentials>
+                Environment.SetEnvironmentVariable("IXVIVEX_EMAIL_URL", server.Url + "email/");
+                File.WriteAllText(Path.Combine(dir, "settings.json"), Newtonsoft.Json.JsonConvert.SerializeObject(new QuavoRaSettings
                 {
-                    new UserCredentials { emailAddress = "none@example.com" },
-                    new UserCredentials { emailAddress = "bad@example.com", registrationToken = "not a token" },
-                }
-            };
-            Logging.StartLogging(Path.Combine(dir, "run.log"));
-            Assert.False(QuavoRaMain.Run(new QuavoRaActSDK(settings), Path.Combine(dir, "settings.json"), settings));
-            Logging.EndLogging();
-
-            string log = File.ReadAllText(Logging.Filename);
-            Assert.Contains("none@example.com - TRIAL", log);
-            Assert.Contains("bad@example.com failed", log);
-            Assert.False(File.Exists(Path.Combine(dir, "settings.json")));
+                    actDatabase = ActLibraryTests.WriteDatabase(@"{ ""users"": [ { ""logon"": ""chris"", ""password"": ""secret"" } ] }"),
+                    actUsername = "chris", actPassword = "secret", ewsUrl = new Uri(Path.Combine(dir, "mail")).AbsoluteUri,
+                    supportEmail = "support@example.com",
+                    userCredentials = new List<UserCredentials>
+                    {
+                        new UserCredentials { emailAddress = "none@example.com" },
+                        new UserCredentials { emailAddress = "bad@example.com", registrationToken = "bm90IGEgdG9rZW4=" },
+                    }
+                }));
+                Main(Path.Combine(dir, "settings.json"));
+                string mail = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "outbox"))));
+                Assert.Contains("To: support@example.com", mail);
+                Assert.Contains("none@example.com - TRIAL: This is a trial user", mail);
+                Assert.Contains("bad@example.com failed", mail);
+            }
+            finally { server.Stop(); }
         }
     }
 }
