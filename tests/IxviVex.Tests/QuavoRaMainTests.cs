@@ -95,6 +95,7 @@ namespace IxviVex.Tests
                 Assert.Contains("To: support@example.com", mail);
                 Assert.Contains("none@example.com - TRIAL: This is a trial user", mail);
                 Assert.Contains("bad@example.com failed", mail);
+                Assert.DoesNotContain("Processing start date", mail);
             }
             finally { server.Stop(); }
         }
