@@ -1,10 +1,13 @@
 extern alias Settings;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading.Tasks;
 using StandIn;
 using Xunit;
 using Registrations = Settings::IxviVex.Registrations;
+using RestAPI = Settings::IxviVex.RestAPI;
 
 namespace IxviVex.Settings.Tests
 {
@@ -33,12 +36,14 @@ namespace IxviVex.Settings.Tests
         public async Task RegisterGetsNoRegistration()
         {
             Assert.Null(await Registrations.RegisterSerialNumber("ann@example.com", "SERIAL-1"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await RestAPI.PostHttpResponse(server.Url + "licensing/add", new Dictionary<string, string>(), "{}")).StatusCode);
         }
 
         [Fact]
         public async Task StartTrialGetsNoRegistration()
         {
             Assert.Null(await Registrations.StartTrial("ann@example.com"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await RestAPI.PostHttpResponse(server.Url + "licensing/trial", new Dictionary<string, string>(), "{}")).StatusCode);
         }
     }
 }

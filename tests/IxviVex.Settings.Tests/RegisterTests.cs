@@ -16,13 +16,11 @@ namespace IxviVex.Settings.Tests
         }
 
         [Fact]
-        public void AnUnreadableTokenIsRefusedAndStaysNotRegistered()
+        public void AnUnreadableTokenIsRefused()
         {
-            // The Register button decrypts the mailbox's token first; the licence key is a
-            // placeholder, so that throws (shown as an error) and no registration is read.
-            var vm = new RegisterViewModel { emailAddress = "ann@example.com" };
-            Assert.ThrowsAny<Exception>(() => vm.currentRegistration = Token.DecryptToken("bm90IGEgdG9rZW4="));
-            Assert.Equal("Not Registered", vm.registrationStatus);
+            // The Register button (MainWindow, WPF) decrypts the mailbox's token before it makes the
+            // view model; an unreadable one throws there and is shown as an error, no form opens.
+            Assert.ThrowsAny<Exception>(() => Token.DecryptToken("bm90IGEgdG9rZW4="));
         }
     }
 }

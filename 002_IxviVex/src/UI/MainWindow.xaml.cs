@@ -1,4 +1,4 @@
-﻿using IxviVex;
+using IxviVex;
 using IxviVex.Properties;
 using Microsoft.Identity.Client;
 using Microsoft.Win32.TaskScheduler;
@@ -353,7 +353,7 @@ namespace IxviVex.UI
                     // AuthoriseEmailAccount throws OperationCanceledException on every path except
                     // a returned token or a confirmed forget. The catch below swallows it, so the
                     // stored token stays unchanged.
-                    string accessToken = await AuthoriseEmailAccount(settings.masterAccount.emailAddress, settings.masterAccount.authoriseLabel);
+                    string accessToken = await AuthoriseEmailAccount(settings.masterAccount.emailAddress, settings.masterAccount.isAuthorised ? "forget" : settings.masterAccount.authoriseLabel);
                     settings.masterAccount.accessToken = accessToken;
                     btnTestMasterAccount.Content = ((SettingsViewModel)this.DataContext).masterAccount.authoriseLabel;
                 }
