@@ -182,7 +182,7 @@ namespace IxviVex
 
 		public bool RecordHistory(Message m, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
-			DateTime date = m.SentDateTime.Value.ToLocalTime().DateTime;
+			DateTime date = (isRecieved ? m.ReceivedDateTime : m.SentDateTime).Value.ToLocalTime().DateTime;
 			return RecordHistory(date, m.Subject, FormatRecordDetails(m), attachmentFilename, isRecieved, deleteAttachmentFiles);
 		}
 

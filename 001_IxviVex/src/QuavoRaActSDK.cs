@@ -321,9 +321,9 @@ namespace IxviVex
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool RecordHistory(Message m, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
-			// .Value throws InvalidOperationException when SentDateTime is null. This call sits
-			// outside any try, so that exception reaches the caller.
-			DateTimeOffset dateTimeOffset = m.SentDateTime.Value;
+			// The time is the one AlreadyAttached looks for; .Value throws InvalidOperationException
+			// when it is null. This call sits outside any try, so that exception reaches the caller.
+			DateTimeOffset dateTimeOffset = (isRecieved ? m.ReceivedDateTime : m.SentDateTime).Value;
 			dateTimeOffset = dateTimeOffset.ToLocalTime();
 			DateTime dt = dateTimeOffset.DateTime;
 			string text = m.Body.Content;
@@ -701,7 +701,7 @@ namespace IxviVex
 							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
 								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
 							}
 							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
@@ -837,6 +837,7 @@ namespace IxviVex
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AlreadyAttached(DateTime date, string subject, string emailBody, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
 		{
+			if (s.subjectOnly) emailBody = "";
 			existingHistory = null;
 			HistorySortCriteria[] sort = new HistorySortCriteria[0];
 			IFilterCriteria[] filters = null;
@@ -901,13 +902,18 @@ namespace IxviVex
 						}
 						else
 						{
+							bool matched = false;
 							foreach (History history2 in (DataList)val)
 							{
 								if (Converters.isEqualHTML(history2.Details, emailBody))
 								{
 									existingHistory = history2;
+									matched = true;
 									break;
 								}
+							}
+							if (!matched)
+							{
 								list.Add(((Entity)company).ID);
 							}
 						}
@@ -973,13 +979,18 @@ namespace IxviVex
 					}
 					else
 					{
+						bool matched2 = false;
 						foreach (History history4 in (DataList)val)
 						{
 							if (Converters.isEqualHTML(history4.Details, emailBody))
 							{
 								existingHistory = history4;
+								matched2 = true;
 								break;
 							}
+						}
+						if (!matched2)
+						{
 							list2.Add(((Entity)contact).ID);
 						}
 					}

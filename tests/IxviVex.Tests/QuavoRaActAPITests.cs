@@ -43,7 +43,7 @@ namespace IxviVex.Tests
         public void ReceivedMessageIsRecordedOnceAndThenFoundAttached()
         {
             QuavoRaActAPI api = new QuavoRaActAPI(Settings(server));
-            Message m = new Message { Subject = "Quote", Body = new ItemBody { Content = "<p>Hello</p>" }, SentDateTime = When, ReceivedDateTime = When };
+            Message m = new Message { Subject = "Quote", Body = new ItemBody { Content = "<p>Hello</p>" }, SentDateTime = When.AddMinutes(-3), ReceivedDateTime = When };
             api.GetActContacts(new[] { "ANN@example.com" }, Fields, false, null, null, m.Subject);
             api.GetMyUser("chris");
             Assert.Equal(1, api.GetContactMatches());

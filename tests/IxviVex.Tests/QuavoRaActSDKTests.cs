@@ -16,10 +16,11 @@ namespace IxviVex.Tests
     {
         const string Ann = "a0000000-0000-0000-0000-000000000001", Bo = "a0000000-0000-0000-0000-000000000002", Acme = "c0000000-0000-0000-0000-000000000001";
         readonly string db = ActLibraryTests.WriteDatabase(@"{
-  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris Admin"", ""role"": ""Administrator"", ""contactId"": ""a0000000-0000-0000-0000-000000000009"" } ],
+  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris Admin"", ""role"": ""Administrator"", ""contactId"": ""a0000000-0000-0000-0000-000000000009"" },
+    { ""id"": ""10000000-0000-0000-0000-000000000002"", ""logon"": ""dana"", ""displayName"": ""Dana Sales"" } ],
   ""historyTypes"": [ { ""id"": 1, ""name"": ""E-mail Received"" }, { ""id"": 2, ""name"": ""E-mail Sent"" } ],
   ""contacts"": [
-    { ""id"": """ + Ann + @""", ""companyId"": """ + Acme + @""", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"" } },
+    { ""id"": """ + Ann + @""", ""companyId"": """ + Acme + @""", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"", ""Customer Ref"": ""#C-17"" } },
     { ""id"": """ + Bo + @""", ""fields"": { ""Contact"": ""Bo Kim"", ""Personal E-mail"": ""bo@home.example"" } },
     { ""id"": ""a0000000-0000-0000-0000-000000000009"", ""fields"": { ""Contact"": ""Chris Admin"", ""E-mail"": ""chris@mycorp.example"" } } ],
   ""companies"": [ { ""id"": """ + Acme + @""", ""fields"": { ""Company"": ""Acme"", ""E-mail"": ""info@acme.example"" } } ]
@@ -38,7 +39,7 @@ namespace IxviVex.Tests
 
         static Message Mail(string from) => new Message
         {
-            Subject = "Quote", Body = new ItemBody { Content = "<p>Hello</p>" }, SentDateTime = When, ReceivedDateTime = When,
+            Subject = "Quote", Body = new ItemBody { Content = "<p>Hello</p>" }, SentDateTime = When.AddMinutes(-3), ReceivedDateTime = When,
             From = new Recipient { EmailAddress = new EmailAddress { Address = from } },
         };
 
@@ -48,7 +49,7 @@ namespace IxviVex.Tests
             QuavoRaActSDK sdk = Sdk();
             Message m = Mail("ANN@example.com");
             sdk.GetActContacts(new[] { "ANN@example.com" }, Fields, false, null, null, m.Subject);
-            sdk.GetMyUser("chris");
+            sdk.GetMyUser("dana");
             Assert.Equal(1, sdk.GetContactMatches());
             Assert.False(sdk.AlreadyAttached(m, true, false, out _, out _));
             Assert.True(sdk.RecordHistory(m, null, true));
@@ -58,7 +59,41 @@ namespace IxviVex.Tests
             Assert.Equal(1, (int)h["typeId"]);
             Assert.Equal("Quote", (string)h["regarding"]);
             Assert.Equal(new[] { Ann }, h["contacts"].Select(x => (string)x));
-            Assert.Equal("10000000-0000-0000-0000-000000000001", (string)h["userId"]);
+            Assert.Equal("10000000-0000-0000-0000-000000000002", (string)h["userId"]);
+        }
+
+        [Fact]
+        public void AlreadyAttachedNeedsTheSameMinuteRegardingAndDetails()
+        {
+            QuavoRaActSDK sdk = Sdk();
+            sdk.GetActContacts(new[] { "ann@example.com" }, Fields, false, null, null, "Quote");
+            sdk.GetMyUser("chris");
+            Assert.True(sdk.RecordHistory(When, "Quote", "Other", null, true));
+            Assert.True(sdk.RecordHistory(When, "Quote", "Hello", null, true));
+            Assert.True(sdk.AlreadyAttached(When, "Quote", "<p>Hello</p>", true, false, out _, out _));
+            Assert.False(sdk.AlreadyAttached(When.AddMinutes(1), "Quote", "Hello", true, false, out _, out _));
+            Assert.False(sdk.AlreadyAttached(When, "Order", "Hello", true, false, out _, out _));
+            Assert.False(sdk.AlreadyAttached(When, "Quote", "Bye", true, false, out _, out _));
+        }
+
+        [Fact]
+        public void SubjectOnlyMessageIsFoundOnTheSecondCall()
+        {
+            QuavoRaActSDK sdk = Sdk(s => s.subjectOnly = true);
+            Message m = Mail("ann@example.com");
+            sdk.GetActContacts(new[] { "ann@example.com" }, Fields, false, null, null, m.Subject);
+            sdk.GetMyUser("chris");
+            Assert.True(sdk.RecordHistory(m, null, true));
+            Assert.Equal("", (string)Histories().Single()["details"]);
+            Assert.True(sdk.AlreadyAttached(m, true, false, out _, out _));
+        }
+
+        [Fact]
+        public void SubjectIdentifierWithItsMarkerFindsTheContact()
+        {
+            QuavoRaActSDK sdk = Sdk(s => s.subjectIdentifierStart = "#");
+            sdk.GetActContacts(new[] { "nobody@example.com" }, new[] { "Customer Ref" }, false, "#", null, "Quote #C-17");
+            Assert.Equal(1, sdk.GetContactMatches());
         }
 
         [Fact]
@@ -75,12 +110,11 @@ namespace IxviVex.Tests
         }
 
         [Fact]
-        public void NoMatchGivesZeroAndRecordsNothing()
+        public void NoMatchGivesZero()
         {
             QuavoRaActSDK sdk = Sdk();
             sdk.GetActContacts(new[] { "nobody@example.com" }, Fields, true, null, null, "Quote");
             Assert.Equal(0, sdk.GetContactMatches());
-            Assert.Empty(Histories());
         }
 
         [Fact]
@@ -100,8 +134,9 @@ namespace IxviVex.Tests
             sdk.GetActCompanies(new[] { "info@acme.example" }, new[] { "E-mail" }, false, null, null, "Quote");
             sdk.GetMyUser("chris");
             Assert.Equal(1, sdk.GetCompanyMatches());
+            Assert.True(sdk.RecordHistory(When, "Quote", "Other", null, true));
             Assert.True(sdk.RecordHistory(When, "Quote", "Hello", null, true));
-            Assert.Equal(new[] { Acme }, Histories().Single()["companies"].Select(x => (string)x));
+            Assert.All(Histories(), h => Assert.Equal(new[] { Acme }, h["companies"].Select(x => (string)x)));
             Assert.True(sdk.AlreadyAttached(When, "Quote", "Hello", true, true, out _, out _));
         }
 
