@@ -21,7 +21,7 @@ namespace IxviVex
                 return text;
             if (text.TrimStart().StartsWith(@"{\rtf"))
                 return RTFToPlainText(text);
-            if (Regex.IsMatch(text, @"<\s*(html|body|div|p|br|span|table)\b", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(text, @"<[a-z!/][^>]*>", RegexOptions.IgnoreCase))
                 return HTMLToPlainText(text);
             return text;
         }

@@ -24,6 +24,7 @@ namespace IxviVex.Tests
         {
             Assert.True(Converters.isEqualHTML("<div><p>Hello   <i>Ann</i></p></div>", "<p>Hello Ann</p>"));
             Assert.False(Converters.isEqualHTML("<p>Hello Ann</p>", "<p>Hello Bo</p>"));
+            Assert.True(Converters.isEqualHTML("<b>Hi</b>", "Hi"));
         }
 
         [Fact]

@@ -16,9 +16,11 @@ namespace IxviVex.Tests
             string old = Path.Combine(dir, "QuavoRa_20200101.log");
             File.WriteAllText(old, "old");
             File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-40));
+            File.SetCreationTimeUtc(old, DateTime.UtcNow.AddDays(-40));
             string other = Path.Combine(dir, "Other.log");
             File.WriteAllText(other, "kept");
             File.SetLastWriteTimeUtc(other, DateTime.UtcNow.AddDays(-40));
+            File.SetCreationTimeUtc(other, DateTime.UtcNow.AddDays(-40));
 
             Logging.SetFilename(Path.Combine(dir, "QuavoRa.log"), DailyLogFiles: true);
             Logging.StartLogging(CleanUpOlderThan: 30);
