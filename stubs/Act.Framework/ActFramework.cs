@@ -204,7 +204,7 @@ namespace Act.Framework
 
     public enum RecordType { Contact = 0, Contacts = 0, Company = 1, Group = 2, Opportunity = 3, Product = 4 }
 
-    public enum AggregationType { None = 0, Union = 1 }
+    public enum AggregationType { Union = 1 }
 
     public enum DatabaseLockType { DB_LOCKABLE, DB_LOCKED, DB_LOCK_IN_PROGRESS }
 
@@ -270,23 +270,19 @@ namespace Act.Framework
         internal override bool Test(object record) => values.Cast<object>().Any(x => Db.Compare(Field.GetValue(record), x) == 0);
     }
 
-    /// <summary>Joins criteria with And or Or.</summary>
+    /// <summary>Joins criteria with Or.</summary>
     public class FilterClause : ComparisonFilterCriteria
     {
-        public enum LogicalConnector { And = 0, Or = 1 }
+        public enum LogicalConnector { Or = 1 }
 
         readonly IFilterCriteria[] inner;
-        readonly LogicalConnector connector;
 
         public FilterClause(IFilterCriteria[] criteria, LogicalConnector connector) : base(null, Operation.Equal, null)
         {
             inner = criteria;
-            this.connector = connector;
         }
 
-        internal override bool Test(object record) => connector == LogicalConnector.Or
-            ? inner.Any(c => Passes(c, record))
-            : inner.All(c => Passes(c, record));
+        internal override bool Test(object record) => inner.Any(c => Passes(c, record));
 
         internal static bool Passes(IFilterCriteria c, object record) => !(c is ComparisonFilterCriteria f) || f.Test(record);
     }

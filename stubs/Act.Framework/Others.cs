@@ -26,7 +26,7 @@ namespace Act.Framework.Activities
 {
     public enum ActivityField { ActivityTypeId, StartTime, EndTime, IsCleared, Regarding }
 
-    public enum StandardActivityType { Call = 1, Meeting = 2, ToDo = 3 }
+    public enum StandardActivityType { Meeting = 2 }
 
     public enum FirstInstanceRestriction { Activity = 0 }
 
@@ -301,7 +301,7 @@ namespace Act.Framework.Associations
 
 namespace Act.Framework.CalendarDelegates
 {
-    public enum CalendarAccessLevel { None, Free, Read, Full }
+    public enum CalendarAccessLevel { Free }
 
     public class UserCalendarDelegate
     {

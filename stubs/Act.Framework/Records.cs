@@ -55,7 +55,7 @@ namespace Act.Framework.MutableEntities
 
     public enum FieldNameType { Alias, Database }
 
-    public enum AccessType { Public, Private, Limited }
+    public enum AccessType { Public, Limited }
 
     public class AccessorType
     {
