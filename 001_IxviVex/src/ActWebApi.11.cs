@@ -61,14 +61,14 @@ namespace IxviVex
                 string paging = string.Format("{0}&$skip={1}", pageSize, recordsRetrieved);
 
                 if (!string.IsNullOrWhiteSpace(filter))
-                    requestUrl += "&$filter=" + filter + "&$pagesize=" + paging;
+                    requestUrl += "&$filter=" + Uri.EscapeDataString(filter) + "&$pagesize=" + paging;
                 else
                     requestUrl += paging;
                 if (!string.IsNullOrWhiteSpace(select))
                     requestUrl += "&$select=" + select;
 
                 if (!string.IsNullOrWhiteSpace(orderBy))
-                    requestUrl += "&$orderBy=" + orderBy;
+                    requestUrl += "&$orderBy=" + Uri.EscapeDataString(orderBy);
 
                 requestUrl = requestUrl.TrimEnd(new char[] { '?' });
 

@@ -12,7 +12,7 @@ namespace IxviVex
     public partial class ActWebApi
     {
         // get all the group contacts, fetched in batches
-        public async Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter, string select)
+        public async Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter = null, string select = null)
         {
             // first ensure that we are authenticated and have an access token set
             await AuthoriseAsync(false);

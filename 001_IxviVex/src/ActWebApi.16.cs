@@ -132,7 +132,7 @@ namespace IxviVex
         /// <param name="historyChanges"></param>
         /// <param name="datesUTC"></param>
         /// <returns>true if successful</returns>
-        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC)
+        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = true)
         {
             await AuthoriseAsync(false);
 

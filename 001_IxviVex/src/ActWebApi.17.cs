@@ -21,7 +21,7 @@ namespace IxviVex
         /// <param name="datesUTC"></param>
         /// <param name="retryCount"></param>
         /// <returns></returns>
-        public async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC, int? retryCount)
+        public async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = true, int? retryCount = null)
         {
             // await asynchronously
             string strJSONResult = await AuthoriseAsync();

@@ -94,12 +94,18 @@ namespace IxviVex
                         else
                             return false;
                     }
+                    // unauthorized attempt - reauthorise, forcing reauthentication
+                    if (httpResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                    {
+                        await AuthoriseAsync(true);
+                        return await PatchRecordAsync(recordType, recordId, dicRecordChanges, datesUTC, null);
+                    }
                 }
             }
             return false;
         }
         
-        public async Task<WebApi.Attachment> CreateHistoryAttachmentAsync(WebApi.History NewHistory, String fileName)
+        public async Task<WebApi.Attachment> CreateHistoryAttachmentAsync(WebApi.History NewHistory, String fileName, int retryCount = 0)
         {
             // get the sha256 hash
             String checksum;
@@ -131,6 +137,11 @@ namespace IxviVex
                 {
                     // because this is an anonymous type and not a class, I have get the properties from the anonymous type by using the array index property [] - Not sure why all the conversions are required here but 
                     String jsonResponse = await httpResponse.Content.ReadAsStringAsync();
+                    if (httpResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized && retryCount < 5) //Unauthorised - need a new token
+                    {
+                        await AuthoriseAsync(true);
+                        return await CreateHistoryAttachmentAsync(NewHistory, fileName, retryCount + 1);
+                    }
                     if (!httpResponse.IsSuccessStatusCode)
                         throw new Exception(string.Format("Act API returned an error: {0} {1}", httpResponse.StatusCode, jsonResponse));
                     dynamic entityResponse = JsonConvert.DeserializeObject(jsonResponse);
@@ -175,6 +186,8 @@ namespace IxviVex
 
         public async Task<String> GetAttachmentAsync(String parentRecordType, String recordId, String fileName)
         {
+            await AuthoriseAsync();
+
             // POST the request to download an attachment for a parent record
             using (HttpClient client = GetHttpClient("POST", parentRecordType + "s/search/AttachmentGetUrlForHistory"))
             {
@@ -191,6 +204,8 @@ namespace IxviVex
                     // Can't get an attachment even if the user is allowed to do so
                     if (httpResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                         throw new ApplicationException("Access denied if the requesting user isn't associated with the parent record. Users with the Administrator Role reference can bypass this restriction.");
+                    if (!httpResponse.IsSuccessStatusCode)
+                        return null;
 
                     /* 
                         Response is JSON and looks like this:

@@ -60,7 +60,7 @@ namespace IxviVex
                 // The paging parameters are always added, whether or not a filter is present; only
                 // the filter segment is optional.
                 if (!string.IsNullOrWhiteSpace(filter))
-                    requestUri = requestUri + "&filter=" + filter + outBuffer;
+                    requestUri = requestUri + "&filter=" + Uri.EscapeDataString(filter) + outBuffer;
                 else
                     requestUri = requestUri + outBuffer
                         ;
@@ -69,7 +69,7 @@ namespace IxviVex
                     requestUri = requestUri + "&select=" + select;
 
                 if (!string.IsNullOrWhiteSpace(orderBy))
-                    requestUri = requestUri + "&orderby=" + orderBy;
+                    requestUri = requestUri + "&orderby=" + Uri.EscapeDataString(orderBy);
 
                 // Only a trailing '?' is removed; a URI that already ends in paging parameters is
                 // left unchanged.
@@ -98,12 +98,17 @@ namespace IxviVex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var resultsPage = JsonConvert.DeserializeObject<List<Activity>>(responseJson);
+                    var resultsPage = JsonConvert.DeserializeObject<List<Newtonsoft.Json.Linq.JObject>>(responseJson);
                     // A null result or an empty page both yield an empty list, so callers can stop
                     // paging when the count is zero.
                     if (resultsPage != null && resultsPage.Count > 0)
                     {
-                        accumulator.AddRange(resultsPage);
+                        // Activities flagged IsHistorical are read a second time, as History
+                        foreach (var I in resultsPage)
+                        {
+                            Activity AC = I.ToObject<Activity>();
+                            accumulator.Add(AC.IsHistorical ? Json2HP(I) : AC);
+                        }
                     }
                     return accumulator;
                 }

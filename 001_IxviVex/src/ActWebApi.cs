@@ -488,7 +488,7 @@ namespace IxviVex
                 // "o" gives the same output as "O", so the same rule applies: editedSince should
                 // be an Unspecified-kind value that holds UTC, so that the appended Z is the only
                 // zone marker.
-                PagingBuilder += "&filter=" + string.Format(EditSinceFilter, Convert.ToDateTime(editedSince).ToString("o") + "Z");
+                PagingBuilder += "&filter=" + Uri.EscapeDataString(string.Format(EditSinceFilter, Convert.ToDateTime(editedSince).ToString("o") + "Z"));
             }
             return GetGroupContactsListAsync(groupId, PagingBuilder);
         }

@@ -71,15 +71,6 @@ namespace IxviVex.Tests
         }
 
         [Fact]
-        public void NoMatchRecordsNothing()
-        {
-            QuavoRaActAPI api = new QuavoRaActAPI(Settings(server));
-            api.GetActContacts(new[] { "nobody@example.com" }, Fields, true, null, null, "Quote");
-            Assert.Equal(0, api.GetContactMatches());
-            Assert.Empty(Histories());
-        }
-
-        [Fact]
         public void AttachmentArrivesOnTheHistory()
         {
             QuavoRaActAPI api = new QuavoRaActAPI(Settings(server));
@@ -105,16 +96,20 @@ namespace IxviVex.Tests
                 File.WriteAllText(Path.Combine(root, me, folder, "m.eml"), $"From: {(folder == "Inbox" ? "ann@example.com" : me)}\r\nTo: {(folder == "Inbox" ? me : "ann@example.com")}\r\n" +
                     $"Subject: {folder}\r\nDate: Mon, 04 Mar 2024 10:00:00 +0000\r\nContent-Type: text/plain\r\n\r\nHello\r\n");
             }
+            File.WriteAllText(Path.Combine(root, me, "Inbox", "n.eml"), $"From: nobody@example.com\r\nTo: {me}\r\nSubject: Stranger\r\n" +
+                "Date: Mon, 04 Mar 2024 11:00:00 +0000\r\nContent-Type: text/plain\r\n\r\nHello\r\n");
             QuavoRaSettings s = Settings(server);
             s.ewsUrl = new Uri(root).AbsoluteUri;
             s.emailFields = new[] { "E-mail" };
             s.emailFolders = new[] { "Inbox", "Sent" };
             s.inActCategory = "In Act";
+            s.notInActCategory = "Not In Act";
             UserCredentials user = new UserCredentials { emailAddress = me, emailPassword = "pw", lastRun = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero) };
             Assert.True(new QuavoRa_EWS(new QuavoRaActAPI(s)).SyncEmailAsync(user, false));
             Assert.True(new QuavoRa_EWS(new QuavoRaActAPI(s)).SyncEmailAsync(user, false));
             Assert.Equal(new[] { "1 Inbox", "2 Sent Items" }, Histories().Select(h => h["typeId"] + " " + h["regarding"]).OrderBy(x => x));
             Assert.Equal("In Act", File.ReadAllText(Path.Combine(root, me, "Inbox", "m.eml.categories")).Trim());
+            Assert.Equal("Not In Act", File.ReadAllText(Path.Combine(root, me, "Inbox", "n.eml.categories")).Trim());
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace IxviVex.WebApi
     /// <summary>
     /// A history record, linked to contacts (Contacts) and companies (AssociatedCompany) by id.
     /// </summary>
-    public class History : ActRecord
+    public class History : Activity
     {
         [JsonIgnore]
         public Guid ID { get => Guid.TryParse(id, out Guid g) ? g : Guid.Empty; set => id = value == Guid.Empty ? null : value.ToString(); }
@@ -72,7 +72,10 @@ namespace IxviVex.WebApi
         public static Group FromJSON(ActWebApi api, dynamic json) => ((JToken)json).ToObject<Group>();
     }
 
-    public class Activity : ActRecord { }
+    public class Activity : ActRecord
+    {
+        public bool IsHistorical { get; set; }
+    }
 
     public class Note : ActRecord { }
 
