@@ -45,7 +45,7 @@ namespace IxviVex
 
                 Microsoft.Graph.OutlookUserMasterCategoriesCollectionResponse response = await responseHandler.HandleResponse<Microsoft.Graph.OutlookUserMasterCategoriesCollectionResponse>(getCategoryResponse);
 
-                // A mailbox with no categories at all falls to the else branch. It returns false
+                // A response without a category list falls to the else branch. It returns false
                 // without creating anything.
                 if (response != null && response.Value != null)
                 {

@@ -53,7 +53,7 @@ namespace StandIn
                 switch ((method + " " + route).ToLowerInvariant())
                 {
                     case "get outlook/mastercategories":
-                        return Page(server, ctx, ReadMasterCategories(mailbox).Cast<JObject>().Where(c => Matches(ctx, c)));
+                        return Respond(ctx, new JObject { ["value"] = new JArray(ReadMasterCategories(mailbox).Where(c => Matches(ctx, (JObject)c))) });
                     case "post outlook/mastercategories":
                         return AddMasterCategory(ctx, mailbox);
                     case "get mailfolders":
