@@ -62,6 +62,8 @@ namespace IxviVex.Tests
             string sent = Mail("Sent Items", "s", Me, "ann@example.com, Bo <bo@example.com>", "Order");
             string ignored = Mail("Inbox", "i", "cy@partner.example", Me, "Partner");
             string unknown = Mail("Inbox", "u", "x@nowhere.example", Me, "Spam");
+            string old = Mail("Inbox", "o", "ann@example.com", Me, "Old");
+            File.WriteAllText(old, File.ReadAllText(old).Replace("04 Mar 2024", "04 Dec 2023"));
             Assert.True(Sync());
             Assert.True(Sync());
             Assert.Equal(new[] { "1 Quote 1", "2 Order 2" }, Histories().Select(h => h["typeId"] + " " + h["regarding"] + " " + h["contacts"].Count()).OrderBy(x => x));
@@ -69,6 +71,7 @@ namespace IxviVex.Tests
             Assert.Equal("In Act", Categories(sent));
             Assert.Equal("Not In Act", Categories(ignored));
             Assert.Equal("Not In Act", Categories(unknown));
+            Assert.Equal("", Categories(old));
         }
 
         [Fact]

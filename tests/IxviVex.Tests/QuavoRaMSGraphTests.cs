@@ -70,11 +70,13 @@ namespace IxviVex.Tests
             string received = Mail("Inbox", "r", "Ann <ann@example.com>", Me, "Quote");
             string sent = Mail("Sent Items", "s", Me, "bo@example.com", "Order");
             string unknown = Mail("Inbox", "u", "x@nowhere.example", Me, "Spam");
+            string old = Mail("Inbox", "o", "ann@example.com", Me, "Old", "Mon, 04 Dec 2023 10:00:00 +0000");
             Assert.True(Sync());
             Assert.Equal(new[] { "1 Quote", "2 Order" }, Histories().Select(h => h["typeId"] + " " + h["regarding"]).OrderBy(x => x));
             Assert.Equal("In Act", Categories(received));
             Assert.Equal("In Act", Categories(sent));
             Assert.Equal("Not In Act", Categories(unknown));
+            Assert.Equal("", Categories(old));
             JArray master = JArray.Parse(File.ReadAllText(Path.Combine(root, "mail", Me, "masterCategories.json")));
             Assert.Equal(new[] { "In Act preset7", "Not In Act preset4" }, master.Select(c => c["displayName"] + " " + c["color"]));
         }
