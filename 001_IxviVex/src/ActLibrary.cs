@@ -25,6 +25,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Gmail = Google.Apis.Gmail.v1.Data;
 
 // ReSharper disable RedundantNameQualifier
 

@@ -14,10 +14,12 @@ using Task = System.Threading.Tasks.Task;
 using Newtonsoft.Json.Schema;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
+using Google.Apis.Gmail.v1;
 using System.Net.Http;
 using Drive = Microsoft.Graph.Drive;
 using Contacts = Microsoft.Graph.Contact;
 using Microsoft.Graph.Auth;
+using Microsoft.Exchange.WebServices.Data;
 using System.Net;
 
 namespace IxviVex

@@ -5,11 +5,13 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Google.Apis;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Gmail.v1;
 using Google.Apis.Util.Store;
 using Microsoft.Graph;
 using Microsoft.Graph.Auth;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
+using Microsoft.Exchange.WebServices.Data;
 
 namespace IxviVex
 {
