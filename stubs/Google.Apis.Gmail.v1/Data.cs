@@ -33,7 +33,6 @@ namespace Google.Apis.Gmail.v1.Data
 
     public class MessagePart
     {
-        [JsonProperty("partId")] public virtual string PartId { get; set; }
         [JsonProperty("mimeType")] public virtual string MimeType { get; set; }
         [JsonProperty("filename")] public virtual string Filename { get; set; }
         [JsonProperty("headers")] public virtual IList<MessagePartHeader> Headers { get; set; }
@@ -51,7 +50,6 @@ namespace Google.Apis.Gmail.v1.Data
     {
         [JsonProperty("attachmentId")] public virtual string AttachmentId { get; set; }
         [JsonProperty("data")] public virtual string Data { get; set; }
-        [JsonProperty("size")] public virtual int? Size { get; set; }
     }
 
     public class ModifyMessageRequest

@@ -1,9 +1,8 @@
 // Stand-in for the Gmail API client library (Google.Apis.Gmail.v1, not served here): the Gmail service
-// and its request base, on the served Google.Apis base classes. The base URI is IXVIVEX_GMAIL_URL when
+// on the served Google.Apis base classes. The base URI is IXVIVEX_GMAIL_URL when
 // set, Google's otherwise.
 using System;
 using System.Collections.Generic;
-using Google.Apis.Requests;
 using Google.Apis.Services;
 
 namespace Google.Apis.Gmail.v1
@@ -29,10 +28,5 @@ namespace Google.Apis.Gmail.v1
             public static string GmailModify = "https://www.googleapis.com/auth/gmail.modify";
             public static string GmailLabels = "https://www.googleapis.com/auth/gmail.labels";
         }
-    }
-
-    public abstract class GmailBaseServiceRequest<TResponse> : ClientServiceRequest<TResponse>
-    {
-        protected GmailBaseServiceRequest(IClientService service) : base(service) { }
     }
 }

@@ -2,13 +2,14 @@
 // users.messages and users.messages.attachments requests, sending the Gmail REST v1 calls.
 using Google.Apis.Discovery;
 using Google.Apis.Gmail.v1.Data;
+using Google.Apis.Requests;
 using Google.Apis.Services;
 using Google.Apis.Util;
 
 namespace Google.Apis.Gmail.v1
 {
     /// <summary>A request on gmail/v1/users/{userId}/... with its path and query parameters.</summary>
-    public abstract class UserRequest<TResponse> : GmailBaseServiceRequest<TResponse>
+    public abstract class UserRequest<TResponse> : ClientServiceRequest<TResponse>
     {
         private readonly string method, path;
         private readonly object body;

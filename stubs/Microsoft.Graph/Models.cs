@@ -34,13 +34,8 @@ namespace Microsoft.Graph
         public EmailAddress EmailAddress { get; set; }
     }
 
-    [JsonConverter(typeof(StringEnumConverter), typeof(CamelCaseNamingStrategy))]
-    public enum BodyType { Text, Html }
-
     public class ItemBody
     {
-        [JsonProperty("contentType", NullValueHandling = NullValueHandling.Ignore)]
-        public BodyType? ContentType { get; set; }
         [JsonProperty("content", NullValueHandling = NullValueHandling.Ignore)]
         public string Content { get; set; }
     }

@@ -191,7 +191,6 @@ namespace Microsoft.Graph
     {
         public IList<T> CurrentPage => this;
         public TRequest NextPageRequest { get; set; }
-        public IDictionary<string, object> AdditionalData { get; set; }
     }
 
     public interface ICollectionRequest<TRequest, TPage>
@@ -216,7 +215,7 @@ namespace Microsoft.Graph
         public async Task<TPage> GetAsync()
         {
             CollectionResponse<T> response = await SendAsync<CollectionResponse<T>>(HttpMethod.Get);
-            TPageClass page = new TPageClass { AdditionalData = response?.AdditionalData };
+            TPageClass page = new TPageClass();
             if (response?.Value != null)
                 page.AddRange(response.Value);
             if (!string.IsNullOrEmpty(response?.NextLink))

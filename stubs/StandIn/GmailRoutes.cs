@@ -107,20 +107,13 @@ namespace StandIn
         static JObject List(string box, System.Collections.Specialized.NameValueCollection query, int maxPageSize)
         {
             var labelIds = query.GetValues("labelIds") ?? new string[0];
-            DateTimeOffset after = DateTimeOffset.MinValue, before = DateTimeOffset.MaxValue;
+            var after = DateTimeOffset.MinValue;
             foreach (var term in (query["q"] ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var kv = term.Split(new[] { ':' }, 2);
-                if (kv.Length == 2 && (kv[0] == "after" || kv[0] == "before"))
-                {
-                    var when = kv[1].All(char.IsDigit) ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(kv[1]))
-                        : new DateTimeOffset(DateTime.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture));
-                    if (kv[0] == "after") after = when; else before = when;
-                }
-            }
+                if (term.StartsWith("after:"))
+                    after = DateTimeOffset.FromUnixTimeSeconds(long.Parse(term.Substring(6)));
             var all = Directory.EnumerateFiles(box, "*.eml", SearchOption.AllDirectories)
                 .Select(f => new { f, date = Date(MimeMessage.Load(f), f) })
-                .Where(x => x.date > after && x.date < before && labelIds.All(LabelIds(box, x.f).Contains))
+                .Where(x => x.date > after && labelIds.All(LabelIds(box, x.f).Contains))
                 .OrderByDescending(x => x.date).ThenBy(x => x.f, StringComparer.Ordinal).ToList();
             int start = int.TryParse(query["pageToken"], out var p) ? p : 0;
             int size = Math.Min(int.TryParse(query["maxResults"], out var n) && n > 0 ? n : 100, maxPageSize);
@@ -216,8 +209,6 @@ namespace StandIn
                 if (name != null && !categories.Contains(name, StringComparer.OrdinalIgnoreCase))
                     categories.Add(name);
             }
-            foreach (var labelId in body["removeLabelIds"]?.Values<string>() ?? new string[0])
-                categories.RemoveAll(c => c.Equals(LabelName(labelId), StringComparison.OrdinalIgnoreCase));
             File.WriteAllLines(file + ".categories", categories);
             return Summary(box, file);
         }

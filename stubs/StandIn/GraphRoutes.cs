@@ -64,8 +64,6 @@ namespace StandIn
                         return Page(server, ctx, Folders(mailbox, FolderPath(mailbox, r[1])).Where(f => Matches(ctx, f)));
                     case "get mailfolders/{id}/messages":
                         return ListMessages(server, ctx, mailbox, FolderPath(mailbox, r[1]));
-                    case "get messages/{id}":
-                        return Respond(ctx, MessageJson(ctx, mailbox, MessagePath(mailbox, r[1])));
                     case "patch messages/{id}":
                         return PatchMessage(ctx, mailbox, MessagePath(mailbox, r[1]));
                     case "get messages/{id}/$value":
