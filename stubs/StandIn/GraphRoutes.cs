@@ -53,7 +53,7 @@ namespace StandIn
                 switch ((method + " " + route).ToLowerInvariant())
                 {
                     case "get outlook/mastercategories":
-                        return Page(server, ctx, ReadMasterCategories(mailbox).Cast<JObject>().Where(c => Matches(ctx, c)));
+                        return Respond(ctx, new JObject { ["value"] = new JArray(ReadMasterCategories(mailbox).Where(c => Matches(ctx, (JObject)c))) });
                     case "post outlook/mastercategories":
                         return AddMasterCategory(ctx, mailbox);
                     case "get mailfolders":
@@ -64,8 +64,6 @@ namespace StandIn
                         return Page(server, ctx, Folders(mailbox, FolderPath(mailbox, r[1])).Where(f => Matches(ctx, f)));
                     case "get mailfolders/{id}/messages":
                         return ListMessages(server, ctx, mailbox, FolderPath(mailbox, r[1]));
-                    case "get messages/{id}":
-                        return Respond(ctx, MessageJson(ctx, mailbox, MessagePath(mailbox, r[1])));
                     case "patch messages/{id}":
                         return PatchMessage(ctx, mailbox, MessagePath(mailbox, r[1]));
                     case "get messages/{id}/$value":
