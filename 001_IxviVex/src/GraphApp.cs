@@ -59,18 +59,6 @@ namespace IxviVex
         public static string LogElapsedTime() => stopwatch.Elapsed.ToString();
     }
 
-    /// <summary>Stand-in for the Outlook add-in host (Globals.ThisAddIn) whose error reporter GraphAPI calls: errors go to the log.</summary>
-    static class Globals
-    {
-        public static class ThisAddIn
-        {
-            public static class SentrySdk
-            {
-                public static void CaptureException(Exception ex) => Logging.WriteLine(ex);
-            }
-        }
-    }
-
     /// <summary>Screen output helpers; GraphAPI.10 imports them with "using static" and calls none.</summary>
     static class scrOut
     {
