@@ -14,13 +14,7 @@ namespace IxviVex.Tests
         const string Ann = "a0000000-0000-0000-0000-000000000001", Bo = "a0000000-0000-0000-0000-000000000002";
         static readonly string[] Fields = { "E-mail", "Personal E-mail" };
         static readonly DateTime When = new DateTime(2024, 5, 1, 10, 15, 42);
-        readonly string db = ActLibraryTests.WriteDatabase(@"{
-  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris Admin"" } ],
-  ""historyTypes"": [ { ""id"": 1, ""name"": ""E-mail Received"" }, { ""id"": 2, ""name"": ""E-mail Sent"" } ],
-  ""contacts"": [
-    { ""id"": """ + Ann + @""", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"" } },
-    { ""id"": """ + Bo + @""", ""fields"": { ""Contact"": ""Bo Kim"", ""Personal E-mail"": ""bo@home.example"" } } ]
-}");
+        readonly string db = SyncFixture.Database();
         readonly StandIn.Server server;
 
         public QuavoRaActAPITests()
@@ -91,13 +85,8 @@ namespace IxviVex.Tests
         {
             string root = Path.Combine(Path.GetDirectoryName(db), "mail"), me = "me@mycorp.example";
             foreach (string folder in new[] { "Inbox", "Sent Items" })
-            {
-                Directory.CreateDirectory(Path.Combine(root, me, folder));
-                File.WriteAllText(Path.Combine(root, me, folder, "m.eml"), $"From: {(folder == "Inbox" ? "ann@example.com" : me)}\r\nTo: {(folder == "Inbox" ? me : "ann@example.com")}\r\n" +
-                    $"Subject: {folder}\r\nDate: Mon, 04 Mar 2024 10:00:00 +0000\r\nContent-Type: text/plain\r\n\r\nHello\r\n");
-            }
-            File.WriteAllText(Path.Combine(root, me, "Inbox", "n.eml"), $"From: nobody@example.com\r\nTo: {me}\r\nSubject: Stranger\r\n" +
-                "Date: Mon, 04 Mar 2024 11:00:00 +0000\r\nContent-Type: text/plain\r\n\r\nHello\r\n");
+                SyncFixture.Mail(Path.Combine(root, me, folder), "m", folder == "Inbox" ? "ann@example.com" : me, folder == "Inbox" ? me : "ann@example.com", folder);
+            SyncFixture.Mail(Path.Combine(root, me, "Inbox"), "n", "nobody@example.com", me, "Stranger", "Mon, 04 Mar 2024 11:00:00 +0000");
             QuavoRaSettings s = Settings(server);
             s.ewsUrl = new Uri(root).AbsoluteUri;
             s.emailFields = new[] { "E-mail" };

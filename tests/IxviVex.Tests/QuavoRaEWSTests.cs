@@ -12,36 +12,20 @@ namespace IxviVex.Tests
     {
         const string Me = "me@mycorp.example";
         readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "mail");
-        readonly string db = ActLibraryTests.WriteDatabase(@"{
-  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris"" } ],
-  ""historyTypes"": [ { ""id"": 1, ""name"": ""E-mail Received"" }, { ""id"": 2, ""name"": ""E-mail Sent"" } ],
-  ""contacts"": [ { ""id"": ""a0000000-0000-0000-0000-000000000001"", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"" } },
-                  { ""id"": ""a0000000-0000-0000-0000-000000000002"", ""fields"": { ""Contact"": ""Bo Kim"", ""E-mail"": ""bo@example.com"" } },
-                  { ""id"": ""a0000000-0000-0000-0000-000000000003"", ""fields"": { ""Contact"": ""Cy Pal"", ""E-mail"": ""cy@partner.example"" } } ]
-}");
+        readonly string db = SyncFixture.Database();
         readonly QuavoRaSettings s;
 
         public QuavoRaEWSTests()
         {
             Directory.CreateDirectory(Path.Combine(root, Me));
-            s = new QuavoRaSettings
-            {
-                actDatabase = db, actUsername = "chris", actPassword = "secret", emailReceivedHistory = "E-mail Received",
-                emailSentHistory = "E-mail Sent", emailFields = new[] { "E-mail" }, emailFolders = new[] { "Inbox", "Sent" },
-                inActCategory = "In Act", notInActCategory = "Not In Act", ignoreDomains = new[] { "partner.example" },
-                ewsUrl = new Uri(root).AbsoluteUri, ewsPageSize = 1,
-            };
+            s = SyncFixture.Settings(db);
+            s.ignoreDomains = new[] { "partner.example" };
+            s.ewsUrl = new Uri(root).AbsoluteUri;
+            s.ewsPageSize = 1;
         }
 
-        string Mail(string folder, string name, string from, string to, string subject, params string[] attachments)
-        {
-            string file = Path.Combine(root, Me, folder, name + ".eml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, $"From: {from}\r\nTo: {to}\r\nSubject: {subject}\r\nDate: Mon, 04 Mar 2024 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
-                "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nHello\r\n" +
-                string.Concat(attachments.Select((a, i) => $"--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"n{i}.txt\"\r\n\r\n{a}\r\n")) + "--b--\r\n");
-            return file;
-        }
+        string Mail(string folder, string name, string from, string to, string subject, string date = SyncFixture.Date, params string[] attachments) =>
+            SyncFixture.Mail(Path.Combine(root, Me, folder), name, from, to, subject, date, attachments);
 
         bool Sync(QuavoRaAct act = null)
         {
@@ -62,8 +46,7 @@ namespace IxviVex.Tests
             string sent = Mail("Sent Items", "s", Me, "ann@example.com, Bo <bo@example.com>", "Order");
             string ignored = Mail("Inbox", "i", "cy@partner.example", Me, "Partner");
             string unknown = Mail("Inbox", "u", "x@nowhere.example", Me, "Spam");
-            string old = Mail("Inbox", "o", "ann@example.com", Me, "Old");
-            File.WriteAllText(old, File.ReadAllText(old).Replace("04 Mar 2024", "04 Dec 2023"));
+            string old = Mail("Inbox", "o", "ann@example.com", Me, "Old", "Mon, 04 Dec 2023 10:00:00 +0000");
             Assert.True(Sync());
             Assert.True(Sync());
             Assert.Equal(new[] { "1 Quote 1", "2 Order 2" }, Histories().Select(h => h["typeId"] + " " + h["regarding"] + " " + h["contacts"].Count()).OrderBy(x => x));
@@ -78,12 +61,12 @@ namespace IxviVex.Tests
         public void OneAttachmentIsAttachedAsItIsAndTwoAsAZip()
         {
             s.includeEmailAttachments = true;
-            Mail("Inbox", "a", "ann@example.com", Me, "One", "the note");
-            Mail("Inbox", "b", "ann@example.com", Me, "Two", "first", "second");
+            Mail("Inbox", "a", "ann@example.com", Me, "One", attachments: "the note");
+            Mail("Inbox", "b", "ann@example.com", Me, "Two", attachments: new[] { "first", "second" });
             Assert.True(Sync(new QuavoRaMSGraphTests.EmailFileNamed(new QuavoRaActSDK(s), null, Path.Combine(root, "..", "files.zip"))));
             Assert.Equal("the note", File.ReadAllText(Stored(Histories().Single(h => (string)h["regarding"] == "One"))));
             using (ZipArchive zip = ZipFile.OpenRead(Stored(Histories().Single(h => (string)h["regarding"] == "Two"))))
-                Assert.Equal(new[] { "n0.txt", "n1.txt" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+                Assert.Equal(new[] { "f0.txt", "f1.txt" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
         }
 
         [Fact]

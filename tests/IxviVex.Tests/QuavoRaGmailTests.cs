@@ -16,12 +16,7 @@ namespace IxviVex.Tests
     {
         const string Me = "me@mygmail.example";
         readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        readonly string db = ActLibraryTests.WriteDatabase(@"{
-  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris"" } ],
-  ""historyTypes"": [ { ""id"": 1, ""name"": ""E-mail Received"" }, { ""id"": 2, ""name"": ""E-mail Sent"" } ],
-  ""contacts"": [ { ""id"": ""a0000000-0000-0000-0000-000000000001"", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"" } },
-                  { ""id"": ""a0000000-0000-0000-0000-000000000002"", ""fields"": { ""Contact"": ""Bo Kim"", ""E-mail"": ""bo@example.com"" } } ]
-}");
+        readonly string db = SyncFixture.Database();
         readonly StandIn.Server server;
         readonly QuavoRaSettings s;
 
@@ -33,12 +28,7 @@ namespace IxviVex.Tests
             File.WriteAllText("credentials.json", @"{ ""installed"": { ""client_id"": ""id"", ""client_secret"": ""secret"" } }");
             File.WriteAllText(new GmailAPI("test", new string[0]).GetTokenFile(Me, "Token.json"), new JObject { ["access_token"] = Me,
                 ["token_type"] = "Bearer", ["expires_in"] = 3600, ["refresh_token"] = "r", ["IssuedUtc"] = DateTime.UtcNow }.ToString());
-            s = new QuavoRaSettings
-            {
-                actDatabase = db, actUsername = "chris", actPassword = "secret", emailReceivedHistory = "E-mail Received",
-                emailSentHistory = "E-mail Sent", emailFields = new[] { "E-mail" }, emailFolders = new[] { "Inbox", "Sent" },
-                inActCategory = "In Act", notInActCategory = "Not In Act",
-            };
+            s = SyncFixture.Settings(db);
         }
 
         public void Dispose()
@@ -47,15 +37,8 @@ namespace IxviVex.Tests
             Environment.SetEnvironmentVariable("IXVIVEX_GMAIL_URL", null);
         }
 
-        string Mail(string folder, string name, string from, string to, string subject, string date = "Mon, 04 Mar 2024 10:00:00 +0000", params string[] attachments)
-        {
-            string file = Path.Combine(root, "mail", Me, folder, name + ".eml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, $"From: {from}\r\nTo: {to}\r\nSubject: {subject}\r\nDate: {date}\r\nMIME-Version: 1.0\r\n" +
-                "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nHello\r\n" +
-                string.Concat(attachments.Select((a, i) => $"--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"f{i}.txt\"\r\n\r\n{a}\r\n")) + "--b--\r\n");
-            return file;
-        }
+        string Mail(string folder, string name, string from, string to, string subject, string date = SyncFixture.Date, params string[] attachments) =>
+            SyncFixture.Mail(Path.Combine(root, "mail", Me, folder), name, from, to, subject, date, attachments);
 
         bool Sync(QuavoRaAct act = null)
         {

@@ -13,12 +13,7 @@ namespace IxviVex.Tests
     {
         const string Me = "me@mycorp.example";
         readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        readonly string db = ActLibraryTests.WriteDatabase(@"{
-  ""users"": [ { ""id"": ""10000000-0000-0000-0000-000000000001"", ""logon"": ""chris"", ""password"": ""secret"", ""displayName"": ""Chris"" } ],
-  ""historyTypes"": [ { ""id"": 1, ""name"": ""E-mail Received"" }, { ""id"": 2, ""name"": ""E-mail Sent"" } ],
-  ""contacts"": [ { ""id"": ""a0000000-0000-0000-0000-000000000001"", ""fields"": { ""Contact"": ""Ann Lee"", ""E-mail"": ""ann@example.com"" } },
-                  { ""id"": ""a0000000-0000-0000-0000-000000000002"", ""fields"": { ""Contact"": ""Bo Kim"", ""E-mail"": ""bo@example.com"" } } ]
-}");
+        readonly string db = SyncFixture.Database();
         readonly StandIn.Server server;
         readonly QuavoRaSettings s;
 
@@ -27,12 +22,7 @@ namespace IxviVex.Tests
             server = new StandIn.Server(0, Path.Combine(root, "mail"), Path.Combine(root, "outbox"), null);
             server.Start();
             Environment.SetEnvironmentVariable("IXVIVEX_GRAPH_URL", server.Url + "v1.0");
-            s = new QuavoRaSettings
-            {
-                actDatabase = db, actUsername = "chris", actPassword = "secret", emailReceivedHistory = "E-mail Received",
-                emailSentHistory = "E-mail Sent", emailFields = new[] { "E-mail" }, emailFolders = new[] { "Inbox", "Sent" },
-                inActCategory = "In Act", notInActCategory = "Not In Act",
-            };
+            s = SyncFixture.Settings(db);
         }
 
         public void Dispose()
@@ -41,16 +31,8 @@ namespace IxviVex.Tests
             Environment.SetEnvironmentVariable("IXVIVEX_GRAPH_URL", null);
         }
 
-        string Mail(string folder, string name, string from, string to, string subject, string date = "Mon, 04 Mar 2024 10:00:00 +0000", string attachment = null)
-        {
-            string file = Path.Combine(root, "mail", Me, folder, name + ".eml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, $"From: {from}\r\nTo: {to}\r\nSubject: {subject}\r\nDate: {date}\r\nMIME-Version: 1.0\r\n" + (attachment == null
-                ? "Content-Type: text/plain\r\n\r\nHello\r\n"
-                : "Content-Type: multipart/mixed; boundary=\"b\"\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nHello\r\n--b\r\n" +
-                  "Content-Type: text/plain\r\nContent-Disposition: attachment; filename=\"note.txt\"\r\n\r\n" + attachment + "\r\n--b--\r\n"));
-            return file;
-        }
+        string Mail(string folder, string name, string from, string to, string subject, string date = SyncFixture.Date, params string[] attachments) =>
+            SyncFixture.Mail(Path.Combine(root, "mail", Me, folder), name, from, to, subject, date, attachments);
 
         bool Sync(string token = "stored-token", QuavoRaAct act = null)
         {
@@ -104,7 +86,7 @@ namespace IxviVex.Tests
         public void AnAttachmentIsSavedAndAttached()
         {
             s.includeEmailAttachments = true;
-            Mail("Inbox", "a", "ann@example.com", Me, "With file", attachment: "the note");
+            Mail("Inbox", "a", "ann@example.com", Me, "With file", attachments: "the note");
             Assert.True(Sync());
             Assert.Equal("the note", StoredAttachment().Trim());
         }
