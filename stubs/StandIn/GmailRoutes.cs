@@ -51,14 +51,14 @@ namespace StandIn
             return boxes.Length == 1 ? Path.GetFullPath(boxes[0]) : null;
         }
 
-        static string LabelId(string name) => name == "INBOX" || name == "SENT" ? name : "Label_" + B64(Encoding.UTF8.GetBytes(name));
+        static string LabelId(string name) => name == "INBOX" || name == "SENT" ? name : "Label_" + Server.ToBase64Url(Encoding.UTF8.GetBytes(name));
 
         static JObject LabelJson(string name) => new JObject { ["id"] = LabelId(name), ["name"] = name, ["type"] = name == "INBOX" || name == "SENT" ? "system" : "user" };
 
         static List<string> Labels(string box)
         {
             var names = new List<string> { "INBOX", "SENT" };
-            names.AddRange(MasterCategories(box).Select(c => (string)c["displayName"]));
+            names.AddRange(Server.ReadMasterCategories(box).Select(c => (string)c["displayName"]));
             names.AddRange(Directory.EnumerateFiles(box, "*.eml.categories", SearchOption.AllDirectories).SelectMany(Categories));
             return names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
@@ -69,14 +69,11 @@ namespace StandIn
                 return Error(400, "Invalid label name");
             if (Labels(box).Contains(name, StringComparer.OrdinalIgnoreCase))
                 return Error(409, "Label name exists or conflicts");
-            var master = MasterCategories(box);
+            var master = Server.ReadMasterCategories(box);
             master.Add(new JObject { ["id"] = Guid.NewGuid().ToString(), ["displayName"] = name, ["color"] = "none" });
-            File.WriteAllText(Path.Combine(box, "masterCategories.json"), master.ToString());
+            Server.WriteMasterCategories(box, master);
             return LabelJson(name);
         }
-
-        static JArray MasterCategories(string box) =>
-            File.Exists(Path.Combine(box, "masterCategories.json")) ? JArray.Parse(File.ReadAllText(Path.Combine(box, "masterCategories.json"))) : new JArray();
 
         static IEnumerable<string> Categories(string categoriesFile) =>
             File.ReadAllLines(categoriesFile).Select(l => l.Trim()).Where(l => l.Length > 0);
@@ -84,7 +81,7 @@ namespace StandIn
         static string FileOf(string box, string id)
         {
             string rel;
-            try { rel = Encoding.UTF8.GetString(UnB64(id)); } catch (FormatException) { return null; }
+            try { rel = Encoding.UTF8.GetString(Server.FromBase64Url(id)); } catch (FormatException) { return null; }
             var file = Path.GetFullPath(Path.Combine(box, rel));
             return file.StartsWith(box + Path.DirectorySeparatorChar) && file.EndsWith(".eml") && File.Exists(file) ? file : null;
         }
@@ -127,7 +124,7 @@ namespace StandIn
             return result;
         }
 
-        static string Id(string box, string file) => B64(Encoding.UTF8.GetBytes(file.Substring(box.Length + 1).Replace('\\', '/')));
+        static string Id(string box, string file) => Server.ToBase64Url(Encoding.UTF8.GetBytes(file.Substring(box.Length + 1).Replace('\\', '/')));
 
         static JObject Summary(string box, string file) =>
             new JObject { ["id"] = Id(box, file), ["threadId"] = Id(box, file), ["labelIds"] = new JArray(LabelIds(box, file)) };
@@ -142,7 +139,7 @@ namespace StandIn
             result["internalDate"] = Date(m, file).ToUnixTimeMilliseconds().ToString();
             result["sizeEstimate"] = new FileInfo(file).Length;
             if (format == "raw")
-                result["raw"] = B64(File.ReadAllBytes(file));
+                result["raw"] = Server.ToBase64Url(File.ReadAllBytes(file));
             else
                 result["payload"] = Part(m.Body, "", m.Headers.Concat(m.Body.Headers));
             return result;
@@ -165,7 +162,7 @@ namespace StandIn
             else if (e is TextPart text && part.Value<string>("filename") == "")
             {
                 var data = Encoding.UTF8.GetBytes(text.Text);
-                part["body"] = new JObject { ["size"] = data.Length, ["data"] = B64(data) };
+                part["body"] = new JObject { ["size"] = data.Length, ["data"] = Server.ToBase64Url(data) };
             }
             else
                 part["body"] = new JObject { ["attachmentId"] = "part" + partId, ["size"] = Content(e).Length };
@@ -194,7 +191,7 @@ namespace StandIn
             if (e == null)
                 return Error(404, "Requested entity was not found.");
             var data = Content(e);
-            return new JObject { ["attachmentId"] = attachmentId, ["size"] = data.Length, ["data"] = B64(data) };
+            return new JObject { ["attachmentId"] = attachmentId, ["size"] = data.Length, ["data"] = Server.ToBase64Url(data) };
         }
 
         static JObject Modify(string box, string id, JObject body)
@@ -216,7 +213,7 @@ namespace StandIn
         // A user label's name from its id; null for a system label or an id that is no label's.
         static string LabelName(string labelId)
         {
-            try { return labelId.StartsWith("Label_") ? Encoding.UTF8.GetString(UnB64(labelId.Substring(6))) : null; }
+            try { return labelId.StartsWith("Label_") ? Encoding.UTF8.GetString(Server.FromBase64Url(labelId.Substring(6))) : null; }
             catch (FormatException) { return null; }
         }
 
@@ -238,14 +235,6 @@ namespace StandIn
         {
             Server.Respond(ctx, (int?)json["error"]?["code"] ?? 200, json.ToString());
             return true;
-        }
-
-        static string B64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-        static byte[] UnB64(string s)
-        {
-            s = s.Replace('-', '+').Replace('_', '/');
-            return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4));
         }
     }
 }

@@ -53,7 +53,7 @@ namespace StandIn
                 switch ((method + " " + route).ToLowerInvariant())
                 {
                     case "get outlook/mastercategories":
-                        return Respond(ctx, new JObject { ["value"] = new JArray(ReadMasterCategories(mailbox).Where(c => Matches(ctx, (JObject)c))) });
+                        return Respond(ctx, new JObject { ["value"] = new JArray(Server.ReadMasterCategories(mailbox).Where(c => Matches(ctx, (JObject)c))) });
                     case "post outlook/mastercategories":
                         return AddMasterCategory(ctx, mailbox);
                     case "get mailfolders":
@@ -94,7 +94,7 @@ namespace StandIn
             {
                 try
                 {
-                    JObject claims = JObject.Parse(Encoding.UTF8.GetString(FromBase64Url(jwt[1])));
+                    JObject claims = JObject.Parse(Encoding.UTF8.GetString(Server.FromBase64Url(jwt[1])));
                     string user = (string)(claims["upn"] ?? claims["preferred_username"] ?? claims["unique_name"] ?? claims["email"]);
                     if (user != null)
                         return FindMailbox(server, user);
@@ -108,20 +108,14 @@ namespace StandIn
         static string Id(string mailbox, string path)
         {
             string relative = path.Length > mailbox.Length ? path.Substring(mailbox.Length + 1).Replace('\\', '/') : "";
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(relative)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
-
-        static byte[] FromBase64Url(string s)
-        {
-            s = s.Replace('-', '+').Replace('_', '/');
-            return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+            return Server.ToBase64Url(Encoding.UTF8.GetBytes(relative));
         }
 
         /// <summary>The file or folder an id names, inside the mailbox folder only.</summary>
         static string FromId(string mailbox, string id)
         {
             string relative;
-            try { relative = Encoding.UTF8.GetString(FromBase64Url(id)); }
+            try { relative = Encoding.UTF8.GetString(Server.FromBase64Url(id)); }
             catch (FormatException) { throw new FileNotFoundException(id); }
             string full = Path.GetFullPath(Path.Combine(mailbox, relative));
             if (!full.StartsWith(Path.GetFullPath(mailbox) + Path.DirectorySeparatorChar))
@@ -205,12 +199,6 @@ namespace StandIn
         #endregion
 
         #region master categories
-        static JArray ReadMasterCategories(string mailbox)
-        {
-            string file = Path.Combine(mailbox, "masterCategories.json");
-            return File.Exists(file) ? JArray.Parse(File.ReadAllText(file)) : new JArray();
-        }
-
         static bool AddMasterCategory(HttpListenerContext ctx, string mailbox)
         {
             JObject body = JObject.Parse(Server.ReadBody(ctx));
@@ -218,12 +206,12 @@ namespace StandIn
             string color = (string)body.GetValue("color", StringComparison.OrdinalIgnoreCase) ?? "none";
             if (string.IsNullOrWhiteSpace(name) || !Regex.IsMatch(color, @"^(none|preset([0-9]|1[0-9]|2[0-4]))$", RegexOptions.IgnoreCase))
                 return Error(ctx, 400, "ErrorInvalidArgument", "A category needs a displayName and a color of none or preset0 to preset24.");
-            JArray categories = ReadMasterCategories(mailbox);
+            JArray categories = Server.ReadMasterCategories(mailbox);
             if (categories.Any(c => string.Equals((string)c["displayName"], name, StringComparison.OrdinalIgnoreCase)))
                 return Error(ctx, 409, "ErrorDuplicateCategory", "A category with that name already exists.");
             JObject category = new JObject { ["id"] = Guid.NewGuid().ToString(), ["displayName"] = name, ["color"] = color.ToLowerInvariant() };
             categories.Add(category);
-            File.WriteAllText(Path.Combine(mailbox, "masterCategories.json"), categories.ToString());
+            Server.WriteMasterCategories(mailbox, categories);
             return Respond(ctx, category, 201);
         }
         #endregion

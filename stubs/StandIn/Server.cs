@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace StandIn
 {
@@ -75,6 +76,25 @@ namespace StandIn
                 }
             }
         }
+
+        /// <summary>Base64url without padding, as the Graph and Gmail routes write ids and data.</summary>
+        public static string ToBase64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        public static byte[] FromBase64Url(string s)
+        {
+            s = s.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4));
+        }
+
+        /// <summary>A mailbox's master category list (masterCategories.json), shared by the Graph and Gmail routes.</summary>
+        public static JArray ReadMasterCategories(string mailbox)
+        {
+            string file = Path.Combine(mailbox, "masterCategories.json");
+            return File.Exists(file) ? JArray.Parse(File.ReadAllText(file)) : new JArray();
+        }
+
+        public static void WriteMasterCategories(string mailbox, JArray categories)
+            => File.WriteAllText(Path.Combine(mailbox, "masterCategories.json"), categories.ToString());
 
         public static string ReadBody(HttpListenerContext ctx)
         {
