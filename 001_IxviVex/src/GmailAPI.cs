@@ -67,12 +67,17 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// The body of a single-part message; a multipart message's body is found by ProcessParts.
+        /// The body of a single-part message, or of a multipart message the text part that ProcessParts
+        /// takes for the same format (no attachments are saved).
         /// </summary>
-        public string GetEmailBody(Message m)
+        public string GetEmailBody(Message m, bool plainText)
         {
             string data = m?.Payload?.Body?.Data;
-            return string.IsNullOrEmpty(data) ? string.Empty : Encoding.UTF8.GetString(DecodeBase64Binary(data));
+            string body = string.IsNullOrEmpty(data) ? string.Empty : Encoding.UTF8.GetString(DecodeBase64Binary(data));
+            List<string> none = new List<string>();
+            if (body.Length == 0)
+                ProcessParts(m?.Payload?.Parts, m?.Id, plainText, null, ref body, ref none);
+            return body;
         }
 
         /// <summary>

@@ -694,10 +694,11 @@ namespace IxviVex
 
                     string fileName = null;
 
-                    // Duplicate guard. A history with the same local date, subject and body counts
+                    // Duplicate guard. A history with the same local date, subject and details counts
                     // as already recorded, and this returns true, so the mail is still tagged with
                     // the in-Act category. This is what lets repeat and back-dated runs skip mail.
-                    if (act.AlreadyAttached(DateTime, m.Subject, m.TextBody, isReceived, s.linkToCompanies, out object idHistory, out bool dateAmbiguous))
+                    string details = getPlainTextBody(m);
+                    if (act.AlreadyAttached(DateTime, m.Subject, details, isReceived, s.linkToCompanies, out object idHistory, out bool dateAmbiguous))
                     {
                         Logging.WriteLine("  Email History already processed.");
                         return true;
@@ -719,7 +720,7 @@ namespace IxviVex
                     }
 
                     Logging.Write("  Creating new history...");
-                    act.RecordHistory(DateTime, m.Subject, getPlainTextBody(m), fileName, isReceived, true);
+                    act.RecordHistory(DateTime, m.Subject, details, fileName, isReceived, true);
                     Logging.Successful();
                     return true;
                 }

@@ -594,7 +594,7 @@ namespace IxviVex
                     string attachment = null;
 
                     // Check for Body in either plain text or html format
-                    string body = apiGmail.GetEmailBody(m);
+                    string body = apiGmail.GetEmailBody(m, s.plainTextDetails);
                     object attachedId = null;
                     bool attached = false;
 

@@ -47,6 +47,7 @@ namespace IxviVex.Tests
             string ignored = Mail("Inbox", "i", "cy@partner.example", Me, "Partner");
             string unknown = Mail("Inbox", "u", "x@nowhere.example", Me, "Spam");
             string old = Mail("Inbox", "o", "ann@example.com", Me, "Old", "Mon, 04 Dec 2023 10:00:00 +0000");
+            s.includeEmailHeaders = true;
             Assert.True(Sync());
             Assert.True(Sync());
             Assert.Equal(new[] { "1 Quote 1", "2 Order 2" }, Histories().Select(h => h["typeId"] + " " + h["regarding"] + " " + h["contacts"].Count()).OrderBy(x => x));

@@ -64,6 +64,9 @@ namespace IxviVex.Tests
             Assert.Equal(new[] { "In Act", "In Act", "Not In Act", "" }, new[] { received, sent, unknown, old }.Select(Labels));
             JArray created = JArray.Parse(File.ReadAllText(Path.Combine(root, "mail", Me, "masterCategories.json")));
             Assert.Equal(new[] { "In Act", "Not In Act" }, created.Select(c => (string)c["displayName"]));
+            File.Delete(received + ".categories");
+            Assert.True(Sync());
+            Assert.Equal(2, Histories().Count);
         }
 
         [Fact]
