@@ -1,13 +1,10 @@
 extern alias Settings;
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Threading.Tasks;
 using StandIn;
 using Xunit;
 using Registrations = Settings::IxviVex.Registrations;
-using RestAPI = Settings::IxviVex.RestAPI;
 
 namespace IxviVex.Settings.Tests
 {
@@ -33,17 +30,19 @@ namespace IxviVex.Settings.Tests
         }
 
         [Fact]
-        public async Task RegisterGetsNoRegistration()
+        public async Task RegisterIsRefusedWithAnErrorAndNoToken()
         {
-            Assert.Null(await Registrations.RegisterSerialNumber("ann@example.com", "SERIAL-1"));
-            Assert.Equal(HttpStatusCode.Forbidden, (await RestAPI.PostHttpResponse(server.Url + "licensing/add", new Dictionary<string, string>(), "{}")).StatusCode);
+            var registration = await Registrations.RegisterSerialNumber("ann@example.com", "SERIAL-1");
+            Assert.False(string.IsNullOrWhiteSpace(registration.error));
+            Assert.Null(registration.token);
         }
 
         [Fact]
-        public async Task StartTrialGetsNoRegistration()
+        public async Task StartTrialIsRefusedWithAnErrorAndNoToken()
         {
-            Assert.Null(await Registrations.StartTrial("ann@example.com"));
-            Assert.Equal(HttpStatusCode.Forbidden, (await RestAPI.PostHttpResponse(server.Url + "licensing/trial", new Dictionary<string, string>(), "{}")).StatusCode);
+            var registration = await Registrations.StartTrial("ann@example.com");
+            Assert.False(string.IsNullOrWhiteSpace(registration.error));
+            Assert.Null(registration.token);
         }
     }
 }

@@ -127,15 +127,24 @@ namespace IxviVex.UI
                     {
                         UserCredentials user = item as UserCredentials;
                         // The password column is a template, so the typed value lives only in each
-                        // row's PasswordBox and not in the bound item. GetCellContent returns null
-                        // for rows the grid has not realised, so this lookup depends on the row
-                        // being generated.
+                        // row's PasswordBox and not in the bound item. The grid realises every row,
+                        // but not before its tab has been shown: a row with no box keeps the stored
+                        // password, which is also what its box would show.
                         ContentPresenter mailboxPasswordContentPresenter = colPassword.GetCellContent(item) as ContentPresenter;
-                        PasswordBox pwd = mailboxPasswordContentPresenter.ContentTemplate.FindName("PART_PasswordBox", mailboxPasswordContentPresenter) as PasswordBox;
-                        user.emailPassword = pwd.Password;
+                        PasswordBox pwd = mailboxPasswordContentPresenter?.ContentTemplate.FindName("PART_PasswordBox", mailboxPasswordContentPresenter) as PasswordBox;
+                        if (pwd != null)
+                            user.emailPassword = pwd.Password;
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A row's password box shows the row's stored password, so a save doesn't blank it.
+        /// </summary>
+        private void PasswordBox_DataContextChanged(Object sender, DependencyPropertyChangedEventArgs e)
+        {
+            ((PasswordBox)sender).Password = (e.NewValue as UserCredentials)?.emailPassword;
         }
 
         /// <summary>
@@ -293,6 +302,7 @@ namespace IxviVex.UI
 
             // The user list is rebuilt from the grid on every save, so rows deleted from the grid
             // disappear from the file.
+            SaveMailBoxPasswords();
             loadedSettings.userCredentials = new List<IxviVex.UserCredentials>();
 
             if (dgUsers.Items.Count >
@@ -440,7 +450,7 @@ namespace IxviVex.UI
 
                         File.Delete(tokenPath);
 
-                        btnTestMasterAccount.Content = selectedUser.authoriseLabel;
+                        ((Button)sender).Content = selectedUser.authoriseLabel;
                         // True is returned only after a confirmed forget. Sign-in and a declined
                         // confirmation both return false.
                         return true;
@@ -490,7 +500,7 @@ namespace IxviVex.UI
                             await app.RemoveAsync(firstAccount);
                             selectedUser.accessToken = null;
 
-                            btnTestMasterAccount.Content = selectedUser.authoriseLabel;
+                            ((Button)sender).Content = selectedUser.authoriseLabel;
                             result = true;
                         }
                         else
@@ -536,7 +546,7 @@ namespace IxviVex.UI
                                 // to, which may differ from what was typed.
                                 selectedUser.emailAddress = authResult.Account.Username;
                                 selectedUser.accessToken = authResult.AccessToken;
-                                btnTestMasterAccount.Content = selectedUser.authoriseLabel;
+                                ((Button)sender).Content = selectedUser.authoriseLabel;
                                 result = true;
                             }
                         }
@@ -761,7 +771,7 @@ namespace IxviVex.UI
             {
                 // The task name is tied to the database name, so each database gets its own
                 // scheduled task.
-                s.ScheduledTaskName = @"QuavoRa - " + s.actDatabaseName;
+                s.ScheduledTaskName = "QuavoRa4Act " + s.actDatabaseName;
 
                 DailyTrigger trigger = new DailyTrigger(1);
                 // Starting at 07:00 each day, the task repeats every 10 minutes for 12 hours, so

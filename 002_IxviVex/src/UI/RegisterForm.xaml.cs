@@ -52,7 +52,7 @@ namespace IxviVex.UI
             }
             else if (!String.IsNullOrWhiteSpace(license.error))
             {
-                MessageBox.Show($"Unable to start trial, error = '{license}'",
+                MessageBox.Show($"Unable to start trial, error = '{license.error}'",
                                 "Start Trial",
                                 MessageBoxButton.OK, MessageBoxImage.Error);
             }
