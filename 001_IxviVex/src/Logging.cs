@@ -83,7 +83,7 @@ namespace IxviVex
 
             Filename = Path.Combine(path, file + timestamp + ext);
 
-            ErrorFilenameTemplate = file + "_Errors";
+            ErrorFilenameTemplate = file + "*_Errors" + ext;
 
             ErrorFilename = Path.Combine(path, file + timestamp + "_Errors" + ext);
 
@@ -201,10 +201,10 @@ namespace IxviVex
         }
         public static void WriteError(string text, bool? timestamped = null)
         {
-            // clear errorfile (as we are adding to it as we go)
+            // open the error file on the first error, adding to it as the main log does
             if (wtrError == null && !string.IsNullOrWhiteSpace(ErrorFilename))
             {
-                wtrError = new StreamWriter(ErrorFilename, false);
+                wtrError = new StreamWriter(ErrorFilename, true);
                 wtrError.AutoFlush = true;
             }
 

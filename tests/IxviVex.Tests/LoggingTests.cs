@@ -35,6 +35,23 @@ namespace IxviVex.Tests
         }
 
         [Fact]
+        public void ASecondRunOnTheSameDayKeepsTheDaysErrors()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            foreach (string error in new[] { "first error", "second error" })
+            {
+                Logging.SetFilename(Path.Combine(dir, "QuavoRa.log"), DailyLogFiles: true);
+                Logging.StartLogging();
+                Logging.WriteError(error);
+                Logging.EndLogging();
+            }
+
+            string errors = File.ReadAllText(Path.Combine(dir, "QuavoRa_" + DateTime.Now.ToString("yyyyMMdd") + "_Errors.log"));
+            Assert.Contains("first error", errors);
+            Assert.Contains("second error", errors);
+        }
+
+        [Fact]
         public void CreateZipAddsEachFileByName()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
