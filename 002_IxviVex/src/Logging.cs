@@ -25,7 +25,7 @@ namespace IxviVex
     public static string Filename { get; private set; }
 
     /// <summary>
-    /// A regex-style template developed out of the filename,
+    /// A wildcard template developed out of the filename,
     /// for matching log files.
     /// </summary>
     static string FilenameTemplate { get; set; }
@@ -37,7 +37,7 @@ namespace IxviVex
     static string ErrorFilename { get; set; }
 
     /// <summary>
-    /// A regex-style template developed out of the filename,
+    /// A wildcard template developed out of the filename,
     /// for matching log files.
     /// </summary>
     static string ErrorFilenameTemplate { get; set; }
@@ -137,7 +137,7 @@ namespace IxviVex
     public static void SetFilename(string filename, bool DailyLogFiles = false, bool addTimestamp = true)
     {
       // get the directory part
-      string path = Path.GetDirectoryName(filename);
+      string path = Path.GetDirectoryName(Path.GetFullPath(filename));
       // Relative names have the current directory as their base, and the folder is created here so
       // the writers can open files in it.
       if (!Directory.Exists(path))
@@ -152,14 +152,14 @@ namespace IxviVex
       // addTimestamp false, the name is used unchanged.
       string ts = addTimestamp ? (!DailyLogFiles ? "-" + DateTime.Now.ToString("yyyyMMMdd-HHmm") : DateTime.Now.ToString("-yyyyMMdd")) : string.Empty;
       Filename = path + "\\" + file + ts + ext;
-      // The date part is replaced by a pattern so older stamped files of the same base name can be
+      // The date part is replaced by a wildcard so older stamped files of the same base name can be
       // found for cleanup.
-      FilenameTemplate = file + "[-0-9]*" + ext;
+      FilenameTemplate = file + "-*" + ext;
 
       // For error filenames
       ErrorFilename = path + "\\" + file + "-Errors" + ts + ext;
       // The same stamp is placed after "-Errors", so the error log pairs with its main log.
-      ErrorFilenameTemplate = file + "-Errors[-0-9]*" + ext;
+      ErrorFilenameTemplate = file + "-Errors-*" + ext;
 
       // This goes straight to the console whether or not WriteToConsole is set.
       Console.WriteLine("Logging to " + Filename);
@@ -302,10 +302,11 @@ namespace IxviVex
     public static void WriteError(string text, bool? timestamped = null)
     {
       // The error file is opened only on the first error, so runs without errors create no error
-      // file. It opens with append false, so an existing file of the same name is truncated.
+      // file. It opens in append mode, like the main log, so an existing file of the same name
+      // is extended.
       if (wtrError == null && !string.IsNullOrWhiteSpace(ErrorFilename))
       {
-        wtrError = new StreamWriter(ErrorFilename, false);
+        wtrError = new StreamWriter(ErrorFilename, true);
         wtrError.AutoFlush = true;
       }
 

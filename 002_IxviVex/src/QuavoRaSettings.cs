@@ -125,8 +125,8 @@ namespace IxviVex
                     settings.masterAccount.emailPassword = Encryption.Decrypt(settings.masterAccount.emailPassword,
                         "QuavoRa4IxviVex");
                 // userCredentials has no default value. A file that has no userCredentials entry
-                // leaves it null when encryptedPasswords is true.
-                foreach (var user in settings.userCredentials)
+                // leaves it null, with nothing to decrypt.
+                foreach (var user in settings.userCredentials ?? new List<UserCredentials>())
                 {
                     user.emailPassword = Encryption.Decrypt(user.emailPassword, "QuavoRa4IxviVex");
                 }
@@ -198,8 +198,8 @@ namespace IxviVex
 
             var credentials = new List<UserCredentials>();
             // Each credential is copied field by field, so a UserCredentials member not listed
-            // here is not saved.
-            foreach (var userCredential in this.userCredentials)
+            // here is not saved. A null list is written as an empty one.
+            foreach (var userCredential in this.userCredentials ?? new List<UserCredentials>())
             {
                 credentials.Add(new UserCredentials
                 {

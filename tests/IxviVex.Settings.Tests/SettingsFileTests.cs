@@ -43,6 +43,17 @@ namespace IxviVex.Settings.Tests
         }
 
         [Fact]
+        public void AFileWithEncryptedPasswordsAndNoMailboxesOpens()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "{ \"encryptedPasswords\": true, \"actDatabase\": \"Demo.pad\" }");
+
+            AppSettings read = AppSettings.Load(file);
+            Assert.Equal("Demo.pad", read.actDatabase);
+            Assert.Null(read.userCredentials);
+        }
+
+        [Fact]
         public void TheImportersSaveKeepsTheMasterAccountsAccessToken()
         {
             string file = Path.GetTempFileName();

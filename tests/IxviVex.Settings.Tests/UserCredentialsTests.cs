@@ -1,5 +1,6 @@
 extern alias Settings;
 using System;
+using System.Collections.Generic;
 using Xunit;
 using Row = Settings::IxviVex.UI.UserCredentials;
 
@@ -26,6 +27,19 @@ namespace IxviVex.Settings.Tests
             Assert.Equal("registration", user.registrationToken);
             Assert.True(user.useDefaultCredendials);
             Assert.Equal(user.lastRun, Row.FromSettings(user).ToSettings().lastRun);
+        }
+
+        [Fact]
+        public void ARowTellsItsBindingsWhichPropertyChanged()
+        {
+            var row = new Row();
+            var changed = new List<string>();
+            row.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            row.actUsername = "Ann";
+            row.serverUsername = "DOMAIN\\ann";
+            Assert.Contains(nameof(Row.actUsername), changed);
+            Assert.Contains(nameof(Row.serverUsername), changed);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace IxviVex.UI
                 if (c == '[' && !p)
                 {
                     if (s.Length > 0)
-                        x.AppendFormat(m, s.ToString());
+                        x.AppendFormat(m, System.Security.SecurityElement.Escape(s.ToString()));
                     s.Clear();
                     p = true;
                 }
@@ -46,7 +46,7 @@ namespace IxviVex.UI
                 if (c == ']' && p)
                 {
                     s.Append(c);
-                    x.AppendFormat(o, s.ToString());
+                    x.AppendFormat(o, System.Security.SecurityElement.Escape(s.ToString()));
                     s.Clear();
                     p = false;
                     continue;
@@ -56,16 +56,16 @@ namespace IxviVex.UI
             // Text left after the loop, including an unclosed '[' part, is emitted as a plain
             // black run. For example, "a [b] c" gives Run "a ", Bold "[b]", Run " c".
             if (s.Length > 0)
-                x.AppendFormat(m, s.ToString());
+                x.AppendFormat(m, System.Security.SecurityElement.Escape(s.ToString()));
             string content = @"<Section xml:space=""preserve"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""><Paragraph>" +
                 x.ToString() + @"</Paragraph></Section>";
             TextRange textRange = new TextRange(d.Document.ContentStart, d.Document.ContentEnd);
-            System.IO.MemoryStream stream = new System.IO.MemoryStream(Encoding.ASCII.GetBytes(content));
-            textRange.Load(stream, DataFormats.Rtf);
+            System.IO.MemoryStream stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(content));
+            textRange.Load(stream, DataFormats.Xaml);
         }
     }
 
-    public class StringToVisibilityConverter : BaseValueConverter<BooleanToVisibilityConverter>
+    public class StringToVisibilityConverter : BaseValueConverter<StringToVisibilityConverter>
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -699,6 +699,8 @@ namespace IxviVex.UI
                 grdMasterAccount.Visibility = lblMasterAccount.Visibility = Visibility.Visible;
 
                 lblCategories.Content = IxviVex.Properties.Resources.TabLblCategoriesMailboxes;
+
+                btnTestMasterAccount.Visibility = Visibility.Visible;
             }
         }
 

@@ -26,7 +26,7 @@ namespace IxviVex.UI
                 // loop.
                 if (string.Equals(custodianName, value, StringComparison.Ordinal)) return;
                 custodianName = value;
-                OnPropertyChanged(nameof(custodianName));
+                OnPropertyChanged(nameof(actUsername));
             }
         }
 
@@ -37,7 +37,7 @@ namespace IxviVex.UI
             {
                 if (string.Equals(serverUserName, value, StringComparison.Ordinal)) return;
                 serverUserName = value;
-                OnPropertyChanged(nameof(serverUserName));
+                OnPropertyChanged(nameof(serverUsername));
 
             }
         }
