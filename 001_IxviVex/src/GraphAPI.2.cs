@@ -158,9 +158,9 @@ namespace IxviVex
                 try
                 {
                     // Silent acquisition uses only the cached account. Without the send scope,
-                    // scopes is passed as null. A MsalUiRequiredException means this device needs
-                    // an interactive sign-in first, so false is returned.
-                    authResult = await publicClientApp.AcquireTokenSilent(sendScope ? scopes : null, account).ExecuteAsync();
+                    // scopes is passed without Mail.Send. A MsalUiRequiredException means this
+                    // device needs an interactive sign-in first, so false is returned.
+                    authResult = await publicClientApp.AcquireTokenSilent(sendScope ? scopes : scopes.Where(x => x != "Mail.Send").ToArray(), account).ExecuteAsync();
                     
                     Logging.WriteLine("Got authentication access token.");
                     return true;

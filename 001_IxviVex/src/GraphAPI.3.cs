@@ -51,20 +51,22 @@ namespace IxviVex
 			// Cleared so the null-ignoring settings below leave it out of the posted body.
 			emailContact.ODataType = null;
 
-			// Null members are dropped from the body, and dates are written as UTC in
-			// month/day/year form.
+			// Null members are dropped from the body, and dates are written in ISO 8601 form, a
+			// DateTime as UTC.
 			var data = JsonConvert.SerializeObject(emailContact,Formatting.None,new JsonSerializerSettings
 			{
 				NullValueHandling = NullValueHandling.Ignore,
 				DateTimeZoneHandling = DateTimeZoneHandling.Utc,
 				DateFormatHandling = DateFormatHandling.IsoDateFormat,
-				DateFormatString = @"MM/dd/yyyy"
+				DateFormatString = @"yyyy-MM-ddTHH:mm:ssK"
 			});
 			
 			
 			var contactData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 			HttpResponseMessage response = await PostHttpResponseWithToken(url, data);
 			// On failure the caller gets null, and the error body read below is not returned.
+			if (response == null)
+				return null;
 			if (response.IsSuccessStatusCode)
 			{
 				return (await contactData.HandleResponse<Contact>(response));

@@ -104,6 +104,9 @@ namespace IxviVex
                 // Passing false for both preferImmutableId and preferPlainTextBody means no Prefer
                 // header is sent, so folder ids come back in the default format.
                 response = await this.GetHttpResponseWithToken(url, false, false);
+                // A send that failed gives no response and ends paging like a failed page.
+                if (response == null)
+                    break;
 
                 // The body is read before the status check so a failed page can be logged with the
                 // service's error text.

@@ -47,11 +47,13 @@ namespace IxviVex
 
             responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
             response = await GetHttpResponseWithToken(myUrl, false);
+            if (response == null)
+                return (null);
 
             string responseBody = await response.Content.ReadAsStringAsync();
 
-            // A failed status yields null rather than an exception, so callers must check for null
-            // before reading the collection.
+            // A failed send or status yields null rather than an exception, so callers must check
+            // for null before reading the collection.
             if (response.IsSuccessStatusCode)
             {
                 UserContactsCollectionResponse x = await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
@@ -65,7 +67,8 @@ namespace IxviVex
 
         /// <summary>
         /// Follows NextLink page by page until a page comes back without one, gathering every drive
-        /// of the site into a single list; an empty site yields an empty list, never null.
+        /// of the site into a single list; an empty site yields an empty list, and a failed send or
+        /// error status yields null.
         /// </summary>
         private async Task<List<Microsoft.Graph.Drive>> GetSiteDrives_Internal(string siteId)
         {
@@ -82,6 +85,8 @@ namespace IxviVex
             {
                 Microsoft.Graph.ResponseHandler responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
                 HttpResponseMessage response = await GetHttpResponseWithToken(myUrl, false);
+                if (response == null || !response.IsSuccessStatusCode)
+                    return (null);
 
                 string responseBody = await response.Content.ReadAsStringAsync();
 
@@ -91,7 +96,7 @@ namespace IxviVex
 
                 // The loop ends only when NextLink is null or empty, so a page without a link is
                 // the last one, e.g. 3 pages of 200, 200 and 50 drives give 450.
-                myUrl = sdcr.NextLink;
+                myUrl = sdcr?.NextLink;
                 if (string.IsNullOrEmpty(myUrl))
                 {
                     // Adds the plural "s" unless exactly one drive was found, so 0 reads "0

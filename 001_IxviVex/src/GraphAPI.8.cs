@@ -30,6 +30,8 @@ namespace IxviVex
                 // Each page is a separate authenticated request; the URL comes from the first call
                 // or from the previous page's NextLink.
                 HttpResponseMessage response = await GetHttpResponseWithToken(getMailFoldersURL);
+                if (response == null)
+                    break;
 
                 string responseAsString = await response.Content.ReadAsStringAsync();
 
@@ -42,7 +44,7 @@ namespace IxviVex
                 }
 
                 // A non-OK status is only logged above; this handler still runs on the same
-                // response, and when it yields null the NextLink read below throws.
+                // response, and when it yields null the search ends.
                 MailFolderChildFoldersCollectionResponse childFolders = await responseHandler.HandleResponse<MailFolderChildFoldersCollectionResponse>(response);
 
                 // Add the folders of this page to the ones collected so far
@@ -63,7 +65,7 @@ namespace IxviVex
                 }
 
                 // Get the nextLink URL
-                getMailFoldersURL = childFolders.NextLink;
+                getMailFoldersURL = childFolders?.NextLink;
 
             } while (!string.IsNullOrEmpty(getMailFoldersURL));
 
@@ -96,10 +98,12 @@ namespace IxviVex
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
                 HttpResponseMessage response = await g.GetHttpResponseWithToken(getSiteEndPoint);
+                if (response == null)
+                    return null;
 
                 string responseAsString = await response.Content.ReadAsStringAsync();
 
-                Site site = await responseHandler.HandleResponse<Site>(response);
+                Site site = response.IsSuccessStatusCode ? await responseHandler.HandleResponse<Site>(response) : null;
 
                 getSiteEndPoint = null;
                 if (site != null)
@@ -116,8 +120,8 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Collects every site across all result pages. An empty result gives an empty list, never
-        /// null.
+        /// Collects every site across all result pages. An empty result gives an empty list, and a
+        /// failed send or error status gives null.
         /// </summary>
         public async Task<List<Site>> GetAllSites()
         {
@@ -134,11 +138,12 @@ namespace IxviVex
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
                 HttpResponseMessage response = await g.GetHttpResponseWithToken(getSitesEndPoint);
+                if (response == null || !response.IsSuccessStatusCode)
+                    return null;
 
                 string responseAsString = await response.Content.ReadAsStringAsync();
 
-                // A null response here makes the NextLink read below throw rather than end the
-                // loop.
+                // A null response here ends the loop like a page without a next link.
                 SiteSitesCollectionResponse siteSitesCollectionResponse = await responseHandler.HandleResponse<SiteSitesCollectionResponse>(response);
 
                 if (siteSitesCollectionResponse != null)
@@ -153,7 +158,7 @@ namespace IxviVex
                 }
 
                 // Get the nextLink URL
-                getSitesEndPoint = siteSitesCollectionResponse.NextLink;
+                getSitesEndPoint = siteSitesCollectionResponse?.NextLink;
 
             } while (!string.IsNullOrEmpty(getSitesEndPoint));
 

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing.Design;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
@@ -31,12 +32,14 @@ namespace IxviVex
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 // Construct the Graph API endpoint for the folder
-                string endpoint = GetEndPointURL(graphAPIEndpoint_MailFolders, true) + $"?$filter=displayName eq '{folderName}";
+                string endpoint = GetEndPointURL(graphAPIEndpoint_MailFolders, true) + $"?$filter=displayName eq '{folderName}'";
 
                 Logging.WriteLine($"GetMicrosoftFolderByName: Folder Name={folderName}", null, true, false, false, null);
 
                 // Send a GET request
                 HttpResponseMessage response = await GetHttpResponseWithToken(endpoint, false, false);
+                if (response == null)
+                    return null;
 
                 // The body is read before the status is checked so that it can still be logged
                 // when the call fails.
@@ -55,9 +58,10 @@ namespace IxviVex
                 {
                     // Parse the response
                     var responseHandler = new ResponseHandler(new Serializer());
-                    // The response is parsed as a single MailFolder rather than as a collection.
-                    var item = await responseHandler.HandleResponse<MailFolder>(response);
-                    return item;
+                    // The response is a collection of the folders with that name, and the first
+                    // one is returned.
+                    var item = await responseHandler.HandleResponse<MailFolderChildFoldersCollectionResponse>(response);
+                    return item?.Value?.FirstOrDefault();
                 }
                 else
                 {
@@ -92,6 +96,8 @@ namespace IxviVex
                 // The payload has the form {"destinationId":"<id>"}, and the message ID is placed
                 // into the endpoint template.
                 HttpResponseMessage response = await PostHttpResponseWithToken(requestUrl, jsonString);
+                if (response == null)
+                    return null;
 
                 if (response.IsSuccessStatusCode)
                 {

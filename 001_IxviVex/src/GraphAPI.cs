@@ -91,7 +91,7 @@ namespace IxviVex
                         patchRequest.Headers.Authorization =
                             new AuthenticationHeaderValue("bearer", authResult.AccessToken);
 
-                        patchRequest.Content = new StringContent(emailObj);
+                        patchRequest.Content = new StringContent(emailObj, System.Text.Encoding.UTF8, HttpJson);
                         response = await httpClient.SendAsync(patchRequest);
 
                         Logging.Log(response.IsSuccessStatusCode
@@ -99,9 +99,8 @@ namespace IxviVex
                             : $"PATCH (with category removed) failed after {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}");
 
                         LapisTimerHelper.Stop();
-                        // Returns true after sending the PATCH whatever its status code; the
-                        // outcome appears only in the log.
-                        return true;
+                        // Returns whether the service accepted the PATCH.
+                        return response.IsSuccessStatusCode;
                     }
                 }
 
@@ -116,9 +115,9 @@ namespace IxviVex
                     : $"DELETE failed after {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}");
 
                 LapisTimerHelper.Stop();
-                // A DELETE that the server rejects still returns true; false comes only from an
-                // exception, such as a failed token request or a missing contact on the GET.
-                return true;
+                // A DELETE that the server rejects returns false, as does an exception, such as a
+                // failed token request or a missing contact on the GET.
+                return response.IsSuccessStatusCode;
             }
             catch (Exception ex)
             {

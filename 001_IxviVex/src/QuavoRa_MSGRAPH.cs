@@ -298,9 +298,9 @@ namespace IxviVex
 
             }
 
-            // Any exception is swallowed, and the folder held at that moment is returned, which
-            // can be a parent or null.
-            return folder;
+            // Any exception is swallowed, and null is returned, so a parent folder reached so far
+            // is never taken for the folder asked for.
+            return null;
         }
 
         /// <summary>
@@ -388,12 +388,12 @@ namespace IxviVex
                         Logging.WriteLine("No messages were found", false);
                     }
 
-                    // A delta link is checked before NextLink. Whichever is present becomes the
-                    // next request.
+                    // A delta link is checked before NextLink. It marks the last page and ends the
+                    // paging; a NextLink becomes the next request.
                     if (emails != null && emails.AdditionalData != null && emails.AdditionalData.ContainsKey("@odata.deltaLink"))
                     {
                         Logging.WriteLine("Last page of responses", false);
-                        nextLink = emails.AdditionalData["@odata.deltaLink"].ToString();
+                        nextLink = null;
                     }
                     else if (emails != null && !string.IsNullOrWhiteSpace(emails.NextLink))
                     {

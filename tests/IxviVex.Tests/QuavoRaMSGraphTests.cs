@@ -83,6 +83,18 @@ namespace IxviVex.Tests
         }
 
         [Fact]
+        public void ANestedCustomFolderIsTheOneProcessed()
+        {
+            s.processCustomFolder = "Projects/Acme";
+            Mail("Inbox", "r", "ann@example.com", Me, "Quote");
+            Mail("Projects", "p", "ann@example.com", Me, "Plan");
+            string acme = Mail(Path.Combine("Projects", "Acme"), "a", "bo@example.com", Me, "Acme order");
+            Assert.True(Sync());
+            Assert.Equal(new[] { "Acme order" }, Histories().Select(h => (string)h["regarding"]));
+            Assert.Equal("In Act", Categories(acme));
+        }
+
+        [Fact]
         public void AnAttachmentIsSavedAndAttached()
         {
             s.includeEmailAttachments = true;
