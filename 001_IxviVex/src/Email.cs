@@ -175,7 +175,7 @@ namespace IxviVex
             else
             {
                 if (string.IsNullOrWhiteSpace(emailServer.serverAccountName))
-                    mail.From = new MailAddress(emailServer.serverAccountName, emailServer.serverAccountName);
+                    mail.From = null;
                 else
                 {
                     if (emailServer.serverAccountName.Contains("@"))
@@ -304,8 +304,9 @@ namespace IxviVex
                     retval = EmbedImages(retval, tempFilePath, out IMAGES);
                 }
 
-                // The search is case-insensitive. Text before "<html" is kept, and the trimmed
-                // body is appended after it. Without an "<html" tag the HTML is returned as it is.
+                // The search is case-insensitive. Text before "<html" is kept, and the content
+                // between the body tags is appended after it. Without an "<html" tag the HTML is
+                // returned as it is, and without a closing body tag the content runs to the end.
                 startIndex = retval.IndexOf("<html", 0, StringComparison.CurrentCultureIgnoreCase);
                 if (startIndex >= 0)
                 {
@@ -315,7 +316,11 @@ namespace IxviVex
                     startIndex = retval.IndexOf("<BODY", startIndex, StringComparison.CurrentCultureIgnoreCase);
 
                     if (startIndex >= 0)
-                        sb.Append(retval, startIndex + "<BODY".Length, retval.Length - (startIndex + "</BODY>".Length));
+                    {
+                        startIndex = retval.IndexOf(">", startIndex) + 1;
+                        int stopIndex = retval.IndexOf("</BODY>", startIndex, StringComparison.CurrentCultureIgnoreCase);
+                        sb.Append(retval, startIndex, (stopIndex >= 0 ? stopIndex : retval.Length) - startIndex);
+                    }
 
                     retval = sb.ToString();
                 }
@@ -354,27 +359,26 @@ namespace IxviVex
 
                 newSrc = "";
                 // GetDocumentName keeps what follows the first backslash. For example,
-                // "///C:\x\pic" gives "x\pic", so the file is looked up as tempFilePath + "x\pic".
-                // A path with no backslash is used whole.
+                // "C:\x\pic.jpg" gives "x\pic.jpg", so the file is looked up as tempFilePath +
+                // "x\pic.jpg". A path with no backslash is used whole.
                 if (File.Exists(tempFilePath + GetDocumentName(src)))
                 {
                     fileName = tempFilePath + GetDocumentName(src);
-                    fileName = fileName.Replace(".", "_2e");
 
                     // The counter suffix keeps IDs distinct when the same file name appears more
-                    // than once. Each ID must match the ContentId that SendEmail puts on the
-                    // LinkedResource.
-                    cId = Path.GetFileName(fileName) + "@" + imageCounter.ToString();
+                    // than once, and the dots of the name are written as "_2e". Each ID must match
+                    // the ContentId that SendEmail puts on the LinkedResource.
+                    cId = Path.GetFileName(fileName).Replace(".", "_2e") + "@" + imageCounter.ToString();
 
                     newSrc = string.Format(@"cid:{0}", cId);
 
                     IMAGES.Add(new EmailEmbeddedItem() { Filename = fileName, cId = cId });
                 }
 
-                // Replace changes every occurrence of src, not just the one found. When the file
-                // is not in tempFilePath, newSrc is empty and the path text is simply cut out of
-                // the body.
-                messageBody = messageBody.Replace(src, newSrc);
+                // Replace changes every occurrence of the reference ("file:///" and src), not just
+                // the one found. When the file is not in tempFilePath, newSrc is empty and the
+                // reference is simply cut out of the body.
+                messageBody = messageBody.Replace("file:///" + src, newSrc);
             }
 
             return messageBody;
@@ -414,9 +418,9 @@ namespace IxviVex
             if (startIndex == -1)
                 return false;
 
-            startIndex = startIndex + 5;
+            startIndex = startIndex + "file:///".Length;
 
-            stopIndex = messageBody.IndexOf(".", startIndex);
+            stopIndex = messageBody.IndexOf("\"", startIndex);
             // Index moves past the match, so the next call starts after it even when the caller
             // changes the body.
             index = startIndex;
