@@ -1260,7 +1260,9 @@ namespace IxviVex
             string val = string.Empty;
             bool collect = false;
             bool foundDecimalPoint = false;
-            // Each '$' clears val, so the last amount in the text wins. Every character after the
+            bool amountEnded = false;
+            // Each '$' clears val, so the last amount in the text wins; an amount ends at the first
+            // character that is not a digit and not its first '.'. Every character after the
             // first '$' is kept out of STR_WITHOUTDOLLAR, so "Invoice $250 paid" returns 250 with
             // "Invoice".
             foreach (var c in STR)
@@ -1269,19 +1271,23 @@ namespace IxviVex
                 {
                     collect = true;
                     val = "";
+                    foundDecimalPoint = false;
+                    amountEnded = false;
                 }
                 else
                 {
                     if (collect)
                     {
-                        if (Char.IsDigit(c))
+                        if (Char.IsDigit(c) && !amountEnded)
                             val += c.ToString();
 
-                        else if (c == '.' && !foundDecimalPoint)
+                        else if (c == '.' && !foundDecimalPoint && !amountEnded)
                         {
                             val += c.ToString();
                             foundDecimalPoint = true;
                         }
+                        else
+                            amountEnded = true;
                     }
                     else
                         STR_WITHOUTDOLLAR += c.ToString();

@@ -342,11 +342,11 @@ namespace IxviVex
                                                                             , endDateStart, endDateEnd)
                                                                     };
 
-            // The calendar window is the 24 hours from midnight of endDateStart's day. Only
-            // activities inside that day and inside the EndTime filter range are returned. For
-            // example, an endDateStart of 3 May 14:00 gives a window from 3 May 00:00 to 4 May
-            // 00:00.
-            return actfwk.Activities.GetActivitiesForCalendar(filterActivities, activityAccessors, false, endDateStart.Date, endDateStart.Date.AddHours(24));
+            // The calendar window runs from midnight of endDateStart's day to midnight after
+            // endDateEnd's day. Only activities inside that window and inside the EndTime filter
+            // range are returned. For example, an endDateStart of 3 May 14:00 and an endDateEnd of
+            // 5 May 09:00 give a window from 3 May 00:00 to 6 May 00:00.
+            return actfwk.Activities.GetActivitiesForCalendar(filterActivities, activityAccessors, false, endDateStart.Date, endDateEnd.Date.AddHours(24));
 
         }
 
@@ -357,10 +357,10 @@ namespace IxviVex
         {
             Guid activityId = history.ActivityClearedId;
             // Guid.Empty means the history did not clear an activity, so null is returned.
-            // Otherwise the first instance found is returned, and the lookup is assumed to return
-            // at least one.
+            // Otherwise the first instance found is returned, or null when the activity no longer
+            // exists.
             if (activityId != Guid.Empty)
-                return actfwk.Activities.GetActivityInstancesByActivityId(new Guid[] { history.ActivityClearedId })[0];
+                return actfwk.Activities.GetActivityInstancesByActivityId(new Guid[] { history.ActivityClearedId }).Cast<Act.Framework.Activities.Activity>().FirstOrDefault();
             return null;
         }
 
@@ -623,9 +623,7 @@ namespace IxviVex
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate;
             activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
-            // Activities from this overload are always saved as timeless, whatever _isTimeless
-            // holds.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.SetCompanies(ac.actfwk.Companies.GetCompanyAsCompanyList(_C));
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -664,8 +662,7 @@ namespace IxviVex
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
 
-            // The activity is always saved as timeless here.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -679,8 +676,7 @@ namespace IxviVex
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate;
             activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
-            // The activity is always saved as timeless here.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -704,8 +700,7 @@ namespace IxviVex
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            // The activity is always saved as timeless here.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -730,8 +725,7 @@ namespace IxviVex
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            // The activity is always saved as timeless here.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -759,8 +753,7 @@ namespace IxviVex
             }
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            // The activity is always saved as timeless here.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;

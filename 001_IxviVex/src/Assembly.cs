@@ -116,7 +116,7 @@ namespace IxviVex {
             Major = getVersion_Major(Version);
             Minor = getVersion_Minor(Version);
             Release = getVersion_Release(Version);
-            Revision = getVersion_Release(Version);
+            Revision = getVersion_Revision(Version);
         }
 
         /// <summary>
@@ -164,6 +164,20 @@ namespace IxviVex {
                 return 0;
 
             return int.Parse(parms[2]);
+        }
+        /// <summary>
+        /// For "4.7.2.1" this returns 1; fewer than four parts returns 0.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int getVersion_Revision(string versionStr) {
+            if(versionStr == null)
+                return 0;
+
+            var parms = versionStr.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parms.Length <= 3)
+                return 0;
+
+            return int.Parse(parms[3]);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -33,11 +33,12 @@ namespace IxviVex
         public string nextID(string fieldName, int defaultValue, int paddingCount, char paddingCharacter)
         {
             int nID = defaultValue;
+            bool found = false;
 
             CompanyList companies = null;
-            // Sorted descending so the first value that parses is taken as the largest. The sort
-            // works on the field's stored values, so if the field is text, "9" sorts above "10"
-            // and the result may not be the numeric maximum.
+            // Sorted descending, but the sort works on the field's stored values, so if the field
+            // is text, "9" sorts above "10"; every record is therefore read and the largest value
+            // that parses is kept.
             companies = actfwk.Companies.GetCompanies(new Act.Shared.Collections.SortCriteria[]{ 
                     new Act.Shared.Collections.SortCriteria(ac.Companies.getCompanyFieldDescriptor(fieldName),ListSortDirection.Descending)});
             
@@ -50,12 +51,10 @@ namespace IxviVex
                     try
                     {
                         int parsedID;
-                        if(int.TryParse(ac.Companies.getField_String(c,fieldName,null,""), out parsedID))
+                        if(int.TryParse(ac.Companies.getField_String(c,fieldName,null,""), out parsedID) && (!found || parsedID > nID))
                         {
                             nID = parsedID;
-                            // Only the first parsable value is used; the descending order is what
-                            // makes it the highest.
-                            break;
+                            found = true;
                         }
                     }
                     catch { }
@@ -282,9 +281,9 @@ namespace IxviVex
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies_EditedAfter(DateTime editDate)
         {
-            // Returns companies whose edit date falls strictly after editDate's day, so edits
-            // later that same day are left out. The result is sorted by name.
-            return lookupCompanies_DateRange("Edit_date",editDate, null, "Name");
+            // The range is strictly after the day before editDate's day, so edits later that
+            // same day are kept. The result is sorted by name.
+            return lookupCompanies_DateRange("Edit_date",editDate.Date.AddDays(-1), null, "Name");
         }
         #endregion
 

@@ -55,9 +55,11 @@ namespace IxviVex
             // is only the last name, the result is empty.
             if (string.IsNullOrWhiteSpace(c.LastName)) return c.FullName;
             if (c.FullName == c.LastName) return "";
-            // This assumes FullName ends with LastName. It cuts off as many trailing characters as
-            // LastName has. For example, "Mary Ann Smith" with LastName "Smith" gives "Mary Ann".
-            return c.FullName.Substring(0, c.FullName.Length - c.LastName.Length).Trim();
+            // The given names are what stands before the last name. For example, "Mary Ann Smith
+            // Jr." with LastName "Smith" gives "Mary Ann". A full name that does not have the last
+            // name after its start, such as "Smith, Mary", gives FirstName.
+            int lastNameAt = c.FullName.LastIndexOf(c.LastName, StringComparison.Ordinal);
+            return lastNameAt > 0 ? c.FullName.Substring(0, lastNameAt).Trim() : (c.FirstName ?? "");
         }
         public string GetMiddleName(Contact c)
         {
@@ -83,23 +85,26 @@ namespace IxviVex
         }
         public string nextID(string _FieldName, int _Default, int _PaddingCount, char _PaddingCharacter)
         {
-            // The field is sorted in descending order so the highest existing value comes first.
-            // If the field is stored as text, the sort is by string, so "999" sorts ahead of
-            // "1000" unless the values are padded to one width.
+            // The field is sorted in descending order. If the field is stored as text, the sort is
+            // by string, so "999" sorts ahead of "1000"; every contact is therefore read.
             ContactList contacts = actfwk.Contacts.GetContacts(new SortCriteria[] { new SortCriteria(getFieldDescriptor(_FieldName), System.ComponentModel.ListSortDirection.Descending) });
             int topID = _Default;
             int nextID;
+            bool found = false;
             if (contacts != null && contacts.Count > 0)
             {
                 foreach (Contact c in contacts)
                 {
                     try
                     {
-                        // Contacts arrive sorted descending, and the first one whose field parses
-                        // as an int sets topID. A failed TryParse sets topID to 0, so if no value
-                        // parses, topID ends at 0, not _Default. The branch below then falls back
-                        // to _Default as long as _Default is above 1.
-                        if (int.TryParse(getField_String(c, _FieldName), out topID)) break;
+                        // The largest value that parses as an int sets topID. If no value parses,
+                        // topID stays _Default.
+                        int parsedID;
+                        if (int.TryParse(getField_String(c, _FieldName), out parsedID) && (!found || parsedID > topID))
+                        {
+                            topID = parsedID;
+                            found = true;
+                        }
                     }
                     catch { }
                 }
@@ -189,10 +194,9 @@ namespace IxviVex
         public Contact GetContact(ContactFieldDescriptor searchField, object searchValue, OperatorEnum searchOperation = OperatorEnum.Equals, Act.Shared.Collections.SortCriteria[] sortCriterias = null, Boolean includeUsers = true)
         {
             ContactList result;
-            // Only a non-blank string is searched. A non-string value such as a Guid or a date
-            // turns into null under "as string", counts as blank, and the method returns null
-            // without searching.
-            if (searchValue != null && !string.IsNullOrWhiteSpace(searchValue as string))
+            // Only a value whose text is not blank is searched. A non-string value such as a Guid
+            // or a date is searched as it is.
+            if (searchValue != null && !string.IsNullOrWhiteSpace(searchValue.ToString()))
             {
                 result = this.GetContacts(searchField, searchValue, searchOperation, sortCriterias, includeUsers);
 
@@ -457,10 +461,10 @@ namespace IxviVex
                 dest.SetCompanyLink(this.actfwk.Contacts.GetLinkedCompany(_Source));
             }
 
-            // For a limited-access contact, the access type is set to Public and saved first, and
-            // only then are accessors set. The accessors list holds only the current user, and the
-            // contact is saved again afterwards.
-            if (dest.IsLimitedAccess())
+            // For a limited-access source contact, the copy's access type is set to Public and
+            // saved first, and only then are accessors set. The accessors list holds only the
+            // current user, and the contact is saved again afterwards.
+            if (_Source.IsLimitedAccess())
             {
                 Guid[] userIds = new Guid[] { this.actfwk.CurrentUser.ID };
                 Accessor[] userAccessors = this.actfwk.Contacts.GetAccessors(userIds);

@@ -85,13 +85,14 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Returns the first parsable value of fieldName under a descending sort, plus one, padded.
-        /// With no groups at all it returns defaultValue + 1. Example: defaultValue 0, paddingCount
+        /// Returns the largest parsable value of fieldName, plus one, padded.
+        /// With no parsable value it returns defaultValue + 1. Example: defaultValue 0, paddingCount
         /// 5, '0' gives "00001".
         /// </summary>
         public string nextId(string fieldName, int defaultValue, int paddingCount, char paddingCharacter)
         {
             int n;
+            bool found = false;
 
             GroupList lookup;
 
@@ -104,12 +105,14 @@ namespace IxviVex
                 foreach (Group group in lookup)
                 {
                     // A group whose field cannot be read is passed over, so the scan goes on to
-                    // the next group.
+                    // the next group. Every group is read, as a text field sorts "9" above "10".
                     try
                     {
-                        if (int.TryParse(getField_String(group, fieldName), out n))
+                        int parsed;
+                        if (int.TryParse(getField_String(group, fieldName), out parsed) && (!found || parsed > n))
                         {
-                            break;
+                            n = parsed;
+                            found = true;
                         }
                     }
                     catch

@@ -117,8 +117,8 @@ namespace IxviVex
 			return history;
 		}
 		/// <summary>
-		/// Writes the history only if the contact has no history of this type whose Regarding
-		/// matches on that calendar day. If one exists, it returns null and writes nothing. The day
+		/// Writes the history only if the contact has fewer than _DailyLimit histories of this type
+		/// whose Regarding matches on that calendar day. Otherwise it returns null and writes nothing. The day
 		/// runs from _StartTime.Date to the next midnight. The match uses the Like comparison, so
 		/// wildcard characters in _Regarding widen it.
 		/// </summary>
@@ -126,7 +126,7 @@ namespace IxviVex
 		{
 			//Check daily limit
 			var hists = GetContactHistories(_Contact, new List<HistoryType> { _HistoryType }, _Regarding, _StartTime.Date, _StartTime.Date.AddDays(1));
-			if (hists != null && hists.Count > 0)
+			if (hists != null && hists.Count >= _DailyLimit)
 				return null;
 
 			return NewHistory(_HistoryType, _StartTime, _DurationMinutes, _Regarding, _Details, _IsPrivate, _AttachmentFilename, _AttachAsShortcut, actfwk.Contacts.GetContactAsContactList(_Contact), null, null, null, _RecordManagerID);

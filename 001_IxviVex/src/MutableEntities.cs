@@ -766,7 +766,7 @@ namespace IxviVex
 
                         if (fd.ACTFieldType == FieldDataType.DateTime)
                         {
-                            return d.ToString("YYYY-MM-dd HH:mm:ss");
+                            return d.ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         else if (fd.ACTFieldType == FieldDataType.Time)
                         {
@@ -1499,7 +1499,7 @@ namespace IxviVex
 
         public void addField_Currency(string fieldName, bool allowBlank = true, bool isPrimaryField = false, bool generateHistory = false, decimal defaultValue = 0)
         {
-            addField_Decimal(fieldName, fieldName, FieldDataType.Currency, true, false, false, defaultValue, 16, 2, null);
+            addField_Decimal(fieldName, fieldName, FieldDataType.Currency, allowBlank, isPrimaryField, generateHistory, defaultValue, 16, 2, null);
         }
 
         public void addField_Date(string fieldname, bool allowBlank = true, bool isPrimaryField = false, bool generateHistory = false)
@@ -1526,9 +1526,9 @@ namespace IxviVex
         private void addField_Decimal(string fieldName, string fieldAlias, FieldDataType fieldType, bool allowBlank, bool isPrimaryField, bool generateHistory, decimal defaultValue, int leftPrecision, int rightPrecision, PickListAttribute dropdownList)
         {
             FieldDescriptor fd = newFieldDescriptor(fieldName, fieldAlias, fieldType, allowBlank, isPrimaryField, generateHistory);
-            // Precision, default and picklist are applied only to Decimal fields. For example, the
-            // public defaults of 16 and 9 allow 16 digits before the point and 9 after it.
-            if (fieldType == FieldDataType.Decimal)
+            // Precision, default and picklist are applied only to Decimal and Currency fields. For
+            // example, the public defaults of 16 and 9 allow 16 digits before the point and 9 after it.
+            if (fieldType == FieldDataType.Decimal || fieldType == FieldDataType.Currency)
             {
                 fd.Attributes[FieldProperty.DecimalPrecision] = new DecimalPrecisionAttribute(leftPrecision, rightPrecision);
                 fd.Attributes[FieldProperty.DefaultValue] = new DefaultValueAttribute(defaultValue);
@@ -1596,7 +1596,7 @@ namespace IxviVex
                 for (int x = 0; x < accessors.Length; x++)
                 {
                     AccessorType at = accessors[x].AccessorType;
-                    if (at.ToString() + ": " + accessors[x].Name == matchString)
+                    if (at.ToString().Trim() + " : " + accessors[x].Name == matchString)
                     {
                         return accessors[x];
                     }
@@ -1640,7 +1640,7 @@ namespace IxviVex
             for (int x = 0; x < accessors.Length; x++)
             {
                 AccessorType at = accessors[x].AccessorType;
-                if (at.ToString() + ": " + accessors[x].Name == matchString)
+                if (at.ToString().Trim() + " : " + accessors[x].Name == matchString)
                 {
                     return accessors[x];
                 }

@@ -1374,7 +1374,7 @@ namespace IxviVex
         {
             // Matches exact lowercase strings. Anything unrecognised, including null, gives
             // Pending.
-            if (statusString == "wn") return Act.Framework.Opportunities.OpportunityStatus.Won;
+            if (statusString == "won") return Act.Framework.Opportunities.OpportunityStatus.Won;
             if (statusString == "lost") return Act.Framework.Opportunities.OpportunityStatus.Lost;
             if (statusString == "canceled") return Act.Framework.Opportunities.OpportunityStatus.Canceled;
             return Act.Framework.Opportunities.OpportunityStatus.Pending;

@@ -88,7 +88,7 @@ namespace IxviVex
 			{
 				// A match is the whole Role or one " & "-separated part of it. For example,
 				// "Parent & Guardian" matches both "Parent" and "Guardian", but not "Guard".
-				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || item.Fields[StandardField.Role].ToString().Contains(" & " + _Role2) || item.Fields[StandardField.Role].ToString().Contains(_Role2 + " & ")))
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role2) >= 0))
 				{
 					// A non-Contact EntityTwo adds a null entry to the list.
 					list.Add(item.EntityTwo as Contact);
@@ -103,7 +103,7 @@ namespace IxviVex
 			List<Association> list = new List<Association>();
 			foreach (Association item in al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
 			{
-				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || item.Fields[StandardField.Role].ToString().Contains(" & " + _Role2) || item.Fields[StandardField.Role].ToString().Contains(_Role2 + " & ")))
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role2) >= 0))
 				{
 					list.Add(item);
 				}

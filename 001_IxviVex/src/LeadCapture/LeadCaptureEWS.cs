@@ -85,7 +85,7 @@ namespace IxviVex.LeadCapture
             {
                 foreach (string line in lines)
                 {
-                    string[] keyvalue = line.Split(new char[] { fieldSeparator });
+                    string[] keyvalue = line.Split(new char[] { fieldSeparator }, 2);
                     if (keyvalue != null && keyvalue.Length > 1)
                     {
                         try

@@ -162,10 +162,9 @@ namespace IxviVex.LeadCapture
             {
                 foreach (var v in lines)
                 {
-                    // Only the text before the first separator and between the first and second
-                    // counts. With ':' as separator, "Time: 10:30" gives key "Time" and value
-                    // "10".
-                    var kvPair = v.Split(new char[] { fieldSeparator });
+                    // The key is the text before the first separator and the value all the rest.
+                    // With ':' as separator, "Time: 10:30" gives key "Time" and value "10:30".
+                    var kvPair = v.Split(new char[] { fieldSeparator }, 2);
                     if ((kvPair != null) && (kvPair.Length > 1))
                     {
                         try

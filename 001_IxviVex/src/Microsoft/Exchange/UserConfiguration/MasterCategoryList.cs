@@ -50,9 +50,7 @@ namespace Microsoft.Exchange.UserConfiguration
 			set
 			{
 				this._DefaultField = value;
-				// Listeners receive the name "Default" here, not "DefaultCategory", so handlers
-				// must match on that string.
-				this.RaisePropertyChanged("Default");
+				this.RaisePropertyChanged("DefaultCategory");
 			}
 		}
 		
