@@ -228,7 +228,7 @@ namespace IxviVex
 			object value;
 
 			value = r[column];
-			if (value != null)
+			if (value != null && value != DBNull.Value)
 			{
 				if (value.GetType() == typeof(Guid))
 				{
@@ -398,7 +398,7 @@ namespace IxviVex
 			string command;
 			Guid? result;
 
-			command = @"SELECT ACCESSORID FROM UF_VIEW_ACCESSORS WHERE LOWER([LOGIN]) LIKE '%" + escapeValue(accessorName) + @"%'";
+			command = @"SELECT ACCESSORID FROM UF_VIEW_ACCESSORS WHERE LOWER([LOGIN]) = LOWER('" + escapeValue(accessorName) + @"')";
 
 			result = RetrieveSingleValue(command) as Guid?;
 
@@ -415,7 +415,7 @@ namespace IxviVex
 			string command;
 			Guid? result;
 
-			command = $@"SELECT TOP 1 ACCESSORID FROM UF_VIEW_ACCESSORS WHERE LOWER([LOGIN]) LIKE '%{escapeValue(userLogin)}%'";
+			command = $@"SELECT TOP 1 ACCESSORID FROM UF_VIEW_ACCESSORS WHERE LOWER([LOGIN]) = LOWER('{escapeValue(userLogin)}')";
 
 			result = RetrieveSingleValue(command) as Guid?;
 

@@ -499,9 +499,9 @@ namespace IxviVex
 					{
 						flag = AttachFileSQL(val, attachmentFilename);
 					}
-					// The temporary file is deleted only after a successful attach. A delete
-					// failure is logged and does not change the true result.
-					if (flag)
+					// The temporary file is deleted only on request and after a successful attach. A
+					// delete failure is logged and does not change the true result.
+					if (flag && deleteAttachmentFiles)
 					{
 						try
 						{

@@ -144,7 +144,6 @@ namespace IxviVex
 							credentials.lastRun = runTime; //== Only set the last run date if successful.
 
 							act.s.Save(settingsFilename);
-							hasErrors = false;
 							Logging.WriteLine("Mailbox synchronization completed.");
 						}
 						else
@@ -203,7 +202,6 @@ namespace IxviVex
 
 						if (await syncer.SyncEmailAsync(credentials, reprocessMessages))                    //== Sync last day's (or from last run) mail of the folder specified for this credential
 						{
-							hasErrors = false;
 							credentials.lastRun = runTime; //== Only set the last run date if successful.
 
 							act.s.Save(settingsFilename);
@@ -216,7 +214,7 @@ namespace IxviVex
 					else
 					{
 						Logging.WriteLine(credentials.emailAddress + " - " + registrationError, isError: true);
-						hasErrors = false;
+						hasErrors = true;
 					}
 				}
 				catch (Exception ex)
@@ -270,12 +268,12 @@ namespace IxviVex
 						processingDate = DateTime.Now.AddDays((-1 * backDateFirstRunBy.Value));
 					}
 				}
-				else if (rewindMinutes.HasValue && rewindMinutes.Value != 0)
+				else if (rewindMinutes.HasValue && rewindMinutes.Value != 0 && lastRunDate.HasValue)
 				{
 					Logging.Write("Processing will be rewound by " + rewindMinutes + " minutes.");
 					reprocessMessages = true;
-					// Example: lastRun 12:00 with rewindMinutes 30 gives 11:30. This path reads
-					// lastRunDate.Value, which throws when there is no last run.
+					// Example: lastRun 12:00 with rewindMinutes 30 gives 11:30. Without a last run
+					// there is nothing to rewind.
 					processingDate = lastRunDate.Value.AddMinutes((-1 * rewindMinutes.Value));
 				}
 				else if (!processingDate.HasValue)

@@ -90,6 +90,7 @@ namespace IxviVex
                     catch (Exception e)
                     {
                         Logging.WriteLine("ERROR (QuavoRa)");
+                        library = null;
                         throw e;
                     }
                 }

@@ -640,7 +640,10 @@ namespace IxviVex
                         }
 
                         Logging.Write("   Recording email to Act!...");
-                        act.RecordHistory(date, subject, body, attachment, isReceived, false);
+                        if (!act.RecordHistory(date, subject, body, attachment, isReceived, false))
+                        {
+                            return processState.Error;
+                        }
                         Logging.Successful();
                         return processState.AddedToAct;
                     }
@@ -700,8 +703,8 @@ namespace IxviVex
         /// <summary>
         /// When the header contains "&lt;", only text inside angle brackets is taken. Brackets
         /// inside double quotes are ignored, and addresses are lowercased, deduplicated and
-        /// filtered by domain. Without "&lt;", the whole header value is returned as one entry,
-        /// unchanged and without the domain check.
+        /// filtered by domain. Without "&lt;", the header value is split at commas and each
+        /// address is handled the same way.
         /// </summary>
         private List<string> ExtractRecipientEmails(string toString)
         {
@@ -747,7 +750,15 @@ namespace IxviVex
                 else
                 {
                     Logging.WriteLine(toString);
-                    outResult.Add(toString);
+                    // Example: first@domain.example, second@domain.example
+                    foreach (string address in toString.Split(','))
+                    {
+                        string emailAddress = address.Trim();
+                        if (!string.IsNullOrWhiteSpace(emailAddress) && !outResult.Contains(emailAddress.ToLower()) && IsValidEmailDomain(emailAddress))
+                        {
+                            outResult.Add(emailAddress.ToLower());
+                        }
+                    }
                 }
             }
             return outResult;

@@ -141,7 +141,7 @@ namespace IxviVex.Tests
         }
 
         [Fact]
-        public void AttachmentIsAttachedAndItsTempFileDeleted()
+        public void AttachmentIsAttachedAndItsTempFileDeletedOnRequest()
         {
             QuavoRaActSDK sdk = Sdk();
             string file = Path.Combine(Path.GetDirectoryName(db), "mail.eml");
@@ -154,6 +154,9 @@ namespace IxviVex.Tests
             Assert.Equal("Subject: Quote", File.ReadAllText(Path.Combine(Path.GetDirectoryName(db), "Test-database files", "Attachments", stored)));
             Assert.True(sdk.AlreadyAttached(When, "Quote", "Hello", true, false, out _, out bool hasAttachment));
             Assert.True(hasAttachment);
+            File.WriteAllText(file, "Subject: Order");
+            Assert.True(sdk.RecordHistory(When, "Order", "Hello", file, true, false));
+            Assert.True(File.Exists(file));
         }
 
         [Fact]

@@ -70,6 +70,25 @@ namespace IxviVex.Tests
         }
 
         [Fact]
+        public void PlainAddressesListedInAHeaderAreEachMatched()
+        {
+            Mail("Sent Items", "s", Me, "bo@example.com, CY@partner.example", "Order");
+            Assert.True(Sync());
+            Assert.Equal(new[] { "a0000000-0000-0000-0000-000000000002", "a0000000-0000-0000-0000-000000000003" },
+                Histories().Single()["contacts"].Select(x => (string)x).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void AMessageThatActDoesNotRecordIsNotLabelled()
+        {
+            s.linkToCompanies = true;
+            string received = Mail("Inbox", "r", "ann@example.com", Me, "Quote");
+            Assert.True(Sync());
+            Assert.Empty(Histories());
+            Assert.Equal("", Labels(received));
+        }
+
+        [Fact]
         public void AMessageAlreadyLabelledIsSkipped()
         {
             File.WriteAllText(Mail("Inbox", "r", "ann@example.com", Me, "Quote") + ".categories", "In Act");

@@ -27,6 +27,7 @@ namespace IxviVex.Tests
 
             Assert.Equal(lastRun.AddMinutes(-30), ProcessingDate(lastRun, false, 2, 30, out reprocess));
             Assert.True(reprocess);
+            Assert.Null(ProcessingDate(null, false, null, 30, out reprocess));
 
             Logging.isNewFile = true;
             Assert.Equal(lastRun.AddDays(-2), ProcessingDate(lastRun, false, 2, 30, out reprocess));
@@ -69,8 +70,10 @@ namespace IxviVex.Tests
             finally { server.Stop(); }
         }
 
-        [Fact]
-        public void MailboxesWithoutAReadableTokenAreRefusedAndTheLogIsMailed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MailboxesWithoutAReadableTokenAreRefusedAndTheLogIsMailed(bool useGmail)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(dir, "mail"));
@@ -83,11 +86,11 @@ namespace IxviVex.Tests
                 {
                     actDatabase = ActLibraryTests.WriteDatabase(@"{ ""users"": [ { ""logon"": ""chris"", ""password"": ""secret"" } ] }"),
                     actUsername = "chris", actPassword = "secret", ewsUrl = new Uri(Path.Combine(dir, "mail")).AbsoluteUri,
-                    supportEmail = "support@example.com",
+                    supportEmail = "support@example.com", useGmail = useGmail,
                     userCredentials = new List<UserCredentials>
                     {
-                        new UserCredentials { emailAddress = "none@example.com" },
                         new UserCredentials { emailAddress = "bad@example.com", registrationToken = "bm90IGEgdG9rZW4=" },
+                        new UserCredentials { emailAddress = "none@example.com" },
                     }
                 }));
                 Main(Path.Combine(dir, "settings.json"));
