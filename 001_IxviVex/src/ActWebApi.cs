@@ -47,7 +47,7 @@ namespace IxviVex
         private const string UserEndPoint = "/eto/User";
         private const string MyRecordEndPoint = "/eto/MyRecord";
         /// <summary>
-        /// {0} receives the round-trip formatted timestamp with Z appended, for use after
+        /// {0} receives the round-trip formatted UTC timestamp, which ends in Z, for use after
         /// "&amp;filter=".
         /// </summary>
         private const string EditSinceFilter = "(EditDate ge {0})";
@@ -108,12 +108,12 @@ namespace IxviVex
             }
             else
             {
-                // At most three extra sign-in attempts are made before the server's message is
-                // returned. The counter is raised only after each attempt returns.
+                // At most three extra sign-in attempts are made, and the last one's result, the
+                // server's message when all fail, is returned. The counter is raised before each.
                 if (RetryCount < 3)
                 {  //allow 3 tries for Authorise rather than just one
                     RetryCount += 1;
-                    Authorise();
+                    return await AuthoriseAsync();
                 }
                 else
                 {
@@ -143,17 +143,16 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// requestUri is appended straight after the endpoint, and &amp;sort=Name-asc is always
-        /// added after it. Callers therefore pass either nothing or parameters that begin with
-        /// '&amp;'. A parse error or a body without a value array is printed and the contacts
-        /// gathered so far are returned. An empty list can therefore mean either no matches or a
-        /// failed request.
+        /// requestUri is appended after "?sort=Name-asc", which is always sent. Callers therefore
+        /// pass either nothing or parameters that begin with '&amp;'. A parse error or a body
+        /// without a value array is printed and the contacts gathered so far are returned. An
+        /// empty list can therefore mean either no matches or a failed request.
         /// </summary>
         private async Task<List<Contact>> GetContactsListAsync(string requestUri)
         {
             List<Contact> ContactList = new List<Contact>();
 
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + ContactEndPoint + requestUri + "&sort=" + SortByName);
+            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + ContactEndPoint + "?sort=" + SortByName + requestUri);
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
             try
@@ -217,14 +216,12 @@ namespace IxviVex
             //query build based on user inputs
             string QueryBuilder = "";
 
-            // Pass a DateTime whose Kind is Unspecified but which holds a UTC time. The "O" format
-            // already ends a Utc value with Z and a Local value with an offset, so only an
-            // Unspecified value comes out with a single Z after the appended one.
+            // The value is taken as UTC whatever its Kind, so the "O" format ends it in a single Z.
             if (editedSince != null)
             {
-                //adding the Z onto the end of the filter sends the time filter through to the server correctly - but means we are requesting UTC timed versions.  
+                //the Z on the end of the filter sends the time filter through to the server correctly - but means we are requesting UTC timed versions.  
                 //we convert all date filters correctly to UTC when performing queries.
-                QueryBuilder += "&filter=" + string.Format(EditSinceFilter, ((DateTime)editedSince).ToString("O") + "Z");
+                QueryBuilder += "&filter=" + string.Format(EditSinceFilter, DateTime.SpecifyKind((DateTime)editedSince, DateTimeKind.Utc).ToString("O"));
             }
             return GetContactsListAsync(QueryBuilder);
         }
@@ -323,9 +320,10 @@ namespace IxviVex
             {
                 Debug.Print(Ex.Message);
             }
-            // After a 200, the contact is PUT again with AssociatedContacts emptied. The Clear
-            // also empties the caller's object, and the second response decides what is returned.
-            if ((int)Response.StatusCode == 200 || RetryCount == 2)  //try again without associated records
+            // After a failure other than 401, the contact is PUT again with AssociatedContacts
+            // emptied. The Clear also empties the caller's object, and the second response
+            // decides what is returned.
+            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
             {
                 EditedContact.AssociatedContacts.Clear();
                 RequestJson = EditedContact.ToJSON().ToString();
@@ -352,9 +350,10 @@ namespace IxviVex
                     Debug.Print(Ex.Message);
                 }
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 1))
+            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
+                Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
                 Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + ContactEndPoint + EditedContact.CompanyID, Content);
 
                 ResponseContent = await Response.Content.ReadAsStringAsync();
@@ -404,7 +403,7 @@ namespace IxviVex
         private async Task<List<Group>> GetGroupsListAsync(string requestUri)
         {
             List<Group> GroupList = new List<Group>();
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + GroupEndPoint + requestUri + "&sort=" + SortByName);
+            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + GroupEndPoint + "?sort=" + SortByName + requestUri);
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
             try
@@ -485,10 +484,8 @@ namespace IxviVex
 
             if (editedSince != null)
             {
-                // "o" gives the same output as "O", so the same rule applies: editedSince should
-                // be an Unspecified-kind value that holds UTC, so that the appended Z is the only
-                // zone marker.
-                PagingBuilder += "&filter=" + Uri.EscapeDataString(string.Format(EditSinceFilter, Convert.ToDateTime(editedSince).ToString("o") + "Z"));
+                // As in GetContactsAsync, editedSince is taken as UTC, so "o" ends it in a single Z.
+                PagingBuilder += "&filter=" + Uri.EscapeDataString(string.Format(EditSinceFilter, DateTime.SpecifyKind(Convert.ToDateTime(editedSince), DateTimeKind.Utc).ToString("o")));
             }
             return GetGroupContactsListAsync(groupId, PagingBuilder);
         }
@@ -529,7 +526,7 @@ namespace IxviVex
         private async Task<List<History>> GetHistoriesListAsync(string requestUri)
         {
             List<History> HistoryList = new List<History>();
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + HistoryEndPoint + requestUri + "&sort=" + SortByName);
+            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + HistoryEndPoint + "?sort=" + SortByName + requestUri);
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
             try
@@ -698,7 +695,7 @@ namespace IxviVex
             }
             var PageData = await GetHistoriesListAsync("&filter=" + QueryBuilder);
 
-            return null;
+            return PageData.Count > 0 ? PageData[0] : null;
         }
 
         #endregion
@@ -773,7 +770,7 @@ namespace IxviVex
 
 
 
-            var Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + editedHistory.ID, Content);
+            var Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + "/" + editedHistory.ID, Content);
 
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
@@ -795,10 +792,11 @@ namespace IxviVex
             {
                 Debug.Print(Ex.Message);
             }
-            if ((int)Response.StatusCode == 200 || RetryCount == 2)  //try again without associated records
+            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
             {
-                // The second PUT without associated companies is made only when AssociatedCompany
-                // is non-null and non-empty. Otherwise the first result stands.
+                // After a failure other than 401, the second PUT without associated companies is
+                // made only when AssociatedCompany is non-null and non-empty. Otherwise the first
+                // result stands.
                 if (!(editedHistory.AssociatedCompany is null))
                 {
                     if (editedHistory.AssociatedCompany.Count > 0)
@@ -807,7 +805,7 @@ namespace IxviVex
                         editedHistory.AssociatedCompany.Clear();
                         RequestJson = editedHistory.ToJSON().ToString();
                         Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
-                        Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + editedHistory.ID, Content);
+                        Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + "/" + editedHistory.ID, Content);
 
                         ResponseContent = await Response.Content.ReadAsStringAsync();
                         try
@@ -831,10 +829,11 @@ namespace IxviVex
                 }
                 RetryCount = 3;
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 1))
+            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
-                Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + editedHistory.ID, Content);
+                Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
+                Response = await HttpClientManager.Instance.HttpClient.PutAsync(BaseUrl + HistoryEndPoint + "/" + editedHistory.ID, Content);
 
                 ResponseContent = await Response.Content.ReadAsStringAsync();
                 try
