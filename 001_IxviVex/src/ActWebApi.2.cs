@@ -27,11 +27,10 @@ namespace IxviVex
             // recordChanges can be an ExpandoObject or JSON string
 
             Dictionary<string, object> dicRecordChanges;
-            // Anything that is not a string is assigned straight to the dictionary, so callers
-            // must pass a string or something assignable to Dictionary<string, object>, such as an
-            // ExpandoObject.
+            // Anything that is not a string is copied into the dictionary, so callers must pass a
+            // string or an IDictionary<string, object>, such as an ExpandoObject.
             if (!(recordChanges is String))
-                dicRecordChanges = recordChanges;
+                dicRecordChanges = new Dictionary<string, object>((IDictionary<string, object>)recordChanges);
             else
                 dicRecordChanges = JsonConvert.DeserializeObject<Dictionary<string, object>>(recordChanges);
 
@@ -51,8 +50,7 @@ namespace IxviVex
 
                 // serialize to update
                 var serializerSettings = new JsonSerializerSettings();
-                bool updated = await PutRecordAsync(recordType, recordId, JsonConvert.SerializeObject(fullAttendeeRecord, serializerSettings));
-                return updated;
+                dicRecordChanges = JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(fullAttendeeRecord, serializerSettings));
             }
 
             // With datesUTC set, every DateTime value is converted to UTC before it is serialized.
@@ -72,8 +70,7 @@ namespace IxviVex
 
             // serialize to update
             var serializerSettings2 = new JsonSerializerSettings();
-            // The date converter is applied only on this path; the attendee branch serializes with
-            // default settings.
+            // The date converter is applied here, to the merged attendee record as well.
             serializerSettings2.Converters.Add(new ActWebApiDateConverter());
             var jsonToUpdate = JsonConvert.SerializeObject(dicRecordChanges, serializerSettings2);
 
@@ -487,13 +484,9 @@ namespace IxviVex
         private static String GetPathInFolder(String folder, String fileName)
         {
             // resolves folder + fileName and makes sure the result stays inside the folder
-            String fullPath = Path.GetFullPath(folder + fileName);
+            String fullPath = Path.GetFullPath(Path.Combine(folder, fileName));
             String baseFolder = Path.GetFullPath(folder);
-            // Without a trailing separator, the last segment is treated as a file name and the
-            // parent becomes the base. For example, "C:\dl" gives "C:\", so callers pass folders
-            // ending in a separator.
-            if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()) && !baseFolder.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
-                baseFolder = Path.GetDirectoryName(baseFolder) ?? baseFolder;
+            // A folder given without a trailing separator, such as "C:\dl", gets one here.
             if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()) && !baseFolder.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
                 baseFolder += Path.DirectorySeparatorChar;
 
