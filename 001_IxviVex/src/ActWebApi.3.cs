@@ -19,11 +19,9 @@ namespace IxviVex
             if (BearerToken != null && !forceNew) return null;
             using (var client = new HttpClient())
             {
-                // This adds the slash to BaseUrl itself, so the stored value changes for every
-                // later call. The slash is then checked again after BaseEndPoint so the endpoint
-                // parts join cleanly.
-                if (!BaseUrl.EndsWith("/")) BaseUrl += "/";
-                var url = $"{BaseUrl}{BaseEndPoint}";
+                // BaseEndPoint already begins with BaseUrl. The slash is checked after it so the
+                // endpoint parts join cleanly.
+                var url = $"{BaseEndPoint}";
                 if (!url.EndsWith("/")) url += "/";
                 url += AuthoriseEndPoint;
                 Logging.WriteLine(url);
@@ -42,10 +40,9 @@ namespace IxviVex
 
                 try
                 {
-                    // Blocking on .Result wraps network failures in an AggregateException, which
-                    // the catch block below unpicks. Awaiting instead would throw the
-                    // HttpRequestException directly and skip that branch.
-                    HttpResponseMessage response = client.GetAsync(url).Result;
+                    // Awaiting throws a network failure as the HttpRequestException itself, which
+                    // the catch block below unpicks.
+                    HttpResponseMessage response = await client.GetAsync(url);
                     if (response.IsSuccessStatusCode)
                     {
                         // The whole response body is kept as the token; later calls send it
@@ -94,28 +91,24 @@ namespace IxviVex
                 }
                 catch (Exception ex)
                 {
-                    // The chain checked is AggregateException, then HttpRequestException, then
-                    // WebException. Only that shape gets the friendly host message; anything else
-                    // falls through to the generic message below.
-                    if (ex is AggregateException)
+                    // The chain checked is HttpRequestException, then WebException. Only that shape
+                    // gets the friendly host message; anything else falls through to the generic
+                    // message below.
+                    if (ex is HttpRequestException)
                     {
-                        var aex = (AggregateException)ex;
-                        if (aex.InnerException != null && aex.InnerException is HttpRequestException)
+                        var httpEx = (HttpRequestException)ex;
+                        if (httpEx.InnerException != null && httpEx.InnerException is System.Net.WebException)
                         {
-                            var httpEx = (HttpRequestException)aex.InnerException;
-                            if (httpEx.InnerException != null && httpEx.InnerException is System.Net.WebException)
+                            // This matches the English wording of the framework message, so on
+                            // a localised system it fails and the raw message is returned.
+                            if (httpEx.InnerException.Message.StartsWith("The remote name could not be resolved"))
                             {
-                                // This matches the English wording of the framework message, so on
-                                // a localised system it fails and the raw message is returned.
-                                if (httpEx.InnerException.Message.StartsWith("The remote name could not be resolved"))
-                                {
-                                    return $"The Publishers name '{BaseUrl}' could not be resolved " +
-                                           $"as a useful web address.\nPlease contact your system administration.";
-                                }
-                                else
-                                {
-                                    return httpEx.InnerException.Message;
-                                }
+                                return $"The Publishers name '{BaseUrl}' could not be resolved " +
+                                       $"as a useful web address.\nPlease contact your system administration.";
+                            }
+                            else
+                            {
+                                return httpEx.InnerException.Message;
                             }
                         }
                     }
@@ -134,8 +127,7 @@ namespace IxviVex
             {
                 try
                 {
-                    if (!BaseUrl.EndsWith("/")) BaseUrl += "/";
-                    var url = $"{BaseUrl}{BaseEndPoint}";
+                    var url = $"{BaseEndPoint}";
                     if (!url.EndsWith("/")) url += "/";
                     url += NewContactEndPoint;
                     Logging.WriteLine(url, console: false, screen: false, verbose: false);

@@ -29,15 +29,13 @@ namespace IxviVex
 
             using (HttpClient client = new HttpClient())
             {
-                string url = BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId;
+                string url = BaseEndPoint + ContactEndPoint + contactId;
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));
                 client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
-                // .Result blocks the calling thread until the response arrives, unlike the awaited
-                // calls elsewhere in this class.
-                HttpResponseMessage response = client.DeleteAsync(url).Result;
+                HttpResponseMessage response = await client.DeleteAsync(url);
                 // The body is read before the status is checked so that it can go into the
                 // exception message on failure.
                 string content = await response.Content.ReadAsStringAsync();
@@ -84,9 +82,10 @@ namespace IxviVex
                         if (response.IsSuccessStatusCode)
                         {
                             byte[] fileContents = await response.Content.ReadAsByteArrayAsync();
-                            // The downloaded bytes are decoded as UTF-8 text, so this returns a
-                            // string rather than the raw bytes.
-                            return System.Text.Encoding.UTF8.GetString(fileContents);
+                            // The downloaded bytes are written unchanged to fileName, and that
+                            // path is returned.
+                            FileSystem.setBinaryContents(fileName, fileContents);
+                            return fileName;
                         }
                         else
                         {
@@ -113,7 +112,7 @@ namespace IxviVex
             await AuthoriseAsync(false);
             using (HttpClient client = new HttpClient())
             {
-                string url = BaseUrl + BaseEndPoint + UserEndPoint;
+                string url = BaseEndPoint + UserEndPoint;
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));

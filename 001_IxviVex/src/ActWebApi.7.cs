@@ -38,9 +38,7 @@ namespace IxviVex
             )
         {
 
-            // This blocks on the authorisation task rather than awaiting it, so the calling thread
-            // is held until authorisation completes.
-            AuthoriseAsync().Wait();
+            await AuthoriseAsync();
 
             using (HttpClient httpClient = new HttpClient())
             {
@@ -52,8 +50,8 @@ namespace IxviVex
                 // Without a contact the tasks endpoint is used. Both forms end in "db=" with no
                 // value, so the parameters appended below follow an empty db value.
                 string requestUri = string.IsNullOrWhiteSpace(contactId)
-                    ? this.BaseUrl + this.BaseEndPoint + this.TasksEndPoint + "db="
-                    : this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint + "?contactid=" + contactId + "&db=";
+                    ? this.BaseEndPoint + this.TasksEndPoint + "?db="
+                    : this.BaseEndPoint + this.ContactEndPoint + "?contactid=" + contactId + "&db=";
 
                 string outBuffer = string.Format("&take={0}&skip={1}", pageSize, page);
 
@@ -87,7 +85,7 @@ namespace IxviVex
 
                 // The activities and tasks requests carry the database name as a header, which the
                 // attachment and contact requests do not send.
-                httpClient.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
+                httpClient.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
                 httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", BearerToken);
 
@@ -122,9 +120,8 @@ namespace IxviVex
                         {
                             retryCount = retryCount + 1;
                             // The wait grows with each attempt: 1 s, 2 s, 3 s, 4 s, then 5 s,
-                            // about 15 s in total before the final failure. Thread.Sleep blocks
-                            // the calling thread for that time.
-                            Thread.Sleep(1000 * retryCount);
+                            // about 15 s in total before the final failure.
+                            await Task.Delay(1000 * retryCount);
                             // 401 returned: reauthenticate session
                             await this.AuthoriseAsync(forceNew: true);
                             return await this.GetContactActivitiesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, retryCount);
@@ -173,9 +170,15 @@ namespace IxviVex
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.BearerToken);
 
-                    // The filter, ordering, select and paging parameters are not added to this
-                    // URI, so the request is the same whatever they hold.
-                    string requestUri = this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint;
+                    // The contact, paging, filter, select and ordering parameters are added as for
+                    // the activities above, with requestPage counted from zero.
+                    string requestUri = this.BaseEndPoint + this.ContactEndPoint + "?contactid=" + contactId + string.Format("&take={0}&skip={1}", pageSize, requestPage * pageSize);
+                    if (!string.IsNullOrWhiteSpace(filter))
+                        requestUri = requestUri + "&filter=" + Uri.EscapeDataString(filter);
+                    if (!string.IsNullOrWhiteSpace(select))
+                        requestUri = requestUri + "&select=" + select;
+                    if (!string.IsNullOrWhiteSpace(orderBy))
+                        requestUri = requestUri + "&orderby=" + Uri.EscapeDataString(orderBy);
 
                     HttpResponseMessage response = await httpClient.GetAsync(requestUri);
 
