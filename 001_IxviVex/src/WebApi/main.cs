@@ -60,10 +60,10 @@ namespace IxviVex.WebApi {
                             o = Reflection.getProperty(group, parentAndfield[1]);
                     }
                     else
-                        o = Reflection.getProperty(this, fieldName) as string;
+                        o = Reflection.getProperty(this, fieldName);
                 }
                 else
-                    o = Reflection.getProperty(this, fieldName) as string;
+                    o = Reflection.getProperty(this, fieldName);
             }
             if (o != null && o is DateTime)
             {
