@@ -198,9 +198,8 @@ namespace IxviVex
                 settings.actPassword = Encryption.Decrypt(settings.actPassword, "QuavoRa4IxviVex");
                 if (settings.masterAccount != null && settings.masterAccount.emailPassword != null)
                     settings.masterAccount.emailPassword = Encryption.Decrypt(settings.masterAccount.emailPassword, "QuavoRa4IxviVex");
-                // userCredentials is enumerated without a null check, so when encryptedPasswords
-                // is true the file has to contain a userCredentials array, even an empty one.
-                foreach (UserCredentials c in settings.userCredentials)
+                // A file without a userCredentials array leaves it null, with nothing to decrypt.
+                foreach (UserCredentials c in settings.userCredentials ?? new List<UserCredentials>())
                     c.emailPassword = Encryption.Decrypt(c.emailPassword, "QuavoRa4IxviVex");
             }
             return settings;
@@ -277,9 +276,8 @@ namespace IxviVex
             }
             s.userCredentials = new List<UserCredentials>();
             // Each credential is rebuilt field by field, so only the fields listed in the
-            // initializer are written and the password is encrypted. Like Load, this needs
-            // userCredentials to be non-null.
-            foreach (UserCredentials c in this.userCredentials)
+            // initializer are written and the password is encrypted. A null list is written as an empty one.
+            foreach (UserCredentials c in this.userCredentials ?? new List<UserCredentials>())
             {
                 s.userCredentials.Add(new UserCredentials()
                 {

@@ -49,12 +49,14 @@ namespace IxviVex.Tests
         public void MissingPropertiesKeepTheirDefaults()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "{ \"actDatabase\": \"db\" }");
+            File.WriteAllText(file, "{ \"actDatabase\": \"db\", \"encryptedPasswords\": true }");
             QuavoRaSettings loaded = QuavoRaSettings.Load(file);
             Assert.Equal("db", loaded.actDatabase);
             Assert.Equal(new[] { "from", "sender", "to", "cc", "bcc", "reply-to" }, loaded.emailFields);
             Assert.False(loaded.SearchInbox());
             Assert.Null(loaded.SearchCategories());
+            loaded.Save(file);
+            Assert.Empty(QuavoRaSettings.Load(file).userCredentials);
         }
 
         [Fact]
