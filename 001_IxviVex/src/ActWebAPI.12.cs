@@ -58,7 +58,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                    var responseMessage = client.GetAsync(BaseEndPoint).Result;
+                    var responseMessage = await client.GetAsync(BaseEndPoint);
 
                     string data = await responseMessage.Content.ReadAsStringAsync();
                     if (responseMessage.IsSuccessStatusCode)
@@ -114,7 +114,7 @@ namespace IxviVex
             {
                 // The filter is appended inside the $filter expression with " and ". The entity
                 // name is inserted without escaping quotes.
-                string BaseEndPoint = $"{BaseUrl}{this.BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}";
+                string BaseEndPoint = $"{this.BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}'";
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
                     BaseEndPoint = $"{BaseEndPoint} and {filter}";
@@ -125,7 +125,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                var responseMessage = client.GetAsync(BaseEndPoint).Result;
+                var responseMessage = await client.GetAsync(BaseEndPoint);
 
                 string data = await responseMessage.Content.ReadAsStringAsync();
                 if (responseMessage.IsSuccessStatusCode)
@@ -152,7 +152,7 @@ namespace IxviVex
             string EntityName = "Picklist";
             // Single quotes are doubled to escape them inside the quoted literal. Example: O'Neil
             // becomes O''Neil.
-            string Filter = $"$filter=name eq '{pickListName?.Replace("'", "''")}'";
+            string Filter = $"name eq '{pickListName?.Replace("'", "''")}'";
 
             var res = await GetCustomEntityRecordsAsync<WebApi.DropDown>(EntityName, Filter);
             // When several picklists share the name, the first returned is used. An empty or null

@@ -12,7 +12,7 @@ namespace IxviVex
     {
         public async Task<List<WebApi.History>> GetContactHistoriesSinglePageAsync(string contactId = null, string filter = null, string orderBy = null, string select = null, int pageSize = 100, int requestPage = 0, int? retryCount = null)
         {
-            AuthoriseAsync(false).Wait();
+            await AuthoriseAsync(false);
 
             using (var httpClient = new HttpClient())
             {
@@ -22,8 +22,8 @@ namespace IxviVex
 
                 // Get data from the history entity in the Act! Web API
                 var url = string.IsNullOrWhiteSpace(contactId)
-                    ? this.BaseUrl + this.BaseEndPoint + this.HistoryEndPoint + "?"
-                    : this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.HistoryEndPoint + "?";
+                    ? this.BaseEndPoint + this.HistoryEndPoint + "?"
+                    : this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.HistoryEndPoint + "?";
 
                 var paging = string.Format("$top={0}&$skip={1}", pageSize, skipCount);
 
@@ -117,7 +117,7 @@ namespace IxviVex
                 var skipCount = requestPage * pageSize;
 
                 // Get data from the note entity in the Act! Web API
-                var url = this.BaseUrl + this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.NoteEndPoint;
+                var url = this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.NoteEndPoint;
 
                 url += string.Format("?$top={0}&$skip={1}", pageSize, skipCount);
 
@@ -196,15 +196,15 @@ namespace IxviVex
 
                     requestPage++;
 
-                    result.AddRange(await GetContactNotesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage));
+                    result.AddRange(await GetContactNotesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage) ?? new List<WebApi.Note>());
 
                     return result;
                 }
-                else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && retryCount < 5)
                 {
                     await AuthoriseAsync(true);
 
-                    return await GetContactNotesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
+                    return await GetContactNotesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, retryCount + 1);
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {

@@ -25,7 +25,7 @@ namespace IxviVex
             {
                 // The filter is escaped here because it is placed straight into the query string.
                 qFilter = Uri.EscapeDataString(
-                    string.Format(EditSinceFilter, ((DateTime)editedSince).ToString("yyyy-MM-ddThh:mm")));
+                    string.Format(EditSinceFilter, ((DateTime)editedSince).ToString("yyyy-MM-ddTHH:mm")));
             }
 
             // Only the first 50 contacts, starting at offset 0, are requested.
@@ -46,22 +46,21 @@ namespace IxviVex
             List<Note> notesChunk = null;
 
             // The bearer token must be in place before the Authorization header is built below.
-            AuthoriseAsync().Wait();
+            await AuthoriseAsync();
 
             using (HttpClient httpClient = new HttpClient())
             {
                 string requestUrl;
                 if (!string.IsNullOrWhiteSpace(contactId))
-                    requestUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "?contactId=" + contactId + "&$page=";
+                    requestUrl = BaseEndPoint + ContactEndPoint + "?contactId=" + contactId + "&$pagesize=";
                 else
-                    requestUrl = BaseUrl + BaseEndPoint + NotesEndPoint + "&$page=";
+                    requestUrl = BaseEndPoint + NotesEndPoint + "?$pagesize=";
 
-                // Without a filter this text follows "&$page=" directly; with one it follows
-                // "&$pagesize=".
+                // This text follows "$pagesize=" directly; a filter comes after it.
                 string paging = string.Format("{0}&$skip={1}", pageSize, recordsRetrieved);
 
                 if (!string.IsNullOrWhiteSpace(filter))
-                    requestUrl += "&$filter=" + Uri.EscapeDataString(filter) + "&$pagesize=" + paging;
+                    requestUrl += paging + "&$filter=" + Uri.EscapeDataString(filter);
                 else
                     requestUrl += paging;
                 if (!string.IsNullOrWhiteSpace(select))

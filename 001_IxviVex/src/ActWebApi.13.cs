@@ -18,7 +18,7 @@ namespace IxviVex
         {
             using (HttpClient client = new HttpClient())
             {
-                string url = BaseUrl + BaseEndPoint + DropDownEndPoint;
+                string url = BaseEndPoint + DropDownEndPoint;
 
                 // With a null, empty or whitespace name no filter is added, so the first drop-down
                 // the server returns is the result.
@@ -67,7 +67,7 @@ namespace IxviVex
             {
                 // A null display name becomes an empty filter value rather than throwing on
                 // Replace.
-                string url = BaseUrl + BaseEndPoint + FieldEndPoint + "?$filter=displayName eq '" + (displayName ?? string.Empty).Replace("'", "''") + "'&EntityName=" + recordType;
+                string url = BaseEndPoint + FieldEndPoint + "?$filter=displayName eq '" + (displayName ?? string.Empty).Replace("'", "''") + "'&EntityName=" + recordType;
 
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -98,7 +98,7 @@ namespace IxviVex
             {
                 // The id is inserted unquoted, so it must already be in the form the filter
                 // expects for Id.
-                string url =  BaseUrl + BaseEndPoint + DropDownEndPoint + "?$filter=Id eq " + pickListId;
+                string url =  BaseEndPoint + DropDownEndPoint + "?$filter=Id eq " + pickListId;
 
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -110,10 +110,11 @@ namespace IxviVex
 
                 var rsfor = await response.Content.ReadAsStringAsync();
 
-                // Unlike the name lookup, this response is read as a single object, not a list.
-                var dropDown = JsonConvert.DeserializeObject<DropDown>(rsfor);
+                // As with the name lookup, the filtered endpoint answers with a list; the first
+                // match is used and an empty or null list yields null.
+                var dropDowns = JsonConvert.DeserializeObject<List<DropDown>>(rsfor);
 
-                return dropDown;
+                return dropDowns != null && dropDowns.Count > 0 ? dropDowns[0] : null;
             }
         }
     }

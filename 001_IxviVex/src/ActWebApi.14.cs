@@ -28,7 +28,7 @@ namespace IxviVex
 
                 do
                 {
-                    var uri = BaseUrl + BaseEndPoint + GroupEndPoint + @"/" + groupId + AssociatedContactsEndPoint;
+                    var uri = BaseEndPoint + GroupEndPoint + @"/" + groupId + AssociatedContactsEndPoint;
 
                     string selection = "";
                     if (!string.IsNullOrWhiteSpace(filter))
@@ -55,7 +55,7 @@ namespace IxviVex
                     http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
 
                     // rest api call to get a batch of the group's contacts
-                    HttpResponseMessage response = http.GetAsync(uri).Result;
+                    HttpResponseMessage response = await http.GetAsync(uri);
 
                     string result = await response.Content.ReadAsStringAsync();
 
@@ -91,7 +91,7 @@ namespace IxviVex
             {
                 List<Contact> contactsList = null;
 
-                var uri = BaseUrl + BaseEndPoint + GroupEndPoint + @"/" + groupId + AssociatedContactsEndPoint;
+                var uri = BaseEndPoint + GroupEndPoint + @"/" + groupId + AssociatedContactsEndPoint;
 
                 var endPoints = string.Format(PaginationAndSelection, pageSize, startIndex);
                 string selection = "";
@@ -113,7 +113,7 @@ namespace IxviVex
 
                 http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
 
-                HttpResponseMessage response = http.GetAsync(uri).Result;
+                HttpResponseMessage response = await http.GetAsync(uri);
 
                 string result = await response.Content.ReadAsStringAsync();
 

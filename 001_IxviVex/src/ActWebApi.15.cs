@@ -52,7 +52,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Add("x-act-parameters", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
 
-                string endPoint = BaseUrl + BaseEndPoint + HistoryTypeEndPoint;
+                string endPoint = BaseEndPoint + HistoryTypeEndPoint;
 
                 HttpResponseMessage response = await client.GetAsync(endPoint);
 
@@ -73,7 +73,7 @@ namespace IxviVex
         {
             using (HttpClient client = new HttpClient())
             {
-                string endPoint = BaseUrl + BaseEndPoint + MyRecordEndPoint;
+                string endPoint = BaseEndPoint + MyRecordEndPoint;
 
                 client.DefaultRequestHeaders.Accept.Clear();
 

@@ -23,7 +23,7 @@ namespace IxviVex
         /// <returns>The first matching user, or null if not found.</returns>
         public async Task<User> GetUser(string userLogonName)
         {
-            string endPoint = BaseUrl + BaseEndPoint + UserEndPoint;
+            string endPoint = BaseEndPoint + UserEndPoint;
 
             using (HttpClient httpClient = new HttpClient())
             {
@@ -76,24 +76,25 @@ namespace IxviVex
 
             string bearerToken = await AuthoriseAsync();
 
-            HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseUrl + BaseEndPoint + UpdateEndPoint(recordType, recordId), bearerToken, JsonConvert.SerializeObject(recordChanges, new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss" + (datesUTC ? "Z" : "") }));
+            HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseEndPoint + UpdateEndPoint(recordType, recordId), BearerToken, JsonConvert.SerializeObject(recordChanges, new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss" + (datesUTC ? "Z" : "") }));
 
             if (response == null) return false;
             // A null response is reported as failure rather than thrown.
             if (response.IsSuccessStatusCode) return true; // all good, no response content to deserial
 
-            if(response.StatusCode == HttpStatusCode.Unauthorized)
+            if(response.StatusCode == HttpStatusCode.Unauthorized && retryCount > 0)
             {
                 bearerToken = await AuthoriseAsync(true);
-                // The retry passes no retryCount, and a second Unauthorized retries again, so
-                // repeated refusals recurse without limit. The token from the re-authorisation is
-                // not passed on; the nested call authorises itself.
-                if (await UpdateRecord(recordType, recordId, recordChanges, datesUTC))  // recursion
+                // The retry passes one retry fewer, so with the default of 1 a second Unauthorized
+                // response is not retried. The token from the re-authorisation is not passed on;
+                // the nested call authorises itself.
+                if (await UpdateRecord(recordType, recordId, recordChanges, datesUTC, retryCount - 1))  // recursion
                     return true;  // all good
             }
 
-            // Reached for any failure other than Unauthorized, and also when the retried update
-            // returns false, in which case the original 401 response body is read.
+            // Reached for any failure other than Unauthorized, for Unauthorized once no retry is
+            // left, and also when the retried update returns false, in which case the original
+            // 401 response body is read.
             var content = await response.Content.ReadAsStringAsync();
             var errResponse = JsonConvert.DeserializeObject<ErrorResponse>(content);
 
@@ -132,21 +133,16 @@ namespace IxviVex
         /// <param name="historyChanges"></param>
         /// <param name="datesUTC"></param>
         /// <returns>true if successful</returns>
-        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = true)
+        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = true, int? retryCount = 1)
         {
             await AuthoriseAsync(false);
-
-            // Ensures a single slash before BaseEndPoint; the fix is stored back into BaseUrl, so
-            // it persists for later calls.
-            if (!BaseUrl.EndsWith("/"))
-                BaseUrl = BaseUrl + "/";
 
             Logging.WriteLine("BaseUrl: " + BaseUrl, null, true, false, false, null);
             Logging.WriteLine("BaseEndPoint: " + BaseEndPoint, null, true, false, false, null);
             Logging.WriteLine("HistoryEndPoint: " + HistoryEndPoint, null, true, false, false, null);
 
             // The record id follows "(.Save())" directly, e.g. id 42 gives ".../(.Save())42".
-            var bearerEndPoint = BaseUrl + BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
+            var bearerEndPoint = BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
             var jsonHistoryChanges = JsonConvert.SerializeObject(historyChanges, Formatting.Indented,
                                         new JsonSerializerSettings
                                         {
@@ -162,12 +158,12 @@ namespace IxviVex
 
             if (response.IsSuccessStatusCode) return true; // all good
 
-            if(response.StatusCode == HttpStatusCode.Unauthorized)
+            if(response.StatusCode == HttpStatusCode.Unauthorized && retryCount > 0)
             {
                 await AuthoriseAsync(true);
-                // No retry limit: each further Unauthorized response triggers another
-                // re-authorisation and call.
-                return await PatchHistoryAsync(historyChanges, datesUTC);  // recursion
+                // The retry passes one retry fewer, so with the default of 1 a second
+                // Unauthorized response is not retried and throws below.
+                return await PatchHistoryAsync(historyChanges, datesUTC, retryCount - 1);  // recursion
             }
 
             var errResponse = JsonConvert.DeserializeObject<ErrorResponse>(content);

@@ -26,12 +26,7 @@ namespace IxviVex
             // await asynchronously
             string strJSONResult = await AuthoriseAsync();
 
-            // amend URL
-            if (!BaseUrl.EndsWith("/"))
-                BaseUrl += "/";
-            // BaseUrl is normalised to end in a slash before joining, and that change persists on
-            // the instance for later calls.
-            var url = BaseUrl + BaseEndPoint + "Data/" + recordType + "(" + recordId;
+            var url = BaseEndPoint + "/Data/" + recordType + "(" + recordId + ")";
 
             // get the http response
             var responseMessage = await RestAPI.PatchHttpResponseWithBearerToken(url,

@@ -22,7 +22,7 @@ namespace IxviVex
             {
                 // The path is the custom table endpoint, then the entity name, then the record id,
                 // each split by a slash.
-                var uri = string.Format("{0}{1}{2}/{3}/{4}", BaseUrl, BaseEndPoint, CustomTableEndPoint, entityName, recordId);
+                var uri = string.Format("{0}{1}/{2}/{3}", BaseEndPoint, CustomTableEndPoint, entityName, recordId);
                 httpClient.DefaultRequestHeaders.Accept.Clear();
                 httpClient.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue(TextStrings.jsonMediaType));
@@ -34,7 +34,7 @@ namespace IxviVex
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 var json = JsonConvert.SerializeObject(updateRecord, Newtonsoft.Json.Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                var response = httpClient.PutAsync(uri, new StringContent(json, Encoding.UTF8, TextStrings.jsonMediaType)).Result;
+                var response = await httpClient.PutAsync(uri, new StringContent(json, Encoding.UTF8, TextStrings.jsonMediaType));
 
                 var responseJson = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
@@ -57,7 +57,7 @@ namespace IxviVex
         {
             using (var httpClient = new HttpClient())
             {
-                var url = string.Format("{0}{1}{2}/{3}", BaseUrl, BaseEndPoint, DropDownEndPoint, dropDown.id);
+                var url = string.Format("{0}{1}/{2}", BaseEndPoint, DropDownEndPoint, dropDown.id);
                 httpClient.DefaultRequestHeaders.Accept.Clear(); 
                 httpClient.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue(TextStrings.jsonMediaType)

@@ -25,7 +25,7 @@ namespace IxviVex
             {
                 try
                 {
-                    string requestUrl = $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}";
+                    string requestUrl = $"{BaseEndPoint}{ContactEndPoint}";
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);

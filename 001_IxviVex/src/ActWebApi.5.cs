@@ -19,7 +19,7 @@ namespace IxviVex
             string bearerToken = await AuthoriseAsync();
             using (var apiClient = new HttpClient())
             {
-                var url = BaseUrl + BaseEndPoint + AttachmentEndPoint + "/" + parentRecordType + "/" + recordId;
+                var url = BaseEndPoint + AttachmentEndPoint + "/" + parentRecordType + "/" + recordId;
                 apiClient.DefaultRequestHeaders.Accept.Clear();
                 apiClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                 apiClient.DefaultRequestHeaders.Authorization =

@@ -20,18 +20,18 @@ namespace IxviVex
 			{
 				// Only a non-empty id reaches the string overload; Guid.Empty falls through to the
 				// exception below.
-				return GetContactAsync(contactId.ToString()).Result;
+				return await GetContactAsync(contactId.ToString());
 			}
 
 			// Reached only for Guid.Empty.
 			throw new Exception($"Failed to retrieve contact {contactId}");
 		}
 
-		public async Task<Contact> GetContactAsync(string contactId)
+		public async Task<Contact> GetContactAsync(string contactId, int retryCount = 0)
 		{
 			if (!string.IsNullOrWhiteSpace(contactId))
 			{
-				string apiUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId;
+				string apiUrl = BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId;
 
 				using HttpClient client = new HttpClient();
 				client.DefaultRequestHeaders.Accept.Clear();
@@ -39,7 +39,7 @@ namespace IxviVex
 				client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
 				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(AuthorizationHeaderBearer, BearerToken);
 
-				var response = client.GetAsync(apiUrl).Result;
+				var response = await client.GetAsync(apiUrl);
 
 				// The loop only reads each header key and value; the response is not changed.
 				foreach (var header in response.Headers)
@@ -53,12 +53,12 @@ namespace IxviVex
 				{
 					return JsonConvert.DeserializeObject<Contact>(result);
 				}
-				else if (response.StatusCode == HttpStatusCode.Unauthorized)
+				else if (response.StatusCode == HttpStatusCode.Unauthorized && retryCount < 5)
 				{
-					// Forces a fresh token, then retries with no retry limit, so a lasting 401
-					// recurses until a failure other than 401 occurs.
+					// Forces a fresh token, then retries, carrying the raised count forward; after
+					// five re-authorised retries a lasting 401 throws below.
 					await AuthoriseAsync(true);
-					return await GetContactAsync(contactId);
+					return await GetContactAsync(contactId, retryCount + 1);
 
 				}
 				else
@@ -93,9 +93,9 @@ namespace IxviVex
 
 			HttpResponseMessage response = null;
 
-			// Blocks until the current authorisation finishes so BearerToken is set before the
+			// Waits until the current authorisation finishes so BearerToken is set before the
 			// headers are built.
-			AuthoriseAsync(false).Wait();
+			await AuthoriseAsync(false);
 
 			using HttpClient client = new HttpClient();
 
@@ -109,11 +109,11 @@ namespace IxviVex
 			if (string.IsNullOrWhiteSpace(contactId))
 			{
 				// With no contact id the documents endpoint is queried with trackingentityid=null.
-				apiUrl = BaseUrl + BaseEndPoint + DocumentsEndPoint + "?trackingentityid=null";
+				apiUrl = BaseEndPoint + DocumentsEndPoint + "?trackingentityid=null";
 			}
 			else
 			{
-				apiUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId + "&traversal=Histories_Wise&top=20";
+				apiUrl = BaseEndPoint + ContactEndPoint + "?trackingentityid=" + contactId + "&traversal=Histories_Wise&top=20";
 			}
 
 			// Paging is appended after any filter, so the final order is filter, paging, select,

@@ -52,10 +52,11 @@ namespace IxviVex
                     else
                         url += "?" + filter + "&" + select;
 
-                    // The client is reused across pages, so Accept is cleared first to keep it
-                    // holding a single value.
+                    // The client is reused across pages, so Accept is cleared and the database
+                    // header removed first to keep each holding a single value.
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    client.DefaultRequestHeaders.Remove("ActDatabaseName");
                     client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
 
@@ -131,22 +132,27 @@ namespace IxviVex
                 List<History> paged = null;
                 do
                 {
+                    // Reset on every pass, as above, so a page fetched after a re-login ends the
+                    // loop normally.
+                    hasError = false;
+
                     string url;
                     if (string.IsNullOrWhiteSpace(contactId))
-                        url = BaseUrl + BaseEndPoint + HistoryEndPoint;
+                        url = BaseEndPoint + HistoryEndPoint;
                     else
-                        url = BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId + "/histories";
+                        url = BaseEndPoint + ContactEndPoint + contactId + "/histories";
 
                     // Sign in before every request so each page goes out with the current
                     // BearerToken.
                     await AuthoriseAsync();
 
-                    // Here the filter is sent as the whole query string, so any paging, select or
-                    // ordering terms must already be in it.
-                    url += "?" + filter;
+                    // As above, the filter is a bare query fragment placed before the paging terms;
+                    // $skip moves on by pageSize from the caller's offset.
+                    url += "?" + (string.IsNullOrWhiteSpace(filter) ? "" : filter + "&") + $"$top={pageSize}&$skip={page}";
 
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    client.DefaultRequestHeaders.Remove("ActDatabaseName");
                     client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
 
@@ -162,6 +168,18 @@ namespace IxviVex
                     {
                         hasError = true;
                         errorRetries += 1;
+
+                        // A null retryCount allows one retry; after retryCount fresh sign-ins the
+                        // next 401 throws.
+                        if (errorRetries > (retryCount ?? 1))
+                        {
+                            // 401 only one time can retry
+                            throw new Exception($"API Error. Url:{url}, Response:{await response.Content.ReadAsStringAsync()}");
+                        }
+
+                        // Sign in afresh and request the same page again.
+                        await AuthoriseAsync(true);
+                        continue;
                     }
 
                     if (!response.IsSuccessStatusCode)
@@ -174,15 +192,7 @@ namespace IxviVex
                         histories.AddRange(paged);
 
                     page += pageSize;
-
-                    // With a null retryCount the comparison is always false, so this check never
-                    // throws.
-                    if (hasError && errorRetries >= retryCount)
-                    {
-                        // 401 only one time can retry
-                        throw new Exception($"API Error. Url:{url}, Response:{result}");
-                    }
-                } while (paged.Count > 0 || hasError);
+                } while ((paged != null && paged.Count > 0) || hasError);
             }
 
             return histories;
