@@ -59,7 +59,7 @@ namespace IxviVex
         public static string LogElapsedTime() => stopwatch.Elapsed.ToString();
     }
 
-    /// <summary>Screen output helpers; GraphAPI.10 imports them with "using static" and calls none.</summary>
+    /// <summary>Screen output helpers; GraphAPI.BatchPostAndMessageUpdate.cs imports them with "using static" and calls none.</summary>
     static class scrOut
     {
     }
