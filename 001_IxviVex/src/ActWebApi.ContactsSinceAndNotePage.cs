@@ -72,9 +72,9 @@ namespace IxviVex
                 requestUrl = requestUrl.TrimEnd(new char[] { '?' });
 
                 httpClient.DefaultRequestHeaders.Accept.Clear();
-                httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(60704)));
-                httpClient.DefaultRequestHeaders.Add(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(60740), ActDatabaseName);
-                httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(60778), BearerToken);
+                httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HiddenStrings.Get(60704)));
+                httpClient.DefaultRequestHeaders.Add(HiddenStrings.Get(60740), ActDatabaseName);
+                httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(HiddenStrings.Get(60778), BearerToken);
 
                 HttpResponseMessage response = await httpClient.GetAsync(requestUrl);
                 string ApiResponse = await response.Content.ReadAsStringAsync();
@@ -95,7 +95,7 @@ namespace IxviVex
                     // Up to five re-sign-ins are tried on top of the retryCount the caller passes
                     // in; the next unauthorised response after that throws.
                     if (retryCount >= 5)
-                        throw new Exception(string.Format(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(60794), response.StatusCode));
+                        throw new Exception(string.Format(HiddenStrings.Get(60794), response.StatusCode));
                     retryCount++;
                     // The wait grows with each attempt (1 s, 2 s, … 5 s) and blocks the calling
                     // thread.
@@ -113,7 +113,7 @@ namespace IxviVex
                 }
                 else
                 {
-                    throw new Exception(String.Format(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(60830), response.StatusCode, ApiResponse));
+                    throw new Exception(String.Format(HiddenStrings.Get(60830), response.StatusCode, ApiResponse));
                 }
             }
 

@@ -355,7 +355,7 @@ namespace IxviVex
         /// <returns></returns>
         public ContactList lookupContacts_CreatedAfter(DateTime createDate)
         {
-            return this.lookupContacts_DateRange(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5840), createDate, null, eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5866));
+            return this.lookupContacts_DateRange(HiddenStrings.Get(5840), createDate, null, HiddenStrings.Get(5866));
         }
         /// <summary>
         /// Get list of contacts that were edited after editDate
@@ -364,22 +364,22 @@ namespace IxviVex
         /// <returns></returns>
         public ContactList lookupContacts_EditedAfter(DateTime editDate)
         {
-            return this.lookupContacts_DateRange(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5892), editDate, null, eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5914));
+            return this.lookupContacts_DateRange(HiddenStrings.Get(5892), editDate, null, HiddenStrings.Get(5914));
         }
 
         public SortCriteria[] SortBy_ContactName
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5936), true), ListSortDirection.Ascending) }; ;
+                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(5936), true), ListSortDirection.Ascending) }; ;
             }
         }
         public SortCriteria[] SortBy_FirstNameSurname
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(5980), true), ListSortDirection.Ascending)
-                    , new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6026), true), ListSortDirection.Ascending)};
+                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(5980), true), ListSortDirection.Ascending)
+                    , new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(6026), true), ListSortDirection.Ascending)};
 
             }
         }
@@ -387,35 +387,35 @@ namespace IxviVex
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6070), true), ListSortDirection.Ascending) };
+                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(6070), true), ListSortDirection.Ascending) };
             }
         }
         public SortCriteria[] SortBy_Company
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6116), true), ListSortDirection.Ascending) };
+                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(6116), true), ListSortDirection.Ascending) };
             }
         }
         public SortCriteria[] SortBy_CreateDate
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6166)), ListSortDirection.Ascending) };
+                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(HiddenStrings.Get(6166)), ListSortDirection.Ascending) };
             }
         }
         public SortCriteria[] SortBy_EditDate
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6192)), ListSortDirection.Ascending) };
+                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(HiddenStrings.Get(6192)), ListSortDirection.Ascending) };
             }
         }
         public SortCriteria[] SortBy_EditDate_Descending
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(6214)), ListSortDirection.Descending) };
+                return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor(HiddenStrings.Get(6214)), ListSortDirection.Descending) };
             }
         }
         public Contact duplicateContact(Contact _Source)

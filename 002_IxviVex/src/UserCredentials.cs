@@ -205,9 +205,9 @@ namespace IxviVex
 				// set or cleared, with no separate state to keep in step.
 				if (!isAuthorised)
 				{
-					return eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(1868);
+					return HiddenStrings.Get(1868);
 				}
-				return eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(1890);
+				return HiddenStrings.Get(1890);
 			}
 		}
 

@@ -1,10 +1,10 @@
 // Stand-in for the code's hidden-string table: the real one decodes strings kept out of the
 // reader's sight. This stand-in decodes nothing and returns String.Empty for every index.
-namespace eibMRcQ0Ks0IoRspGg
+namespace IxviVex
 {
-    internal static class e4C95TCrIaf4yGe7oL
+    internal static class HiddenStrings
     {
-        internal static string e6ehhpDAp(int index)
+        internal static string Get(int index)
         {
             return string.Empty;
         }
