@@ -12,6 +12,10 @@ namespace IxviVex
     {
         ActLibrary ac;
         ActFramework actfwk;
+        /// <summary>
+        /// Hook called first thing by the constructor; it has no body, so the call compiles away.
+        /// </summary>
+        partial void CreateDummyClassInstance(object instance);
         #region Constructors
         public Activities(ActLibrary actLibrary)
         {
