@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -9,7 +8,6 @@ namespace IxviVex
     /// </summary>
     public class ActivityCreateDate_Sort : IComparer<Act.Framework.Activities.Activity>
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int Compare(Act.Framework.Activities.Activity x, Act.Framework.Activities.Activity y)
         {
             if (x == null)

@@ -19,7 +19,6 @@ namespace IxviVex {
         private Guid id; // Id
         public System.Reflection.Assembly myAssembly;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Assembly(System.Reflection.Assembly assembly) {
             myAssembly = assembly;
             Version = getFileVersion(assembly);
@@ -33,7 +32,6 @@ namespace IxviVex {
         /// <summary>
         /// Holds a version text alone, such as a database schema version.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Assembly(string version) {
             Version = version;
             SeparateVersion();
@@ -62,56 +60,41 @@ namespace IxviVex {
         }
 
         public int Major {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return major; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { major = value; }
         }
 
         public int Minor {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return minor; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { minor = value; }
         }
 
         public int Release {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return release; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { release = value; }
         }
 
         public int Revision {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return revision; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { revision = value; }
         }
 
         public string Version {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return version; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { version = value; }
         }
 
         public string Name {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return name; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { name = value; }
         }
 
         public Guid Id {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return id; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { id = value; }
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SeparateVersion() {
             Major = getVersion_Major(Version);
             Minor = getVersion_Minor(Version);
@@ -122,7 +105,6 @@ namespace IxviVex {
         /// <summary>
         /// For "4.7.2" this returns 4; a null or dot-only string returns 0.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int getVersion_Major(string versionStr) {
             if (versionStr == null)
                 return 0;
@@ -140,7 +122,6 @@ namespace IxviVex {
         /// <summary>
         /// For "4.7.2" this returns 7; fewer than two parts returns 0.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int getVersion_Minor(string versionStr) {
             if (versionStr == null)
                 return 0;
@@ -154,7 +135,6 @@ namespace IxviVex {
         /// <summary>
         /// For "4.7.2" this returns 2; fewer than three parts returns 0.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int getVersion_Release(string versionStr) {
             if(versionStr == null)
                 return 0;
@@ -168,7 +148,6 @@ namespace IxviVex {
         /// <summary>
         /// For "4.7.2.1" this returns 1; fewer than four parts returns 0.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int getVersion_Revision(string versionStr) {
             if(versionStr == null)
                 return 0;
@@ -180,14 +159,12 @@ namespace IxviVex {
             return int.Parse(parms[3]);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string getAssemblyName(System.Reflection.Assembly assembly) {
             return assembly.GetName().Name;
         }
         /// <summary>
         /// Returns Guid.Empty when the assembly declares no GuidAttribute.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private Guid getAssemblyGuid(System.Reflection.Assembly assembly) {
             var attr = assembly.GetCustomAttributes(typeof(GuidAttribute), false);
             if(attr.Length == 0)
@@ -197,7 +174,6 @@ namespace IxviVex {
             // Guid.
             return new Guid(((GuidAttribute)attr[0]).Value);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string getFileVersion(System.Reflection.Assembly assembly) {
             // A null assembly gives an empty string instead of an exception.
             if(assembly != null) {

@@ -1,18 +1,15 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace IxviVex
 {
     public static class Base64
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Encode(string Text)
         {
             return Convert.ToBase64String(Encoding.ASCII.GetBytes(Text));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Decode(string Base64Text)
         {
             var lbytData = Convert.FromBase64String(Base64Text);

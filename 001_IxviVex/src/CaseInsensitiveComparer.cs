@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using System.Runtime.CompilerServices;
-
 namespace IxviVex
 {
 	/// <summary>
@@ -10,7 +8,6 @@ namespace IxviVex
 	/// </summary>
 	internal class CaseInsensitiveComparer : IEqualityComparer<char>
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool Equals(char x, char y)
 		{
 			try
@@ -24,7 +21,6 @@ namespace IxviVex
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetHashCode(char obj)
 		{
 			return GetHashCode();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.ComponentModel;
 
 namespace IxviVex
@@ -10,7 +9,6 @@ namespace IxviVex
     /// </summary>
     public class ContactFieldDescriptor_Sort : IComparer<Act.Framework.Contacts.ContactFieldDescriptor>
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int Compare(Act.Framework.Contacts.ContactFieldDescriptor x, Act.Framework.Contacts.ContactFieldDescriptor y)
         {
             // Two nulls compare equal; a null x goes after any non-null y.

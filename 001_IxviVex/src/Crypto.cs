@@ -14,7 +14,6 @@ namespace IxviVex
         /// <summary>
         /// Encrypt an serializable object with a key and an IV
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Encrypt(byte[] lbytKey, byte[] lbytIV, object lObject)
         {
             var lbytData = Serialize(lObject);
@@ -30,7 +29,6 @@ namespace IxviVex
         /// <summary>
         /// Encrypt an serializable object with a key and a random IV
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Encrypt(byte[] lbytKey, object lObject)
         {
             byte[] lbytIV;
@@ -52,7 +50,6 @@ namespace IxviVex
         /// <summary>
         /// Decrypt an encrypted byte array into it's serializable object form
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object Decrypt(byte[] lbytKey, byte[] lbytIV, byte[] lbytEncData)
         {
             byte[] lbytData = default;
@@ -69,7 +66,6 @@ namespace IxviVex
         /// <summary>
         /// Decrypt an encrypted byte array into it's serializable object form
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object Decrypt(byte[] lbytKey, byte[] lbytEncData)
         {
             byte[] lbytIV = default;
@@ -86,7 +82,6 @@ namespace IxviVex
         /// <summary>
         /// Get a new randomly generated key
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] GetNewKey()
         {
             var lRijndaelManaged = new RijndaelManaged();
@@ -99,7 +94,6 @@ namespace IxviVex
         /// <summary>
         /// Get a new randomly generated IV
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] GetNewIV()
         {
             var lRijndaelManaged = new RijndaelManaged();
@@ -134,7 +128,6 @@ namespace IxviVex
         /// <summary>
         /// Make a base64-encoded version of the encrypted data
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Base64Encode(byte[] lbytData)
         {
             return Convert.ToBase64String(lbytData);
@@ -143,7 +136,6 @@ namespace IxviVex
         /// <summary>
         /// Turn a base64 string into an encrypted byte array
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Base64Decode(string lstrBase64)
         {
             return Convert.FromBase64String(lstrBase64);
@@ -152,7 +144,6 @@ namespace IxviVex
         /// <summary>
         /// Serialize a serializable object
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Serialize(object lObject)
         {
             var lbinForm = new BinaryFormatter();
@@ -166,7 +157,6 @@ namespace IxviVex
         /// <summary>
         /// Deserialize the serialized object
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object Deserialize(byte[] lbytData)
         {
             BinaryFormatter lbinForm = default;
@@ -193,7 +183,6 @@ namespace IxviVex
 
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static System.Reflection.Assembly CurrentDomain_AssemblyResolve(
                                                         object sender,
                                                         System.ResolveEventArgs args)
@@ -231,7 +220,6 @@ namespace IxviVex
         /// <summary>
         /// Create a hash from a serializable object
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Hash(object lObject)
         {
             return Hash(Serialize(lObject));
@@ -241,7 +229,6 @@ namespace IxviVex
         /// <summary>
         /// Create a hash from an array of bytes
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] Hash(byte[] lbytData)
         {
             return new SHA1Managed().ComputeHash(lbytData);

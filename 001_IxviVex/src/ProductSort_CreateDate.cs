@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using Act.Framework.Opportunities;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
 	public class ProductSort_CreateDate : IComparer<OpportunityProduct>
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Compare(OpportunityProduct x, OpportunityProduct y)
 		{
 			// The same reference, or two nulls, count as equal before any null check runs.

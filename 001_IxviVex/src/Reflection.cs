@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -10,7 +9,6 @@ namespace IxviVex
 		/// Looks up only non-public instance constructors whose parameter types match argumentTypes
 		/// exactly, so a public constructor is never found here.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object invokeConstructor(Type objectType, Type[] argumentTypes, object[] argumentValues)
 		{
 			ConstructorInfo constructorInfo = objectType.GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, argumentTypes, null);
@@ -27,7 +25,6 @@ namespace IxviVex
 		/// The search starts on the immediate base type, which reaches private fields declared
 		/// there that the runtime type's own lookup would not see. The name match ignores case.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object getBaseMember(object instance, string MemberName)
 		{
 			// An empty argument array is needed for a field read. A name that matches no field
@@ -35,7 +32,6 @@ namespace IxviVex
 			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.GetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[0]);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object getBaseProperty(object instance, string MemberName)
 		{
 			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.GetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[0]);
@@ -45,13 +41,11 @@ namespace IxviVex
 		/// The search starts at the runtime type, so a private field declared only in a base class
 		/// is not found. Use getBaseMember for that.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object getMember(object instance, string MemberName)
 		{
 			return instance.GetType().InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.GetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[0]);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object getProperty(object instance, string PropertyName)
 		{
 			return instance.GetType().InvokeMember(PropertyName, BindingFlags.IgnoreCase | BindingFlags.GetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[0]);
@@ -61,13 +55,11 @@ namespace IxviVex
 		/// The arguments array decides which overload is bound. If several non-public overloads fit
 		/// equally well, InvokeMember throws an ambiguity exception.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object invokeBaseMethod(object instance, string MemberName, object[] arguments)
 		{
 			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.InvokeMethod | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, arguments);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object invokeMethod(object instance, string MemberName, object[] arguments)
 		{
 			return instance.GetType().InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.InvokeMethod | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, arguments);
@@ -77,7 +69,6 @@ namespace IxviVex
 		/// For a field set, InvokeMember returns null. The return value exists only to keep the
 		/// signature uniform with the getters.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object setMember(object instance, string MemberName, object value)
 		{
 			return instance.GetType().InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
@@ -90,7 +81,6 @@ namespace IxviVex
 		/// The field must be declared on or reachable from the immediate base type, and the value
 		/// must be assignable to the field's type, or InvokeMember throws.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object setBaseMember(object instance, string MemberName, object value)
 		{
 			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
@@ -99,7 +89,6 @@ namespace IxviVex
 			});
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object setProperty(object instance, string PropertyName, object value)
 		{
 			return instance.GetType().InvokeMember(PropertyName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
@@ -108,7 +97,6 @@ namespace IxviVex
 			});
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object setBaseProperty(object instance, string MemberName, object value)
 		{
 			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Act.Framework.MutableEntities;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -12,7 +11,6 @@ namespace IxviVex
 	/// </summary>
 	internal class SortFieldDescriptors : IComparer<MutableEntityFieldDescriptor>
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Compare(MutableEntityFieldDescriptor x, MutableEntityFieldDescriptor y)
 		{
 			return x.DisplayName.CompareTo(y.DisplayName);

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using System.Runtime.CompilerServices;
-
 namespace IxviVex
 {
 	internal class SortFileInfo_ByModifiedDate : IComparer<FileInfo>
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Compare(FileInfo x, FileInfo y)
 		{
 			// Null files sort before any real file, and two nulls count as equal.

@@ -1,13 +1,11 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex {
     public class SystemSettings {
         [DllImport("kernel32.dll")]
         private static extern uint GetSystemDefaultLCID();
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CultureInfo getSystemRegionalSettings() {
             // Returns the machine-wide default, not the current user's or thread's culture.
             uint LCID = GetSystemDefaultLCID();

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Collections;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -120,7 +119,6 @@ namespace IxviVex
         internal static extern int RegQueryValueEx_QWord(UIntPtr hKey, string lpValueName,
             int[] lpReserved, ref Int32 lpType, ref Int64 lpData, ref Int32 lpcbData);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static UIntPtr RegOpenKey(RegHive hive, RegView view, string key, bool writable)
         {
             UIntPtr result;
@@ -135,7 +133,6 @@ namespace IxviVex
                 return UIntPtr.Zero;
             return result;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static int RegGetSubKeyCount(UIntPtr hKey)
         {
             int result = 0;
@@ -150,7 +147,6 @@ namespace IxviVex
 
             return result;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string[] RegGetSubKeyNames(UIntPtr hKey)
         {
             string[] result;
@@ -184,7 +180,6 @@ namespace IxviVex
             }
             return result;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static object RegGetValue(UIntPtr hKey, string name)
         {
             object result = null;
@@ -290,7 +285,6 @@ namespace IxviVex
             return result;
         }
         // CONSUMABLE FUNCTIONS (WRAPPERS FOR THE REAL RegOpenKeyEx/BUT ARE MANAGED AND EASIER TO USE)
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool RegCanOpenKey(RegHive hive, RegView view, string key, bool writable)
         {
             // Opening and closing at once only checks existence and access rights for that view.
@@ -301,7 +295,6 @@ namespace IxviVex
             RegCloseKey(pkn);
             return true;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object RegGetValue(RegHive hive, RegView view, string key, string name)
         {
             object result = null;
@@ -320,7 +313,6 @@ namespace IxviVex
             // unsupported type.
             return result;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string[] RegGetSubKeyNames(RegHive hive, RegView view, string key)
         {
             string[] result;
