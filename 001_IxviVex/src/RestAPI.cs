@@ -17,16 +17,13 @@ namespace IxviVex
     {
         //認証なしでHttpResponseを返す
         public static async Task<HttpResponseMessage> GetHttpResponse(string url) {
-            // The null is cast so the call binds to the public overload that takes a header
-            // dictionary. A bare null would match both that overload and the private one whose
-            // third parameter is a string.
-            return await RestAPI.GetHttpResponse(url, null, (Dictionary<string, string>)null);
+            return await RestAPI.GetHttpResponse(url, null, null);
         }
         //Basic認証してHttpResponseを返す
         public static async Task<HttpResponseMessage> GetHttpResponseWithBasicAuth(string url, string username, string password) {
             return await RestAPI.GetHttpResponse(url,
                 new AuthenticationHeaderValue(Constants.BasicAuthHeader, Base64.Encode(username + ":" + password)),
-                (Dictionary<string, string>)null);
+                null);
         }
 
         /// <summary>
@@ -35,7 +32,7 @@ namespace IxviVex
         /// </summary>
         public static async Task<HttpResponseMessage> GetHttpResponseWithBasicAuth(string url,string encodedCredentials)
         {
-            return await RestAPI.GetHttpResponse(url, new AuthenticationHeaderValue(Constants.BasicAuthHeader, encodedCredentials), (Dictionary<string, string>)null);
+            return await RestAPI.GetHttpResponse(url, new AuthenticationHeaderValue(Constants.BasicAuthHeader, encodedCredentials), null);
         }
 
         public static async Task<HttpResponseMessage> GetHttpResponseWithBearerToken(string url, string token, string additionalHeader = null, string additionalHeaderValue = null)
@@ -121,7 +118,7 @@ namespace IxviVex
             try
             {
                 var response = await 
-                    RestAPI.GetHttpResponse(url, authHeader, (Dictionary<string, string>)null);
+                    RestAPI.GetHttpResponse(url, authHeader, null);
                 // Any failure in sending or reading is rethrown to the caller, and nothing is
                 // returned on error.
                 content = await response.Content.ReadAsStringAsync();
@@ -172,12 +169,10 @@ namespace IxviVex
 
         public static async Task<HttpResponseMessage> PostHttpResponseWithBasicAuth(string url, string username, string password, string content, string contentType = Constants.ContentTypeApplicationJson)
         {
-            HttpResponseMessage response = null;
             // This goes through the AuthenticationHeaderValue overload, so username and password
             // are joined as "user:pw" before encoding. A colon inside the username cannot be told
             // apart from the separator.
-            response = await RestAPI.PostHttpResponse(url, new AuthenticationHeaderValue(Constants.BasicAuthHeader,Base64.Encode(username + ":" + password)), content, contentType);
-            return response;
+            return await RestAPI.PostHttpResponse(url, new AuthenticationHeaderValue(Constants.BasicAuthHeader,Base64.Encode(username + ":" + password)), content, contentType);
         }
 
         public static async Task<HttpResponseMessage> PostHttpResponse(string url, AuthenticationHeaderValue authHeader, string content, string contentType = Constants.ContentTypeApplicationJson, string additionalHeader = null, string additionalHeaderValue = null)
