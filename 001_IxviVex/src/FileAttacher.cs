@@ -36,12 +36,12 @@ namespace IxviVex
 
                 // The last argument is passed as false, and the display name is the file name
                 // without its folder.
-                sf = (Attachment)(al.actfwk.SupplementalFileManager.CreateAttachment(
+                sf = al.actfwk.SupplementalFileManager.CreateAttachment(
                             AttachmentMate.File,
                             attachmentFilename,
                             Path.GetFileName(attachmentFilename),
                             false
-                            ));
+                            );
 
                 // The inner handler covers only assigning and saving, so only an attachment
                 // already created is disposed there.

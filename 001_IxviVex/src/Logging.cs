@@ -185,7 +185,7 @@ namespace IxviVex
 
             if (rm > 0)
             {
-                Logging.WriteLine(string.Format("{0} old log {1} removed", (object)rm, ((rm == 1) ? "" : "s")), null, true, false, false, null);
+                Logging.WriteLine(string.Format("{0} old log {1} removed", rm, ((rm == 1) ? "" : "s")), null, true, false, false, null);
             }
         }
 

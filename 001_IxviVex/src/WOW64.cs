@@ -319,7 +319,7 @@ namespace IxviVex
             UIntPtr pkn = RegOpenKey(hive, view, key, false);
             if (pkn != UIntPtr.Zero)
             {
-                result = (string[])RegGetSubKeyNames(pkn);
+                result = RegGetSubKeyNames(pkn);
                 RegCloseKey(pkn);
             }
             else
