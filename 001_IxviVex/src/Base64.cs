@@ -12,8 +12,7 @@ namespace IxviVex
 
         public static string Decode(string Base64Text)
         {
-            var lbytData = Convert.FromBase64String(Base64Text);
-            return Encoding.ASCII.GetString(lbytData);
+            return Encoding.ASCII.GetString(Convert.FromBase64String(Base64Text));
         }
     }
 }

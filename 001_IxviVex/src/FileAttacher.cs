@@ -25,8 +25,7 @@ namespace IxviVex
             {
                 if (File.Exists(attachmentFilename) == false)
                 {
-                    string mes = "指定されたファイルが見つかりません :" + attachmentFilename;
-                    Logging.WriteLine(mes, null, true, true, false, null);
+                    Logging.WriteLine("指定されたファイルが見つかりません :" + attachmentFilename, null, true, true, false, null);
                     return false;
                 }
 

@@ -23,8 +23,7 @@ namespace IxviVex
 			}
 			// UTC times keep the order correct across daylight-saving changes, so the oldest file
 			// comes first.
-			DateTime lastWriteTimeUtc = x.LastWriteTimeUtc;
-			return lastWriteTimeUtc.CompareTo(y.LastWriteTimeUtc);
+			return x.LastWriteTimeUtc.CompareTo(y.LastWriteTimeUtc);
 		}
 	}
 }

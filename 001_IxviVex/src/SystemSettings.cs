@@ -8,10 +8,9 @@ namespace IxviVex {
 
         public static CultureInfo getSystemRegionalSettings() {
             // Returns the machine-wide default, not the current user's or thread's culture.
-            uint LCID = GetSystemDefaultLCID();
             // CultureInfo throws CultureNotFoundException when the runtime does not support this
             // LCID.
-            return new CultureInfo((int)LCID);
+            return new CultureInfo((int)GetSystemDefaultLCID());
         }
     }
 }
