@@ -179,7 +179,7 @@ namespace IxviVex
                         info.Delete();
                         rm++;
                     }
-                    catch { };
+                    catch { }
                 }
             }
 

@@ -71,7 +71,7 @@ namespace IxviVex
 		/// </summary>
 		public static object setMember(object instance, string MemberName, object value)
 		{
-			return instance.GetType().InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
+			return instance.GetType().InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[]
 			{
 				value
 			});
@@ -83,7 +83,7 @@ namespace IxviVex
 		/// </summary>
 		public static object setBaseMember(object instance, string MemberName, object value)
 		{
-			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
+			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetField | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[]
 			{
 				value
 			});
@@ -91,7 +91,7 @@ namespace IxviVex
 
 		public static object setProperty(object instance, string PropertyName, object value)
 		{
-			return instance.GetType().InvokeMember(PropertyName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
+			return instance.GetType().InvokeMember(PropertyName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[]
 			{
 				value
 			});
@@ -99,7 +99,7 @@ namespace IxviVex
 
 		public static object setBaseProperty(object instance, string MemberName, object value)
 		{
-			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[1]
+			return instance.GetType().BaseType.InvokeMember(MemberName, BindingFlags.IgnoreCase | BindingFlags.SetProperty | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance, null, instance, new object[]
 			{
 				value
 			});
