@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -7,7 +6,6 @@ namespace IxviVex
     {
         public static string ApplicationName = "QuavoRa4Act";
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Log(string message, EventLogEntryType type = EventLogEntryType.Information)
         {
             // Disposed per call, so each message opens and releases its own log handle.

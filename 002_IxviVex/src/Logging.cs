@@ -132,8 +132,6 @@ namespace IxviVex
     /// <param name="DailyLogFiles">Whether to stamp the filename with the date only,
     /// so that a new log file is created every day.</param>
     /// <param name="addTimestamp">Whether to add a timestamp to the filename.</param>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void SetFilename(string filename, bool DailyLogFiles = false, bool addTimestamp = true)
     {
       // get the directory part
@@ -168,8 +166,6 @@ namespace IxviVex
     /// <summary>
     /// Begin logging to file.  Clean up older logs if specified.
     /// </summary>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void StartLogging(string fileName = null, bool OverwriteFile = false, int? CleanUpOlderThan = null)
     {
       // A blank name keeps the previously set Filename, so SetFilename must already have been
@@ -204,8 +200,6 @@ namespace IxviVex
     /// <summary>
     /// Stop logging to file. Clean up older logs if specified.
     /// </summary>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void EndLogging(int? CleanUpOlderThan = null)
     {
       // Writers are closed and nulled, so later writes go only to memory and the console until
@@ -231,7 +225,6 @@ namespace IxviVex
     /// Remove log files.
     /// </summary>
     /// <param name="OlderThanDays">How many days old the logs need to be to be deleted.</param>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void CleanupLogFiles(int OlderThanDays)
     {
       // Both calls use the names and templates set by SetFilename, so cleanup needs SetFilename or
@@ -246,8 +239,6 @@ namespace IxviVex
     /// <param name="currentLogFilename">The full pathname of the current log file.</param>
     /// <param name="logFileNameTemplate">The filename pattern to purge.</param>
     /// <param name="OlderThanDays">The number of days to determine what files to purge.</param>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void RemoveLogFiles(string currentLogFilename, string logFileNameTemplate, int OlderThanDays)
     {
       if (String.IsNullOrWhiteSpace(logFileNameTemplate))
@@ -298,7 +289,6 @@ namespace IxviVex
     /// <summary>
     /// Write content to an Error log.
     /// </summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void WriteError(string text, bool? timestamped = null)
     {
       // The error file is opened only on the first error, so runs without errors create no error
@@ -324,7 +314,6 @@ namespace IxviVex
     /// Write to Logging output.
     /// </summary>
     /// <param name="text">Text to write to Log</param>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Write(string text, bool? timestamped = null, bool? isError = false, bool? isVerbose = false)
     {
       string txt = formatText(text, timestamped);
@@ -360,7 +349,6 @@ namespace IxviVex
     /// Write a line to Logging output.
     /// </summary>
     /// <param name="text">Text to write to Log</param>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void WriteLine(string text, bool? timestamped = null, bool includeInCurrentLog = true,
       bool? isError = false, bool? isVerbose = false, bool? toConsole = null)
     {
@@ -392,14 +380,12 @@ namespace IxviVex
     /// <summary>
     /// Write an empty line to Logging output.
     /// </summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void WriteLine()
     {
       // Timestamping is turned off so the blank line stays empty.
       WriteLine("", false);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void WriteLine(Exception ex, bool timestamped = true, bool includeStackTrace = false)
     {
       // Exception text always goes to the main file, whatever the verbose setting, and is also
@@ -426,19 +412,16 @@ namespace IxviVex
 
     #region Premade messages
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Successful()
     {
       WriteLine("Completed successfully.", false);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Cancelled()
     {
       WriteLine("Cancelled via Cancel button.", false);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Failed(Exception ex = null)
     {
       // Without an exception, the failure line relies on errors already logged.
@@ -451,7 +434,6 @@ namespace IxviVex
 
     #region Exceptions
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static string InnerExceptionMessage(Exception ex, bool includeExceptionTypes = true)
     {
       // A null exception yields an empty string, so callers can concatenate without checks.
@@ -476,7 +458,6 @@ namespace IxviVex
       return msg.ToString();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static string InnerExceptionRecursive(Exception ex, bool includeExceptionTypes = true)
     {
       StringBuilder msg = new StringBuilder();

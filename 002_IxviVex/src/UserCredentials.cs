@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -9,47 +8,34 @@ namespace IxviVex
 	/// </summary>
 	public class UserCredentials
 	{
-		[CompilerGenerated]
 		private string _actUsername;
 
-		[CompilerGenerated]
 		private string _emailAccount;
 
-		[CompilerGenerated]
 		private string _emailPassword;
 
-		[CompilerGenerated]
 		private string _emailAddress;
 
 		/// <summary>
 		/// lastRun keeps an offset while lastStartDate is a DateTime without one, so comparing them
 		/// needs a conversion first.
 		/// </summary>
-		[CompilerGenerated]
 		private DateTimeOffset? _lastRun;
 
-		[CompilerGenerated]
 		private bool _useDefaultCredendials;
 
-		[CompilerGenerated]
 		private DateTime? _lastStartDate;
 
-		[CompilerGenerated]
 		private string _accessToken;
 
-		[CompilerGenerated]
 		private string _registrationToken;
 
 		public string actUsername
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _actUsername;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_actUsername = value;
@@ -58,14 +44,10 @@ namespace IxviVex
 
 		public string emailAccount
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _emailAccount;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_emailAccount = value;
@@ -74,14 +56,10 @@ namespace IxviVex
 
 		public string emailPassword
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _emailPassword;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_emailPassword = value;
@@ -90,14 +68,10 @@ namespace IxviVex
 
 		public string emailAddress
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _emailAddress;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_emailAddress = value;
@@ -106,7 +80,6 @@ namespace IxviVex
 
 		public string emailUser
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// Whitespace-only or null emailAccount falls back to emailAddress, so the login
@@ -122,14 +95,10 @@ namespace IxviVex
 
 		public DateTimeOffset? lastRun
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _lastRun;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_lastRun = value;
@@ -138,14 +107,10 @@ namespace IxviVex
 
 		public bool useDefaultCredendials
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _useDefaultCredendials;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_useDefaultCredendials = value;
@@ -154,14 +119,10 @@ namespace IxviVex
 
 		public DateTime? lastStartDate
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _lastStartDate;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_lastStartDate = value;
@@ -170,14 +131,10 @@ namespace IxviVex
 
 		public string accessToken
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _accessToken;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_accessToken = value;
@@ -186,7 +143,6 @@ namespace IxviVex
 
 		public bool isAuthorised
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// Access counts as granted whenever any non-empty token is stored; the token's
@@ -198,7 +154,6 @@ namespace IxviVex
 
 		public string authoriseLabel
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// The button label follows isAuthorised, so it changes as soon as accessToken is
@@ -213,21 +168,16 @@ namespace IxviVex
 
 		public string registrationToken
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			get
 			{
 				return _registrationToken;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			[CompilerGenerated]
 			set
 			{
 				_registrationToken = value;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public UserCredentials()
 		{
 		}
