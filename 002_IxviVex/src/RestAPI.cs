@@ -21,11 +21,7 @@ namespace IxviVex
         {
             try
             {
-                // The cast picks the public dictionary overload. Without it, a null third argument
-                // would match both GetHttpResponse overloads and the call would not compile.
-                HttpResponseMessage response = await GetHttpResponse(url, null, (Dictionary<string, string>)null);
-
-                return response;
+                return await GetHttpResponse(url, null, null);
             }
             catch (Exception e)
             {
@@ -43,9 +39,7 @@ namespace IxviVex
                 // containing a colon makes the split ambiguous on the server side. For "a" and "b"
                 // the encoded input is "a:b".
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Basic", Base64.Encode($"{username}:{password}"));
-                HttpResponseMessage response = await GetHttpResponse(url, authHeader, (Dictionary<string, string>)null);
-
-                return response;
+                return await GetHttpResponse(url, authHeader, null);
             }
             catch (Exception e)
             {
@@ -60,9 +54,7 @@ namespace IxviVex
                 // encodedCredentials is used verbatim as the Basic parameter, so it must already
                 // be the Base64 form of "username:password".
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Basic", encodedCredentials);
-                HttpResponseMessage response = await GetHttpResponse(url, authHeader, (Dictionary<string, string>)null);
-
-                return response;
+                return await GetHttpResponse(url, authHeader, null);
             }
             catch (Exception e)
             {
@@ -77,9 +69,7 @@ namespace IxviVex
                 // The token is placed after "Bearer " unchanged; AuthenticationHeaderValue does
                 // not validate it here.
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Bearer", token);
-                HttpResponseMessage response = await GetHttpResponse(url, authHeader, additionalHeader, additionalHeaderValue);
-
-                return response;
+                return await GetHttpResponse(url, authHeader, additionalHeader, additionalHeaderValue);
             }
             catch (Exception e)
             {
@@ -114,9 +104,7 @@ namespace IxviVex
                 // Wait() blocks this thread until the send completes, so although the method is
                 // declared async it never yields here; the returned task is already completed.
                 task.Wait();
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch (Exception e)
             {
@@ -155,9 +143,7 @@ namespace IxviVex
 
                 var task = client.SendAsync(request);
                 task.Wait();
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch(Exception e)
             {
@@ -171,11 +157,9 @@ namespace IxviVex
             {
                 // Reads the body regardless of status code, so an error response yields its error
                 // text instead of throwing.
-                HttpResponseMessage response = await GetHttpResponse(url, authHeader, (Dictionary<string, string>)null);
+                HttpResponseMessage response = await GetHttpResponse(url, authHeader, null);
 
-                string responseContent = await response.Content.ReadAsStringAsync();
-
-                return responseContent;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -213,9 +197,7 @@ namespace IxviVex
 
                 var task = client.SendAsync(request);
                 task.Wait();
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch (Exception e)
             {
@@ -232,9 +214,7 @@ namespace IxviVex
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Basic", Base64.Encode($"{username}:{password}"));
                 // Passing null for the extra header name keeps the shared POST from adding
                 // anything beyond Authorization and Accept.
-                HttpResponseMessage response = await PostHttpResponse(url, authHeader, content, contentType, null, null);
-
-                return response;
+                return await PostHttpResponse(url, authHeader, content, contentType, null, null);
             }
             catch (Exception e)
             {
@@ -269,9 +249,7 @@ namespace IxviVex
                 var task = client.SendAsync(request);
                 task.Wait();
 
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch (Exception e)
             {
@@ -285,9 +263,7 @@ namespace IxviVex
             try
             {
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Bearer", token);
-                HttpResponseMessage response = await PostHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
-
-                return response;
+                return await PostHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
             }
             catch (Exception e)
             {
@@ -303,9 +279,7 @@ namespace IxviVex
                 HttpResponseMessage response = await PostHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
                 // Like the GET variant, the body is returned for any status; callers needing the
                 // code must use PostHttpResponse.
-                String responseContent = await response.Content.ReadAsStringAsync();
-
-                return responseContent;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -319,9 +293,7 @@ namespace IxviVex
             try
             {
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Bearer", token);
-                HttpResponseMessage response = await PatchHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
-
-                return response;
+                return await PatchHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
             }
             catch (Exception e)
             {
@@ -356,9 +328,7 @@ namespace IxviVex
                 var task = client.SendAsync(request);
                 task.Wait();
 
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch (Exception e)
             {
@@ -391,9 +361,7 @@ namespace IxviVex
                 // The only helper that awaits SendAsync instead of blocking, so callers of
                 // PutHttpResponseContent and PutHttpResponseWithBearerToken get a task that can
                 // still be pending.
-                HttpResponseMessage response = await client.SendAsync(request);
-
-                return response;
+                return await client.SendAsync(request);
             }
             catch (Exception e)
             {
@@ -409,9 +377,7 @@ namespace IxviVex
                 HttpResponseMessage response = await PutHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
                 // Returns body text for success and failure alike; the status code is lost at this
                 // point.
-                String responseContent = await response.Content.ReadAsStringAsync();
-
-                return responseContent;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {
@@ -425,9 +391,7 @@ namespace IxviVex
             try
             {
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Bearer", token);
-                HttpResponseMessage response = await PutHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
-
-                return response;
+                return await PutHttpResponse(url, authHeader, content, contentType, additionalHeader, additionalHeaderValue);
             }
             catch (Exception e)
             {
@@ -443,9 +407,7 @@ namespace IxviVex
                 AuthenticationHeaderValue authHeader = new AuthenticationHeaderValue("Basic", Base64.Encode($"{username}:{password}"));
                 // The two nulls leave out the extra header; only Basic auth and the optional body
                 // are sent.
-                HttpResponseMessage response = await DeleteHttpResponse(url, authHeader, content, contentType, null, null);
-
-                return response;
+                return await DeleteHttpResponse(url, authHeader, content, contentType, null, null);
             }
             catch (Exception e)
             {
@@ -484,9 +446,7 @@ namespace IxviVex
                 var task = client.SendAsync(request);
                 task.Wait();
 
-                HttpResponseMessage response = task.Result;
-
-                return response;
+                return task.Result;
             }
             catch (Exception e)
             {
