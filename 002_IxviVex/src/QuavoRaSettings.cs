@@ -120,7 +120,7 @@ namespace IxviVex
             if (settings.encryptedPasswords)
             {
                 settings.actPassword =
-                    (string) Encryption.Decrypt(settings.actPassword, "QuavoRa4IxviVex");
+                    Encryption.Decrypt(settings.actPassword, "QuavoRa4IxviVex");
                 if (settings.masterAccount != null)
                     settings.masterAccount.emailPassword = Encryption.Decrypt(settings.masterAccount.emailPassword,
                         "QuavoRa4IxviVex");
@@ -192,7 +192,7 @@ namespace IxviVex
                 globalSettings.masterAccount.emailAccount = masterAccount.emailAccount;
                 globalSettings.masterAccount.useDefaultCredendials = masterAccount.useDefaultCredendials;
                 globalSettings.masterAccount.accessToken = masterAccount.accessToken;
-                var password = (string) Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4IxviVex");
+                var password = Encryption.Encrypt(masterAccount.emailPassword, "QuavoRa4IxviVex");
                 globalSettings.masterAccount.emailPassword = password;
             }
 
