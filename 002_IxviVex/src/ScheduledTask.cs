@@ -55,7 +55,7 @@ namespace IxviVex
         /// <summary>
         /// The task's state, or null when there is no task of that name.
         /// </summary>
-        public static TaskState? GetScheduledTask(string taskName)
+        public static TaskState? GetScheduledTaskState(string taskName)
         {
             using (TaskService ts = new TaskService())
             {

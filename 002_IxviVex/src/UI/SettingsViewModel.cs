@@ -32,13 +32,11 @@ namespace IxviVex.UI
 
         #endregion
         
-        bool? _nUnit;
+        bool? _testMode;
         public bool? testMode
         {
-            get { return this._nUnit; }
-            // The property name differs from its backing field; the notification uses the property
-            // name, which is what bindings listen for.
-            set { if (this._nUnit == value) { return; }; this._nUnit = value; OnPropertyChanged("testMode"); }
+            get { return this._testMode; }
+            set { if (this._testMode == value) { return; }; this._testMode = value; OnPropertyChanged("testMode"); }
         }
 
         #region UseActSdk
@@ -777,13 +775,13 @@ namespace IxviVex.UI
 
                 // The status stays null when there is no task name or when the lookup finds no
                 // task. Both cases fall through to "not running".
-                TaskState? scheduledTask = null;
+                TaskState? taskState = null;
                 if (!string.IsNullOrWhiteSpace(ScheduledTaskName))
-                    scheduledTask = ScheduledTask.GetScheduledTask(ScheduledTaskName);
+                    taskState = ScheduledTask.GetScheduledTaskState(ScheduledTaskName);
               
-                if (scheduledTask != null)
+                if (taskState != null)
                 {
-                    TaskState taskStatus = (TaskState)scheduledTask;
+                    TaskState taskStatus = (TaskState)taskState;
                     switch (taskStatus)
                     {
                         // Unknown is reported the same way as Disabled, as a task that will not

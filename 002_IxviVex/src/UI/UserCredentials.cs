@@ -7,7 +7,7 @@ namespace IxviVex.UI
     /// </summary>
     public class UserCredentials : BaseViewModel
     {
-        string custodianName;
+        string actUserName;
         string serverUserName;
         string emailUsername;
         string emailPass;
@@ -19,13 +19,13 @@ namespace IxviVex.UI
 
         public string actUsername
         {
-            get { return custodianName; }
+            get { return actUserName; }
             set
             {
                 // Setters return early on equal values so bound controls are not refreshed in a
                 // loop.
-                if (string.Equals(custodianName, value, StringComparison.Ordinal)) return;
-                custodianName = value;
+                if (string.Equals(actUserName, value, StringComparison.Ordinal)) return;
+                actUserName = value;
                 OnPropertyChanged(nameof(actUsername));
             }
         }
