@@ -552,8 +552,7 @@ namespace IxviVex.UI
                         }
                         catch (MsalException ex)
                         {
-                            string message = string.Format("Error Acquiring Token:{0}{1}", Environment.NewLine, ex);
-                            MessageBox.Show(message);
+                            MessageBox.Show(string.Format("Error Acquiring Token:{0}{1}", Environment.NewLine, ex));
 
                             result = false;
                         }
@@ -639,14 +638,12 @@ namespace IxviVex.UI
                         }
                         catch (MsalException ex)
                         {
-                            string message = string.Format("Error Acquiring Token:{0}{1}", Environment.NewLine, ex);
-                            MessageBox.Show(message);
+                            MessageBox.Show(string.Format("Error Acquiring Token:{0}{1}", Environment.NewLine, ex));
                         }
                     }
                     catch (Exception ex)
                     {
-                        string message = string.Format("Error connecting to mail account:{0}{1}", Environment.NewLine, ex);
-                        MessageBox.Show(message);
+                        MessageBox.Show(string.Format("Error connecting to mail account:{0}{1}", Environment.NewLine, ex));
                     }
                 }
             }

@@ -225,9 +225,7 @@ namespace IxviVex.UI
                 if (useBasicAuth == true)
                     return System.Windows.Visibility.Visible;
 
-                System.Windows.Visibility loVisibility = System.Windows.Visibility.Collapsed;
-
-                return loVisibility;
+                return System.Windows.Visibility.Collapsed;
             }
 
             }
@@ -240,9 +238,7 @@ namespace IxviVex.UI
                 if (useOAuth == true || useGmail == true)
                     return System.Windows.Visibility.Visible;
 
-                System.Windows.Visibility loVisibility = System.Windows.Visibility.Collapsed;
-
-                return loVisibility;
+                return System.Windows.Visibility.Collapsed;
             }
         }
         #endregion
@@ -781,8 +777,7 @@ namespace IxviVex.UI
               
                 if (taskState != null)
                 {
-                    TaskState taskStatus = (TaskState)taskState;
-                    switch (taskStatus)
+                    switch ((TaskState)taskState)
                     {
                         // Unknown is reported the same way as Disabled, as a task that will not
                         // run.
