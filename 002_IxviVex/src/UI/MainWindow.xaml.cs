@@ -23,7 +23,7 @@ namespace IxviVex.UI
     /// </summary>
     public partial class MainWindow : Window
     {
-        SettingsViewModel s;
+        SettingsViewModel viewModel;
         QuavoRaSettings loadedSettings;
         IPublicClientApplication app;
         string settingsFilename;
@@ -36,28 +36,28 @@ namespace IxviVex.UI
             // from the defaults and is written on the first save.
             settingsFilename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "QuavoRa.json");
             loadedSettings = File.Exists(settingsFilename) ? QuavoRaSettings.Load(settingsFilename) : new QuavoRaSettings();
-            QuavoRaSettings l = loadedSettings;
-            UserCredentials master = new UserCredentials() { emailAddress = l.masterAccount?.emailAccount, accessToken = l.masterAccount?.accessToken, actUsername = l.masterAccount?.actUsername };
+            QuavoRaSettings settings = loadedSettings;
+            UserCredentials master = new UserCredentials() { emailAddress = settings.masterAccount?.emailAccount, accessToken = settings.masterAccount?.accessToken, actUsername = settings.masterAccount?.actUsername };
 
             // The reverse of SaveSettings; the passwords go to their PasswordBox controls.
             this.DataContext = new SettingsViewModel()
             {
-                testMode = l.testMode, ewsPageSize = l.ewsPageSize, useOAuth = l.useOAuth, useGmail = l.useGmail, useBasicAuth = !l.useOAuth && !l.useGmail,
-                useActApi = l.useActWebApi, useActSdk = !l.useActWebApi, actWebApiUrl = l.actWebApiUrl, ewsUrl = l.ewsUrl, exchangeVersion = l.exchangeVersion,
-                includeAttachments = l.includeEmailAttachments, attachmentsViaSQL = l.attachmentsViaSQL, subjectOnly = l.subjectOnly, backDateMinutes = l.backDateMinutes,
-                actDatabaseName = l.actDatabase, actDatabaseHost = l.actHost, actUsername = l.actUsername, attachToActUsers = l.attachToActUsers, attachToActUsersIncoming = l.attachToActUsersIncoming,
-                processReceived = l.SearchInbox(), processSent = l.SearchSentItems(), processArchive = l.SearchArchive(), emailFolders = l.emailFolders,
-                emailReceivedHistory = l.emailReceivedHistory, emailSentHistory = l.emailSentHistory, ignoreDomains = ArrayToString(l.ignoreDomains, ';'), emailFields = ArrayToString(l.emailFields, ';'),
-                checkCategories = l.checkCategories, inActCategory = l.inActCategory, notInActCategory = l.notInActCategory, plainTextDetails = l.plainTextDetails,
-                processSubfolders = l.processSubfolders, subjectIdentifierStart = l.subjectIdentifierStart, subjectIdentifierEnd = l.subjectIdentifierEnd, supportEmail = l.supportEmail,
-                linkToCompanies = l.linkToCompanies, includeEmailHeaders = l.includeEmailHeaders, ignoreNotInActMessages = l.skipNotInActMessages, inboxAsSentItems = l.inboxAsSentItems,
-                processCustomFolder = l.processCustomFolder, attachEmail = l.attachEmailAsFile, ScheduledTaskName = l.windowsScheduledTaskName, onlyEmailISent = l.onlyEmailsISent,
-                sqlConnection = l.sqlConnection, backDateFirstRunDays = l.backDateFirstRunDays, masterAccount = master,
-                users = new ObservableCollection<UserCredentials>((l.userCredentials ?? new List<IxviVex.UserCredentials>()).Select(UserCredentials.FromSettings))
+                testMode = settings.testMode, ewsPageSize = settings.ewsPageSize, useOAuth = settings.useOAuth, useGmail = settings.useGmail, useBasicAuth = !settings.useOAuth && !settings.useGmail,
+                useActApi = settings.useActWebApi, useActSdk = !settings.useActWebApi, actWebApiUrl = settings.actWebApiUrl, ewsUrl = settings.ewsUrl, exchangeVersion = settings.exchangeVersion,
+                includeAttachments = settings.includeEmailAttachments, attachmentsViaSQL = settings.attachmentsViaSQL, subjectOnly = settings.subjectOnly, backDateMinutes = settings.backDateMinutes,
+                actDatabaseName = settings.actDatabase, actDatabaseHost = settings.actHost, actUsername = settings.actUsername, attachToActUsers = settings.attachToActUsers, attachToActUsersIncoming = settings.attachToActUsersIncoming,
+                processReceived = settings.SearchInbox(), processSent = settings.SearchSentItems(), processArchive = settings.SearchArchive(), emailFolders = settings.emailFolders,
+                emailReceivedHistory = settings.emailReceivedHistory, emailSentHistory = settings.emailSentHistory, ignoreDomains = ArrayToString(settings.ignoreDomains, ';'), emailFields = ArrayToString(settings.emailFields, ';'),
+                checkCategories = settings.checkCategories, inActCategory = settings.inActCategory, notInActCategory = settings.notInActCategory, plainTextDetails = settings.plainTextDetails,
+                processSubfolders = settings.processSubfolders, subjectIdentifierStart = settings.subjectIdentifierStart, subjectIdentifierEnd = settings.subjectIdentifierEnd, supportEmail = settings.supportEmail,
+                linkToCompanies = settings.linkToCompanies, includeEmailHeaders = settings.includeEmailHeaders, ignoreNotInActMessages = settings.skipNotInActMessages, inboxAsSentItems = settings.inboxAsSentItems,
+                processCustomFolder = settings.processCustomFolder, attachEmail = settings.attachEmailAsFile, ScheduledTaskName = settings.windowsScheduledTaskName, onlyEmailISent = settings.onlyEmailsISent,
+                sqlConnection = settings.sqlConnection, backDateFirstRunDays = settings.backDateFirstRunDays, masterAccount = master,
+                users = new ObservableCollection<UserCredentials>((settings.userCredentials ?? new List<IxviVex.UserCredentials>()).Select(UserCredentials.FromSettings))
             };
-            cmbExVerson.Text = l.exchangeVersion;
-            pwdActPassword.Password = l.actPassword;
-            pwdMasterPassword.Password = l.masterAccount?.emailPassword;
+            cmbExVerson.Text = settings.exchangeVersion;
+            pwdActPassword.Password = settings.actPassword;
+            pwdMasterPassword.Password = settings.masterAccount?.emailPassword;
 
             // The Microsoft 365 sign-in of the Authorise buttons, with the importer's client id and
             // its token cache file beside the programs.
@@ -244,61 +244,61 @@ namespace IxviVex.UI
             // The settings file object is reused when one was loaded, so any field not copied
             // below keeps its loaded value. A fresh QuavoRaSettings object is made only when
             // nothing was loaded.
-            s = this.DataContext as SettingsViewModel;
+            viewModel = this.DataContext as SettingsViewModel;
             if (loadedSettings == null)
             {
                 loadedSettings = new QuavoRaSettings();
             }
 
-            loadedSettings.testMode = s.testMode;
-            loadedSettings.ewsPageSize = s.ewsPageSize;
-            loadedSettings.useOAuth = s.useOAuth;
-            loadedSettings.useGmail = s.useGmail;
+            loadedSettings.testMode = viewModel.testMode;
+            loadedSettings.ewsPageSize = viewModel.ewsPageSize;
+            loadedSettings.useOAuth = viewModel.useOAuth;
+            loadedSettings.useGmail = viewModel.useGmail;
 
-            loadedSettings.useActWebApi = s.useActApi;
-            loadedSettings.actWebApiUrl = s.actWebApiUrl;
+            loadedSettings.useActWebApi = viewModel.useActApi;
+            loadedSettings.actWebApiUrl = viewModel.actWebApiUrl;
 
 
-            loadedSettings.ewsUrl = s.ewsUrl;
+            loadedSettings.ewsUrl = viewModel.ewsUrl;
             // The Exchange version is read from the combo box text rather than from the view
             // model.
             loadedSettings.exchangeVersion = cmbExVerson.Text;
-            loadedSettings.includeEmailAttachments = s.includeAttachments;
-            loadedSettings.attachmentsViaSQL = s.attachmentsViaSQL;
-            loadedSettings.subjectOnly = s.subjectOnly;
-            loadedSettings.backDateMinutes = s.backDateMinutes;
+            loadedSettings.includeEmailAttachments = viewModel.includeAttachments;
+            loadedSettings.attachmentsViaSQL = viewModel.attachmentsViaSQL;
+            loadedSettings.subjectOnly = viewModel.subjectOnly;
+            loadedSettings.backDateMinutes = viewModel.backDateMinutes;
 
-            loadedSettings.actDatabase = s.actDatabaseName;
-            loadedSettings.actHost = s.actDatabaseHost;
-            loadedSettings.actUsername = s.actUsername;
+            loadedSettings.actDatabase = viewModel.actDatabaseName;
+            loadedSettings.actHost = viewModel.actDatabaseHost;
+            loadedSettings.actUsername = viewModel.actUsername;
             // Passwords are read straight from the PasswordBox controls because
             // PasswordBox.Password is not a bindable property.
             loadedSettings.actPassword = pwdActPassword.Password;
-            loadedSettings.attachToActUsers = s.attachToActUsers;
-            loadedSettings.attachToActUsersIncoming = s.attachToActUsersIncoming;
-            loadedSettings.emailFolders = GetRootFolders(s.processReceived, s.processSent, s.processArchive, s.emailFolders);
-            loadedSettings.emailReceivedHistory = s.emailReceivedHistory;
-            loadedSettings.emailSentHistory = s.emailSentHistory;
-            loadedSettings.ignoreDomains = StringToArray(s.ignoreDomains, ';');
-            loadedSettings.emailFields = StringToArray(s.emailFields, ';');
-            loadedSettings.inActCategory = s.inActCategory;
-            loadedSettings.notInActCategory = s.notInActCategory;
-            loadedSettings.plainTextDetails = s.plainTextDetails;
-            loadedSettings.processSubfolders = s.processSubfolders;
-            loadedSettings.subjectIdentifierStart = s.subjectIdentifierStart;
-            loadedSettings.subjectIdentifierEnd = s.subjectIdentifierEnd;
-            loadedSettings.supportEmail = s.supportEmail;
-            loadedSettings.linkToCompanies = s.linkToCompanies;
-            loadedSettings.includeEmailHeaders = s.includeEmailHeaders;
-            loadedSettings.skipNotInActMessages = s.ignoreNotInActMessages;
-            loadedSettings.inboxAsSentItems = s.inboxAsSentItems;
-            loadedSettings.processCustomFolder = s.processCustomFolder;
-            loadedSettings.attachEmailAsFile = s.attachEmail;
-            loadedSettings.windowsScheduledTaskName = s.ScheduledTaskName;
-            loadedSettings.onlyEmailsISent = s.onlyEmailISent;
-            loadedSettings.sqlConnection = s.sqlConnection;
+            loadedSettings.attachToActUsers = viewModel.attachToActUsers;
+            loadedSettings.attachToActUsersIncoming = viewModel.attachToActUsersIncoming;
+            loadedSettings.emailFolders = GetRootFolders(viewModel.processReceived, viewModel.processSent, viewModel.processArchive, viewModel.emailFolders);
+            loadedSettings.emailReceivedHistory = viewModel.emailReceivedHistory;
+            loadedSettings.emailSentHistory = viewModel.emailSentHistory;
+            loadedSettings.ignoreDomains = StringToArray(viewModel.ignoreDomains, ';');
+            loadedSettings.emailFields = StringToArray(viewModel.emailFields, ';');
+            loadedSettings.inActCategory = viewModel.inActCategory;
+            loadedSettings.notInActCategory = viewModel.notInActCategory;
+            loadedSettings.plainTextDetails = viewModel.plainTextDetails;
+            loadedSettings.processSubfolders = viewModel.processSubfolders;
+            loadedSettings.subjectIdentifierStart = viewModel.subjectIdentifierStart;
+            loadedSettings.subjectIdentifierEnd = viewModel.subjectIdentifierEnd;
+            loadedSettings.supportEmail = viewModel.supportEmail;
+            loadedSettings.linkToCompanies = viewModel.linkToCompanies;
+            loadedSettings.includeEmailHeaders = viewModel.includeEmailHeaders;
+            loadedSettings.skipNotInActMessages = viewModel.ignoreNotInActMessages;
+            loadedSettings.inboxAsSentItems = viewModel.inboxAsSentItems;
+            loadedSettings.processCustomFolder = viewModel.processCustomFolder;
+            loadedSettings.attachEmailAsFile = viewModel.attachEmail;
+            loadedSettings.windowsScheduledTaskName = viewModel.ScheduledTaskName;
+            loadedSettings.onlyEmailsISent = viewModel.onlyEmailISent;
+            loadedSettings.sqlConnection = viewModel.sqlConnection;
 
-            loadedSettings.backDateFirstRunDays = s.backDateFirstRunDays;
+            loadedSettings.backDateFirstRunDays = viewModel.backDateFirstRunDays;
 
             // The user list is rebuilt from the grid on every save, so rows deleted from the grid
             // disappear from the file.
@@ -320,10 +320,10 @@ namespace IxviVex.UI
             // The master account is stored with its emailAddress in the emailAccount field.
             loadedSettings.masterAccount = new IxviVex.UserCredentials()
             {
-                accessToken = s.masterAccount.accessToken,
-                emailAccount = s.masterAccount.emailAddress,
+                accessToken = viewModel.masterAccount.accessToken,
+                emailAccount = viewModel.masterAccount.emailAddress,
                 emailPassword = pwdMasterPassword.Password,
-                actUsername = s.masterAccount.actUsername
+                actUsername = viewModel.masterAccount.actUsername
             };
 
             // HasChanges is cleared only after Save returns. If Save throws, the window still
@@ -345,10 +345,10 @@ namespace IxviVex.UI
 
         private void DefaultSQL_Click(Object sender, RoutedEventArgs e)
         {
-            s = this.DataContext as SettingsViewModel;
+            viewModel = this.DataContext as SettingsViewModel;
             // The default connection string is built from the current host and database text boxes
             // and uses Windows integrated security.
-            s.sqlConnection = string.Concat("Data Source=", txtDBHost.Text, ";Initial Catalog=", txtDBName.Text, ";Integrated Security=True;Packet Size=4096");
+            viewModel.sqlConnection = string.Concat("Data Source=", txtDBHost.Text, ";Initial Catalog=", txtDBName.Text, ";Integrated Security=True;Packet Size=4096");
         }
 
         private async void btnTestMasterAccount_Click(Object sender, RoutedEventArgs e)
@@ -746,7 +746,7 @@ namespace IxviVex.UI
 
         private void btnTesAPI_Click(Object sender, RoutedEventArgs e)
         {
-            s = this.DataContext as SettingsViewModel;
+            viewModel = this.DataContext as SettingsViewModel;
         }
 
         private void btnOpenScheduler_Click(Object sender, RoutedEventArgs e)
@@ -756,9 +756,9 @@ namespace IxviVex.UI
 
         private void btnTask_Click(Object sender, RoutedEventArgs e)
         {
-            s = this.DataContext as SettingsViewModel;
+            viewModel = this.DataContext as SettingsViewModel;
 
-            if (string.IsNullOrWhiteSpace(s.actDatabaseName))
+            if (string.IsNullOrWhiteSpace(viewModel.actDatabaseName))
             {
                 MessageBox.Show("Please enter your database name to schedule the QuavoRa task", "QuavoRa Task Scheduler", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
@@ -770,7 +770,7 @@ namespace IxviVex.UI
             {
                 // The task name is tied to the database name, so each database gets its own
                 // scheduled task.
-                s.ScheduledTaskName = "QuavoRa4Act " + s.actDatabaseName;
+                viewModel.ScheduledTaskName = "QuavoRa4Act " + viewModel.actDatabaseName;
 
                 DailyTrigger trigger = new DailyTrigger(1);
                 // Starting at 07:00 each day, the task repeats every 10 minutes for 12 hours, so
@@ -785,22 +785,22 @@ namespace IxviVex.UI
                 // also the working directory.
                 ExecAction action = new ExecAction(appFolder + @"\IxviVex.exe", null, appFolder);
 
-                ScheduledTask.CreateScheduledTask(string.Empty, s.ScheduledTaskName, "Automatically check for incoming and outgoing mail using QuavoRa4Act for Autotask PSA.", trigger, action, false);
+                ScheduledTask.CreateScheduledTask(string.Empty, viewModel.ScheduledTaskName, "Automatically check for incoming and outgoing mail using QuavoRa4Act for Autotask PSA.", trigger, action, false);
 
-                ((SettingsViewModel)this.DataContext).ScheduledTaskName = s.ScheduledTaskName;
+                ((SettingsViewModel)this.DataContext).ScheduledTaskName = viewModel.ScheduledTaskName;
             }
             else if (((string)btnTask.Content).Contains("Start"))
             {
-                ScheduledTask.StartScheduledTask(s.ScheduledTaskName);
+                ScheduledTask.StartScheduledTask(viewModel.ScheduledTaskName);
             }
             else if (((string)btnTask.Content).Contains("Stop"))
             {
-                ScheduledTask.StopScheduledTask(s.ScheduledTaskName);
+                ScheduledTask.StopScheduledTask(viewModel.ScheduledTaskName);
             }
 
             // The caption is refreshed from the view model, so the next click performs the action
             // that matches the task's new state.
-            btnTask.Content = s.ScheduleTaskText;
+            btnTask.Content = viewModel.ScheduleTaskText;
         }
 
         private void bntRowDelete_Click(Object sender, RoutedEventArgs e)
