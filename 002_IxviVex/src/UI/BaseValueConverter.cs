@@ -48,13 +48,13 @@ namespace IxviVex.UI
             // created on first use and then shared by every XAML reference to it. The returned T,
             // not this markup extension, becomes the binding's converter, so T should be the
             // deriving converter class itself.
-            var converter_ = Converter;
-            if (converter_ == null)
+            var converter = Converter;
+            if (converter == null)
             {
-                converter_ = new T();
-                Converter = converter_;
+                converter = new T();
+                Converter = converter;
             }
-            return converter_;
+            return converter;
         }
     }
 }

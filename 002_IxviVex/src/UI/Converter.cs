@@ -12,54 +12,54 @@ namespace IxviVex.UI
     {
         public override void OnValueChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            RichTextBox d = sender as RichTextBox;
-            bool p = false;
-            StringBuilder s = new StringBuilder();
-            StringBuilder x = new StringBuilder();
-            string m;
-            string o;
+            RichTextBox richTextBox = sender as RichTextBox;
+            bool inBrackets = false;
+            StringBuilder segment = new StringBuilder();
+            StringBuilder xaml = new StringBuilder();
+            string runFormat;
+            string boldFormat;
 
-            if (d == null) return;
-            m = "<Run Foreground=\"Black\">{0}</Run>";
-            o = "<Bold Foreground=\"Blue\">{0}</Bold>";
-            string v = e.NewValue as string ?? string.Empty;
-            for (int i = 0; i < v.Length; i++)
+            if (richTextBox == null) return;
+            runFormat = "<Run Foreground=\"Black\">{0}</Run>";
+            boldFormat = "<Bold Foreground=\"Blue\">{0}</Bold>";
+            string text = e.NewValue as string ?? string.Empty;
+            for (int i = 0; i < text.Length; i++)
             {
-                char c = v[i];
+                char c = text[i];
                 // Opening a bracket flushes the plain text gathered so far as a black run and sets
-                // p; execution then falls through to the next check, which appends the '[' itself.
-                if (c == '[' && !p)
+                // inBrackets; execution then falls through to the next check, which appends the '[' itself.
+                if (c == '[' && !inBrackets)
                 {
-                    if (s.Length > 0)
-                        x.AppendFormat(m, System.Security.SecurityElement.Escape(s.ToString()));
-                    s.Clear();
-                    p = true;
+                    if (segment.Length > 0)
+                        xaml.AppendFormat(runFormat, System.Security.SecurityElement.Escape(segment.ToString()));
+                    segment.Clear();
+                    inBrackets = true;
                 }
                 // Also catches a second '[' while a bracket is already open, keeping it as literal
                 // text inside the same bold part.
-                if (c == '[' && p)
+                if (c == '[' && inBrackets)
                 {
-                    s.Append(c);
+                    segment.Append(c);
                     continue;
                 }
                 // A ']' outside brackets gets no special handling and stays plain text.
-                if (c == ']' && p)
+                if (c == ']' && inBrackets)
                 {
-                    s.Append(c);
-                    x.AppendFormat(o, System.Security.SecurityElement.Escape(s.ToString()));
-                    s.Clear();
-                    p = false;
+                    segment.Append(c);
+                    xaml.AppendFormat(boldFormat, System.Security.SecurityElement.Escape(segment.ToString()));
+                    segment.Clear();
+                    inBrackets = false;
                     continue;
                 }
-                s.Append(c);
+                segment.Append(c);
             }
             // Text left after the loop, including an unclosed '[' part, is emitted as a plain
             // black run. For example, "a [b] c" gives Run "a ", Bold "[b]", Run " c".
-            if (s.Length > 0)
-                x.AppendFormat(m, System.Security.SecurityElement.Escape(s.ToString()));
+            if (segment.Length > 0)
+                xaml.AppendFormat(runFormat, System.Security.SecurityElement.Escape(segment.ToString()));
             string content = @"<Section xml:space=""preserve"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""><Paragraph>" +
-                x.ToString() + @"</Paragraph></Section>";
-            TextRange textRange = new TextRange(d.Document.ContentStart, d.Document.ContentEnd);
+                xaml.ToString() + @"</Paragraph></Section>";
+            TextRange textRange = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd);
             System.IO.MemoryStream stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(content));
             textRange.Load(stream, DataFormats.Xaml);
         }
