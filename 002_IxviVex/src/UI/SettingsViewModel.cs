@@ -32,13 +32,11 @@ namespace IxviVex.UI
 
         #endregion
         
-        bool? _nUnit;
+        bool? _testMode;
         public bool? testMode
         {
-            get { return this._nUnit; }
-            // The property name differs from its backing field; the notification uses the property
-            // name, which is what bindings listen for.
-            set { if (this._nUnit == value) { return; }; this._nUnit = value; OnPropertyChanged("testMode"); }
+            get { return this._testMode; }
+            set { if (this._testMode == value) { return; }; this._testMode = value; OnPropertyChanged("testMode"); }
         }
 
         #region UseActSdk
@@ -227,9 +225,7 @@ namespace IxviVex.UI
                 if (useBasicAuth == true)
                     return System.Windows.Visibility.Visible;
 
-                System.Windows.Visibility loVisibility = System.Windows.Visibility.Collapsed;
-
-                return loVisibility;
+                return System.Windows.Visibility.Collapsed;
             }
 
             }
@@ -242,9 +238,7 @@ namespace IxviVex.UI
                 if (useOAuth == true || useGmail == true)
                     return System.Windows.Visibility.Visible;
 
-                System.Windows.Visibility loVisibility = System.Windows.Visibility.Collapsed;
-
-                return loVisibility;
+                return System.Windows.Visibility.Collapsed;
             }
         }
         #endregion
@@ -777,14 +771,13 @@ namespace IxviVex.UI
 
                 // The status stays null when there is no task name or when the lookup finds no
                 // task. Both cases fall through to "not running".
-                TaskState? scheduledTask = null;
+                TaskState? taskState = null;
                 if (!string.IsNullOrWhiteSpace(ScheduledTaskName))
-                    scheduledTask = ScheduledTask.GetScheduledTask(ScheduledTaskName);
+                    taskState = ScheduledTask.GetScheduledTaskState(ScheduledTaskName);
               
-                if (scheduledTask != null)
+                if (taskState != null)
                 {
-                    TaskState taskStatus = (TaskState)scheduledTask;
-                    switch (taskStatus)
+                    switch ((TaskState)taskState)
                     {
                         // Unknown is reported the same way as Disabled, as a task that will not
                         // run.
