@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -28,6 +29,7 @@ namespace IxviVex
 
 		private string _accessToken;
 
+		[CompilerGenerated]
 		private string _registrationToken;
 
 		public string actUsername
@@ -168,10 +170,14 @@ namespace IxviVex
 
 		public string registrationToken
 		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			[CompilerGenerated]
 			get
 			{
 				return _registrationToken;
 			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			[CompilerGenerated]
 			set
 			{
 				_registrationToken = value;
