@@ -20,16 +20,13 @@ namespace IxviVex
     {
         public static string MenuURN = "IxviVex.getCompaniesList_1";
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Companies(ActLibrary actLibrary) : base(actLibrary, Act.Framework.RecordType.Company)
         {
         }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyFieldDescriptor getCompanyFieldDescriptor(string fieldName)
         { return (CompanyFieldDescriptor)getFieldDescriptor(fieldName);}
-        public CompanyFieldDescriptor fdCompanyName { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {return (CompanyFieldDescriptor)getFieldDescriptor("Name");}}
+        public CompanyFieldDescriptor fdCompanyName { get {return (CompanyFieldDescriptor)getFieldDescriptor("Name");}}
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string nextID(string fieldName, int defaultValue, int paddingCount, char paddingCharacter)
         {
             int nID = defaultValue;
@@ -70,15 +67,12 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompanyBy_Id(string idStr)
         { return getCompanyBy_Id(new Guid(idStr)); }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompanyBy_Id(Guid id)
         { try { return actfwk.Companies.GetCompaniesByID(null, new Guid[] { id })[0]; } catch { return null; } }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(Contact actContact)
         {
             // A contact with no linked company carries Guid.Empty, so there is nothing to fetch.
@@ -88,7 +82,6 @@ namespace IxviVex
             return getCompanyBy_Id(actContact.CompanyID);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(string companyName)
         {
             // The loop runs at most once; the break makes it a single lookup that returns the
@@ -106,7 +99,6 @@ namespace IxviVex
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(CompanyFieldDescriptor fd, string fieldValue)
         {
             while (true)
@@ -125,7 +117,6 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getLinkedCompany(Contact c)
         {
             Company cc = null;
@@ -141,7 +132,6 @@ namespace IxviVex
             return cc;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ContactList getLinkedContacts(CompanyList companies)
         {
             // Returns null, not an empty list, for null or empty input and when no contacts are
@@ -174,14 +164,12 @@ namespace IxviVex
 
         #region Lookups
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies(string fieldName, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
             return lookupCompanies(fd,fieldValue,operater,sortByFieldName);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies(CompanyFieldDescriptor fd, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             // The sort field is always ascending; with no sort field given, the list is sorted by
@@ -194,14 +182,12 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies(string fieldName, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
             return getCompanies(fd,fieldValues,operater,sortByFieldName);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies(CompanyFieldDescriptor fd, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             if (fd != null)
@@ -233,13 +219,11 @@ namespace IxviVex
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies_DateRange(string fieldName, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
             CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
             return lookupCompanies_DateRange(fd,fromDate,toDate,sortByFieldName);
         }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies_DateRange(CompanyFieldDescriptor fd, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
             if(fd != null)
@@ -278,7 +262,6 @@ namespace IxviVex
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies_EditedAfter(DateTime editDate)
         {
             // The range is strictly after the day before editDate's day, so edits later that
@@ -287,7 +270,6 @@ namespace IxviVex
         }
         #endregion
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company new_Company(string _CompanyName)
         {
             // The record is saved by Update; until then it exists only in memory.
@@ -304,13 +286,13 @@ namespace IxviVex
         /// else.
         /// </summary>
         public SortCriteria[] SortBy_CompanyName
-        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
+        { get {
             CompanyFieldDescriptor _fdName = fdCompanyName;
             return new SortCriteria[]{ new SortCriteria(_fdName,ListSortDirection.Ascending) };
         }}
 
         public SortCriteria[] SortBy_CreateDate
-        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
+        { get {
             return new SortCriteria[]{ new SortCriteria(getFieldDescriptor("Create_date"),ListSortDirection.Ascending) };
         }}
     }

@@ -7,7 +7,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace IxviVex
 {
@@ -16,32 +15,27 @@ namespace IxviVex
     private ActLibrary act;
     private ActFramework actfwk;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickLists(ActLibrary _ActLibrary)
     {
       this.act = _ActLibrary;
       this.actfwk = this.act.actfwk;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList new_PickList(string _Name)
     {
       return this.actfwk.PickLists.CreatePickList(PickListType.AddressBook, _Name);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(HistoryType historyType)
     {
       return this.actfwk.Histories.GetPicklistForHistoryType(historyType);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(ActivityType activityType)
     {
       return this.actfwk.Activities.GetRegardingPicklist(activityType);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(
       string _PickListName,
       bool _Create)
@@ -49,7 +43,6 @@ namespace IxviVex
       return this.getPickList(_PickListName, _Create, string.Empty);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(
       string _PickListName,
       bool _Create,
@@ -59,7 +52,6 @@ namespace IxviVex
       return this.getPickList(_PickListName, _Create, _PickListDescription, _NewPickListItems, PickListType.AddressBook);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(
       string _PickListName,
       bool _Create,
@@ -84,7 +76,6 @@ namespace IxviVex
       return pickList;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickList getPickList(string _PickListName, bool _Create, string _PickListDescription)
     {
       PickList pickList = this.actfwk.PickLists.GetPickList(_PickListName);
@@ -93,7 +84,6 @@ namespace IxviVex
       return pickList != null || !_Create ? pickList : this.actfwk.PickLists.CreatePickList(PickListType.AddressBook, _PickListName, _PickListDescription);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void addItem(string _PickListName, object _Value, string _Description)
     {
       try
@@ -110,7 +100,6 @@ namespace IxviVex
       }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void addItem(ref PickList _PickList, object _Value, string _Description)
     {
       if (_PickList != null)
@@ -126,7 +115,6 @@ namespace IxviVex
       }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public string findValue(PickList _PickList, string _Description)
     {
       // Returns an empty string when the list is null or empty or no description matches. Matching
@@ -146,7 +134,6 @@ namespace IxviVex
       return str;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public string findDescription(PickList _PickList, string _Value)
     {
       // A null or empty value returns null, while a value with no match returns an empty string,
@@ -163,7 +150,6 @@ namespace IxviVex
       return str;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickListItem getItem_ByDescription(PickList pickList, string description)
     {
       if (pickList != null && pickList.Items.Count > 0)
@@ -178,7 +164,6 @@ namespace IxviVex
       return (PickListItem) null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickListItem getItem_ByValue(PickList pickList, string value)
     {
       PickListItem pickListItem;
@@ -192,7 +177,6 @@ namespace IxviVex
       return (PickListItem) null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<string> getPickListNames(PickListType _FilterType)
     {
       List<string> pickListNames = new List<string>();
@@ -206,7 +190,6 @@ namespace IxviVex
       return pickListNames;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<PickListItem> sortByDescription(PickList _PickList)
     {
       // Sorts a copy, so the pick list's own item order is left unchanged.
@@ -217,7 +200,6 @@ namespace IxviVex
       return pickListItemList;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public PickListFieldBindingInfo getBindingInfo(DBFieldDescriptor _FieldDescriptor)
     {
       // The framework's pick list manager is cast to IPickListControlSupport to read how a field
@@ -225,13 +207,11 @@ namespace IxviVex
       return ((IPickListControlSupport) this.actfwk.PickLists).GetPickListBindingInfo(_FieldDescriptor);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsMultiSelect(DBFieldDescriptor _FieldDescriptor)
     {
       return this.getBindingInfo(_FieldDescriptor).IsMultiSelect;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<string> getPickListValues(string PICKLISTNAME, bool ADD_BLANK, string matchingDescription = null)
     {
       // A missing list is not created; it yields an empty result.
@@ -239,7 +219,6 @@ namespace IxviVex
       return this.getPickListValues(pickList, ADD_BLANK, matchingDescription, false);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<string> getPickListValues(PickList PICKLIST, bool ADD_BLANK, string matchingDescription = null, bool matchContains = false)
     {
       List<string> pickListValues = new List<string>();
@@ -284,7 +263,6 @@ namespace IxviVex
     /// </summary>
     private class PickListSort : IComparer<PickListItem>
     {
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public int Compare(PickListItem x, PickListItem y)
       {
         try

@@ -4,8 +4,6 @@ using Act.Framework.Contacts;
 using Act.Framework.Associations;
 using Act.Framework.MutableEntities;
 
-using System.Runtime.CompilerServices;
-
 namespace IxviVex
 {
 	/// <summary>
@@ -17,20 +15,17 @@ namespace IxviVex
 		private readonly ActLibrary fn;
 		private ActLibrary al
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return fn;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Relationships(ActLibrary actLibrary)
 		{
 			fn = actLibrary;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool relationshipExists(Contact _Contact, string _Role)
 		{
 			// Only an exact, case-sensitive match of the whole Role counts here, so "Parent &
@@ -47,13 +42,11 @@ namespace IxviVex
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Association[] getRelatedContacts(Contact _Contact)
 		{
 			return al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Contact getRelatedContact(Contact _Contact, string _Role2)
 		{
 			// This is a plain substring match, so "Manager" also matches "Account Manager". The
@@ -80,7 +73,6 @@ namespace IxviVex
 			return null;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public List<Contact> getRelatedContacts(Contact _Contact, string _Role2)
 		{
 			List<Contact> list = new List<Contact>();
@@ -97,7 +89,6 @@ namespace IxviVex
 			return list;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public List<Association> getRelationships(Contact _Contact, string _Role2)
 		{
 			List<Association> list = new List<Association>();
