@@ -100,14 +100,14 @@ namespace IxviVex
                 var allUsers = GetLoggedInUsers;
                 if (allUsers != null)
                 {
-                    var otherUsers = new StringBuilder();
+                    var userNames = new StringBuilder();
                     foreach (Act.Framework.ActDatabase.SessionUser user in allUsers)
                     {
                         // AppendLine ends every name with a newline, including the last one. Two
                         // users give "a\r\nb\r\n" on Windows.
-                        otherUsers.AppendLine(user.UserName);
+                        userNames.AppendLine(user.UserName);
                     }
-                    sLoggedInUsers = otherUsers.ToString();
+                    sLoggedInUsers = userNames.ToString();
                 }
                 else
                 {

@@ -213,10 +213,10 @@ namespace IxviVex
 				}
 				else
 				{
-					DateTime test;
-					if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out test))
+					DateTime parsedDateTime;
+					if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsedDateTime))
 					{
-						return test;
+						return parsedDateTime;
 					}
 				}
 			}
@@ -255,7 +255,7 @@ namespace IxviVex
 		public int getInt(DataRow r, string column)
 		{
 			object value;
-			int test;
+			int parsedInteger;
 
 			value = r[column];
 			if (value != null)
@@ -266,9 +266,9 @@ namespace IxviVex
 				}
 				else
 				{
-					if (int.TryParse(value.ToString(), out test))
+					if (int.TryParse(value.ToString(), out parsedInteger))
 					{
-						return test;
+						return parsedInteger;
 					}
 				}
 			}

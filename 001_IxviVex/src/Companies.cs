@@ -195,24 +195,24 @@ namespace IxviVex
                 CriteriaColumn fieldColumn = actfwk.Lookups.GetCriteriaColumn(fd);
                 if (fieldColumn != null)
                 {
-                    List<Criteria> qcl = new List<Criteria>();
+                    List<Criteria> valueCriteria = new List<Criteria>();
                     foreach (string val in fieldValues)
                     {
                         // Every value is compared with Matches, so the operater parameter has no
                         // effect here. Each criterion is joined to the next by Or.
-                        qcl.Add(new Criteria(LogicalOperator.Or, 0, 0, fieldColumn, OperatorEnum.Matches, val));
+                        valueCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, fieldColumn, OperatorEnum.Matches, val));
                     }
-                    if (qcl.Count > 0)
+                    if (valueCriteria.Count > 0)
                     {
                         Act.Shared.Collections.SortCriteria[] s = (sortByFieldName != null) ?
                             new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName), ListSortDirection.Ascending) }
                             : SortBy_CompanyName;
                         // The last criterion must not be joined to anything, so its operator is
                         // cleared to None.
-                        qcl[qcl.Count - 1].LogicalOperator = LogicalOperator.None;
+                        valueCriteria[valueCriteria.Count - 1].LogicalOperator = LogicalOperator.None;
 
                         // An empty fieldValues array gives null rather than an empty list.
-                        return (CompanyList)actfwk.Lookups.LookupCompaniesReplace(qcl.ToArray()).GetCompanies(s);
+                        return (CompanyList)actfwk.Lookups.LookupCompaniesReplace(valueCriteria.ToArray()).GetCompanies(s);
                     }
                 }
             }
@@ -273,11 +273,11 @@ namespace IxviVex
         public Company new_Company(string _CompanyName)
         {
             // The record is saved by Update; until then it exists only in memory.
-            Company c2 = (Company)actfwk.Companies.CreateCompany();
-            c2.Name = _CompanyName;
-            c2.Update();
+            Company newCompany = (Company)actfwk.Companies.CreateCompany();
+            newCompany.Name = _CompanyName;
+            newCompany.Update();
 
-           return c2; 
+           return newCompany; 
         }
 
 

@@ -33,13 +33,13 @@ namespace IxviVex
 		const int TypeId_OpportunityCreated = 59;
 		const int TypeId_AccessChange = 18;
 
-		ActLibrary fl;
+		ActLibrary _act;
 		ActFramework actfwk;
 
 		public ActLibrary act
 		{
-			get { return fl; }
-			private set { fl = value; }
+			get { return _act; }
+			private set { _act = value; }
 		}
 		public Histories(ActLibrary _ActLibrary)
 		{
@@ -441,7 +441,7 @@ namespace IxviVex
 			{
 				if (hListLib.Count > 0)
 				{
-					string ext = Path.GetFileNameWithoutExtension(_Filename);
+					string fileBaseName = Path.GetFileNameWithoutExtension(_Filename);
 					string fileExt = Path.GetExtension(_Filename);
 					foreach (History hi in hListLib)
 					{
@@ -450,37 +450,37 @@ namespace IxviVex
 						if (!hi.HasAttachment || string.IsNullOrWhiteSpace(hi.AttachmentFileName))
 							continue;
 
-						var name = Path.GetFileNameWithoutExtension(hi.AttachmentFileName);
-						var ext2 = Path.GetExtension(hi.AttachmentFileName);
-						if (contains && name.ToUpper().Contains(ext.ToUpper()))
+						var attachmentBaseName = Path.GetFileNameWithoutExtension(hi.AttachmentFileName);
+						var attachmentExt = Path.GetExtension(hi.AttachmentFileName);
+						if (contains && attachmentBaseName.ToUpper().Contains(fileBaseName.ToUpper()))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
-						if (endsWith && name.EndsWith(ext))
+						if (endsWith && attachmentBaseName.EndsWith(fileBaseName))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
-						if (startsWith && name.StartsWith(ext))
+						if (startsWith && attachmentBaseName.StartsWith(fileBaseName))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
 						if (endsWith || contains || startsWith)
 							continue;
 
-						if (name.Equals(ext, StringComparison.OrdinalIgnoreCase))
+						if (attachmentBaseName.Equals(fileBaseName, StringComparison.OrdinalIgnoreCase))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
 					}
@@ -506,10 +506,10 @@ namespace IxviVex
 						{
 							if (contains)
 							{
-								string tx1 = Path.GetFileNameWithoutExtension(_Filename).ToLower();
+								string fileBaseName = Path.GetFileNameWithoutExtension(_Filename).ToLower();
 								string ext = Path.GetExtension(_Filename).ToLower();
-								string tx2 = hi.AttachmentDisplayName.ToLower();
-								if (tx2.Contains(tx1) && tx2.EndsWith(ext))
+								string attachmentDisplayName = hi.AttachmentDisplayName.ToLower();
+								if (attachmentDisplayName.Contains(fileBaseName) && attachmentDisplayName.EndsWith(ext))
 									return hi;
 							}
 							if (endsWith)
@@ -562,9 +562,9 @@ namespace IxviVex
 		/// <summary>
 		/// Get company library document list
 		/// </summary>
-		public HistoryList GetLibraryDocuments(Company _Group, AggregationType _AggregationType = AggregationType.Union)
+		public HistoryList GetLibraryDocuments(Company _Company, AggregationType _AggregationType = AggregationType.Union)
 		{
-			return GetCompanyHistories(_Group, _AggregationType, new List<HistoryType> { GetHistoryType("Library Document") });
+			return GetCompanyHistories(_Company, _AggregationType, new List<HistoryType> { GetHistoryType("Library Document") });
 		}
 
 		/// <summary>

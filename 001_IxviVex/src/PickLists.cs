@@ -119,19 +119,19 @@ namespace IxviVex
     {
       // Returns an empty string when the list is null or empty or no description matches. Matching
       // ignores case, and the first match wins.
-      string str = string.Empty;
+      string value = string.Empty;
       if (_PickList != null && _PickList.Items.Count > 0)
       {
         foreach (PickListItem pickListItem in (CollectionBase) _PickList.Items)
         {
           if (pickListItem.Description.ToLower().Equals(_Description.ToLower()))
           {
-            str = pickListItem.Value.ToString();
+            value = pickListItem.Value.ToString();
             break;
           }
         }
       }
-      return str;
+      return value;
     }
 
     public string findDescription(PickList _PickList, string _Value)
@@ -140,14 +140,14 @@ namespace IxviVex
       // so callers can tell the two apart.
       if (string.IsNullOrEmpty(_Value))
         return (string) null;
-      string str = string.Empty;
+      string description = string.Empty;
       if (_PickList != null && _PickList.Items.Count > 0)
       {
         PickListItem _PickListItem = _PickList.Items.FindByStringValue(_Value, true);
         if (_PickListItem != null)
-          str = _PickListItem.Description;
+          description = _PickListItem.Description;
       }
-      return str;
+      return description;
     }
 
     public PickListItem getItem_ByDescription(PickList pickList, string description)

@@ -12,25 +12,25 @@ namespace IxviVex
 	/// </summary>
 	public class Relationships
 	{
-		private readonly ActLibrary fn;
-		private ActLibrary al
+		private readonly ActLibrary _act;
+		private ActLibrary act
 		{
 			get
 			{
-				return fn;
+				return _act;
 			}
 		}
 
 		public Relationships(ActLibrary actLibrary)
 		{
-			fn = actLibrary;
+			_act = actLibrary;
 		}
 
 		public bool relationshipExists(Contact _Contact, string _Role)
 		{
 			// Only an exact, case-sensitive match of the whole Role counts here, so "Parent &
 			// Guardian" does not match "Guardian".
-			Association[] associations = al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+			Association[] associations = act.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
 			for (int i = 0; i < associations.Length; i++)
 			{
 				Association association = associations[i];
@@ -44,14 +44,14 @@ namespace IxviVex
 
 		public Association[] getRelatedContacts(Contact _Contact)
 		{
-			return al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+			return act.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
 		}
 
-		public Contact getRelatedContact(Contact _Contact, string _Role2)
+		public Contact getRelatedContact(Contact _Contact, string _Role)
 		{
 			// This is a plain substring match, so "Manager" also matches "Account Manager". The
 			// first match in association order wins.
-			Association[] associations = al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
+			Association[] associations = act.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact);
 			for (int j = 0; j < associations.Length; j++)
 			{
 				Association association = associations[j];
@@ -59,7 +59,7 @@ namespace IxviVex
 				{
 					// Errors while reading an association are swallowed, and the loop moves on to
 					// the next one.
-					if (association.Fields[StandardField.Role] != null && association.Fields[StandardField.Role].ToString().Contains(_Role2))
+					if (association.Fields[StandardField.Role] != null && association.Fields[StandardField.Role].ToString().Contains(_Role))
 					{
 						// EntityTwo can be something other than a Contact, in which case the
 						// result is null.
@@ -73,14 +73,14 @@ namespace IxviVex
 			return null;
 		}
 
-		public List<Contact> getRelatedContacts(Contact _Contact, string _Role2)
+		public List<Contact> getRelatedContacts(Contact _Contact, string _Role)
 		{
 			List<Contact> list = new List<Contact>();
-			foreach (Association item in al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
+			foreach (Association item in act.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
 			{
 				// A match is the whole Role or one " & "-separated part of it. For example,
 				// "Parent & Guardian" matches both "Parent" and "Guardian", but not "Guard".
-				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role2) >= 0))
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role) >= 0))
 				{
 					// A non-Contact EntityTwo adds a null entry to the list.
 					list.Add(item.EntityTwo as Contact);
@@ -89,12 +89,12 @@ namespace IxviVex
 			return list;
 		}
 
-		public List<Association> getRelationships(Contact _Contact, string _Role2)
+		public List<Association> getRelationships(Contact _Contact, string _Role)
 		{
 			List<Association> list = new List<Association>();
-			foreach (Association item in al.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
+			foreach (Association item in act.actfwk.Associations.GetAssociationManager((MutableEntity)_Contact, (MutableEntity)_Contact).GetAssociations((MutableEntity)_Contact))
 			{
-				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role2 || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role2) >= 0))
+				if (item.Fields[StandardField.Role] != null && (item.Fields[StandardField.Role].ToString() == _Role || Array.IndexOf(item.Fields[StandardField.Role].ToString().Split(new string[] { " & " }, StringSplitOptions.None), _Role) >= 0))
 				{
 					list.Add(item);
 				}
