@@ -349,8 +349,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;
@@ -368,8 +367,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;
@@ -386,8 +384,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;

@@ -119,7 +119,6 @@ namespace IxviVex
 
         public Company getLinkedCompany(Contact c)
         {
-            Company cc = null;
             if (c.CompanyID != Guid.Empty)
             {
                 CompanyList companies = actfwk.Companies.GetCompaniesByID(SortBy_CompanyName, new Guid[] {c.CompanyID});
@@ -129,7 +128,7 @@ namespace IxviVex
                     return companies[0];
                 }
             }
-            return cc;
+            return null;
         }
 
         public ContactList getLinkedContacts(CompanyList companies)
@@ -166,8 +165,7 @@ namespace IxviVex
 
         public CompanyList lookupCompanies(string fieldName, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return lookupCompanies(fd,fieldValue,operater,sortByFieldName);
+            return lookupCompanies(getCompanyFieldDescriptor(fieldName),fieldValue,operater,sortByFieldName);
         }
 
         public CompanyList lookupCompanies(CompanyFieldDescriptor fd, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
@@ -184,8 +182,7 @@ namespace IxviVex
 
         public CompanyList getCompanies(string fieldName, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return getCompanies(fd,fieldValues,operater,sortByFieldName);
+            return getCompanies(getCompanyFieldDescriptor(fieldName),fieldValues,operater,sortByFieldName);
         }
 
         public CompanyList getCompanies(CompanyFieldDescriptor fd, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
@@ -221,8 +218,7 @@ namespace IxviVex
 
         public CompanyList lookupCompanies_DateRange(string fieldName, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return lookupCompanies_DateRange(fd,fromDate,toDate,sortByFieldName);
+            return lookupCompanies_DateRange(getCompanyFieldDescriptor(fieldName),fromDate,toDate,sortByFieldName);
         }
         public CompanyList lookupCompanies_DateRange(CompanyFieldDescriptor fd, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
@@ -287,8 +283,7 @@ namespace IxviVex
         /// </summary>
         public SortCriteria[] SortBy_CompanyName
         { get {
-            CompanyFieldDescriptor _fdName = fdCompanyName;
-            return new SortCriteria[]{ new SortCriteria(_fdName,ListSortDirection.Ascending) };
+            return new SortCriteria[]{ new SortCriteria(fdCompanyName,ListSortDirection.Ascending) };
         }}
 
         public SortCriteria[] SortBy_CreateDate

@@ -235,8 +235,7 @@ namespace IxviVex
         /// <returns></returns>
         public ContactList lookupContacts(String fieldName, Object fieldValue, OperatorEnum operater = OperatorEnum.Equals, String sortByFieldName = null)
         {
-            ContactFieldDescriptor fd = this.GetContactFieldDescriptor(fieldName);
-            return this.lookupContacts(fd, fieldValue, operater, sortByFieldName);
+            return this.lookupContacts(this.GetContactFieldDescriptor(fieldName), fieldValue, operater, sortByFieldName);
         }
         /// <summary>
         /// Retuns contacts where field fd has a value = fieldValue

@@ -78,9 +78,7 @@ namespace IxviVex
             }
 
             // add the prefix
-            newId = prefix + newId;
-
-            return newId;
+            return prefix + newId;
 
         }
 

@@ -167,8 +167,7 @@ namespace IxviVex
 			{
 				criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 			}
-			var results = actfwk.Histories.GetHistories(hsorting, _Contact, criteriaLst.ToArray(), false);
-			return results;
+			return actfwk.Histories.GetHistories(hsorting, _Contact, criteriaLst.ToArray(), false);
 		}
 
 		/// <summary>
@@ -197,8 +196,7 @@ namespace IxviVex
 				{
 					criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 				}
-				var results = actfwk.Histories.GetHistories(hsorting, _Company, _AggregationsType, criteriaLst.ToArray(), false);
-				return results;
+				return actfwk.Histories.GetHistories(hsorting, _Company, _AggregationsType, criteriaLst.ToArray(), false);
 			}
 			return null;
 		}
@@ -228,8 +226,7 @@ namespace IxviVex
 				{
 					criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 				}
-				var results = actfwk.Histories.GetHistories(hsorting, _Group, _AggregationsType, criteriaLst.ToArray(), false);
-				return results;
+				return actfwk.Histories.GetHistories(hsorting, _Group, _AggregationsType, criteriaLst.ToArray(), false);
 			}
 			return null;
 		}
@@ -260,15 +257,13 @@ namespace IxviVex
 			{
 				criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 			}
-			var results = actfwk.Histories.GetHistories(hsorting, _Opportunity, criteriaLst.ToArray(), false);
-			return results;
+			return actfwk.Histories.GetHistories(hsorting, _Opportunity, criteriaLst.ToArray(), false);
 		}
 		public History getHistory_ByID(System.Guid _HistoryID)
 		{
-			var hismgr = act.actfwk.Histories;
 			// The history is fetched by calling GetHistory on the manager by name through
 			// Reflection. A null result means the lookup returned something that is not a History.
-			return Reflection.invokeMethod(hismgr, "GetHistory", new object[] { _HistoryID }) as Act.Framework.Histories.History;
+			return Reflection.invokeMethod(act.actfwk.Histories, "GetHistory", new object[] { _HistoryID }) as Act.Framework.Histories.History;
 		}
 
 		public HistoryType libraryDocumentHistoryType
@@ -358,8 +353,7 @@ namespace IxviVex
 		}
 		public HistoryType GetHistoryType(string _HistoryResult)
 		{
-			var history = actfwk.Histories.GetHistoryType(_HistoryResult);
-			return history;
+			return actfwk.Histories.GetHistoryType(_HistoryResult);
 		}
 
 		public HistoryType GetHistoryType(ActivityType _ActivityType, string _Result)
@@ -590,8 +584,7 @@ namespace IxviVex
 		/// </summary>
 		public History NewLibraryDocument(Contact _Contact, Company _Company, Group _Group, Opportunity _Opportunity, string _AttachmentFilename, bool _AttachAsShortcut, bool _DeleteFileAfterwards = false, string regarding = "")
 		{
-			History history = null;
-			history = NewHistory(GetHistoryType("Library Document"), DateTime.Now, 0, regarding, "", false, _AttachmentFilename, _AttachAsShortcut, _Contact == null ? null : actfwk.Contacts.GetContactAsContactList(_Contact), _Company == null ? null : actfwk.Companies.GetCompanyAsCompanyList(_Company), _Group == null ? null :actfwk.Groups.GetGroupAsGroupList(_Group), _Opportunity == null ? null : actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opportunity), null);
+			History history = NewHistory(GetHistoryType("Library Document"), DateTime.Now, 0, regarding, "", false, _AttachmentFilename, _AttachAsShortcut, _Contact == null ? null : actfwk.Contacts.GetContactAsContactList(_Contact), _Company == null ? null : actfwk.Companies.GetCompanyAsCompanyList(_Company), _Group == null ? null :actfwk.Groups.GetGroupAsGroupList(_Group), _Opportunity == null ? null : actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opportunity), null);
 			if (_DeleteFileAfterwards)
 			{
 				if (!_AttachAsShortcut)
