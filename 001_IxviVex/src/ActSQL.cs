@@ -808,7 +808,7 @@ namespace IxviVex
 			var YES_NO_MAP = new List<string>() { "y", "yes", "1", "true", "-1", "enabled" };
 			if (row.Table.Columns.Contains(columnName))
 			{
-				string s = (string)ReadData_String(row, columnName);
+				string s = ReadData_String(row, columnName);
 
 				bool value;
 				if (bool.TryParse(s.ToString(), out value))

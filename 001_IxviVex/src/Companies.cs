@@ -209,7 +209,7 @@ namespace IxviVex
                         valueCriteria[valueCriteria.Count - 1].LogicalOperator = LogicalOperator.None;
 
                         // An empty fieldValues array gives null rather than an empty list.
-                        return (CompanyList)actfwk.Lookups.LookupCompaniesReplace(valueCriteria.ToArray()).GetCompanies(s);
+                        return actfwk.Lookups.LookupCompaniesReplace(valueCriteria.ToArray()).GetCompanies(s);
                     }
                 }
             }

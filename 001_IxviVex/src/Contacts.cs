@@ -25,15 +25,15 @@ namespace IxviVex
         }
         public Act.Framework.Contacts.ContactFieldDescriptor fdContactName
         {
-            get { return (ContactFieldDescriptor)GetContactFieldDescriptor("PrimaryName"); }
+            get { return GetContactFieldDescriptor("PrimaryName"); }
         }
         public Act.Framework.Contacts.ContactFieldDescriptor fdCompanyName
         {
-            get { return (ContactFieldDescriptor)GetContactFieldDescriptor("CompanyName"); }
+            get { return GetContactFieldDescriptor("CompanyName"); }
         }
         public Act.Framework.Contacts.ContactFieldDescriptor fdEmail
         {
-            get { return (ContactFieldDescriptor)GetContactFieldDescriptor("PrimaryEmail"); }
+            get { return GetContactFieldDescriptor("PrimaryEmail"); }
         }
         public Act.Framework.Contacts.ContactFieldDescriptor GetSecondaryContactFieldDescriptor(string fieldName)
         {
@@ -127,7 +127,7 @@ namespace IxviVex
         {
             // This returns the first contact of the activity, ordered by contact name. If the
             // activity has no contacts, it returns null.
-            ContactList contacts = ((Act.Framework.ActFramework)actfwk).Activities.ActivityContactsAsContactList((Act.Framework.Activities.IActivity)_Activity, this.SortBy_ContactName);
+            ContactList contacts = actfwk.Activities.ActivityContactsAsContactList((Act.Framework.Activities.IActivity)_Activity, this.SortBy_ContactName);
             if (contacts != null && contacts.Count > 0)
             {
                 return contacts[0];
@@ -212,10 +212,10 @@ namespace IxviVex
         public Contact GetContactBy_Id(Guid contactId)
         {
             // The result is null when no contact has this id.
-            ContactList result = (ContactList)actfwk.Contacts.GetContactsByID(null, new Guid[1] { contactId });
+            ContactList result = actfwk.Contacts.GetContactsByID(null, new Guid[1] { contactId });
             if (result != null && result.Count > 0)
             {
-                return (Contact)result[0];
+                return result[0];
             }
             return null;
         }
@@ -421,7 +421,7 @@ namespace IxviVex
         {
             Contact dest;
 
-            dest = (Contact)actfwk.Contacts.CreateContact();
+            dest = actfwk.Contacts.CreateContact();
 
             ContactFieldDescriptor[] fds = this.actfwk.Contacts.GetContactFieldDescriptors();
 

@@ -46,9 +46,9 @@ namespace IxviVex
             // An empty prefix means every group with any value in the field is a candidate.
             // Otherwise only values starting with the prefix are fetched.
             if (prefix == string.Empty)
-                groups = (GroupList)actfwk.Lookups.LookupGroupsReplace(ValueEnum.NotEmpty, OperatorEnum.NotEmpty, fd).GetGroups(sorts);
+                groups = actfwk.Lookups.LookupGroupsReplace(ValueEnum.NotEmpty, OperatorEnum.NotEmpty, fd).GetGroups(sorts);
             else
-                groups = (GroupList)actfwk.Lookups.LookupGroupsReplace(prefix, OperatorEnum.TrimBegins, fd).GetGroups(sorts);
+                groups = actfwk.Lookups.LookupGroupsReplace(prefix, OperatorEnum.TrimBegins, fd).GetGroups(sorts);
 
             if (groups.Count > 0)
             {

@@ -122,7 +122,7 @@ namespace IxviVex
       string value = string.Empty;
       if (_PickList != null && _PickList.Items.Count > 0)
       {
-        foreach (PickListItem pickListItem in (CollectionBase) _PickList.Items)
+        foreach (PickListItem pickListItem in _PickList.Items)
         {
           if (pickListItem.Description.ToLower().Equals(_Description.ToLower()))
           {
@@ -139,7 +139,7 @@ namespace IxviVex
       // A null or empty value returns null, while a value with no match returns an empty string,
       // so callers can tell the two apart.
       if (string.IsNullOrEmpty(_Value))
-        return (string) null;
+        return null;
       string description = string.Empty;
       if (_PickList != null && _PickList.Items.Count > 0)
       {
@@ -154,14 +154,14 @@ namespace IxviVex
     {
       if (pickList != null && pickList.Items.Count > 0)
       {
-        foreach (PickListItem pickListItem in (CollectionBase) pickList.Items)
+        foreach (PickListItem pickListItem in pickList.Items)
         {
           // Case-insensitive match; returns the first item whose description matches.
           if (pickListItem.Description.ToLower() == description.ToLower())
             return pickListItem;
         }
       }
-      return (PickListItem) null;
+      return null;
     }
 
     public PickListItem getItem_ByValue(PickList pickList, string value)
@@ -174,7 +174,7 @@ namespace IxviVex
         if (pickListItem != null)
           return pickListItem;
       }
-      return (PickListItem) null;
+      return null;
     }
 
     public List<string> getPickListNames(PickListType _FilterType)
@@ -194,9 +194,9 @@ namespace IxviVex
     {
       // Sorts a copy, so the pick list's own item order is left unchanged.
       List<PickListItem> pickListItemList = new List<PickListItem>();
-      foreach (PickListItem pickListItem in (CollectionBase) _PickList.Items)
+      foreach (PickListItem pickListItem in _PickList.Items)
         pickListItemList.Add(pickListItem);
-      pickListItemList.Sort((IComparer<PickListItem>) new PickLists.PickListSort());
+      pickListItemList.Sort(new PickListSort());
       return pickListItemList;
     }
 
@@ -224,12 +224,12 @@ namespace IxviVex
       List<string> pickListValues = new List<string>();
       // A missing or empty list gives an empty result, without the blank entry even when ADD_BLANK
       // is set.
-      if (PICKLIST != null && ((CollectionBase) PICKLIST.Items).Count > 0)
+      if (PICKLIST != null && PICKLIST.Items.Count > 0)
       {
         // With ADD_BLANK set, the blank entry always comes first.
         if (ADD_BLANK)
           pickListValues.Add("");
-        foreach (PickListItem pickListItem in (CollectionBase) PICKLIST.Items)
+        foreach (PickListItem pickListItem in PICKLIST.Items)
         {
           // An item that throws while being read is skipped, so the rest of the list is still
           // returned.
