@@ -370,7 +370,7 @@ namespace IxviVex
         {
             get
             {
-                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(5936), true), ListSortDirection.Ascending) }; ;
+                return new SortCriteria[] { new SortCriteria(this.actfwk.Contacts.GetContactFieldDescriptor(HiddenStrings.Get(5936), true), ListSortDirection.Ascending) };
             }
         }
         public SortCriteria[] SortBy_FirstNameSurname

@@ -62,7 +62,7 @@ namespace IxviVex
       PickList pickList = this.actfwk.PickLists.GetPickList(_PickListName);
       // Only a missing list is created; an existing list is returned as found, and the supplied
       // items are not added to it.
-      if (pickList == null & _Create)
+      if (pickList == null && _Create)
       {
         pickList = this.actfwk.PickLists.CreatePickList(_PickListType, _PickListName, _PickListDescription);
         if (pickList != null && _NewPickListItems != null && _NewPickListItems.Count > 0)
