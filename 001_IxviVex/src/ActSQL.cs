@@ -213,10 +213,10 @@ namespace IxviVex
 				}
 				else
 				{
-					DateTime test;
-					if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out test))
+					DateTime parsedDateTime;
+					if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsedDateTime))
 					{
-						return test;
+						return parsedDateTime;
 					}
 				}
 			}
@@ -255,7 +255,7 @@ namespace IxviVex
 		public int getInt(DataRow r, string column)
 		{
 			object value;
-			int test;
+			int parsedInteger;
 
 			value = r[column];
 			if (value != null)
@@ -266,9 +266,9 @@ namespace IxviVex
 				}
 				else
 				{
-					if (int.TryParse(value.ToString(), out test))
+					if (int.TryParse(value.ToString(), out parsedInteger))
 					{
-						return test;
+						return parsedInteger;
 					}
 				}
 			}
@@ -349,8 +349,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;
@@ -368,8 +367,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;
@@ -386,8 +384,7 @@ namespace IxviVex
 
 			if (result.HasValue)
 			{
-				Guid lookupID = result.Value;
-				return lookupID.ToString("B");
+				return result.Value.ToString("B");
 			}
 
 			return null;
@@ -811,7 +808,7 @@ namespace IxviVex
 			var YES_NO_MAP = new List<string>() { "y", "yes", "1", "true", "-1", "enabled" };
 			if (row.Table.Columns.Contains(columnName))
 			{
-				string s = (string)ReadData_String(row, columnName);
+				string s = ReadData_String(row, columnName);
 
 				bool value;
 				if (bool.TryParse(s.ToString(), out value))

@@ -20,16 +20,13 @@ namespace IxviVex
     {
         public static string MenuURN = "IxviVex.getCompaniesList_1";
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Companies(ActLibrary actLibrary) : base(actLibrary, Act.Framework.RecordType.Company)
         {
         }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyFieldDescriptor getCompanyFieldDescriptor(string fieldName)
         { return (CompanyFieldDescriptor)getFieldDescriptor(fieldName);}
-        public CompanyFieldDescriptor fdCompanyName { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {return (CompanyFieldDescriptor)getFieldDescriptor("Name");}}
+        public CompanyFieldDescriptor fdCompanyName { get {return (CompanyFieldDescriptor)getFieldDescriptor("Name");}}
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string nextID(string fieldName, int defaultValue, int paddingCount, char paddingCharacter)
         {
             int nID = defaultValue;
@@ -70,15 +67,12 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompanyBy_Id(string idStr)
         { return getCompanyBy_Id(new Guid(idStr)); }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompanyBy_Id(Guid id)
         { try { return actfwk.Companies.GetCompaniesByID(null, new Guid[] { id })[0]; } catch { return null; } }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(Contact actContact)
         {
             // A contact with no linked company carries Guid.Empty, so there is nothing to fetch.
@@ -88,7 +82,6 @@ namespace IxviVex
             return getCompanyBy_Id(actContact.CompanyID);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(string companyName)
         {
             // The loop runs at most once; the break makes it a single lookup that returns the
@@ -106,7 +99,6 @@ namespace IxviVex
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getCompany(CompanyFieldDescriptor fd, string fieldValue)
         {
             while (true)
@@ -125,10 +117,8 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company getLinkedCompany(Contact c)
         {
-            Company cc = null;
             if (c.CompanyID != Guid.Empty)
             {
                 CompanyList companies = actfwk.Companies.GetCompaniesByID(SortBy_CompanyName, new Guid[] {c.CompanyID});
@@ -138,10 +128,9 @@ namespace IxviVex
                     return companies[0];
                 }
             }
-            return cc;
+            return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ContactList getLinkedContacts(CompanyList companies)
         {
             // Returns null, not an empty list, for null or empty input and when no contacts are
@@ -174,14 +163,11 @@ namespace IxviVex
 
         #region Lookups
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies(string fieldName, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return lookupCompanies(fd,fieldValue,operater,sortByFieldName);
+            return lookupCompanies(getCompanyFieldDescriptor(fieldName),fieldValue,operater,sortByFieldName);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies(CompanyFieldDescriptor fd, object fieldValue, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             // The sort field is always ascending; with no sort field given, the list is sorted by
@@ -194,14 +180,11 @@ namespace IxviVex
         }
 
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies(string fieldName, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return getCompanies(fd,fieldValues,operater,sortByFieldName);
+            return getCompanies(getCompanyFieldDescriptor(fieldName),fieldValues,operater,sortByFieldName);
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies(CompanyFieldDescriptor fd, string[] fieldValues, OperatorEnum operater = OperatorEnum.Matches, string sortByFieldName = null)
         {
             if (fd != null)
@@ -209,37 +192,34 @@ namespace IxviVex
                 CriteriaColumn fieldColumn = actfwk.Lookups.GetCriteriaColumn(fd);
                 if (fieldColumn != null)
                 {
-                    List<Criteria> qcl = new List<Criteria>();
+                    List<Criteria> valueCriteria = new List<Criteria>();
                     foreach (string val in fieldValues)
                     {
                         // Every value is compared with Matches, so the operater parameter has no
                         // effect here. Each criterion is joined to the next by Or.
-                        qcl.Add(new Criteria(LogicalOperator.Or, 0, 0, fieldColumn, OperatorEnum.Matches, val));
+                        valueCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, fieldColumn, OperatorEnum.Matches, val));
                     }
-                    if (qcl.Count > 0)
+                    if (valueCriteria.Count > 0)
                     {
                         Act.Shared.Collections.SortCriteria[] s = (sortByFieldName != null) ?
                             new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName), ListSortDirection.Ascending) }
                             : SortBy_CompanyName;
                         // The last criterion must not be joined to anything, so its operator is
                         // cleared to None.
-                        qcl[qcl.Count - 1].LogicalOperator = LogicalOperator.None;
+                        valueCriteria[valueCriteria.Count - 1].LogicalOperator = LogicalOperator.None;
 
                         // An empty fieldValues array gives null rather than an empty list.
-                        return (CompanyList)actfwk.Lookups.LookupCompaniesReplace(qcl.ToArray()).GetCompanies(s);
+                        return actfwk.Lookups.LookupCompaniesReplace(valueCriteria.ToArray()).GetCompanies(s);
                     }
                 }
             }
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies_DateRange(string fieldName, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
-            CompanyFieldDescriptor fd = getCompanyFieldDescriptor(fieldName);
-            return lookupCompanies_DateRange(fd,fromDate,toDate,sortByFieldName);
+            return lookupCompanies_DateRange(getCompanyFieldDescriptor(fieldName),fromDate,toDate,sortByFieldName);
         }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList lookupCompanies_DateRange(CompanyFieldDescriptor fd, DateTime? fromDate, DateTime? toDate, string sortByFieldName = null )
         {
             if(fd != null)
@@ -278,7 +258,6 @@ namespace IxviVex
             return null;
         }
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CompanyList getCompanies_EditedAfter(DateTime editDate)
         {
             // The range is strictly after the day before editDate's day, so edits later that
@@ -287,15 +266,14 @@ namespace IxviVex
         }
         #endregion
 
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Company new_Company(string _CompanyName)
         {
             // The record is saved by Update; until then it exists only in memory.
-            Company c2 = (Company)actfwk.Companies.CreateCompany();
-            c2.Name = _CompanyName;
-            c2.Update();
+            Company newCompany = (Company)actfwk.Companies.CreateCompany();
+            newCompany.Name = _CompanyName;
+            newCompany.Update();
 
-           return c2; 
+           return newCompany; 
         }
 
 
@@ -304,13 +282,12 @@ namespace IxviVex
         /// else.
         /// </summary>
         public SortCriteria[] SortBy_CompanyName
-        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
-            CompanyFieldDescriptor _fdName = fdCompanyName;
-            return new SortCriteria[]{ new SortCriteria(_fdName,ListSortDirection.Ascending) };
+        { get {
+            return new SortCriteria[]{ new SortCriteria(fdCompanyName,ListSortDirection.Ascending) };
         }}
 
         public SortCriteria[] SortBy_CreateDate
-        { [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]get {
+        { get {
             return new SortCriteria[]{ new SortCriteria(getFieldDescriptor("Create_date"),ListSortDirection.Ascending) };
         }}
     }

@@ -33,13 +33,13 @@ namespace IxviVex
 		const int TypeId_OpportunityCreated = 59;
 		const int TypeId_AccessChange = 18;
 
-		ActLibrary fl;
+		ActLibrary _act;
 		ActFramework actfwk;
 
 		public ActLibrary act
 		{
-			get { return fl; }
-			private set { fl = value; }
+			get { return _act; }
+			private set { _act = value; }
 		}
 		public Histories(ActLibrary _ActLibrary)
 		{
@@ -167,8 +167,7 @@ namespace IxviVex
 			{
 				criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 			}
-			var results = actfwk.Histories.GetHistories(hsorting, _Contact, criteriaLst.ToArray(), false);
-			return results;
+			return actfwk.Histories.GetHistories(hsorting, _Contact, criteriaLst.ToArray(), false);
 		}
 
 		/// <summary>
@@ -197,8 +196,7 @@ namespace IxviVex
 				{
 					criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 				}
-				var results = actfwk.Histories.GetHistories(hsorting, _Company, _AggregationsType, criteriaLst.ToArray(), false);
-				return results;
+				return actfwk.Histories.GetHistories(hsorting, _Company, _AggregationsType, criteriaLst.ToArray(), false);
 			}
 			return null;
 		}
@@ -228,8 +226,7 @@ namespace IxviVex
 				{
 					criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 				}
-				var results = actfwk.Histories.GetHistories(hsorting, _Group, _AggregationsType, criteriaLst.ToArray(), false);
-				return results;
+				return actfwk.Histories.GetHistories(hsorting, _Group, _AggregationsType, criteriaLst.ToArray(), false);
 			}
 			return null;
 		}
@@ -260,15 +257,13 @@ namespace IxviVex
 			{
 				criteriaLst.Add(new DateFilterCriteria(new HistoryFieldDescriptor(HistoryField.HistoryDate), _FromDate.Value, _ToDate.Value));
 			}
-			var results = actfwk.Histories.GetHistories(hsorting, _Opportunity, criteriaLst.ToArray(), false);
-			return results;
+			return actfwk.Histories.GetHistories(hsorting, _Opportunity, criteriaLst.ToArray(), false);
 		}
 		public History getHistory_ByID(System.Guid _HistoryID)
 		{
-			var hismgr = act.actfwk.Histories;
 			// The history is fetched by calling GetHistory on the manager by name through
 			// Reflection. A null result means the lookup returned something that is not a History.
-			return Reflection.invokeMethod(hismgr, "GetHistory", new object[] { _HistoryID }) as Act.Framework.Histories.History;
+			return Reflection.invokeMethod(act.actfwk.Histories, "GetHistory", new object[] { _HistoryID }) as Act.Framework.Histories.History;
 		}
 
 		public HistoryType libraryDocumentHistoryType
@@ -358,8 +353,7 @@ namespace IxviVex
 		}
 		public HistoryType GetHistoryType(string _HistoryResult)
 		{
-			var history = actfwk.Histories.GetHistoryType(_HistoryResult);
-			return history;
+			return actfwk.Histories.GetHistoryType(_HistoryResult);
 		}
 
 		public HistoryType GetHistoryType(ActivityType _ActivityType, string _Result)
@@ -441,7 +435,7 @@ namespace IxviVex
 			{
 				if (hListLib.Count > 0)
 				{
-					string ext = Path.GetFileNameWithoutExtension(_Filename);
+					string fileBaseName = Path.GetFileNameWithoutExtension(_Filename);
 					string fileExt = Path.GetExtension(_Filename);
 					foreach (History hi in hListLib)
 					{
@@ -450,37 +444,37 @@ namespace IxviVex
 						if (!hi.HasAttachment || string.IsNullOrWhiteSpace(hi.AttachmentFileName))
 							continue;
 
-						var name = Path.GetFileNameWithoutExtension(hi.AttachmentFileName);
-						var ext2 = Path.GetExtension(hi.AttachmentFileName);
-						if (contains && name.ToUpper().Contains(ext.ToUpper()))
+						var attachmentBaseName = Path.GetFileNameWithoutExtension(hi.AttachmentFileName);
+						var attachmentExt = Path.GetExtension(hi.AttachmentFileName);
+						if (contains && attachmentBaseName.ToUpper().Contains(fileBaseName.ToUpper()))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
-						if (endsWith && name.EndsWith(ext))
+						if (endsWith && attachmentBaseName.EndsWith(fileBaseName))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
-						if (startsWith && name.StartsWith(ext))
+						if (startsWith && attachmentBaseName.StartsWith(fileBaseName))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
 						if (endsWith || contains || startsWith)
 							continue;
 
-						if (name.Equals(ext, StringComparison.OrdinalIgnoreCase))
+						if (attachmentBaseName.Equals(fileBaseName, StringComparison.OrdinalIgnoreCase))
 						{
 							if (string.IsNullOrWhiteSpace(fileExt))
 								return hi;
-							if (ext2.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
+							if (attachmentExt.Equals(fileExt, StringComparison.OrdinalIgnoreCase))
 								return hi;
 						}
 					}
@@ -506,10 +500,10 @@ namespace IxviVex
 						{
 							if (contains)
 							{
-								string tx1 = Path.GetFileNameWithoutExtension(_Filename).ToLower();
+								string fileBaseName = Path.GetFileNameWithoutExtension(_Filename).ToLower();
 								string ext = Path.GetExtension(_Filename).ToLower();
-								string tx2 = hi.AttachmentDisplayName.ToLower();
-								if (tx2.Contains(tx1) && tx2.EndsWith(ext))
+								string attachmentDisplayName = hi.AttachmentDisplayName.ToLower();
+								if (attachmentDisplayName.Contains(fileBaseName) && attachmentDisplayName.EndsWith(ext))
 									return hi;
 							}
 							if (endsWith)
@@ -562,9 +556,9 @@ namespace IxviVex
 		/// <summary>
 		/// Get company library document list
 		/// </summary>
-		public HistoryList GetLibraryDocuments(Company _Group, AggregationType _AggregationType = AggregationType.Union)
+		public HistoryList GetLibraryDocuments(Company _Company, AggregationType _AggregationType = AggregationType.Union)
 		{
-			return GetCompanyHistories(_Group, _AggregationType, new List<HistoryType> { GetHistoryType("Library Document") });
+			return GetCompanyHistories(_Company, _AggregationType, new List<HistoryType> { GetHistoryType("Library Document") });
 		}
 
 		/// <summary>
@@ -590,8 +584,7 @@ namespace IxviVex
 		/// </summary>
 		public History NewLibraryDocument(Contact _Contact, Company _Company, Group _Group, Opportunity _Opportunity, string _AttachmentFilename, bool _AttachAsShortcut, bool _DeleteFileAfterwards = false, string regarding = "")
 		{
-			History history = null;
-			history = NewHistory(GetHistoryType("Library Document"), DateTime.Now, 0, regarding, "", false, _AttachmentFilename, _AttachAsShortcut, _Contact == null ? null : actfwk.Contacts.GetContactAsContactList(_Contact), _Company == null ? null : actfwk.Companies.GetCompanyAsCompanyList(_Company), _Group == null ? null :actfwk.Groups.GetGroupAsGroupList(_Group), _Opportunity == null ? null : actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opportunity), null);
+			History history = NewHistory(GetHistoryType("Library Document"), DateTime.Now, 0, regarding, "", false, _AttachmentFilename, _AttachAsShortcut, _Contact == null ? null : actfwk.Contacts.GetContactAsContactList(_Contact), _Company == null ? null : actfwk.Companies.GetCompanyAsCompanyList(_Company), _Group == null ? null :actfwk.Groups.GetGroupAsGroupList(_Group), _Opportunity == null ? null : actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opportunity), null);
 			if (_DeleteFileAfterwards)
 			{
 				if (!_AttachAsShortcut)
