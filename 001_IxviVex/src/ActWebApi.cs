@@ -185,11 +185,11 @@ namespace IxviVex
 
             // Only status 200 counts as deleted, so another success code such as 204 returns
             // false.
-            if ((int)Response.StatusCode == 200)
+            if (Response.StatusCode == HttpStatusCode.OK)
             {
                 DeleteSuccess = true;
             }
-            else if ((int)Response.StatusCode == 401)  //not authorised, try to authorise
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized)  //not authorised, try to authorise
             {
                 // A 401 forces a new token and retries the delete once. Other statuses return
                 // false without a retry.
@@ -197,7 +197,7 @@ namespace IxviVex
 
                 Response = await HttpClientManager.Instance.HttpClient.DeleteAsync(BaseUrl + ContactEndPoint + contactId);
 
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
                     DeleteSuccess = true;
                 }
@@ -306,7 +306,7 @@ namespace IxviVex
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
                     CC = Json2CC(ResponseJson);
                     EditedContact.CompanyID = CC.CompanyID;
@@ -323,7 +323,7 @@ namespace IxviVex
             // After a failure other than 401, the contact is PUT again with AssociatedContacts
             // emptied. The Clear also empties the caller's object, and the second response
             // decides what is returned.
-            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
+            if (Response.StatusCode != HttpStatusCode.OK && Response.StatusCode != HttpStatusCode.Unauthorized)  //try again without associated records
             {
                 EditedContact.AssociatedContacts.Clear();
                 RequestJson = EditedContact.ToJSON().ToString();
@@ -335,7 +335,7 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
                         CC = Json2CC(ResponseJson);
                         EditedContact.CompanyID = CC.CompanyID;
@@ -350,7 +350,7 @@ namespace IxviVex
                     Debug.Print(Ex.Message);
                 }
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
                 Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
@@ -360,7 +360,7 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
                         CC = Json2CC(ResponseJson);
                         EditedContact.CompanyID = CC.CompanyID;
@@ -778,7 +778,7 @@ namespace IxviVex
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
                     TH = Json2HP(ResponseJson);
                     editedHistory.ID = TH.ID;
@@ -792,7 +792,7 @@ namespace IxviVex
             {
                 Debug.Print(Ex.Message);
             }
-            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
+            if (Response.StatusCode != HttpStatusCode.OK && Response.StatusCode != HttpStatusCode.Unauthorized)  //try again without associated records
             {
                 // After a failure other than 401, the second PUT without associated companies is
                 // made only when AssociatedCompany is non-null and non-empty. Otherwise the first
@@ -811,7 +811,7 @@ namespace IxviVex
                         try
                         {
                             ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                            if ((int)Response.StatusCode == 200)
+                            if (Response.StatusCode == HttpStatusCode.OK)
                             {
                                 TH = Json2HP(ResponseJson);
                                 editedHistory.ID = TH.ID;
@@ -829,7 +829,7 @@ namespace IxviVex
                 }
                 RetryCount = 3;
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
                 Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
@@ -839,7 +839,7 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
                         TH = Json2HP(ResponseJson);
                         editedHistory.ID = TH.ID;
