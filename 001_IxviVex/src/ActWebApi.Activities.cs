@@ -85,7 +85,7 @@ namespace IxviVex
 
                 // The activities and tasks requests carry the database name as a header, which the
                 // attachment and contact requests do not send.
-                httpClient.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                httpClient.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                 httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", BearerToken);
 

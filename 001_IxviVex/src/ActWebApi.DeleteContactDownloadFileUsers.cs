@@ -33,7 +33,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 HttpResponseMessage response = await client.DeleteAsync(url);
                 // The body is read before the status is checked so that it can go into the
@@ -75,7 +75,7 @@ namespace IxviVex
                     {
                         var hc = client.DefaultRequestHeaders.Accept;
                         hc.Clear(); hc.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                        client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                        client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                         client.DefaultRequestHeaders.Authorization = 
                             new AuthenticationHeaderValue("Bearer", BearerToken);
                         HttpResponseMessage response = await client.GetAsync(url);
@@ -116,7 +116,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 HttpResponseMessage response = await client.GetAsync(url);
                 if (response.IsSuccessStatusCode)

@@ -25,7 +25,7 @@ namespace IxviVex
                     ? this.BaseEndPoint + this.HistoryEndPoint + "?"
                     : this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.HistoryEndPoint + "?";
 
-                var paging = string.Format("$top={0}&$skip={1}", pageSize, skipCount);
+                var paging = string.Format(PaginationAndSelection, pageSize, skipCount);
 
                 if (!string.IsNullOrWhiteSpace(filter))
                 {

@@ -30,8 +30,8 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                // Adding the Antares-Inpendo-Database:<database> line to the header from ActDatabaseName
-                client.DefaultRequestHeaders.Add("Antares-Inpendo-Database", ActDatabaseName);
+                // Adding the Act-Database-Name:<database> line to the header from ActDatabaseName
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
 
                 // Authenticate using the Basic encoded authorisation
                 client.DefaultRequestHeaders.Authorization =
@@ -136,8 +136,8 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                    // Adding the Antares-Inpendo-Database:<database> line to the header from ActDatabaseName
-                    client.DefaultRequestHeaders.Add("Antares-Inpendo-Database", ActDatabaseName);
+                    // Adding the Act-Database-Name:<database> line to the header from ActDatabaseName
+                    client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
 
 
                     // Set our content headers to the correct media type

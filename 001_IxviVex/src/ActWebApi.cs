@@ -657,7 +657,7 @@ namespace IxviVex
 
             // The always-true filter "1 eq 1" requests every history type. No page or size
             // parameters are sent, so a single response is all that is read.
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + "/eto/HistoryType" + "?$filter=" + WebUtility.UrlEncode("1 eq 1"));
+            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + HistoryTypeEndPoint + "?$filter=" + WebUtility.UrlEncode("1 eq 1"));
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
             try
