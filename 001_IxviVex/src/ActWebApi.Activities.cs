@@ -102,10 +102,10 @@ namespace IxviVex
                     if (resultsPage != null && resultsPage.Count > 0)
                     {
                         // Activities flagged IsHistorical are read a second time, as History
-                        foreach (var I in resultsPage)
+                        foreach (var item in resultsPage)
                         {
-                            Activity AC = I.ToObject<Activity>();
-                            accumulator.Add(AC.IsHistorical ? Json2HP(I) : AC);
+                            Activity activity = item.ToObject<Activity>();
+                            accumulator.Add(activity.IsHistorical ? JsonToHistory(item) : activity);
                         }
                     }
                     return accumulator;

@@ -136,7 +136,7 @@ namespace IxviVex
         /// </summary>
         /// <param name="ContactJson">Serialised Contact object</param>
         /// <returns>A Contact</returns>
-        private Contact Json2CC(dynamic ContactJson)
+        private Contact JsonToContact(dynamic ContactJson)
         {
             Contact NewContact = Contact.FromJSON(this, ContactJson);
             return NewContact;
@@ -160,7 +160,7 @@ namespace IxviVex
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    Contact C = Json2CC(JC);
+                    Contact C = JsonToContact(JC);
                     if (C != null) ContactList.Add(C);
                 }
             }
@@ -302,18 +302,18 @@ namespace IxviVex
 
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
-            Contact CC = null;
+            Contact updatedContact = null;
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 if (Response.StatusCode == HttpStatusCode.OK)
                 {
-                    CC = Json2CC(ResponseJson);
-                    EditedContact.CompanyID = CC.CompanyID;
+                    updatedContact = JsonToContact(ResponseJson);
+                    EditedContact.CompanyID = updatedContact.CompanyID;
                 }
                 else
                 {
-                    CC = null;
+                    updatedContact = null;
                 }
             }
             catch (Exception Ex)
@@ -337,12 +337,12 @@ namespace IxviVex
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                     if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        CC = Json2CC(ResponseJson);
-                        EditedContact.CompanyID = CC.CompanyID;
+                        updatedContact = JsonToContact(ResponseJson);
+                        EditedContact.CompanyID = updatedContact.CompanyID;
                     }
                     else
                     {
-                        CC = null;
+                        updatedContact = null;
                     }
                 }
                 catch (Exception Ex)
@@ -362,12 +362,12 @@ namespace IxviVex
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                     if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        CC = Json2CC(ResponseJson);
-                        EditedContact.CompanyID = CC.CompanyID;
+                        updatedContact = JsonToContact(ResponseJson);
+                        EditedContact.CompanyID = updatedContact.CompanyID;
                     }
                     else
                     {
-                        CC = null;
+                        updatedContact = null;
                     }
                 }
                 catch (Exception Ex)
@@ -376,7 +376,7 @@ namespace IxviVex
                 }
                 RetryCount = 2;
             }
-            return CC;
+            return updatedContact;
         }
 
 
@@ -390,7 +390,7 @@ namespace IxviVex
         /// </summary>
         /// <param name="GroupJson">Serialised Group object</param>
         /// <returns>Group</returns>
-        private Group Json2GP(dynamic GroupJson)
+        private Group JsonToGroup(dynamic GroupJson)
         {
             Group NewGroup = Group.FromJSON(this, GroupJson);
 
@@ -411,7 +411,7 @@ namespace IxviVex
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    Group GP = Json2GP(JC);
+                    Group GP = JsonToGroup(JC);
                     if (GP != null) GroupList.Add(GP);
                 }
             }
@@ -458,9 +458,9 @@ namespace IxviVex
                 dynamic ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    string CName = JC.Company.Name;
-                    string CSAN = JC.Company.SearchAcc;
-                    Contact C = new Contact(this, CName, CSAN);
+                    string name = JC.Company.Name;
+                    string searchAcc = JC.Company.SearchAcc;
+                    Contact C = new Contact(this, name, searchAcc);
                     // Only Name, SearchAcc and the junction record's ID are read from the response
                     // for each member.
                     C.GroupJunctionID = JC.JCompanyGroupID;
@@ -516,7 +516,7 @@ namespace IxviVex
         /// </summary>
         /// <param name="HistoryJson">Serialised History object</param>
         /// <returns>History</returns>
-        private History Json2HP(dynamic HistoryJson)
+        private History JsonToHistory(dynamic HistoryJson)
         {
             History NewHistory = History.FromJSON(this, HistoryJson);
 
@@ -532,9 +532,9 @@ namespace IxviVex
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                foreach (var TH in ResponseJson.value)
+                foreach (var historyJson in ResponseJson.value)
                 {
-                    History H = Json2HP(TH);
+                    History H = JsonToHistory(historyJson);
                     if (H != null) HistoryList.Add(H);
                 }
             }
@@ -732,11 +732,11 @@ namespace IxviVex
                 {
                     if (Results.Count > 0)
                     {
-                        Newtonsoft.Json.Linq.JArray JAM = (Newtonsoft.Json.Linq.JArray)Results["value"];
+                        Newtonsoft.Json.Linq.JArray valueArray = (Newtonsoft.Json.Linq.JArray)Results["value"];
 
-                        if (JAM.Count > 0)
+                        if (valueArray.Count > 0)
                         {
-                            searchAccOrID = JAM[0]["SearchAcc"].ToString(); ;
+                            searchAccOrID = valueArray[0]["SearchAcc"].ToString(); ;
                         }
                     }
                 }
@@ -774,18 +774,18 @@ namespace IxviVex
 
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
-            History TH = null;
+            History updatedHistory = null;
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 if (Response.StatusCode == HttpStatusCode.OK)
                 {
-                    TH = Json2HP(ResponseJson);
-                    editedHistory.ID = TH.ID;
+                    updatedHistory = JsonToHistory(ResponseJson);
+                    editedHistory.ID = updatedHistory.ID;
                 }
                 else
                 {
-                    TH = null;
+                    updatedHistory = null;
                 }
             }
             catch (Exception Ex)
@@ -813,12 +813,12 @@ namespace IxviVex
                             ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                             if (Response.StatusCode == HttpStatusCode.OK)
                             {
-                                TH = Json2HP(ResponseJson);
-                                editedHistory.ID = TH.ID;
+                                updatedHistory = JsonToHistory(ResponseJson);
+                                editedHistory.ID = updatedHistory.ID;
                             }
                             else
                             {
-                                TH = null;
+                                updatedHistory = null;
                             }
                         }
                         catch (Exception Ex)
@@ -841,12 +841,12 @@ namespace IxviVex
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                     if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        TH = Json2HP(ResponseJson);
-                        editedHistory.ID = TH.ID;
+                        updatedHistory = JsonToHistory(ResponseJson);
+                        editedHistory.ID = updatedHistory.ID;
                     }
                     else
                     {
-                        TH = null;
+                        updatedHistory = null;
                     }
                 }
                 catch (Exception Ex)
@@ -855,7 +855,7 @@ namespace IxviVex
                 }
                 RetryCount = 2;
             }
-            return TH;
+            return updatedHistory;
         }
         #endregion
     }
