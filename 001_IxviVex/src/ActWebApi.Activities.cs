@@ -42,9 +42,9 @@ namespace IxviVex
 
             using (HttpClient httpClient = new HttpClient())
             {
-                // Despite its name, this holds the number of rows to skip, not a page number:
-                // requestPage 3 with pageSize 50 gives skip=150, so requestPage counts from zero.
-                int page = requestPage * pageSize;
+                // The number of rows to skip, not a page number: requestPage 3 with pageSize 50
+                // gives skip=150, so requestPage counts from zero.
+                int skipCount = requestPage * pageSize;
                 var accumulator = new List<Activity>();
 
                 // Without a contact the tasks endpoint is used. Both forms end in "db=" with no
@@ -53,14 +53,14 @@ namespace IxviVex
                     ? this.BaseEndPoint + this.TasksEndPoint + "?db="
                     : this.BaseEndPoint + this.ContactEndPoint + "?contactid=" + contactId + "&db=";
 
-                string outBuffer = string.Format("&take={0}&skip={1}", pageSize, page);
+                string paging = string.Format("&take={0}&skip={1}", pageSize, skipCount);
 
                 // The paging parameters are always added, whether or not a filter is present; only
                 // the filter segment is optional.
                 if (!string.IsNullOrWhiteSpace(filter))
-                    requestUri = requestUri + "&filter=" + Uri.EscapeDataString(filter) + outBuffer;
+                    requestUri = requestUri + "&filter=" + Uri.EscapeDataString(filter) + paging;
                 else
-                    requestUri = requestUri + outBuffer
+                    requestUri = requestUri + paging
                         ;
 
                 if (!string.IsNullOrWhiteSpace(select))

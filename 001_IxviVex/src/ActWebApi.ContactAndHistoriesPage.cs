@@ -103,7 +103,7 @@ namespace IxviVex
 			// pageSize 50 sends page=100.
 			int skipCount = requestPage * pageSize;
 			contactHistories = new List<History>();
-			List<History> contactHistories2 = null;
+			List<History> pageHistories = null;
 
 			string apiUrl;
 			if (string.IsNullOrWhiteSpace(contactId))
@@ -118,15 +118,15 @@ namespace IxviVex
 
 			// Paging is appended after any filter, so the final order is filter, paging, select,
 			// orderby.
-			string odataPageSize = $"&per_page={pageSize}&page={skipCount}";
+			string paging = $"&per_page={pageSize}&page={skipCount}";
 
 			if (!string.IsNullOrWhiteSpace(filter))
 			{
-				apiUrl += $"&filter={filter}{odataPageSize}";
+				apiUrl += $"&filter={filter}{paging}";
 			}
 			else
 			{
-				apiUrl += $"{odataPageSize}";
+				apiUrl += paging;
 			}
 
 			if (!string.IsNullOrWhiteSpace(select))
@@ -153,11 +153,11 @@ namespace IxviVex
 
 			if (response.IsSuccessStatusCode)
 			{
-				contactHistories2 = JsonConvert.DeserializeObject<List<History>>(result);
+				pageHistories = JsonConvert.DeserializeObject<List<History>>(result);
 				// A null or empty deserialised body leaves the result as an empty list, not null.
-				if (contactHistories2 != null && contactHistories2.Count > 0)
+				if (pageHistories != null && pageHistories.Count > 0)
 				{
-					contactHistories.AddRange(contactHistories2);
+					contactHistories.AddRange(pageHistories);
 				}
 			}
 			else if (response.StatusCode == HttpStatusCode.Unauthorized)

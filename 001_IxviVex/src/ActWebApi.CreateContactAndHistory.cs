@@ -63,8 +63,8 @@ namespace IxviVex
                             RetryCount++;
                             // Passing true forces a new token. The retry call rebuilds its
                             // Authorization header from BearerToken, so it uses the renewed value.
-                            string Token = await AuthoriseAsync(true);
-                            if (!String.IsNullOrWhiteSpace(Token))
+                            string authoriseResult = await AuthoriseAsync(true);
+                            if (!String.IsNullOrWhiteSpace(authoriseResult))
                             {
                                 upsertContact = await CreateContactAsync(NewContact);
                             }

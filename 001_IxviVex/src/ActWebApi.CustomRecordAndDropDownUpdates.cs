@@ -71,12 +71,12 @@ namespace IxviVex
                         NullValueHandling = NullValueHandling.Ignore
                     }
                 );
-                var payload = await httpClient.PutAsync(
+                var response = await httpClient.PutAsync(
                     url, 
                     new StringContent(json, Encoding.UTF8, TextStrings.jsonMediaType)
                 );
                 
-                payload.EnsureSuccessStatusCode(); 
+                response.EnsureSuccessStatusCode(); 
                 return true; 
             }
         }

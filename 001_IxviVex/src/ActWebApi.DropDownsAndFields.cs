@@ -36,11 +36,11 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Add("OrganizationName", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
                 HttpResponseMessage response = await client.GetAsync(url);
-                string rsfor = await response.Content.ReadAsStringAsync();
+                string responseText = await response.Content.ReadAsStringAsync();
 
                 // The endpoint answers with a list even when filtered; only the first match is
                 // used and an empty or null list yields null.
-                var dropDowns = JsonConvert.DeserializeObject<List<DropDown>>(rsfor);
+                var dropDowns = JsonConvert.DeserializeObject<List<DropDown>>(responseText);
 
                 if (dropDowns != null && dropDowns.Count > 0)
                 {
@@ -77,9 +77,9 @@ namespace IxviVex
 
                 HttpResponseMessage response = await client.GetAsync(url);
 
-                string rsfor = await response.Content.ReadAsStringAsync();
+                string responseText = await response.Content.ReadAsStringAsync();
 
-                var fields = JsonConvert.DeserializeObject<List<Field>>(rsfor);
+                var fields = JsonConvert.DeserializeObject<List<Field>>(responseText);
 
                 if (fields != null && fields.Count > 0)
                 {
@@ -108,11 +108,11 @@ namespace IxviVex
 
                 HttpResponseMessage response = await client.GetAsync(url);
 
-                var rsfor = await response.Content.ReadAsStringAsync();
+                var responseText = await response.Content.ReadAsStringAsync();
 
                 // As with the name lookup, the filtered endpoint answers with a list; the first
                 // match is used and an empty or null list yields null.
-                var dropDowns = JsonConvert.DeserializeObject<List<DropDown>>(rsfor);
+                var dropDowns = JsonConvert.DeserializeObject<List<DropDown>>(responseText);
 
                 return dropDowns != null && dropDowns.Count > 0 ? dropDowns[0] : null;
             }

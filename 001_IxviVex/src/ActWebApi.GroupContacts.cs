@@ -93,7 +93,7 @@ namespace IxviVex
 
                 var uri = BaseEndPoint + GroupEndPoint + @"/" + groupId + AssociatedContactsEndPoint;
 
-                var endPoints = string.Format(PaginationAndSelection, pageSize, startIndex);
+                var paging = string.Format(PaginationAndSelection, pageSize, startIndex);
                 string selection = "";
                 if (!string.IsNullOrWhiteSpace(filter))
                     selection += @"$filter=" + filter + "&";
@@ -101,7 +101,7 @@ namespace IxviVex
                 if (!string.IsNullOrWhiteSpace(select))
                     selection += @"$select=" + select + "&";
 
-                selection += endPoints;
+                selection += paging;
 
                 uri += "?" + selection.TrimEnd('&');
 

@@ -24,7 +24,7 @@ namespace IxviVex
 
             using (var client = new HttpClient())
             {
-                var page = 0;
+                var skip = 0;
                 var hasError = false;
                 var errorCount = 0;
 
@@ -41,16 +41,16 @@ namespace IxviVex
                     else
                         url = BaseEndPoint + ContactEndPoint + contactId + "/histories";
 
-                    // $skip counts records, not pages, so page advances by pageSize each time;
+                    // $skip counts records, not pages, so skip advances by pageSize each time;
                     // with pageSize 50 the offsets run 0, 50, 100 until an empty page comes back.
-                    var select = $"$top={pageSize}&$skip={page}";
+                    var paging = $"$top={pageSize}&$skip={skip}";
 
                     // The filter is placed before the paging terms and joined to them with '&', so
                     // it must be a bare query fragment without a leading '?'.
                     if (string.IsNullOrWhiteSpace(filter))
-                        url += "?" + select;
+                        url += "?" + paging;
                     else
-                        url += "?" + filter + "&" + select;
+                        url += "?" + filter + "&" + paging;
 
                     // The client is reused across pages, so Accept is cleared and the database
                     // header removed first to keep each holding a single value.
@@ -99,7 +99,7 @@ namespace IxviVex
                         if (paged != null && paged.Count > 0)
                             histories.AddRange(paged);
 
-                        page = page + pageSize;
+                        skip = skip + pageSize;
                     }
                 } while ((paged != null && paged.Count > 0) || hasError);
             }
@@ -125,7 +125,7 @@ namespace IxviVex
             using (var client = new HttpClient())
             {
                 // Paging starts at the caller's offset rather than zero.
-                var page = requestPage;
+                var skip = requestPage;
                 var hasError = false;
                 var errorRetries = 0;
 
@@ -148,7 +148,7 @@ namespace IxviVex
 
                     // As above, the filter is a bare query fragment placed before the paging terms;
                     // $skip moves on by pageSize from the caller's offset.
-                    url += "?" + (string.IsNullOrWhiteSpace(filter) ? "" : filter + "&") + $"$top={pageSize}&$skip={page}";
+                    url += "?" + (string.IsNullOrWhiteSpace(filter) ? "" : filter + "&") + $"$top={pageSize}&$skip={skip}";
 
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -191,7 +191,7 @@ namespace IxviVex
                     if (paged != null && paged.Count > 0)
                         histories.AddRange(paged);
 
-                    page += pageSize;
+                    skip += pageSize;
                 } while ((paged != null && paged.Count > 0) || hasError);
             }
 

@@ -39,15 +39,15 @@ namespace IxviVex
                     // Rebuilt on every pass so that the advanced skipCount is used. Filter is
                     // placed before the paging terms and must already be query-string text, such
                     // as "$filter=...".
-                    string BaseEndPoint = $"{this.BaseEndPoint}{ContactEndPoint}";
-                    string strEndpoint = $"$top={pageSize}&$skip={skipCount}";
+                    string requestUrl = $"{BaseEndPoint}{ContactEndPoint}";
+                    string paging = $"$top={pageSize}&$skip={skipCount}";
                     if (!string.IsNullOrWhiteSpace(Filter))
                     {
-                        BaseEndPoint = $"{BaseEndPoint}?{Filter}&{strEndpoint}";
+                        requestUrl = $"{requestUrl}?{Filter}&{paging}";
                     }
                     else
                     {
-                        BaseEndPoint = $"{BaseEndPoint}?{strEndpoint}";
+                        requestUrl = $"{requestUrl}?{paging}";
                     }
 
                     client.DefaultRequestHeaders.Accept.Clear();
@@ -58,7 +58,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                    var responseMessage = await client.GetAsync(BaseEndPoint);
+                    var responseMessage = await client.GetAsync(requestUrl);
 
                     string data = await responseMessage.Content.ReadAsStringAsync();
                     if (responseMessage.IsSuccessStatusCode)
@@ -114,10 +114,10 @@ namespace IxviVex
             {
                 // The filter is appended inside the $filter expression with " and ". The entity
                 // name is inserted without escaping quotes.
-                string BaseEndPoint = $"{this.BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}'";
+                string requestUrl = $"{BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}'";
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    BaseEndPoint = $"{BaseEndPoint} and {filter}";
+                    requestUrl = $"{requestUrl} and {filter}";
                 }
 
                 client.DefaultRequestHeaders.Accept.Clear();
@@ -125,7 +125,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                var responseMessage = await client.GetAsync(BaseEndPoint);
+                var responseMessage = await client.GetAsync(requestUrl);
 
                 string data = await responseMessage.Content.ReadAsStringAsync();
                 if (responseMessage.IsSuccessStatusCode)

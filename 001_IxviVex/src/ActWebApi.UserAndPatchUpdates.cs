@@ -142,7 +142,7 @@ namespace IxviVex
             Logging.WriteLine("HistoryEndPoint: " + HistoryEndPoint, null, true, false, false, null);
 
             // The record id follows "(.Save())" directly, e.g. id 42 gives ".../(.Save())42".
-            var bearerEndPoint = BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
+            var patchUrl = BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
             var jsonHistoryChanges = JsonConvert.SerializeObject(historyChanges, Formatting.Indented,
                                         new JsonSerializerSettings
                                         {
@@ -152,7 +152,7 @@ namespace IxviVex
                                         });
             // Uses the BearerToken property, which AuthoriseAsync is expected to have refreshed,
             // rather than a returned token.
-            var response = await RestAPI.PatchHttpResponseWithBearerToken(bearerEndPoint, BearerToken, jsonHistoryChanges, "application/json", null, null);
+            var response = await RestAPI.PatchHttpResponseWithBearerToken(patchUrl, BearerToken, jsonHistoryChanges, "application/json", null, null);
 
             var content = await response.Content.ReadAsStringAsync();
 
