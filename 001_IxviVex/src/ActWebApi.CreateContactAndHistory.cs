@@ -176,7 +176,7 @@ namespace IxviVex
                             // Authorisation may have expired so force re-acquisition of bearer token
                             // and then retry post of history - limited to 3 retries
                             RetryCount++;
-                            string Token = await AuthoriseAsync(true);
+                            await AuthoriseAsync(true);
                             // The retry returns straight away and skips the throw below. Its
                             // result or exception becomes the result of this call.
                             upsertHistory = await CreateHistoryAsync(NewHistory, datesUTC);

@@ -16,7 +16,7 @@ namespace IxviVex
         /// </summary>
         public async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId, int retryCount = 0)
         {
-            string bearerToken = await AuthoriseAsync();
+            await AuthoriseAsync();
             using (var apiClient = new HttpClient())
             {
                 var url = BaseEndPoint + AttachmentEndPoint + "/" + parentRecordType + "/" + recordId;
@@ -38,7 +38,7 @@ namespace IxviVex
                         // rather than yielding as an await would.
                         System.Threading.Thread.Sleep(1000 * retryCount);
                         // Login is called with true before the request is sent again.
-                        bearerToken = await AuthoriseAsync(true);
+                        await AuthoriseAsync(true);
                         return await DeleteAttachmentAsync(parentRecordType, recordId, retryCount);
                     }
                     else

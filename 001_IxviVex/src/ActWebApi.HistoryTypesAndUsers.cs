@@ -16,7 +16,7 @@ namespace IxviVex
         {
             // Authorisation is awaited first, and the header below is built from the BearerToken
             // property.
-            string bearerToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
             
             // Each call creates its own HttpClient and disposes it when the block ends.
             using (HttpClient client = new HttpClient())
@@ -43,7 +43,7 @@ namespace IxviVex
 
         public async Task<List<WebApi.HistoryType>> GetHistoryTypeListAsync()
         {
-            string bearerToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
 
             using (HttpClient client = new HttpClient())
             {
@@ -111,7 +111,7 @@ namespace IxviVex
         {
             try
             {
-                string bearerToken = await AuthoriseAsync(false);
+                await AuthoriseAsync(false);
 
                 using (HttpClient client = new HttpClient())
                 {

@@ -24,7 +24,7 @@ namespace IxviVex
         public async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = true, int? retryCount = null)
         {
             // await asynchronously
-            string strJSONResult = await AuthoriseAsync();
+            await AuthoriseAsync();
 
             var url = BaseEndPoint + "/Data/" + recordType + "(" + recordId + ")";
 
@@ -39,7 +39,7 @@ namespace IxviVex
                     }), "application/json", null, null);
             // The body is read before the status check so it can go into the exception text or be
             // parsed as an error response.
-            strJSONResult = await responseMessage.Content.ReadAsStringAsync();
+            string strJSONResult = await responseMessage.Content.ReadAsStringAsync();
 
             // if the PATCH attempt fails...
             if (!responseMessage.IsSuccessStatusCode)

@@ -18,7 +18,7 @@ namespace IxviVex
         /// </summary>
         public async Task<List<WebApi.Contact>> GetRecordsAsync(int pageSize, int skipCount, string Filter, bool requestSinglePage)
         {
-            string accessToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
 
             // Allows one fresh sign-in per call. A second Unauthorized response throws instead of
             // looping.
@@ -74,12 +74,11 @@ namespace IxviVex
                     }
                     else if (responseMessage.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
-                        // The Authorization header is rebuilt from BearerToken on the next pass,
-                        // not from the returned accessToken.
+                        // The Authorization header is rebuilt from BearerToken on the next pass.
                         if (authCount == 0)
                         {
                             authCount++;
-                            accessToken = await AuthoriseAsync(true);
+                            await AuthoriseAsync(true);
                             iRefreshedAccessToken = true;
                         }
                         else

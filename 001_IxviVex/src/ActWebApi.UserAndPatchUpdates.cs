@@ -74,7 +74,7 @@ namespace IxviVex
         {
             Logging.WriteLogLine("Update Record: " + recordType + ":" + recordId);
 
-            string bearerToken = await AuthoriseAsync();
+            await AuthoriseAsync();
 
             HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseEndPoint + UpdateEndPoint(recordType, recordId), BearerToken, JsonConvert.SerializeObject(recordChanges, new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss" + (datesUTC ? "Z" : "") }));
 
@@ -84,7 +84,7 @@ namespace IxviVex
 
             if(response.StatusCode == HttpStatusCode.Unauthorized && retryCount > 0)
             {
-                bearerToken = await AuthoriseAsync(true);
+                await AuthoriseAsync(true);
                 // The retry passes one retry fewer, so with the default of 1 a second Unauthorized
                 // response is not retried. The token from the re-authorisation is not passed on;
                 // the nested call authorises itself.
