@@ -164,7 +164,7 @@ namespace IxviVex
 
                         // The upload's status is not inspected, and the attachment record below is
                         // created either way.
-                        var response = await uploadClient.SendAsync(request);
+                        await uploadClient.SendAsync(request);
                     }
 
                     WebApi.Attachment newAttachment = new WebApi.Attachment();                                       
@@ -175,8 +175,7 @@ namespace IxviVex
                     // than the raw id.
                     newAttachment.parent = WebApiEntity.getLinkedEntity<WebApi.History>(NewHistory);
 
-                    var attachmentRecord = await Post<WebApi.Attachment>(newAttachment);
-                    return attachmentRecord;                    
+                    return await Post<WebApi.Attachment>(newAttachment);
                 }
             }
         }
@@ -371,8 +370,7 @@ namespace IxviVex
 
                         // The contact URL comes from the user's links, so the call fails if the
                         // response lacks _links.contact.href.
-                        WebApi.Contact MyContactRecord = await GetAsync<WebApi.Contact>(contactUrl);
-                        return MyContactRecord;
+                        return await GetAsync<WebApi.Contact>(contactUrl);
                     }
                     else
                     {
@@ -398,8 +396,7 @@ namespace IxviVex
         public async Task<T> UpdateCustomEntities<T>(String entityName, Guid recordId, T updateRecord)
         {
             String endpoint = entityName + "/" + recordId;
-            System.Type type = typeof(T);
-            return await PutJsonAsync<T>(endpoint, JsonConvert.SerializeObject(updateRecord), type);
+            return await PutJsonAsync<T>(endpoint, JsonConvert.SerializeObject(updateRecord), typeof(T));
         }        
 
         public async Task<WebApi.Field> GetFieldAsync(String recordType, String displayName)
@@ -470,8 +467,7 @@ namespace IxviVex
 
         public async Task<WebApi.DropDown> GetDropDownAsync_ById(String pickListId)
         {
-            WebApi.DropDown DropDown = await GetAsync<WebApi.DropDown>("pickLists?pickListId=" + pickListId);
-            return DropDown;
+            return await GetAsync<WebApi.DropDown>("pickLists?pickListId=" + pickListId);
         }
 
 

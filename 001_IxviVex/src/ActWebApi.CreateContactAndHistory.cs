@@ -179,8 +179,7 @@ namespace IxviVex
                             await AuthoriseAsync(true);
                             // The retry returns straight away and skips the throw below. Its
                             // result or exception becomes the result of this call.
-                            upsertHistory = await CreateHistoryAsync(NewHistory, datesUTC);
-                            return upsertHistory;
+                            return await CreateHistoryAsync(NewHistory, datesUTC);
                         }
 
                         // This is also reached for unlisted statuses, and for an unauthorised

@@ -39,8 +39,7 @@ namespace IxviVex
                 var responseJson = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
                 {
-                    var record = JsonConvert.DeserializeObject<T>(responseJson);
-                    return record;
+                    return JsonConvert.DeserializeObject<T>(responseJson);
                 }
                 // Any failure status raises an exception carrying the status code and the response
                 // body.

@@ -54,10 +54,9 @@ namespace IxviVex
                     string result = await response.Content.ReadAsStringAsync();
                     if (result != null)
                     {
-                        string logMessage = result;
                         // The body is written to the log instead of being thrown, so callers see
                         // only false.
-                        Logging.WriteLine(logMessage, null, true, true, false, null);
+                        Logging.WriteLine(result, null, true, true, false, null);
                     }
                     return false;
                 }

@@ -124,8 +124,7 @@ namespace IxviVex
                     string content = await response.Content.ReadAsStringAsync();
                     // The body is expected to be a JSON array of users; the call throws if it is
                     // not.
-                    List<User> answer = JsonConvert.DeserializeObject<List<User>>(content);
-                    return answer;
+                    return JsonConvert.DeserializeObject<List<User>>(content);
                 }
                 else
                     throw new Exception();

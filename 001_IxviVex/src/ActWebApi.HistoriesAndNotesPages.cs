@@ -67,9 +67,7 @@ namespace IxviVex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    List<WebApi.History> data = null;
-
-                    data = JsonConvert.DeserializeObject<List<WebApi.History>>(json);
+                    List<WebApi.History> data = JsonConvert.DeserializeObject<List<WebApi.History>>(json);
 
                     if (data != null && data.Count > 0)
                     {

@@ -35,9 +35,7 @@ namespace IxviVex
                 // The body is read and deserialized whatever the status code.
                 string jsonString = await response.Content.ReadAsStringAsync();
 
-                WebApi.HistoryType historyType = JsonConvert.DeserializeObject<WebApi.HistoryType>(jsonString);
-
-                return historyType;
+                return JsonConvert.DeserializeObject<WebApi.HistoryType>(jsonString);
             }
         }
 
@@ -59,9 +57,7 @@ namespace IxviVex
                 string jsonString = await response.Content.ReadAsStringAsync();
 
                 // The service is expected to return a JSON array of history types.
-                List<WebApi.HistoryType> historyType = JsonConvert.DeserializeObject<List<WebApi.HistoryType>>(jsonString);
-
-                return historyType;
+                return JsonConvert.DeserializeObject<List<WebApi.HistoryType>>(jsonString);
             }
         }
 
@@ -93,9 +89,7 @@ namespace IxviVex
                 {
                     string jsonString = await response.Content.ReadAsStringAsync();
 
-                    WebApi.Contact record = JsonConvert.DeserializeObject<WebApi.Contact>(jsonString);
-
-                    return (record);
+                    return JsonConvert.DeserializeObject<WebApi.Contact>(jsonString);
                 }
                 else
                     throw new Exception();
@@ -133,9 +127,7 @@ namespace IxviVex
                         {
                             string jsonString = await response.Content.ReadAsStringAsync();
 
-                            WebApi.User user = JsonConvert.DeserializeObject<WebApi.User>(jsonString);
-
-                            return (user);
+                            return JsonConvert.DeserializeObject<WebApi.User>(jsonString);
                         }
                     }
                 }

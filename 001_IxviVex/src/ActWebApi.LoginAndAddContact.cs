@@ -157,8 +157,7 @@ namespace IxviVex
                     Logging.WriteLine($"{responseBody}\n");
                     if (response.IsSuccessStatusCode)
                     {
-                        Contact contact = JsonConvert.DeserializeObject<Contact>(responseBody);
-                        return contact;
+                        return JsonConvert.DeserializeObject<Contact>(responseBody);
                     }
                     else
                     {

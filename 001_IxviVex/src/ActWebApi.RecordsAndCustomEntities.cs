@@ -129,8 +129,7 @@ namespace IxviVex
                 string data = await responseMessage.Content.ReadAsStringAsync();
                 if (responseMessage.IsSuccessStatusCode)
                 {
-                    var result = JsonConvert.DeserializeObject<List<T>>(data);
-                    return result;
+                    return JsonConvert.DeserializeObject<List<T>>(data);
                 }
                 else
                 {
@@ -156,9 +155,7 @@ namespace IxviVex
             var res = await GetCustomEntityRecordsAsync<WebApi.DropDown>(EntityName, Filter);
             // When several picklists share the name, the first returned is used. An empty or null
             // result gives null.
-            WebApi.DropDown PickList = res != null && res.Count > 0 ? res[0] : null;
-
-            return PickList;
+            return res != null && res.Count > 0 ? res[0] : null;
         }
     }
 }

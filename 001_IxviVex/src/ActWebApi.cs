@@ -138,8 +138,7 @@ namespace IxviVex
         /// <returns>A Contact</returns>
         private Contact JsonToContact(dynamic ContactJson)
         {
-            Contact NewContact = Contact.FromJSON(this, ContactJson);
-            return NewContact;
+            return Contact.FromJSON(this, ContactJson);
         }
 
         /// <summary>
@@ -392,9 +391,7 @@ namespace IxviVex
         /// <returns>Group</returns>
         private Group JsonToGroup(dynamic GroupJson)
         {
-            Group NewGroup = Group.FromJSON(this, GroupJson);
-
-            return NewGroup;
+            return Group.FromJSON(this, GroupJson);
         }
 
 
@@ -518,9 +515,7 @@ namespace IxviVex
         /// <returns>History</returns>
         private History JsonToHistory(dynamic HistoryJson)
         {
-            History NewHistory = History.FromJSON(this, HistoryJson);
-
-            return NewHistory;
+            return History.FromJSON(this, HistoryJson);
         }
 
         private async Task<List<History>> GetHistoriesListAsync(string requestUri)
