@@ -14,8 +14,6 @@ namespace IxviVex
         private const string NewContactEndPoint = "eto/Company";
         private const string MetaDataEndPoint = "/api/metadata";
         private const string ContactFileEndPoint = "/eto/ContactFile";
-        private const string UsersEndPoint = UserEndPoint;
-        private string NoteEndPoint => NotesEndPoint;
         private const string HeaderDatabase = "Act-Database-Name";
         private const string AuthorizationHeaderBearer = "Bearer";
         /// <summary>

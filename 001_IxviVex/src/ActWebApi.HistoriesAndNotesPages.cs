@@ -115,7 +115,7 @@ namespace IxviVex
                 var skipCount = requestPage * pageSize;
 
                 // Get data from the note entity in the Act! Web API
-                var url = this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.NoteEndPoint;
+                var url = this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + NotesEndPoint;
 
                 url += string.Format("?$top={0}&$skip={1}", pageSize, skipCount);
 

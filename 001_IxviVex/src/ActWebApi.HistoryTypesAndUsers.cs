@@ -117,7 +117,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     // The logon name is inserted as-is into a single-quoted OData filter literal.
-                    string endPoint = BaseEndPoint + UsersEndPoint + $"?$filter=logonname eq '{userLogonName}'";
+                    string endPoint = BaseEndPoint + UserEndPoint + $"?$filter=logonname eq '{userLogonName}'";
 
                     // The response is disposed when this block ends; the body is read and
                     // deserialized inside it, before disposal.
