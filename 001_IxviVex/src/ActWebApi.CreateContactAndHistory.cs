@@ -148,7 +148,7 @@ namespace IxviVex
                         ErrorResponse errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(output);
                         string outputError = "";
 
-                        if (errorResponse != null && ((string)errorResponse.type == "https://tools.ietf.org/html/rfc7231#section-6.5.1"))
+                        if (errorResponse != null && (errorResponse.type == "https://tools.ietf.org/html/rfc7231#section-6.5.1"))
                         {
                             // Possibly problem with JSON, Bad Request
                             if (errorResponse.modelState != null && errorResponse.modelState.Keys != null && errorResponse.modelState.Keys.Length != 0)

@@ -25,7 +25,7 @@ namespace IxviVex
             // A null or empty id would make the URL end in "/", addressing the contact collection
             // rather than one contact, so it is rejected before any request is made.
             if (string.IsNullOrEmpty(contactId))
-                throw new Exception(string.Format("ActWebApi: DeleteContact; contactId filter not provided", contactId));
+                throw new Exception("ActWebApi: DeleteContact; contactId filter not provided");
 
             using (HttpClient client = new HttpClient())
             {

@@ -21,7 +21,7 @@ namespace IxviVex
             {
                 // BaseEndPoint already begins with BaseUrl. The slash is checked after it so the
                 // endpoint parts join cleanly.
-                var url = $"{BaseEndPoint}";
+                var url = BaseEndPoint;
                 if (!url.EndsWith("/")) url += "/";
                 url += AuthoriseEndPoint;
                 Logging.WriteLine(url);
@@ -127,7 +127,7 @@ namespace IxviVex
             {
                 try
                 {
-                    var url = $"{BaseEndPoint}";
+                    var url = BaseEndPoint;
                     if (!url.EndsWith("/")) url += "/";
                     url += NewContactEndPoint;
                     Logging.WriteLine(url, console: false, screen: false, verbose: false);

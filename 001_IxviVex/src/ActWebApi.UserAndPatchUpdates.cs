@@ -105,7 +105,7 @@ namespace IxviVex
                     if (errResponse.modelState != null)
                         if (errResponse.modelState.relationships.Length > 0)
                         {
-                            var relations = (string[]) errResponse.modelState.relationships;
+                            var relations = errResponse.modelState.relationships;
                             for(var i = 0; i < relations.Length; i++)
                             {
                                 if (relations[i] == "CAN_NOT_CHANGE")
@@ -173,7 +173,7 @@ namespace IxviVex
             {
                 if (errResponse.modelState != null && errResponse.modelState.relationships != null && errResponse.modelState.relationships.Length > 0)
                 {
-                    var relations = (string[]) errResponse.modelState.relationships;
+                    var relations = errResponse.modelState.relationships;
                     for (var i = 0; i < relations.Length; i++)
                     {
                         if (relations[i] == "CAN_NOT_CHANGE")

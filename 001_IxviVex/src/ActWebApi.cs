@@ -731,7 +731,7 @@ namespace IxviVex
 
                         if (valueArray.Count > 0)
                         {
-                            searchAccOrID = valueArray[0]["SearchAcc"].ToString(); ;
+                            searchAccOrID = valueArray[0]["SearchAcc"].ToString();
                         }
                     }
                 }
