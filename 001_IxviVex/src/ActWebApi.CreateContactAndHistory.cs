@@ -63,8 +63,8 @@ namespace IxviVex
                             RetryCount++;
                             // Passing true forces a new token. The retry call rebuilds its
                             // Authorization header from BearerToken, so it uses the renewed value.
-                            string Token = await AuthoriseAsync(true);
-                            if (!String.IsNullOrWhiteSpace(Token))
+                            string authoriseResult = await AuthoriseAsync(true);
+                            if (!String.IsNullOrWhiteSpace(authoriseResult))
                             {
                                 upsertContact = await CreateContactAsync(NewContact);
                             }
@@ -148,7 +148,7 @@ namespace IxviVex
                         ErrorResponse errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(output);
                         string outputError = "";
 
-                        if (errorResponse != null && ((string)errorResponse.type == "https://tools.ietf.org/html/rfc7231#section-6.5.1"))
+                        if (errorResponse != null && (errorResponse.type == "https://tools.ietf.org/html/rfc7231#section-6.5.1"))
                         {
                             // Possibly problem with JSON, Bad Request
                             if (errorResponse.modelState != null && errorResponse.modelState.Keys != null && errorResponse.modelState.Keys.Length != 0)
@@ -176,11 +176,10 @@ namespace IxviVex
                             // Authorisation may have expired so force re-acquisition of bearer token
                             // and then retry post of history - limited to 3 retries
                             RetryCount++;
-                            string Token = await AuthoriseAsync(true);
+                            await AuthoriseAsync(true);
                             // The retry returns straight away and skips the throw below. Its
                             // result or exception becomes the result of this call.
-                            upsertHistory = await CreateHistoryAsync(NewHistory, datesUTC);
-                            return upsertHistory;
+                            return await CreateHistoryAsync(NewHistory, datesUTC);
                         }
 
                         // This is also reached for unlisted statuses, and for an unauthorised

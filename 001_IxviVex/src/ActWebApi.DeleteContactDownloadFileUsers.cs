@@ -25,7 +25,7 @@ namespace IxviVex
             // A null or empty id would make the URL end in "/", addressing the contact collection
             // rather than one contact, so it is rejected before any request is made.
             if (string.IsNullOrEmpty(contactId))
-                throw new Exception(string.Format("ActWebApi: DeleteContact; contactId filter not provided", contactId));
+                throw new Exception("ActWebApi: DeleteContact; contactId filter not provided");
 
             using (HttpClient client = new HttpClient())
             {
@@ -33,7 +33,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 HttpResponseMessage response = await client.DeleteAsync(url);
                 // The body is read before the status is checked so that it can go into the
@@ -75,7 +75,7 @@ namespace IxviVex
                     {
                         var hc = client.DefaultRequestHeaders.Accept;
                         hc.Clear(); hc.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                        client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                        client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                         client.DefaultRequestHeaders.Authorization = 
                             new AuthenticationHeaderValue("Bearer", BearerToken);
                         HttpResponseMessage response = await client.GetAsync(url);
@@ -116,7 +116,7 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Add("Act-Database-Name", ActDatabaseName);
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
                 HttpResponseMessage response = await client.GetAsync(url);
                 if (response.IsSuccessStatusCode)
@@ -124,8 +124,7 @@ namespace IxviVex
                     string content = await response.Content.ReadAsStringAsync();
                     // The body is expected to be a JSON array of users; the call throws if it is
                     // not.
-                    List<User> answer = JsonConvert.DeserializeObject<List<User>>(content);
-                    return answer;
+                    return JsonConvert.DeserializeObject<List<User>>(content);
                 }
                 else
                     throw new Exception();

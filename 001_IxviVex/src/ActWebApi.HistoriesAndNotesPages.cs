@@ -25,7 +25,7 @@ namespace IxviVex
                     ? this.BaseEndPoint + this.HistoryEndPoint + "?"
                     : this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.HistoryEndPoint + "?";
 
-                var paging = string.Format("$top={0}&$skip={1}", pageSize, skipCount);
+                var paging = string.Format(PaginationAndSelection, pageSize, skipCount);
 
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
@@ -67,9 +67,7 @@ namespace IxviVex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    List<WebApi.History> data = null;
-
-                    data = JsonConvert.DeserializeObject<List<WebApi.History>>(json);
+                    List<WebApi.History> data = JsonConvert.DeserializeObject<List<WebApi.History>>(json);
 
                     if (data != null && data.Count > 0)
                     {
@@ -117,7 +115,7 @@ namespace IxviVex
                 var skipCount = requestPage * pageSize;
 
                 // Get data from the note entity in the Act! Web API
-                var url = this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + this.NoteEndPoint;
+                var url = this.BaseEndPoint + this.ContactEndPoint + "(" + contactId + ")" + "/" + NotesEndPoint;
 
                 url += string.Format("?$top={0}&$skip={1}", pageSize, skipCount);
 

@@ -16,7 +16,7 @@ namespace IxviVex
         {
             // Authorisation is awaited first, and the header below is built from the BearerToken
             // property.
-            string bearerToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
             
             // Each call creates its own HttpClient and disposes it when the block ends.
             using (HttpClient client = new HttpClient())
@@ -35,15 +35,13 @@ namespace IxviVex
                 // The body is read and deserialized whatever the status code.
                 string jsonString = await response.Content.ReadAsStringAsync();
 
-                WebApi.HistoryType historyType = JsonConvert.DeserializeObject<WebApi.HistoryType>(jsonString);
-
-                return historyType;
+                return JsonConvert.DeserializeObject<WebApi.HistoryType>(jsonString);
             }
         }
 
         public async Task<List<WebApi.HistoryType>> GetHistoryTypeListAsync()
         {
-            string bearerToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
 
             using (HttpClient client = new HttpClient())
             {
@@ -59,9 +57,7 @@ namespace IxviVex
                 string jsonString = await response.Content.ReadAsStringAsync();
 
                 // The service is expected to return a JSON array of history types.
-                List<WebApi.HistoryType> historyType = JsonConvert.DeserializeObject<List<WebApi.HistoryType>>(jsonString);
-
-                return historyType;
+                return JsonConvert.DeserializeObject<List<WebApi.HistoryType>>(jsonString);
             }
         }
 
@@ -93,9 +89,7 @@ namespace IxviVex
                 {
                     string jsonString = await response.Content.ReadAsStringAsync();
 
-                    WebApi.Contact record = JsonConvert.DeserializeObject<WebApi.Contact>(jsonString);
-
-                    return (record);
+                    return JsonConvert.DeserializeObject<WebApi.Contact>(jsonString);
                 }
                 else
                     throw new Exception();
@@ -111,7 +105,7 @@ namespace IxviVex
         {
             try
             {
-                string bearerToken = await AuthoriseAsync(false);
+                await AuthoriseAsync(false);
 
                 using (HttpClient client = new HttpClient())
                 {
@@ -123,7 +117,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     // The logon name is inserted as-is into a single-quoted OData filter literal.
-                    string endPoint = BaseEndPoint + UsersEndPoint + $"?$filter=logonname eq '{userLogonName}'";
+                    string endPoint = BaseEndPoint + UserEndPoint + $"?$filter=logonname eq '{userLogonName}'";
 
                     // The response is disposed when this block ends; the body is read and
                     // deserialized inside it, before disposal.
@@ -133,9 +127,7 @@ namespace IxviVex
                         {
                             string jsonString = await response.Content.ReadAsStringAsync();
 
-                            WebApi.User user = JsonConvert.DeserializeObject<WebApi.User>(jsonString);
-
-                            return (user);
+                            return JsonConvert.DeserializeObject<WebApi.User>(jsonString);
                         }
                     }
                 }

@@ -21,7 +21,7 @@ namespace IxviVex
             {
                 // BaseEndPoint already begins with BaseUrl. The slash is checked after it so the
                 // endpoint parts join cleanly.
-                var url = $"{BaseEndPoint}";
+                var url = BaseEndPoint;
                 if (!url.EndsWith("/")) url += "/";
                 url += AuthoriseEndPoint;
                 Logging.WriteLine(url);
@@ -30,8 +30,8 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Accept.Clear();
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                // Adding the Antares-Inpendo-Database:<database> line to the header from ActDatabaseName
-                client.DefaultRequestHeaders.Add("Antares-Inpendo-Database", ActDatabaseName);
+                // Adding the Act-Database-Name:<database> line to the header from ActDatabaseName
+                client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
 
                 // Authenticate using the Basic encoded authorisation
                 client.DefaultRequestHeaders.Authorization =
@@ -127,7 +127,7 @@ namespace IxviVex
             {
                 try
                 {
-                    var url = $"{BaseEndPoint}";
+                    var url = BaseEndPoint;
                     if (!url.EndsWith("/")) url += "/";
                     url += NewContactEndPoint;
                     Logging.WriteLine(url, console: false, screen: false, verbose: false);
@@ -136,8 +136,8 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                    // Adding the Antares-Inpendo-Database:<database> line to the header from ActDatabaseName
-                    client.DefaultRequestHeaders.Add("Antares-Inpendo-Database", ActDatabaseName);
+                    // Adding the Act-Database-Name:<database> line to the header from ActDatabaseName
+                    client.DefaultRequestHeaders.Add(HeaderDatabase, ActDatabaseName);
 
 
                     // Set our content headers to the correct media type
@@ -157,8 +157,7 @@ namespace IxviVex
                     Logging.WriteLine($"{responseBody}\n");
                     if (response.IsSuccessStatusCode)
                     {
-                        Contact contact = JsonConvert.DeserializeObject<Contact>(responseBody);
-                        return contact;
+                        return JsonConvert.DeserializeObject<Contact>(responseBody);
                     }
                     else
                     {

@@ -18,7 +18,7 @@ namespace IxviVex
         /// </summary>
         public async Task<List<WebApi.Contact>> GetRecordsAsync(int pageSize, int skipCount, string Filter, bool requestSinglePage)
         {
-            string accessToken = await AuthoriseAsync(false);
+            await AuthoriseAsync(false);
 
             // Allows one fresh sign-in per call. A second Unauthorized response throws instead of
             // looping.
@@ -39,15 +39,15 @@ namespace IxviVex
                     // Rebuilt on every pass so that the advanced skipCount is used. Filter is
                     // placed before the paging terms and must already be query-string text, such
                     // as "$filter=...".
-                    string BaseEndPoint = $"{this.BaseEndPoint}{ContactEndPoint}";
-                    string strEndpoint = $"$top={pageSize}&$skip={skipCount}";
+                    string requestUrl = $"{BaseEndPoint}{ContactEndPoint}";
+                    string paging = $"$top={pageSize}&$skip={skipCount}";
                     if (!string.IsNullOrWhiteSpace(Filter))
                     {
-                        BaseEndPoint = $"{BaseEndPoint}?{Filter}&{strEndpoint}";
+                        requestUrl = $"{requestUrl}?{Filter}&{paging}";
                     }
                     else
                     {
-                        BaseEndPoint = $"{BaseEndPoint}?{strEndpoint}";
+                        requestUrl = $"{requestUrl}?{paging}";
                     }
 
                     client.DefaultRequestHeaders.Accept.Clear();
@@ -58,7 +58,7 @@ namespace IxviVex
                     client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                    var responseMessage = await client.GetAsync(BaseEndPoint);
+                    var responseMessage = await client.GetAsync(requestUrl);
 
                     string data = await responseMessage.Content.ReadAsStringAsync();
                     if (responseMessage.IsSuccessStatusCode)
@@ -74,12 +74,11 @@ namespace IxviVex
                     }
                     else if (responseMessage.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
-                        // The Authorization header is rebuilt from BearerToken on the next pass,
-                        // not from the returned accessToken.
+                        // The Authorization header is rebuilt from BearerToken on the next pass.
                         if (authCount == 0)
                         {
                             authCount++;
-                            accessToken = await AuthoriseAsync(true);
+                            await AuthoriseAsync(true);
                             iRefreshedAccessToken = true;
                         }
                         else
@@ -114,10 +113,10 @@ namespace IxviVex
             {
                 // The filter is appended inside the $filter expression with " and ". The entity
                 // name is inserted without escaping quotes.
-                string BaseEndPoint = $"{this.BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}'";
+                string requestUrl = $"{BaseEndPoint}{CustomTableEndPoint}?$filter=entityname eq '{entityName}'";
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    BaseEndPoint = $"{BaseEndPoint} and {filter}";
+                    requestUrl = $"{requestUrl} and {filter}";
                 }
 
                 client.DefaultRequestHeaders.Accept.Clear();
@@ -125,13 +124,12 @@ namespace IxviVex
                 client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", BearerToken);
 
-                var responseMessage = await client.GetAsync(BaseEndPoint);
+                var responseMessage = await client.GetAsync(requestUrl);
 
                 string data = await responseMessage.Content.ReadAsStringAsync();
                 if (responseMessage.IsSuccessStatusCode)
                 {
-                    var result = JsonConvert.DeserializeObject<List<T>>(data);
-                    return result;
+                    return JsonConvert.DeserializeObject<List<T>>(data);
                 }
                 else
                 {
@@ -157,9 +155,7 @@ namespace IxviVex
             var res = await GetCustomEntityRecordsAsync<WebApi.DropDown>(EntityName, Filter);
             // When several picklists share the name, the first returned is used. An empty or null
             // result gives null.
-            WebApi.DropDown PickList = res != null && res.Count > 0 ? res[0] : null;
-
-            return PickList;
+            return res != null && res.Count > 0 ? res[0] : null;
         }
     }
 }

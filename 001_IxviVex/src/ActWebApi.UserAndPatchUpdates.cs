@@ -74,7 +74,7 @@ namespace IxviVex
         {
             Logging.WriteLogLine("Update Record: " + recordType + ":" + recordId);
 
-            string bearerToken = await AuthoriseAsync();
+            await AuthoriseAsync();
 
             HttpResponseMessage response = await RestAPI.PatchHttpResponseWithBearerToken(BaseEndPoint + UpdateEndPoint(recordType, recordId), BearerToken, JsonConvert.SerializeObject(recordChanges, new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss" + (datesUTC ? "Z" : "") }));
 
@@ -84,7 +84,7 @@ namespace IxviVex
 
             if(response.StatusCode == HttpStatusCode.Unauthorized && retryCount > 0)
             {
-                bearerToken = await AuthoriseAsync(true);
+                await AuthoriseAsync(true);
                 // The retry passes one retry fewer, so with the default of 1 a second Unauthorized
                 // response is not retried. The token from the re-authorisation is not passed on;
                 // the nested call authorises itself.
@@ -105,7 +105,7 @@ namespace IxviVex
                     if (errResponse.modelState != null)
                         if (errResponse.modelState.relationships.Length > 0)
                         {
-                            var relations = (string[]) errResponse.modelState.relationships;
+                            var relations = errResponse.modelState.relationships;
                             for(var i = 0; i < relations.Length; i++)
                             {
                                 if (relations[i] == "CAN_NOT_CHANGE")
@@ -142,7 +142,7 @@ namespace IxviVex
             Logging.WriteLine("HistoryEndPoint: " + HistoryEndPoint, null, true, false, false, null);
 
             // The record id follows "(.Save())" directly, e.g. id 42 gives ".../(.Save())42".
-            var bearerEndPoint = BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
+            var patchUrl = BaseEndPoint + HistoryEndPoint + "(.Save())" + historyChanges.id;
             var jsonHistoryChanges = JsonConvert.SerializeObject(historyChanges, Formatting.Indented,
                                         new JsonSerializerSettings
                                         {
@@ -152,7 +152,7 @@ namespace IxviVex
                                         });
             // Uses the BearerToken property, which AuthoriseAsync is expected to have refreshed,
             // rather than a returned token.
-            var response = await RestAPI.PatchHttpResponseWithBearerToken(bearerEndPoint, BearerToken, jsonHistoryChanges, "application/json", null, null);
+            var response = await RestAPI.PatchHttpResponseWithBearerToken(patchUrl, BearerToken, jsonHistoryChanges, "application/json", null, null);
 
             var content = await response.Content.ReadAsStringAsync();
 
@@ -173,7 +173,7 @@ namespace IxviVex
             {
                 if (errResponse.modelState != null && errResponse.modelState.relationships != null && errResponse.modelState.relationships.Length > 0)
                 {
-                    var relations = (string[]) errResponse.modelState.relationships;
+                    var relations = errResponse.modelState.relationships;
                     for (var i = 0; i < relations.Length; i++)
                     {
                         if (relations[i] == "CAN_NOT_CHANGE")

@@ -136,10 +136,9 @@ namespace IxviVex
         /// </summary>
         /// <param name="ContactJson">Serialised Contact object</param>
         /// <returns>A Contact</returns>
-        private Contact Json2CC(dynamic ContactJson)
+        private Contact JsonToContact(dynamic ContactJson)
         {
-            Contact NewContact = Contact.FromJSON(this, ContactJson);
-            return NewContact;
+            return Contact.FromJSON(this, ContactJson);
         }
 
         /// <summary>
@@ -160,7 +159,7 @@ namespace IxviVex
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    Contact C = Json2CC(JC);
+                    Contact C = JsonToContact(JC);
                     if (C != null) ContactList.Add(C);
                 }
             }
@@ -185,11 +184,11 @@ namespace IxviVex
 
             // Only status 200 counts as deleted, so another success code such as 204 returns
             // false.
-            if ((int)Response.StatusCode == 200)
+            if (Response.StatusCode == HttpStatusCode.OK)
             {
                 DeleteSuccess = true;
             }
-            else if ((int)Response.StatusCode == 401)  //not authorised, try to authorise
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized)  //not authorised, try to authorise
             {
                 // A 401 forces a new token and retries the delete once. Other statuses return
                 // false without a retry.
@@ -197,7 +196,7 @@ namespace IxviVex
 
                 Response = await HttpClientManager.Instance.HttpClient.DeleteAsync(BaseUrl + ContactEndPoint + contactId);
 
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
                     DeleteSuccess = true;
                 }
@@ -302,18 +301,18 @@ namespace IxviVex
 
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
-            Contact CC = null;
+            Contact updatedContact = null;
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
-                    CC = Json2CC(ResponseJson);
-                    EditedContact.CompanyID = CC.CompanyID;
+                    updatedContact = JsonToContact(ResponseJson);
+                    EditedContact.CompanyID = updatedContact.CompanyID;
                 }
                 else
                 {
-                    CC = null;
+                    updatedContact = null;
                 }
             }
             catch (Exception Ex)
@@ -323,7 +322,7 @@ namespace IxviVex
             // After a failure other than 401, the contact is PUT again with AssociatedContacts
             // emptied. The Clear also empties the caller's object, and the second response
             // decides what is returned.
-            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
+            if (Response.StatusCode != HttpStatusCode.OK && Response.StatusCode != HttpStatusCode.Unauthorized)  //try again without associated records
             {
                 EditedContact.AssociatedContacts.Clear();
                 RequestJson = EditedContact.ToJSON().ToString();
@@ -335,14 +334,14 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        CC = Json2CC(ResponseJson);
-                        EditedContact.CompanyID = CC.CompanyID;
+                        updatedContact = JsonToContact(ResponseJson);
+                        EditedContact.CompanyID = updatedContact.CompanyID;
                     }
                     else
                     {
-                        CC = null;
+                        updatedContact = null;
                     }
                 }
                 catch (Exception Ex)
@@ -350,7 +349,7 @@ namespace IxviVex
                     Debug.Print(Ex.Message);
                 }
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
                 Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
@@ -360,14 +359,14 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        CC = Json2CC(ResponseJson);
-                        EditedContact.CompanyID = CC.CompanyID;
+                        updatedContact = JsonToContact(ResponseJson);
+                        EditedContact.CompanyID = updatedContact.CompanyID;
                     }
                     else
                     {
-                        CC = null;
+                        updatedContact = null;
                     }
                 }
                 catch (Exception Ex)
@@ -376,7 +375,7 @@ namespace IxviVex
                 }
                 RetryCount = 2;
             }
-            return CC;
+            return updatedContact;
         }
 
 
@@ -390,11 +389,9 @@ namespace IxviVex
         /// </summary>
         /// <param name="GroupJson">Serialised Group object</param>
         /// <returns>Group</returns>
-        private Group Json2GP(dynamic GroupJson)
+        private Group JsonToGroup(dynamic GroupJson)
         {
-            Group NewGroup = Group.FromJSON(this, GroupJson);
-
-            return NewGroup;
+            return Group.FromJSON(this, GroupJson);
         }
 
 
@@ -411,7 +408,7 @@ namespace IxviVex
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    Group GP = Json2GP(JC);
+                    Group GP = JsonToGroup(JC);
                     if (GP != null) GroupList.Add(GP);
                 }
             }
@@ -458,9 +455,9 @@ namespace IxviVex
                 dynamic ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
                 foreach (var JC in ResponseJson.value)
                 {
-                    string CName = JC.Company.Name;
-                    string CSAN = JC.Company.SearchAcc;
-                    Contact C = new Contact(this, CName, CSAN);
+                    string name = JC.Company.Name;
+                    string searchAcc = JC.Company.SearchAcc;
+                    Contact C = new Contact(this, name, searchAcc);
                     // Only Name, SearchAcc and the junction record's ID are read from the response
                     // for each member.
                     C.GroupJunctionID = JC.JCompanyGroupID;
@@ -516,11 +513,9 @@ namespace IxviVex
         /// </summary>
         /// <param name="HistoryJson">Serialised History object</param>
         /// <returns>History</returns>
-        private History Json2HP(dynamic HistoryJson)
+        private History JsonToHistory(dynamic HistoryJson)
         {
-            History NewHistory = History.FromJSON(this, HistoryJson);
-
-            return NewHistory;
+            return History.FromJSON(this, HistoryJson);
         }
 
         private async Task<List<History>> GetHistoriesListAsync(string requestUri)
@@ -532,9 +527,9 @@ namespace IxviVex
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                foreach (var TH in ResponseJson.value)
+                foreach (var historyJson in ResponseJson.value)
                 {
-                    History H = Json2HP(TH);
+                    History H = JsonToHistory(historyJson);
                     if (H != null) HistoryList.Add(H);
                 }
             }
@@ -657,7 +652,7 @@ namespace IxviVex
 
             // The always-true filter "1 eq 1" requests every history type. No page or size
             // parameters are sent, so a single response is all that is read.
-            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + "/eto/HistoryType" + "?$filter=" + WebUtility.UrlEncode("1 eq 1"));
+            var Response = await HttpClientManager.Instance.HttpClient.GetAsync(BaseUrl + HistoryTypeEndPoint + "?$filter=" + WebUtility.UrlEncode("1 eq 1"));
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
             try
@@ -732,11 +727,11 @@ namespace IxviVex
                 {
                     if (Results.Count > 0)
                     {
-                        Newtonsoft.Json.Linq.JArray JAM = (Newtonsoft.Json.Linq.JArray)Results["value"];
+                        Newtonsoft.Json.Linq.JArray valueArray = (Newtonsoft.Json.Linq.JArray)Results["value"];
 
-                        if (JAM.Count > 0)
+                        if (valueArray.Count > 0)
                         {
-                            searchAccOrID = JAM[0]["SearchAcc"].ToString(); ;
+                            searchAccOrID = valueArray[0]["SearchAcc"].ToString();
                         }
                     }
                 }
@@ -774,25 +769,25 @@ namespace IxviVex
 
             var ResponseContent = await Response.Content.ReadAsStringAsync();
             dynamic ResponseJson;
-            History TH = null;
+            History updatedHistory = null;
             try
             {
                 ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                if ((int)Response.StatusCode == 200)
+                if (Response.StatusCode == HttpStatusCode.OK)
                 {
-                    TH = Json2HP(ResponseJson);
-                    editedHistory.ID = TH.ID;
+                    updatedHistory = JsonToHistory(ResponseJson);
+                    editedHistory.ID = updatedHistory.ID;
                 }
                 else
                 {
-                    TH = null;
+                    updatedHistory = null;
                 }
             }
             catch (Exception Ex)
             {
                 Debug.Print(Ex.Message);
             }
-            if ((int)Response.StatusCode != 200 && (int)Response.StatusCode != 401)  //try again without associated records
+            if (Response.StatusCode != HttpStatusCode.OK && Response.StatusCode != HttpStatusCode.Unauthorized)  //try again without associated records
             {
                 // After a failure other than 401, the second PUT without associated companies is
                 // made only when AssociatedCompany is non-null and non-empty. Otherwise the first
@@ -811,14 +806,14 @@ namespace IxviVex
                         try
                         {
                             ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                            if ((int)Response.StatusCode == 200)
+                            if (Response.StatusCode == HttpStatusCode.OK)
                             {
-                                TH = Json2HP(ResponseJson);
-                                editedHistory.ID = TH.ID;
+                                updatedHistory = JsonToHistory(ResponseJson);
+                                editedHistory.ID = updatedHistory.ID;
                             }
                             else
                             {
-                                TH = null;
+                                updatedHistory = null;
                             }
                         }
                         catch (Exception Ex)
@@ -829,7 +824,7 @@ namespace IxviVex
                 }
                 RetryCount = 3;
             }
-            else if ((int)Response.StatusCode == 401 && (RetryCount == 0))
+            else if (Response.StatusCode == HttpStatusCode.Unauthorized && (RetryCount == 0))
             { //not authorised, try to authorise
                 await AuthoriseAsync(true);
                 Content = new StringContent(RequestJson, Encoding.UTF8, "application/json");
@@ -839,14 +834,14 @@ namespace IxviVex
                 try
                 {
                     ResponseJson = Newtonsoft.Json.Linq.JObject.Parse(ResponseContent);
-                    if ((int)Response.StatusCode == 200)
+                    if (Response.StatusCode == HttpStatusCode.OK)
                     {
-                        TH = Json2HP(ResponseJson);
-                        editedHistory.ID = TH.ID;
+                        updatedHistory = JsonToHistory(ResponseJson);
+                        editedHistory.ID = updatedHistory.ID;
                     }
                     else
                     {
-                        TH = null;
+                        updatedHistory = null;
                     }
                 }
                 catch (Exception Ex)
@@ -855,7 +850,7 @@ namespace IxviVex
                 }
                 RetryCount = 2;
             }
-            return TH;
+            return updatedHistory;
         }
         #endregion
     }
