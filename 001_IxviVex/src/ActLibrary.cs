@@ -18,7 +18,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -48,7 +47,6 @@ namespace IxviVex
         /// <param name="_PadFilename"></param>
         /// <param name="_Username"></param>
         /// <param name="_Password"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ActLibrary(string _PadFilename, string _Username, string _Password)
         {
             // Logging on has to come before initialiseMembers, because ActDatabase and every
@@ -62,7 +60,6 @@ namespace IxviVex
         /// <summary>
         /// constructor for the SDK connection: the database is the PAD file; the host is used by the Web API only
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ActLibrary(string _Database, string _Host, string _Username, string _Password, bool _UseHost)
             : this(_Database, _Username, _Password)
         {
@@ -75,7 +72,6 @@ namespace IxviVex
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void initialiseMembers()
         {
             this.Plugin = new Assembly((System.Reflection.Assembly)null);
@@ -103,12 +99,10 @@ namespace IxviVex
         /// </summary>
         public static ActLibrary instance
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _instance;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _instance = value;
@@ -140,7 +134,6 @@ namespace IxviVex
         public static DateTime actMaxDate;
         public static DateTime actSmallDateMin;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static ActLibrary()
         {
             // Character fields are capped at 450. The date bounds set the range that parseDate
@@ -156,7 +149,6 @@ namespace IxviVex
         /// Check if this ActLibrary object is logged in
         /// </summary>
         /// <returns>true or exception</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isLoggedIn()
         {
             // A missing or logged-off framework throws NotLoggedOnException instead of returning
@@ -170,7 +162,6 @@ namespace IxviVex
         ///     The current working directory of this .net application, with a trailing backslash.
         ///     NOT THE INSTALL PATH!!!
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getExecutingPath()
         {
             var sPath = "";
@@ -192,7 +183,6 @@ namespace IxviVex
         /// </summary>
         public string installpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 string sPath;
@@ -219,7 +209,6 @@ namespace IxviVex
         /// </summary>
         public string layoutpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Layouts"; }
         }
 
@@ -228,7 +217,6 @@ namespace IxviVex
         /// </summary>
         public string reportpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Reports"; }
         }
 
@@ -237,7 +225,6 @@ namespace IxviVex
         /// </summary>
         public string templatepath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Templates"; }
         }
 
@@ -246,7 +233,6 @@ namespace IxviVex
         /// </summary>
         public string dashboardpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Dashboards"; }
         }
 
@@ -255,7 +241,6 @@ namespace IxviVex
         /// </summary>
         public string attachmentpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Attachments"; }
         }
 
@@ -264,7 +249,6 @@ namespace IxviVex
         /// </summary>
         public string databasepath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return actfwk.SupplementalFileManager.Workgroup.Path; }
         }
 
@@ -273,7 +257,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="SUBFOLDER">the subfolder name</param>
         /// <returns>full path to the subfolder</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDatabaseFilesFolder(string SUBFOLDER)
         {
             return string.Format(@"{0}{1}", databasepath, SUBFOLDER);
@@ -284,11 +267,9 @@ namespace IxviVex
         /// </summary>
         public string PluginsFolder
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return string.Format(@"{0}actGA\IxviVex", installpath); }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getAppDataFileName(string filename)
         {
             string path;
@@ -303,7 +284,6 @@ namespace IxviVex
 
         #region DB Files Path Methods
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getDBFilesFileName(string filename)
         {
             // "DB Files" is appended straight after databasepath, so this also depends on its
@@ -316,7 +296,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex Templates file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getTemplateFileName(string filename)
         {
             return string.Format(@"{0}\{1}", templatepath, filename);
@@ -327,7 +306,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">report file</param>
         /// <returns>full path to report file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getReportFileName(string filename)
         {
             return string.Format(@"{0}\{1}", reportpath, filename);
@@ -338,7 +316,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">the filename of the attachment file</param>
         /// <returns>the full path to the attachment file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getAttachmentsFileName(string filename)
         {
             return string.Format(@"{0}\{1}", attachmentpath, filename);
@@ -350,7 +327,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">file to get the full path for</param>
         /// <returns>fully qualified filename of file in Temp Path</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getTempFileName(string filename)
         {
             foreach (char invalidChar in Path.GetInvalidFileNameChars())
@@ -373,7 +349,6 @@ namespace IxviVex
         /// <param name="filename"></param>
         /// <param name="checkstartswith"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getTemplateFileName(string filename, bool checkstartswith)
         {
             /* if filename already exists in the templates folder,
@@ -418,7 +393,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex installation file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getPluginsFileName(string filename)
         {
             return string.Format(@"{0}contixvivex\{1}", installpath, filename);
@@ -429,7 +403,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex installation file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getToolsFileName(string filename)
         {
             return string.Format(@"{0}tools\{1}", installpath, filename);
@@ -440,7 +413,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of Desktop file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getDesktopFileName(string filename)
         {
             foreach (char invalidChar in Path.GetInvalidFileNameChars())
@@ -455,7 +427,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="PHONE">Phone Number to format</param>
         /// <returns>formatted phone number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Phone(string PHONE)
         {
             StringBuilder
@@ -494,7 +465,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="PHONE">Phone Number to Format</param>
         /// <returns>Formatted Phone Number String</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string formatPhoneNumberString(Act.Framework.Phones.PhoneNumber PHONE, bool bracketsAroundCountryCode = false)
         {
             if (PHONE != null)
@@ -516,7 +486,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="rawNumber">Phone Number to Format</param>
         /// <returns>Formatted Phone Number String</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string formatPhoneNumberString(string rawNumber, string countryCodeString, bool bracketsAroundCountryCode = false)
         {
             if (!string.IsNullOrWhiteSpace(rawNumber))
@@ -542,7 +511,6 @@ namespace IxviVex
         /// <param name="countryName">Country Name</param>
         /// <param name="removeCountryCode">True if country code needs to be removed</param>
         /// <returns>Proper Phone Number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Phones.PhoneNumber formatPhone(string rawNumber, string countryName, bool removeCountryCode)
         {
             int countryCode;
@@ -573,7 +541,6 @@ namespace IxviVex
         /// <param name="countryCodeString">Country Code</param>
         /// <param name="removeCountryCode">removes country code</param>
         /// <returns>formatted phone number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Phones.PhoneNumber formatPhoneNumber(string rawNumber, string countryCodeString, bool removeCountryCode)
         {
             int countryCode;
@@ -601,7 +568,6 @@ namespace IxviVex
         /// <param name="STARTDATE">DateTime to Add Days To</param>
         /// <param name="ADD_DAYS">Business Days to Add</param>
         /// <returns>returns the resulting date time</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DateTime AddBusinessDays(DateTime STARTDATE, int ADD_DAYS)
         {
             DateTime dt;
@@ -641,19 +607,16 @@ namespace IxviVex
             return dt;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static TimeSpan ParseDuration(string DURATION_STRING)
         {
             return ActivityDateTimeUtilities.ParseDurationString(DURATION_STRING);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Time_ToString(TimeSpan DURATION)
         {
             return ActivityDateTimeUtilities.DurationString(DURATION, false);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseDate(string dateStr)
         {
             try
@@ -692,7 +655,6 @@ namespace IxviVex
 
             return null;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseDate(string dateStr, string dateFormat)
         {
             try
@@ -715,7 +677,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseTime(string dateStr)
         {
             try
@@ -736,7 +697,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static double ReturnDiffereceBetweenTwoDatesInMonths(DateTime startDateTime, DateTime endDateTime)
         {
             double transitions = 0.0;
@@ -767,7 +727,6 @@ namespace IxviVex
             return transitions + (remainder / DateTime.DaysInMonth(endDateTime.Year, endDateTime.Month));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isWeekend(DateTime _date)
         {
             if (_date.DayOfWeek == DayOfWeek.Saturday || _date.DayOfWeek == DayOfWeek.Sunday)
@@ -775,13 +734,11 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isWorkDay(DateTime _date)
         {
             return !isWeekend(_date);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TimeUnits getTimeUnit(string _tu)
         {
             string
@@ -810,7 +767,6 @@ namespace IxviVex
             return TimeUnits.DAYS;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Plural(int count, string singleSuffix = "", string puralSuffix = "s")
         {
             // Only a count of exactly 1 uses the singular suffix, so 0 and negative counts take
@@ -827,7 +783,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="FILENAME">Filename to clean</param>
         /// <returns>string with no invalid filename characters</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CleanFilename(string FILENAME)
         {
             string
@@ -864,7 +819,6 @@ namespace IxviVex
         /// <param name="FILENAME">Filename to clean</param>
         /// <param name="REPLACE_CHAR">character to replace any invalid filename char with</param>
         /// <returns>string with no invalid filename characters</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CleanFilename(string FILENAME, string REPLACE_CHAR)
         {
             string
@@ -902,7 +856,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="OBJECTS">List of Strings to convert</param>
         /// <returns>list of strings, semi-colon delimited</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ListToString(List<string> OBJECTS)
         {
             StringBuilder
@@ -929,7 +882,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STRING">String of semi-colon delimited strings</param>
         /// <returns>List string of strings that were semi-colon delimited</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<string> StringToList(string STRING)
         {
             List<string> retval;
@@ -954,7 +906,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="TEXT">text that needs to be trimmed</param>
         /// <param name="LENGTH">length of the trim</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string TrimToLength(string TEXT, int LENGTH)
         {
             // Null and empty text are returned unchanged.
@@ -968,7 +919,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="RAW_ABN">ABN to format</param>
         /// <returns>well formed ABN</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_ABN(string RAW_ABN)
         {
             // Only an 11-character input is grouped as 2-3-3-3, so "51824753556" becomes "51 824
@@ -983,7 +933,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STATE"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Get_AbbrieviatedState(string STATE)
         {
             PickList
@@ -1017,7 +966,6 @@ namespace IxviVex
         /// <param name="POSTCODE">Postcode</param>
         /// <param name="COUNTRY">Country</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Address_SingleLine(
             string ADDRESS1, 
             string ADDRESS2, 
@@ -1093,7 +1041,6 @@ namespace IxviVex
         /// <param name="STATE">State</param>
         /// <param name="POSTCODE">Postcode</param>
         /// <param name="COUNTRY">Country</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Address_CommaSeparated(
             string ADDRESS1,
             string ADDRESS2,
@@ -1159,7 +1106,6 @@ namespace IxviVex
         /// <param name="_StringValue">string to parse</param>
         /// <param name="_DefaultValue">value to return if parse fails</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int convert_StringToInt(string _StringValue, int _DefaultValue)
         {
             int convertedVal;
@@ -1174,7 +1120,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STR"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal? ExtractDollarValue(string STR)
         {
             string val = string.Empty;
@@ -1218,7 +1163,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STR"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static double? ExtractDollarValue_AsDouble(string STR)
         {
             string val = string.Empty;
@@ -1253,7 +1197,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal? ExtractDollarValue(string STR, out string STR_WITHOUTDOLLAR)
         {
             STR_WITHOUTDOLLAR = String.Empty;
@@ -1309,7 +1252,6 @@ namespace IxviVex
         /// <param name="_StringValue">string to parse</param>
         /// <param name="_DefaultValue">value to return if parse fails</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal convert_StringToDecimal(string _StringValue, decimal _DefaultValue)
         {
             decimal convertedVal;
@@ -1322,7 +1264,6 @@ namespace IxviVex
             return convertedVal;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDecimalValue(decimal _Value)
         {
             // Zero is shown as an empty string, not as 0.
@@ -1330,7 +1271,6 @@ namespace IxviVex
             else return _Value;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDateValue(DateTime _Value)
         {
             // MinValue and MaxValue are treated as "no date" and shown as empty.
@@ -1338,21 +1278,18 @@ namespace IxviVex
             else return _Value.ToString("yyyy-MM-dd");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDateTimeValue(DateTime _Value)
         {
             if ((_Value == DateTime.MinValue) || (_Value == DateTime.MaxValue)) { return String.Empty; }
             else return _Value.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatTimeValue(DateTime _Value)
         {
             if ((_Value == DateTime.MinValue) || (_Value == DateTime.MaxValue)) { return String.Empty; }
             else return _Value.ToShortTimeString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string formatTimeValue(TimeSpan _Value)
         {
             var rvalue = "";
@@ -1375,7 +1312,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="_EmailAddress">string or integer to validate</param>
         /// <returns>true if email address is empty or valid</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool validate_EmailAddress(object _EmailAddress)
         {
             // Null or empty input counts as valid. The pattern is not anchored, so any text that
@@ -1392,7 +1328,6 @@ namespace IxviVex
 
         #region Details Field Methods
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string clean_Details(string formattedText)
         {
             if (!string.IsNullOrWhiteSpace(formattedText))
@@ -1416,7 +1351,6 @@ namespace IxviVex
         /// The return value is true only when a conversion happened. htmlRemoved is true for HTML,
         /// false for RTF and null when the text was returned as is.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool PlainTextDetails(string formattedText, out string plainText, out bool? htmlRemoved)
         {
             if (!string.IsNullOrWhiteSpace(formattedText))
@@ -1446,7 +1380,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="s">string to title case</param>
         /// <returns>title-cased string</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToProperCase(string s)
         {
             string result;
@@ -1485,7 +1418,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="strText">string to title case</param>
         /// <returns>title-cased string</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToInitialCaps(string strText)
         {
             // Lowercasing first lets ToTitleCase change all-capital words, which it otherwise
@@ -1493,7 +1425,6 @@ namespace IxviVex
             return new CultureInfo("en-US").TextInfo.ToTitleCase(strText.ToLower());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isActForWebInstallation()
         {
             try
@@ -1505,14 +1436,12 @@ namespace IxviVex
             catch { return false; }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool UseHTMLDetails()
         {
             // HTML details are used only when the database major version is 22 or later.
             return actDB.Version.Major >= 22;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string FormatHTMLDetails(string plainText)
         {
             // Blank lines are dropped by the split, the ## markers are removed, and each remaining
@@ -1536,7 +1465,6 @@ namespace IxviVex
             return sb.ToString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setCalendarPermissions(Act.Framework.Users.User USER, Act.Framework.CalendarDelegates.CalendarAccessLevel ACCESSLEVEL)
         {
             Act.Framework.CalendarDelegates.UserCalendarDelegate[]
@@ -1569,7 +1497,6 @@ namespace IxviVex
         /// <param name="USER"></param>
         /// <param name="ACCESSLEVEL"></param>
         /// <param name="DELEGATEARRAY"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setCalendarPermissions(
             Act.Framework.Users.User USER,
             Act.Framework.CalendarDelegates.CalendarAccessLevel ACCESSLEVEL,
@@ -1603,7 +1530,6 @@ namespace IxviVex
         ///     grants calendar access to each of the passed in users
         /// </summary>
         /// <param name="USERS"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void grantCalendarPermissions(Act.Framework.Users.User[] USERS)
         {
             Act.Framework.CalendarDelegates.UserCalendarDelegate[]
@@ -1627,7 +1553,6 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CultureInfo getSystemRegionalSettings()
         {
             // This uses the system default locale, not the current user's regional settings.
@@ -1643,7 +1568,6 @@ namespace IxviVex
         /// <param name="_Value">Value to round</param>
         /// <param name="_Multiple">Multiple to round multiple_steps by</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal MRound(decimal _Value, decimal _Multiple)
         {
             // decimal.Round uses banker's rounding, so MRound(25, 10) gives 20 while MRound(35,

@@ -23,7 +23,6 @@ namespace IxviVex
     using Act.Shared.Collections;
     using System.Net.Http;
     using System.Net.Http.Headers;
-    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// Opportunity helper that adds product-line, user-field, note, lookup and sales-process access
@@ -36,7 +35,6 @@ namespace IxviVex
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal TotalDiscount(Opportunity opportunity)
         {
             // Stays zero for a null opportunity or one with no products.
@@ -59,26 +57,22 @@ namespace IxviVex
             return totalDiscount;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Opportunity getOppportunity(Guid _ID)
         {
             // Asks for a single ID and returns the first entry of the result.
             return (Opportunity)actfwk.Opportunities.GetOpportunitiesByID(null, new Guid[1] { _ID })[0];
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Product getProduct(string _Name)
         {
             return actfwk.Products.GetProductByName(_Name);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Product getProductByItemNumber(string _ItemNumber)
         {
             return (Product)actfwk.Products.GetProductByItemNumber(_ItemNumber);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getOpportunityProductFieldDescriptor(string _FieldName)
         {
             CustomEntityFieldDescriptor fieldDescriptor = null;
@@ -104,7 +98,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find requested field descriptor!  Requested Field: {0}", _FieldName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getProductFieldDescriptor(string _FieldName)
         {
             return getSuperProductFieldDescriptor(_FieldName);
@@ -114,7 +107,6 @@ namespace IxviVex
         /// Looks up a custom product field by display name only, case-insensitively. Throws when
         /// nothing matches.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getSuperProductFieldDescriptor(string _FieldName)
         {
             CustomEntityFieldDescriptor[] productFieldDescriptors;
@@ -149,7 +141,6 @@ namespace IxviVex
         /// <summary>
         /// Matches only the exact, case-sensitive "Table.Column" form and never the display name.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getProductFieldDescriptor_ByColumnName(string _FieldName)
         {
             CustomEntityFieldDescriptor[] productFieldDescriptors;
@@ -172,7 +163,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getProductField_DateTime(OpportunityProduct _OppProduct, string _FieldName)
         {
             // The name is resolved through the inherited getFieldDescriptor, not through the
@@ -181,7 +171,6 @@ namespace IxviVex
             return this.getProductField_DateTime(_OppProduct, field);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getProductField_DateTime(OpportunityProduct _OppProduct, MutableEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue = null;
@@ -209,7 +198,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_String(OpportunityProduct _OppProduct, string _FieldName, bool _LongDateFormat = false)
         {
             CustomEntityFieldDescriptor fieldDescriptor = null;
@@ -267,7 +255,6 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_StringHTML(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, string _StringFormat = null)
         {
             string value;
@@ -289,7 +276,6 @@ namespace IxviVex
             return value;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_String(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, string _StringFormat = null)
         {
             object _FieldValue = null;
@@ -332,7 +318,6 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object getProductField(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             if (_FieldDescriptor != null && _OppProduct != null)
@@ -342,13 +327,11 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int? getProductField_IntN(OpportunityProduct oppProduct, string fieldName)
         {
             return this.getProductField_IntN(oppProduct, this.getProductFieldDescriptor(fieldName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int? getProductField_IntN(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             if (_FieldDescriptor != null && _OppProduct != null)
@@ -386,7 +369,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName)
         {
             CustomEntityFieldDescriptor field = null;
@@ -396,7 +378,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal? getProductField_DecimalN(OpportunityProduct _OppProduct, string _FieldName)
         {
             CustomEntityFieldDescriptor field = null;
@@ -406,7 +387,6 @@ namespace IxviVex
             return (decimal?)this.getProductField_Decimal(_OppProduct, field);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName, decimal _DefaultValue)
         {
             CustomEntityFieldDescriptor field = null;
@@ -424,7 +404,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, decimal _DefaultValue)
         {
             object fieldValue = null;
@@ -458,7 +437,6 @@ namespace IxviVex
             return _DefaultValue;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue = null;
@@ -489,7 +467,6 @@ namespace IxviVex
             return decimal.Zero;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool getProductField_Bool(OpportunityProduct _OppProduct, string _FieldName)
         {
             CustomEntityFieldDescriptor _FieldDescriptor = null;
@@ -521,7 +498,6 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool getProductField_Bool(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue;
@@ -545,7 +521,6 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int getProductField_Int(OpportunityProduct oppProduct, string fieldname, int defaultValue)
         {
             int? returnValue = getProductField_IntN(oppProduct, fieldname);
@@ -557,7 +532,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int getProductField_Int(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, int _DefaultValue)
         {
             int? returnValue = this.getProductField_IntN(_OppProduct, _FieldDescriptor);
@@ -570,7 +544,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setProductField(OpportunityProduct _Product, string _FieldName, object _FieldValue)
         {
             try
@@ -615,7 +588,6 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setProductField(OpportunityProduct _Product, CustomEntityFieldDescriptor _FieldDescriptor, object _FieldValue)
         {
             try
@@ -643,7 +615,6 @@ namespace IxviVex
         /// Converts a loosely typed value into the shape the field's Act! type expects before
         /// writing it. Null and empty text always clear the field.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setField(OpportunityProduct _Product, CustomEntityFieldDescriptor _FieldDescriptor, object _FieldValue)
         {
             if (_FieldDescriptor != null)
@@ -864,14 +835,12 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct new_OpportunityProduct(string _Name, decimal _Cost, decimal _Price, decimal _Quantity, Opportunity opportunity = null)
         {
             // Defaults are an empty item number and zero discount.
             return new_OpportunityProduct( _Name, "",_Cost, _Price, _Quantity, decimal.Zero, opportunity);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct new_OpportunityProduct(string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount, Opportunity opportunity = null)
         {
             OpportunityProduct newOppProd = null;
@@ -897,13 +866,11 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, decimal _Cost, decimal _Price, decimal _Quantity)
         {
             return this.add_OpportunityProduct(_Opp, _Name, "", _Cost, _Price, _Quantity);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity)
         {
             // Tries up to 5 times in total. Each failure shows a modal message box, so the calling
@@ -937,13 +904,11 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount)
         {
             return this.add_OpportunityProduct(_Opp, _Name, "", _Cost, _Price, _Quantity, _Discount);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount)
         {
             OpportunityProduct newOppProduct;
@@ -962,7 +927,6 @@ namespace IxviVex
             return newOppProduct;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private object getUserFieldValue(Opportunity _Opportunity, int _UserFieldNumber)
         {
             object userfieldValue = null;
@@ -1003,7 +967,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getUserField_Decimal(Opportunity _Opportunity, int _UserFieldNumber)
         {
             object userFieldValue;
@@ -1020,7 +983,6 @@ namespace IxviVex
             return Convert.ToDecimal(0);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getUserField_DateTime(Opportunity _Opportunity, int _UserFieldNumber)
         {
             object userFieldValue;
@@ -1043,7 +1005,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setUserField(Opportunity _Opportunity, int _UserFieldNumber, object _FieldValue)
         {
 
@@ -1080,7 +1041,6 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDetailsText(Opportunity opportunity)
         {
             NoteSortCriteria[] noteSortCriteria;
@@ -1104,7 +1064,6 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Note GetDetailsNote(Opportunity opportunity)
         {
             NoteSortCriteria[] noteSortCriteria;
@@ -1126,7 +1085,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddDetailsNote(Opportunity opportunity, string noteDetails, DateTime? noteDateTime = null)
         {
             // With no time given, the note is dated now.
@@ -1142,7 +1100,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesEditedAfter(DateTime _EditDate)
         {
             MutableEntityFieldDescriptor field = this.getFieldDescriptor("EditDate");
@@ -1166,7 +1123,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesByField(string _SearchFieldName, object _SearchValue)
         {
             MutableEntityFieldDescriptor field = this.getFieldDescriptor(_SearchFieldName);
@@ -1174,7 +1130,6 @@ namespace IxviVex
             return this.getOpportunitiesByField(field, _SearchValue);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesByField(MutableEntityFieldDescriptor _SearchField, object _SearchValue)
         {
             if (_SearchField != null)
@@ -1195,7 +1150,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SortCriteria[] SortByField(string _FieldName)
         {
             return new SortCriteria[]{
@@ -1205,7 +1159,6 @@ namespace IxviVex
 
         public SortCriteria[] SortByCreateDate
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 // A new array is built on each read.
@@ -1216,7 +1169,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Contacts.Contact getContact(Opportunity _Opportunity)
         {
             Act.Framework.Contacts.ContactList contacts = null;
@@ -1234,7 +1186,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Companies.Company getCompany(Opportunity _Opportunity)
         {
             Act.Framework.Companies.CompanyList companies = null;
@@ -1252,7 +1203,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.Process GetProcess(string processName)
         {
             Act.Framework.Opportunities.Process[] processes;
@@ -1273,7 +1223,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find process matching the given criteria.  No Process: {0}", processName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processStageNames)
         {
             // Expects "Process/Stage". Segments after the second are ignored, and text without a
@@ -1286,14 +1235,12 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processName, string stageName)
         {
             Act.Framework.Opportunities.Process process = this.GetProcess(processName);
             return this.GetStage(process, stageName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(Act.Framework.Opportunities.Process process, string stageName)
         {
             Stage[] stages;
@@ -1318,7 +1265,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find the specified stage name.\r\nProcess: {0}\r\nStage: {1}", process.Name, stageName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processName, int stageNumber)
         {
             Act.Framework.Opportunities.Process process;
@@ -1326,7 +1272,6 @@ namespace IxviVex
             return this.GetStage(process, stageNumber);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(Act.Framework.Opportunities.Process process, int stageNumber)
         {
             Stage[] stages;
@@ -1348,7 +1293,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find the specified stage name.\r\nProcess: {0}\r\nStage Number: {1}", process.Name, stageNumber));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string StatusNumberToString(int statusNumber)
         {
             // Maps 0 to Pending, 1 to Lost, 2 to Won and 3 to Canceled. Any other number gives an
@@ -1369,7 +1313,6 @@ namespace IxviVex
             return "";
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityStatus GetOpportunityStatus(string statusString)
         {
             // Matches exact lowercase strings. Anything unrecognised, including null, gives
