@@ -545,7 +545,7 @@ namespace IxviVex
             {
                 // A new activity is filled in below but not saved here. The caller must call
                 // Update for it to persist.
-                act = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(_Type, _StartDateTime, _EndDateTime, _ScheduleFor.ID);
+                act = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _EndDateTime, _ScheduleFor.ID);
             }
 
             act.ActivityContacts.Add(_C);
@@ -650,7 +650,7 @@ namespace IxviVex
                                                                             bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate = null;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            activityTemplate = actfwk.Activities.CreateActivity(
                                     _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetOpportunities(ac.actfwk.Opportunities.GetOpportunityAsOpportunityList(_O));
             if (_LinkToContacts)
@@ -700,7 +700,7 @@ namespace IxviVex
                                                                                 Act.Framework.Activities.ActivityPriority _Priority, Color? colour)
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID));
+            activityTemplate = ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -721,7 +721,7 @@ namespace IxviVex
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             // A null opportunity list leaves the activity unlinked to opportunities.
             if (_Opportunities != null)
@@ -741,7 +741,7 @@ namespace IxviVex
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
             Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetGroups(ac.actfwk.Groups.GetGroupAsGroupList(_G));
             // A null contact list falls back to the scheduled-for user's own contact, so the

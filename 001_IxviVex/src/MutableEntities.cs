@@ -55,7 +55,7 @@ namespace IxviVex
         /// <returns></returns>
         public CriteriaColumn GetCriteriaColumn(MutableEntityFieldDescriptor field)
         {
-            return (CriteriaColumn)actfwk.Lookups.GetCriteriaColumn(field);
+            return actfwk.Lookups.GetCriteriaColumn(field);
         }
 
         public List<string> GetFieldNames()
@@ -249,7 +249,7 @@ namespace IxviVex
         public PhoneNumberFieldDescriptor getPhoneNumberFieldDescriptor(MutableEntityFieldDescriptor fd)
         {
             // The phone descriptor is keyed by "TABLE.COLUMN", built from the field descriptor.
-            return (PhoneNumberFieldDescriptor)ac.actfwk.PhoneManager.GetPhoneNumberFieldDescriptor($"{fd.TableName}.{fd.ColumnName}");
+            return ac.actfwk.PhoneManager.GetPhoneNumberFieldDescriptor($"{fd.TableName}.{fd.ColumnName}");
         }
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace IxviVex
                     }
                     if (o is int)
                     {
-                        return (decimal)((int)o);
+                        return (int)o;
                     }
                     // decimal.TryParse uses the current culture, so "1,5" parses differently
                     // across locales.
@@ -1485,7 +1485,7 @@ namespace IxviVex
                     fd.Attributes[FieldProperty.Mask] = new MaskAttribute(fieldMask);
                     if (dropdownList != null)
                     {
-                        fd.Attributes[FieldProperty.PickListAttribute] = (FieldDescriptorAttribute)dropdownList;
+                        fd.Attributes[FieldProperty.PickListAttribute] = dropdownList;
                     }
                     break;
                 default:

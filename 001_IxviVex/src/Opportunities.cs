@@ -383,8 +383,8 @@ namespace IxviVex
             CustomEntityFieldDescriptor field = null;
 
             field = this.getProductFieldDescriptor(_FieldName);
-            // The cast never produces null. A missing value comes back as 0, not null.
-            return (decimal?)this.getProductField_Decimal(_OppProduct, field);
+            // The result is never null. A missing value comes back as 0, not null.
+            return this.getProductField_Decimal(_OppProduct, field);
         }
 
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName, decimal _DefaultValue)
@@ -395,7 +395,7 @@ namespace IxviVex
             field = this.getProductFieldDescriptor(_FieldName);
             // returnValue always has a value here, so the default applies only through the inner
             // call.
-            returnValue = (decimal?)(this.getProductField_Decimal(_OppProduct, field, _DefaultValue));
+            returnValue = this.getProductField_Decimal(_OppProduct, field, _DefaultValue);
             if (returnValue.HasValue)
             {
                 return returnValue.Value;
@@ -1110,8 +1110,8 @@ namespace IxviVex
                 crit = new Act.Framework.Lookups.Criteria[]{
                     new Act.Framework.Lookups.Criteria(
                         LogicalOperator.None,
-                        (byte)0,
-                        (byte)0,
+                        0,
+                        0,
                         this.actfwk.Lookups.GetCriteriaColumn(field),
                         OperatorEnum.GreaterThan,
                         _EditDate.ToString())
@@ -1137,8 +1137,8 @@ namespace IxviVex
                 Act.Framework.Lookups.Criteria[] crit = new Act.Framework.Lookups.Criteria[]{
                     new Act.Framework.Lookups.Criteria(
                         LogicalOperator.None,
-                        (byte)0,
-                        (byte)0,
+                        0,
+                        0,
                         this.actfwk.Lookups.GetCriteriaColumn(_SearchField),
                         OperatorEnum.EqualsWord,
                         _SearchValue)
@@ -1179,7 +1179,7 @@ namespace IxviVex
             {
                 if (contacts.Count > 0)
                 {
-                    return (Contact)contacts[0];
+                    return contacts[0];
                 }
             }
 
@@ -1196,7 +1196,7 @@ namespace IxviVex
             {
                 if (companies.Count > 0)
                 {
-                    return (Company)companies[0];
+                    return companies[0];
                 }
             }
 
@@ -1248,7 +1248,7 @@ namespace IxviVex
 
             if (process != null)
             {
-                stages = (Act.Framework.Opportunities.Stage[])(process.Stages);
+                stages = process.Stages;
 
                 for (counter = 0; counter < stages.Length; counter++)
                 {
