@@ -880,7 +880,7 @@ namespace IxviVex
             foreach (Act.Framework.Contacts.Contact _c in _Contacts)
             {
                 Act.Framework.Activities.ActivityList activities = actfwk.Activities.GetActivitiesForContact(
-                    actSortCriteria, activityFilters, _c, (Act.Framework.Activities.FirstInstanceRestriction)0);
+                    actSortCriteria, activityFilters, _c, Act.Framework.Activities.FirstInstanceRestriction.Activity);
                 _ = activities.Count;
 
                 foreach (Act.Framework.Activities.Activity activity in activities)
@@ -917,7 +917,7 @@ namespace IxviVex
             foreach (Act.Framework.Contacts.Contact _c in _Contacts)
             {
                 Act.Framework.Activities.ActivityList activities = actfwk.Activities.GetActivitiesForContact(
-                    actSortCriteria, activityFilters, _c, (Act.Framework.Activities.FirstInstanceRestriction)0);
+                    actSortCriteria, activityFilters, _c, Act.Framework.Activities.FirstInstanceRestriction.Activity);
                 _ = activities.Count;
 
                 foreach (Act.Framework.Activities.Activity activity in activities)
