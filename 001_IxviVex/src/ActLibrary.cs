@@ -355,7 +355,7 @@ namespace IxviVex
              * just return the full filename
              * */
             int 
-                dotmindex;
+                dotIndex;
             FileInfo[] 
                 files;
             string 
@@ -367,10 +367,10 @@ namespace IxviVex
 
             // A wildcard goes before the extension, so "Quote.docx" searches for "Quote*.docx" and
             // also matches "Quote v2.docx". A name with no dot gets the wildcard appended.
-            dotmindex = filename.LastIndexOf('.');
+            dotIndex = filename.LastIndexOf('.');
 
-            if (dotmindex > -1 && dotmindex < filename.Length)
-                pattern = filename.Insert(dotmindex, "*");
+            if (dotIndex > -1 && dotIndex < filename.Length)
+                pattern = filename.Insert(dotIndex, "*");
             else
                 pattern = filename + "*";
 
@@ -789,7 +789,7 @@ namespace IxviVex
                 rval = "",
                 sFName;
             List<char>
-                pathSeparators;
+                invalidChars;
             int
                 i;
             char
@@ -797,14 +797,14 @@ namespace IxviVex
 
             // Invalid path characters are removed, not invalid filename characters, with '/' added
             // to them.
-            pathSeparators = new List<char>(Path.GetInvalidPathChars());
-            pathSeparators.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
+            invalidChars = new List<char>(Path.GetInvalidPathChars());
+            invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
             sFName = FILENAME;
             for (i = 0; i < sFName.Length; i++)
             {
                 c = sFName[i];
-                if (!pathSeparators.Contains(c))
+                if (!invalidChars.Contains(c))
                     rval += c.ToString();
             }
 
@@ -825,7 +825,7 @@ namespace IxviVex
                 rval = "",
                 sFName;
             List<char>
-                pathSeparators;
+                invalidChars;
             int
                 i;
             char
@@ -833,14 +833,14 @@ namespace IxviVex
 
             // Same character set as CleanFilename. Each removed character is replaced by
             // REPLACE_CHAR when that is not empty.
-            pathSeparators = new List<char>(Path.GetInvalidPathChars());
-            pathSeparators.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
+            invalidChars = new List<char>(Path.GetInvalidPathChars());
+            invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
             sFName = FILENAME;
             for (i = 0; i < sFName.Length; i++)
             {
                 c = sFName[i];
-                if (pathSeparators.Contains(c))
+                if (invalidChars.Contains(c))
                 {
                     if (!string.IsNullOrEmpty(REPLACE_CHAR))
                         rval += REPLACE_CHAR;

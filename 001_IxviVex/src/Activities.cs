@@ -396,12 +396,12 @@ namespace IxviVex
         public string GetContactNames(Act.Framework.Activities.IActivity activity)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (Act.Framework.Activities.ActivityContact ac in activity.ActivityContacts)
+            foreach (Act.Framework.Activities.ActivityContact contact in activity.ActivityContacts)
             {
                 if (sb.Length > 0)
                     sb.Append(" and ");
 
-                sb.Append(ac.FirstName + " " + ac.LastName);
+                sb.Append(contact.FirstName + " " + contact.LastName);
             }
 
             return sb.ToString();

@@ -1730,26 +1730,26 @@ namespace IxviVex
 
         public CompanyList ConvertToCompanyList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             // The same cast rule applies here. The IDs are collected in list order.
             foreach (var meRecord in meList)
             {
-                converter.Add(((MutableEntity)meRecord).ID);
+                ids.Add(((MutableEntity)meRecord).ID);
             }
 
-            return actfwk.Companies.GetCompaniesByID(null, converter.ToArray());
+            return actfwk.Companies.GetCompaniesByID(null, ids.ToArray());
         }
 
         public GroupList ConvertToGroupList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             // The same cast rule applies here. The IDs are collected in list order.
             foreach (var meRecord in meList)
             {
-                converter.Add(((MutableEntity)meRecord).ID);
+                ids.Add(((MutableEntity)meRecord).ID);
             }
 
-            return actfwk.Groups.GetGroupsByID(null, converter.ToArray());
+            return actfwk.Groups.GetGroupsByID(null, ids.ToArray());
         }
 
         /// <summary>
@@ -1759,15 +1759,15 @@ namespace IxviVex
         /// <returns>An OpportunityList object from the given MutableEntityList.</returns>
         public OpportunityList ConvertToOpportunityList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             IEnumerator entities = meList.GetEnumerator();
             // The same cast rule applies here. The IDs are collected in list order.
             while (entities.MoveNext())
             {
                 MutableEntity entity = (MutableEntity)entities.Current;
-                converter.Add(entity.ID);
+                ids.Add(entity.ID);
             }
-            return actfwk.Opportunities.GetOpportunitiesByID(null, converter.ToArray());
+            return actfwk.Opportunities.GetOpportunitiesByID(null, ids.ToArray());
         }
         #endregion
 

@@ -203,7 +203,7 @@ namespace IxviVex
             CustomEntityFieldDescriptor fieldDescriptor = null;
             object _FieldValue;
             DateTime dateTime;
-            decimal decTime;
+            decimal amount;
 
             // A null product returns an empty string without resolving the field name, so an
             // unknown name does not throw in that case.
@@ -235,10 +235,10 @@ namespace IxviVex
                     }
                     if (fieldDescriptor.ACTFieldType == FieldDataType.Currency && _FieldValue.GetType() == typeof(decimal))
                     {
-                        decTime = (decimal)_FieldValue;
+                        amount = (decimal)_FieldValue;
                         // Currency always shows two decimals. For example, 12.5 becomes "12.50"
                         // and 3.456 becomes "3.46".
-                        return decTime.ToString("0.00");
+                        return amount.ToString("0.00");
                     }
                 }
                 // DBNull and null both fall through to the empty string.
@@ -280,7 +280,7 @@ namespace IxviVex
         {
             object _FieldValue = null;
             DateTime dateTime;
-            decimal decTime;
+            decimal amount;
 
             if (_OppProduct != null && _FieldDescriptor != null)
             {
@@ -305,8 +305,8 @@ namespace IxviVex
                     }
                     else if (_FieldDescriptor.ACTFieldType == FieldDataType.Currency && _FieldValue.GetType() == typeof(decimal))
                     {
-                        decTime = (decimal)_FieldValue;
-                        return decTime.ToString("0.00");
+                        amount = (decimal)_FieldValue;
+                        return amount.ToString("0.00");
                     }
                 }
                 // DBNull and null are both rendered as an empty string.
