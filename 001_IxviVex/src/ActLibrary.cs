@@ -164,10 +164,9 @@ namespace IxviVex
         /// </summary>
         public static string getExecutingPath()
         {
-            var sPath = "";
             // This is the process working directory, which can change at run time. A trailing
             // backslash is added when the path is not empty.
-            sPath = Directory.GetCurrentDirectory();
+            var sPath = Directory.GetCurrentDirectory();
             if (String.IsNullOrEmpty(sPath)) { }
             else
             {
@@ -185,8 +184,7 @@ namespace IxviVex
         {
             get
             {
-                string sPath;
-                sPath = new clsRegistry().GetStringValue(Registry.LocalMachine, @"SOFTWARE\ACT!\QuavoRa4Act", "InstallPath");
+                string sPath = new clsRegistry().GetStringValue(Registry.LocalMachine, @"SOFTWARE\ACT!\QuavoRa4Act", "InstallPath");
 
                 // A blank registry value falls back to the relative "lib\" folder.
                 if (string.IsNullOrWhiteSpace(sPath))
@@ -272,8 +270,7 @@ namespace IxviVex
 
         public static string getAppDataFileName(string filename)
         {
-            string path;
-            path = string.Format(@"{0}\TJC Consulting\IxviVex", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            string path = string.Format(@"{0}\TJC Consulting\IxviVex", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
 
             // The folder is created on first use, so later writes under it do not fail for a
             // missing directory.
@@ -432,7 +429,6 @@ namespace IxviVex
             StringBuilder
                 sb;
             string
-                sp,
                 rval = "";
             int
                 p;
@@ -440,11 +436,10 @@ namespace IxviVex
             if (!string.IsNullOrEmpty(PHONE))
             {
                 sb = new StringBuilder();
-                sp = PHONE;
-                for (p = 0; p < sp.Length; p++)
+                for (p = 0; p < PHONE.Length; p++)
                 {
-                    if (char.IsDigit(sp[p]))
-                        sb.Append(sp[p]);
+                    if (char.IsDigit(PHONE[p]))
+                        sb.Append(PHONE[p]);
                 }
 
                 rval = sb.ToString();
@@ -689,8 +684,7 @@ namespace IxviVex
                     "yyyy-M-d", 
                     "M/d/yy", 
                     "M/dd/yyyy"};
-                DateTime tmpdate = DateTime.ParseExact(dateStr, formats, culture, DateTimeStyles.AllowWhiteSpaces);
-                return tmpdate;
+                return DateTime.ParseExact(dateStr, formats, culture, DateTimeStyles.AllowWhiteSpaces);
             }
             catch { }
 
@@ -701,10 +695,8 @@ namespace IxviVex
         {
             double transitions = 0.0;
             double remainder = 0.0;
-            DateTime dt = default(DateTime);
-            TimeSpan rem;
+            DateTime dt = startDateTime;
 
-            dt = startDateTime;
             // This counts whole months stepped from the start date, and the leftover days are then
             // divided by the length of the end month. From 15 Jan to 20 Mar there are 2 steps (to
             // 15 Feb and 15 Mar), plus 5/31, giving about 2.161.
@@ -718,8 +710,7 @@ namespace IxviVex
             // the result is 0.
             if (endDateTime > dt)
             {
-                rem = endDateTime.Subtract(dt);
-                remainder = rem.TotalDays;
+                remainder = endDateTime.Subtract(dt).TotalDays;
             }
 
             // The divisor is the length of the end date's month, not the month being partly
@@ -741,12 +732,8 @@ namespace IxviVex
 
         public TimeUnits getTimeUnit(string _tu)
         {
-            string
-                t;
-
-            t = _tu.ToUpper();
             // Matching ignores case. An unknown unit, or an empty string, falls back to DAYS.
-            switch (t)
+            switch (_tu.ToUpper())
             {
                 case "SECONDS":
                     return TimeUnits.SECONDS;
@@ -786,8 +773,7 @@ namespace IxviVex
         public static string CleanFilename(string FILENAME)
         {
             string
-                rval = "",
-                sFName;
+                rval = "";
             List<char>
                 invalidChars;
             int
@@ -800,10 +786,9 @@ namespace IxviVex
             invalidChars = new List<char>(Path.GetInvalidPathChars());
             invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
-            sFName = FILENAME;
-            for (i = 0; i < sFName.Length; i++)
+            for (i = 0; i < FILENAME.Length; i++)
             {
-                c = sFName[i];
+                c = FILENAME[i];
                 if (!invalidChars.Contains(c))
                     rval += c.ToString();
             }
@@ -822,8 +807,7 @@ namespace IxviVex
         public static string CleanFilename(string FILENAME, string REPLACE_CHAR)
         {
             string
-                rval = "",
-                sFName;
+                rval = "";
             List<char>
                 invalidChars;
             int
@@ -836,10 +820,9 @@ namespace IxviVex
             invalidChars = new List<char>(Path.GetInvalidPathChars());
             invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
-            sFName = FILENAME;
-            for (i = 0; i < sFName.Length; i++)
+            for (i = 0; i < FILENAME.Length; i++)
             {
-                c = sFName[i];
+                c = FILENAME[i];
                 if (invalidChars.Contains(c))
                 {
                     if (!string.IsNullOrEmpty(REPLACE_CHAR))
@@ -884,9 +867,7 @@ namespace IxviVex
         /// <returns>List string of strings that were semi-colon delimited</returns>
         public static List<string> StringToList(string STRING)
         {
-            List<string> retval;
-
-            retval = new List<string>();
+            List<string> retval = new List<string>();
             // Empty entries are removed before trimming, so "a; ;b" gives "a", "" and "b". A null
             // STRING throws.
             foreach (string c in STRING.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries))
@@ -1503,18 +1484,14 @@ namespace IxviVex
             Act.Framework.CalendarDelegates.UserCalendarDelegate[] DELEGATEARRAY
             )
         {
-            Act.Framework.CalendarDelegates.UserCalendarDelegate[]
-                dela;
             Act.Framework.CalendarDelegates.UserCalendarDelegate
                 delc;
             int
                 i;
 
-            dela = DELEGATEARRAY;
-
-            for (i = 0; i < dela.Length; i++)
+            for (i = 0; i < DELEGATEARRAY.Length; i++)
             {
-                delc = dela[i];
+                delc = DELEGATEARRAY[i];
                 // This changes the entries of the caller's array in place before writing it for
                 // USER.
                 if (delc.RoleID == actfwk.Roles.Role_Standard.RoleID)
@@ -1534,8 +1511,6 @@ namespace IxviVex
         {
             Act.Framework.CalendarDelegates.UserCalendarDelegate[]
                 existingDELEGATES;
-            Act.Framework.Users.User[]
-                users;
             int
                 i;
             Act.Framework.Users.User
@@ -1545,10 +1520,9 @@ namespace IxviVex
             // every user in USERS.
             existingDELEGATES = actfwk.CalendarDelegates.UserDelegateList();
 
-            users = USERS;
-            for (i = 0; i < users.Length; i++)
+            for (i = 0; i < USERS.Length; i++)
             {
-                user = users[i];
+                user = USERS[i];
                 setCalendarPermissions(user, Act.Framework.CalendarDelegates.CalendarAccessLevel.Free, existingDELEGATES);
             }
         }
