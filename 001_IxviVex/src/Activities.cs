@@ -604,8 +604,7 @@ namespace IxviVex
                                                                             string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                             bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -625,8 +624,7 @@ namespace IxviVex
                                                                                 string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.SetCompanies(ac.actfwk.Companies.GetCompanyAsCompanyList(_C));
             activityTemplate.Regarding = _Regarding;
@@ -649,8 +647,7 @@ namespace IxviVex
                                                                             string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                             bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate = null;
-            activityTemplate = actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                     _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetOpportunities(ac.actfwk.Opportunities.GetOpportunityAsOpportunityList(_O));
             if (_LinkToContacts)
@@ -678,8 +675,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Contacts.Contact _C, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes, string _Location)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
@@ -699,8 +695,7 @@ namespace IxviVex
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes,
                                                                                 Act.Framework.Activities.ActivityPriority _Priority, Color? colour)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -720,8 +715,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Contacts.Contact _C, Act.Framework.Opportunities.OpportunityList _Opportunities, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             // A null opportunity list leaves the activity unlinked to opportunities.
             if (_Opportunities != null)
@@ -740,8 +734,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Groups.Group _G, Act.Framework.Contacts.ContactList _Contacts, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetGroups(ac.actfwk.Groups.GetGroupAsGroupList(_G));
             // A null contact list falls back to the scheduled-for user's own contact, so the

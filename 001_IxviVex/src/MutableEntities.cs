@@ -845,9 +845,7 @@ namespace IxviVex
         {
             // if the description can't be found, the value itself is returned
 
-            string value;
-
-            value = getField_String(entity, fd);
+            string value = getField_String(entity, fd);
 
             // If the description can't be found, the value itself is returned. A description is
             // returned only when the value is non-blank, returnListDescription is true and the

@@ -75,7 +75,6 @@ namespace IxviVex
 
         public CustomEntityFieldDescriptor getOpportunityProductFieldDescriptor(string _FieldName)
         {
-            CustomEntityFieldDescriptor fieldDescriptor = null;
             try
             {
                 Act.Framework.ComponentModel.DBFieldDescriptor[] descriptors = actfwk.Products.OpportunityProductManager.GetFieldDescriptors();
@@ -87,8 +86,7 @@ namespace IxviVex
                     if (descriptor.TableName + "." + descriptor.ColumnName == _FieldName
                         || _FieldName.ToLower() == descriptor.DisplayName.ToLower())
                     {
-                        fieldDescriptor = (CustomEntityFieldDescriptor)descriptor;
-                        return fieldDescriptor;
+                        return (CustomEntityFieldDescriptor)descriptor;
                     }
                 }
             }
@@ -257,8 +255,7 @@ namespace IxviVex
 
         public string getProductField_StringHTML(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, string _StringFormat = null)
         {
-            string value;
-            value = this.getProductField_String(_OppProduct, _FieldDescriptor, _StringFormat);
+            string value = this.getProductField_String(_OppProduct, _FieldDescriptor, _StringFormat);
             if (!string.IsNullOrEmpty(value))
             {
                 // Only one replacement is applied. Text that has line breaks keeps any doubled
@@ -336,8 +333,7 @@ namespace IxviVex
         {
             if (_FieldDescriptor != null && _OppProduct != null)
             {
-                object _FieldValue;
-                _FieldValue = _FieldDescriptor.GetValue(_OppProduct);
+                object _FieldValue = _FieldDescriptor.GetValue(_OppProduct);
 
                 if (_FieldValue != null)
                 {
@@ -371,28 +367,23 @@ namespace IxviVex
 
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName)
         {
-            CustomEntityFieldDescriptor field = null;
-
-            field = this.getProductFieldDescriptor(_FieldName);
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
             return this.getProductField_Decimal(_OppProduct, field);
         }
 
 
         public decimal? getProductField_DecimalN(OpportunityProduct _OppProduct, string _FieldName)
         {
-            CustomEntityFieldDescriptor field = null;
-
-            field = this.getProductFieldDescriptor(_FieldName);
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
             // The result is never null. A missing value comes back as 0, not null.
             return this.getProductField_Decimal(_OppProduct, field);
         }
 
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName, decimal _DefaultValue)
         {
-            CustomEntityFieldDescriptor field = null;
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
             decimal? returnValue;
 
-            field = this.getProductFieldDescriptor(_FieldName);
             // returnValue always has a value here, so the default applies only through the inner
             // call.
             returnValue = this.getProductField_Decimal(_OppProduct, field, _DefaultValue);
@@ -552,8 +543,7 @@ namespace IxviVex
                 // by name. If no user matches, nothing changes.
                 if (_FieldName == "Manager" && _FieldValue != null && !string.IsNullOrEmpty(_FieldValue.ToString()))
                 {
-                    Act.Framework.Users.User newUser;
-                    newUser = ac.Users.getUser(null, _FieldValue.ToString(), false);
+                    Act.Framework.Users.User newUser = ac.Users.getUser(null, _FieldValue.ToString(), false);
 
                     if (newUser != null)
                     {
@@ -565,8 +555,7 @@ namespace IxviVex
 
                 // Every other name is resolved by display name, and that lookup throws when the
                 // name is unknown.
-                CustomEntityFieldDescriptor fieldDescriptor = null;
-                fieldDescriptor = this.getSuperProductFieldDescriptor(_FieldName);
+                CustomEntityFieldDescriptor fieldDescriptor = this.getSuperProductFieldDescriptor(_FieldName);
                 if (fieldDescriptor != null)
                 {
                     if (_FieldValue != null)
@@ -639,8 +628,7 @@ namespace IxviVex
                 // name-based setter. A user who is not found leaves the field unchanged.
                 if (_FieldDescriptor.DisplayName == "Manager")
                 {
-                    Act.Framework.Users.User newUser;
-                    newUser = ac.Users.getUser(null, fieldValueStr, false);
+                    Act.Framework.Users.User newUser = ac.Users.getUser(null, fieldValueStr, false);
 
                     if (newUser != null)
                     {
@@ -657,7 +645,6 @@ namespace IxviVex
                     case Act.Framework.Database.FieldDataType.Boolean:
 
                         bool b;
-                        b = false;
 
                         if (bool.TryParse(fieldValueStr.ToString(), out b))
                         {
@@ -843,9 +830,7 @@ namespace IxviVex
 
         public OpportunityProduct new_OpportunityProduct(string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount, Opportunity opportunity = null)
         {
-            OpportunityProduct newOppProd = null;
-
-            newOppProd = actfwk.Products.OpportunityProductManager.CreateCustomEntity();
+            OpportunityProduct newOppProd = actfwk.Products.OpportunityProductManager.CreateCustomEntity();
 
             newOppProd.Name = _Name;
             newOppProd.ItemNumber = _ItemNumber;
@@ -876,14 +861,12 @@ namespace IxviVex
             // Tries up to 5 times in total. Each failure shows a modal message box, so the calling
             // thread blocks until the user dismisses it.
             int retryCount = 0;
-            OpportunityProduct newProduct;
             while (true)
             {
                 try
                 {
                     // Each attempt builds and saves a new product from scratch.
-                    newProduct = this.add_OpportunityProduct(_Opp, _Name, _ItemNumber, _Cost, _Price, _Quantity, decimal.Zero);
-                    return newProduct;
+                    return this.add_OpportunityProduct(_Opp, _Name, _ItemNumber, _Cost, _Price, _Quantity, decimal.Zero);
                 }
                 catch (Exception e)
                 {
@@ -911,11 +894,9 @@ namespace IxviVex
 
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount)
         {
-            OpportunityProduct newOppProduct;
-
             // The product is created without an opportunity so that it is not saved yet. It is
             // attached and then saved once with Update below.
-            newOppProduct = new_OpportunityProduct(_Name, _Cost, _Price, _Quantity);
+            OpportunityProduct newOppProduct = new_OpportunityProduct(_Name, _Cost, _Price, _Quantity);
             newOppProduct.SetOpportunities(actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opp));
 
             newOppProduct.Discount = _Discount;
@@ -969,9 +950,7 @@ namespace IxviVex
 
         public decimal getUserField_Decimal(Opportunity _Opportunity, int _UserFieldNumber)
         {
-            object userFieldValue;
-
-            userFieldValue = this.getUserFieldValue(_Opportunity, _UserFieldNumber);
+            object userFieldValue = this.getUserFieldValue(_Opportunity, _UserFieldNumber);
             if (userFieldValue != null)
             {
                 if (userFieldValue.GetType() == typeof(decimal))
@@ -1171,10 +1150,8 @@ namespace IxviVex
 
         public Act.Framework.Contacts.Contact getContact(Opportunity _Opportunity)
         {
-            Act.Framework.Contacts.ContactList contacts = null;
-
             // Returns the first linked contact by contact-name order, or null if there is none.
-            contacts = _Opportunity.GetContacts(this.ac.Contacts.SortBy_ContactName);
+            Act.Framework.Contacts.ContactList contacts = _Opportunity.GetContacts(this.ac.Contacts.SortBy_ContactName);
             if (contacts != null)
             {
                 if (contacts.Count > 0)
@@ -1188,10 +1165,8 @@ namespace IxviVex
 
         public Act.Framework.Companies.Company getCompany(Opportunity _Opportunity)
         {
-            Act.Framework.Companies.CompanyList companies = null;
-
             // Returns the first linked company by company-name order, or null if there is none.
-            companies = _Opportunity.GetCompanies(this.ac.Companies.SortBy_CompanyName);
+            Act.Framework.Companies.CompanyList companies = _Opportunity.GetCompanies(this.ac.Companies.SortBy_CompanyName);
             if (companies != null)
             {
                 if (companies.Count > 0)
@@ -1210,8 +1185,7 @@ namespace IxviVex
             processes = (Act.Framework.Opportunities.Process[])(actfwk.StageManager.ActiveProcesses);
             for (counter = 0; counter < processes.Length; counter++)
             {
-                Act.Framework.Opportunities.Process process;
-                process = processes[counter];
+                Act.Framework.Opportunities.Process process = processes[counter];
                 // Only the stored name is trimmed. The comparison is case-sensitive, so the caller
                 // must pass a trimmed name.
                 if (process.Name.Trim() == processName)
@@ -1252,9 +1226,7 @@ namespace IxviVex
 
                 for (counter = 0; counter < stages.Length; counter++)
                 {
-                    Stage stage;
-
-                    stage = stages[counter];
+                    Stage stage = stages[counter];
 
                     // Stage names must match exactly, including letter case.
                     if (stage.Name == stageName)
@@ -1267,8 +1239,7 @@ namespace IxviVex
 
         public Stage GetStage(string processName, int stageNumber)
         {
-            Act.Framework.Opportunities.Process process;
-            process = this.GetProcess(processName);
+            Act.Framework.Opportunities.Process process = this.GetProcess(processName);
             return this.GetStage(process, stageNumber);
         }
 
@@ -1281,9 +1252,7 @@ namespace IxviVex
                 stages = process.Stages;
                 for (counter = 0; counter < stages.Length; counter++)
                 {
-                    Stage stage;
-
-                    stage = stages[counter];
+                    Stage stage = stages[counter];
 
                     // Matches the stage's Number property, not its position in the array.
                     if (stage.Number == stageNumber)
