@@ -476,7 +476,6 @@ namespace IxviVex
                 }
                 catch (Exception)
                 {
-                    ;
                 }
             }
 
