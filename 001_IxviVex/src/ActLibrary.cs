@@ -18,7 +18,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -48,7 +47,6 @@ namespace IxviVex
         /// <param name="_PadFilename"></param>
         /// <param name="_Username"></param>
         /// <param name="_Password"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ActLibrary(string _PadFilename, string _Username, string _Password)
         {
             // Logging on has to come before initialiseMembers, because ActDatabase and every
@@ -62,7 +60,6 @@ namespace IxviVex
         /// <summary>
         /// constructor for the SDK connection: the database is the PAD file; the host is used by the Web API only
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ActLibrary(string _Database, string _Host, string _Username, string _Password, bool _UseHost)
             : this(_Database, _Username, _Password)
         {
@@ -75,7 +72,6 @@ namespace IxviVex
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void initialiseMembers()
         {
             this.Plugin = new Assembly((System.Reflection.Assembly)null);
@@ -103,12 +99,10 @@ namespace IxviVex
         /// </summary>
         public static ActLibrary instance
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _instance;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _instance = value;
@@ -140,7 +134,6 @@ namespace IxviVex
         public static DateTime actMaxDate;
         public static DateTime actSmallDateMin;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static ActLibrary()
         {
             // Character fields are capped at 450. The date bounds set the range that parseDate
@@ -156,7 +149,6 @@ namespace IxviVex
         /// Check if this ActLibrary object is logged in
         /// </summary>
         /// <returns>true or exception</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isLoggedIn()
         {
             // A missing or logged-off framework throws NotLoggedOnException instead of returning
@@ -170,13 +162,11 @@ namespace IxviVex
         ///     The current working directory of this .net application, with a trailing backslash.
         ///     NOT THE INSTALL PATH!!!
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getExecutingPath()
         {
-            var sPath = "";
             // This is the process working directory, which can change at run time. A trailing
             // backslash is added when the path is not empty.
-            sPath = Directory.GetCurrentDirectory();
+            var sPath = Directory.GetCurrentDirectory();
             if (String.IsNullOrEmpty(sPath)) { }
             else
             {
@@ -192,11 +182,9 @@ namespace IxviVex
         /// </summary>
         public string installpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                string sPath;
-                sPath = new clsRegistry().GetStringValue(Registry.LocalMachine, @"SOFTWARE\ACT!\QuavoRa4Act", "InstallPath");
+                string sPath = new clsRegistry().GetStringValue(Registry.LocalMachine, @"SOFTWARE\ACT!\QuavoRa4Act", "InstallPath");
 
                 // A blank registry value falls back to the relative "lib\" folder.
                 if (string.IsNullOrWhiteSpace(sPath))
@@ -219,7 +207,6 @@ namespace IxviVex
         /// </summary>
         public string layoutpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Layouts"; }
         }
 
@@ -228,7 +215,6 @@ namespace IxviVex
         /// </summary>
         public string reportpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Reports"; }
         }
 
@@ -237,7 +223,6 @@ namespace IxviVex
         /// </summary>
         public string templatepath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Templates"; }
         }
 
@@ -246,7 +231,6 @@ namespace IxviVex
         /// </summary>
         public string dashboardpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Dashboards"; }
         }
 
@@ -255,7 +239,6 @@ namespace IxviVex
         /// </summary>
         public string attachmentpath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return databasepath + "Attachments"; }
         }
 
@@ -264,7 +247,6 @@ namespace IxviVex
         /// </summary>
         public string databasepath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return actfwk.SupplementalFileManager.Workgroup.Path; }
         }
 
@@ -273,7 +255,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="SUBFOLDER">the subfolder name</param>
         /// <returns>full path to the subfolder</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDatabaseFilesFolder(string SUBFOLDER)
         {
             return string.Format(@"{0}{1}", databasepath, SUBFOLDER);
@@ -284,15 +265,12 @@ namespace IxviVex
         /// </summary>
         public string PluginsFolder
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return string.Format(@"{0}actGA\IxviVex", installpath); }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getAppDataFileName(string filename)
         {
-            string path;
-            path = string.Format(@"{0}\TJC Consulting\IxviVex", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            string path = string.Format(@"{0}\TJC Consulting\IxviVex", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
 
             // The folder is created on first use, so later writes under it do not fail for a
             // missing directory.
@@ -303,7 +281,6 @@ namespace IxviVex
 
         #region DB Files Path Methods
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getDBFilesFileName(string filename)
         {
             // "DB Files" is appended straight after databasepath, so this also depends on its
@@ -316,7 +293,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex Templates file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getTemplateFileName(string filename)
         {
             return string.Format(@"{0}\{1}", templatepath, filename);
@@ -327,7 +303,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">report file</param>
         /// <returns>full path to report file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getReportFileName(string filename)
         {
             return string.Format(@"{0}\{1}", reportpath, filename);
@@ -338,7 +313,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">the filename of the attachment file</param>
         /// <returns>the full path to the attachment file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getAttachmentsFileName(string filename)
         {
             return string.Format(@"{0}\{1}", attachmentpath, filename);
@@ -350,7 +324,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">file to get the full path for</param>
         /// <returns>fully qualified filename of file in Temp Path</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string getTempFileName(string filename)
         {
             foreach (char invalidChar in Path.GetInvalidFileNameChars())
@@ -373,14 +346,13 @@ namespace IxviVex
         /// <param name="filename"></param>
         /// <param name="checkstartswith"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getTemplateFileName(string filename, bool checkstartswith)
         {
             /* if filename already exists in the templates folder,
              * just return the full filename
              * */
             int 
-                dotmindex;
+                dotIndex;
             FileInfo[] 
                 files;
             string 
@@ -392,10 +364,10 @@ namespace IxviVex
 
             // A wildcard goes before the extension, so "Quote.docx" searches for "Quote*.docx" and
             // also matches "Quote v2.docx". A name with no dot gets the wildcard appended.
-            dotmindex = filename.LastIndexOf('.');
+            dotIndex = filename.LastIndexOf('.');
 
-            if (dotmindex > -1 && dotmindex < filename.Length)
-                pattern = filename.Insert(dotmindex, "*");
+            if (dotIndex > -1 && dotIndex < filename.Length)
+                pattern = filename.Insert(dotIndex, "*");
             else
                 pattern = filename + "*";
 
@@ -418,7 +390,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex installation file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getPluginsFileName(string filename)
         {
             return string.Format(@"{0}contixvivex\{1}", installpath, filename);
@@ -429,7 +400,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of IxviVex installation file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getToolsFileName(string filename)
         {
             return string.Format(@"{0}tools\{1}", installpath, filename);
@@ -440,7 +410,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="filename">filename to get the full path for</param>
         /// <returns>fully qualified filename of Desktop file</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getDesktopFileName(string filename)
         {
             foreach (char invalidChar in Path.GetInvalidFileNameChars())
@@ -455,13 +424,11 @@ namespace IxviVex
         /// </summary>
         /// <param name="PHONE">Phone Number to format</param>
         /// <returns>formatted phone number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Phone(string PHONE)
         {
             StringBuilder
                 sb;
             string
-                sp,
                 rval = "";
             int
                 p;
@@ -469,11 +436,10 @@ namespace IxviVex
             if (!string.IsNullOrEmpty(PHONE))
             {
                 sb = new StringBuilder();
-                sp = PHONE;
-                for (p = 0; p < sp.Length; p++)
+                for (p = 0; p < PHONE.Length; p++)
                 {
-                    if (char.IsDigit(sp[p]))
-                        sb.Append(sp[p]);
+                    if (char.IsDigit(PHONE[p]))
+                        sb.Append(PHONE[p]);
                 }
 
                 rval = sb.ToString();
@@ -494,7 +460,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="PHONE">Phone Number to Format</param>
         /// <returns>Formatted Phone Number String</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string formatPhoneNumberString(Act.Framework.Phones.PhoneNumber PHONE, bool bracketsAroundCountryCode = false)
         {
             if (PHONE != null)
@@ -516,7 +481,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="rawNumber">Phone Number to Format</param>
         /// <returns>Formatted Phone Number String</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string formatPhoneNumberString(string rawNumber, string countryCodeString, bool bracketsAroundCountryCode = false)
         {
             if (!string.IsNullOrWhiteSpace(rawNumber))
@@ -542,7 +506,6 @@ namespace IxviVex
         /// <param name="countryName">Country Name</param>
         /// <param name="removeCountryCode">True if country code needs to be removed</param>
         /// <returns>Proper Phone Number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Phones.PhoneNumber formatPhone(string rawNumber, string countryName, bool removeCountryCode)
         {
             int countryCode;
@@ -573,7 +536,6 @@ namespace IxviVex
         /// <param name="countryCodeString">Country Code</param>
         /// <param name="removeCountryCode">removes country code</param>
         /// <returns>formatted phone number</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Phones.PhoneNumber formatPhoneNumber(string rawNumber, string countryCodeString, bool removeCountryCode)
         {
             int countryCode;
@@ -601,7 +563,6 @@ namespace IxviVex
         /// <param name="STARTDATE">DateTime to Add Days To</param>
         /// <param name="ADD_DAYS">Business Days to Add</param>
         /// <returns>returns the resulting date time</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DateTime AddBusinessDays(DateTime STARTDATE, int ADD_DAYS)
         {
             DateTime dt;
@@ -641,19 +602,16 @@ namespace IxviVex
             return dt;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static TimeSpan ParseDuration(string DURATION_STRING)
         {
             return ActivityDateTimeUtilities.ParseDurationString(DURATION_STRING);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Time_ToString(TimeSpan DURATION)
         {
             return ActivityDateTimeUtilities.DurationString(DURATION, false);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseDate(string dateStr)
         {
             try
@@ -692,7 +650,6 @@ namespace IxviVex
 
             return null;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseDate(string dateStr, string dateFormat)
         {
             try
@@ -715,7 +672,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime? parseTime(string dateStr)
         {
             try
@@ -728,23 +684,19 @@ namespace IxviVex
                     "yyyy-M-d", 
                     "M/d/yy", 
                     "M/dd/yyyy"};
-                DateTime tmpdate = DateTime.ParseExact(dateStr, formats, culture, DateTimeStyles.AllowWhiteSpaces);
-                return tmpdate;
+                return DateTime.ParseExact(dateStr, formats, culture, DateTimeStyles.AllowWhiteSpaces);
             }
             catch { }
 
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static double ReturnDiffereceBetweenTwoDatesInMonths(DateTime startDateTime, DateTime endDateTime)
         {
             double transitions = 0.0;
             double remainder = 0.0;
-            DateTime dt = default(DateTime);
-            TimeSpan rem;
+            DateTime dt = startDateTime;
 
-            dt = startDateTime;
             // This counts whole months stepped from the start date, and the leftover days are then
             // divided by the length of the end month. From 15 Jan to 20 Mar there are 2 steps (to
             // 15 Feb and 15 Mar), plus 5/31, giving about 2.161.
@@ -758,8 +710,7 @@ namespace IxviVex
             // the result is 0.
             if (endDateTime > dt)
             {
-                rem = endDateTime.Subtract(dt);
-                remainder = rem.TotalDays;
+                remainder = endDateTime.Subtract(dt).TotalDays;
             }
 
             // The divisor is the length of the end date's month, not the month being partly
@@ -767,7 +718,6 @@ namespace IxviVex
             return transitions + (remainder / DateTime.DaysInMonth(endDateTime.Year, endDateTime.Month));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isWeekend(DateTime _date)
         {
             if (_date.DayOfWeek == DayOfWeek.Saturday || _date.DayOfWeek == DayOfWeek.Sunday)
@@ -775,21 +725,15 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isWorkDay(DateTime _date)
         {
             return !isWeekend(_date);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TimeUnits getTimeUnit(string _tu)
         {
-            string
-                t;
-
-            t = _tu.ToUpper();
             // Matching ignores case. An unknown unit, or an empty string, falls back to DAYS.
-            switch (t)
+            switch (_tu.ToUpper())
             {
                 case "SECONDS":
                     return TimeUnits.SECONDS;
@@ -810,7 +754,6 @@ namespace IxviVex
             return TimeUnits.DAYS;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Plural(int count, string singleSuffix = "", string puralSuffix = "s")
         {
             // Only a count of exactly 1 uses the singular suffix, so 0 and negative counts take
@@ -827,14 +770,12 @@ namespace IxviVex
         /// </summary>
         /// <param name="FILENAME">Filename to clean</param>
         /// <returns>string with no invalid filename characters</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CleanFilename(string FILENAME)
         {
             string
-                rval = "",
-                sFName;
+                rval = "";
             List<char>
-                pathSeparators;
+                invalidChars;
             int
                 i;
             char
@@ -842,14 +783,13 @@ namespace IxviVex
 
             // Invalid path characters are removed, not invalid filename characters, with '/' added
             // to them.
-            pathSeparators = new List<char>(Path.GetInvalidPathChars());
-            pathSeparators.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
+            invalidChars = new List<char>(Path.GetInvalidPathChars());
+            invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
-            sFName = FILENAME;
-            for (i = 0; i < sFName.Length; i++)
+            for (i = 0; i < FILENAME.Length; i++)
             {
-                c = sFName[i];
-                if (!pathSeparators.Contains(c))
+                c = FILENAME[i];
+                if (!invalidChars.Contains(c))
                     rval += c.ToString();
             }
 
@@ -864,14 +804,12 @@ namespace IxviVex
         /// <param name="FILENAME">Filename to clean</param>
         /// <param name="REPLACE_CHAR">character to replace any invalid filename char with</param>
         /// <returns>string with no invalid filename characters</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string CleanFilename(string FILENAME, string REPLACE_CHAR)
         {
             string
-                rval = "",
-                sFName;
+                rval = "";
             List<char>
-                pathSeparators;
+                invalidChars;
             int
                 i;
             char
@@ -879,14 +817,13 @@ namespace IxviVex
 
             // Same character set as CleanFilename. Each removed character is replaced by
             // REPLACE_CHAR when that is not empty.
-            pathSeparators = new List<char>(Path.GetInvalidPathChars());
-            pathSeparators.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
+            invalidChars = new List<char>(Path.GetInvalidPathChars());
+            invalidChars.Add('/'); // I add FORWARDSLASH manually because path string escape sequences like C:\ in ADO.Net connections
 
-            sFName = FILENAME;
-            for (i = 0; i < sFName.Length; i++)
+            for (i = 0; i < FILENAME.Length; i++)
             {
-                c = sFName[i];
-                if (pathSeparators.Contains(c))
+                c = FILENAME[i];
+                if (invalidChars.Contains(c))
                 {
                     if (!string.IsNullOrEmpty(REPLACE_CHAR))
                         rval += REPLACE_CHAR;
@@ -902,7 +839,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="OBJECTS">List of Strings to convert</param>
         /// <returns>list of strings, semi-colon delimited</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ListToString(List<string> OBJECTS)
         {
             StringBuilder
@@ -929,12 +865,9 @@ namespace IxviVex
         /// </summary>
         /// <param name="STRING">String of semi-colon delimited strings</param>
         /// <returns>List string of strings that were semi-colon delimited</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<string> StringToList(string STRING)
         {
-            List<string> retval;
-
-            retval = new List<string>();
+            List<string> retval = new List<string>();
             // Empty entries are removed before trimming, so "a; ;b" gives "a", "" and "b". A null
             // STRING throws.
             foreach (string c in STRING.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries))
@@ -954,7 +887,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="TEXT">text that needs to be trimmed</param>
         /// <param name="LENGTH">length of the trim</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string TrimToLength(string TEXT, int LENGTH)
         {
             // Null and empty text are returned unchanged.
@@ -968,7 +900,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="RAW_ABN">ABN to format</param>
         /// <returns>well formed ABN</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_ABN(string RAW_ABN)
         {
             // Only an 11-character input is grouped as 2-3-3-3, so "51824753556" becomes "51 824
@@ -983,7 +914,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STATE"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Get_AbbrieviatedState(string STATE)
         {
             PickList
@@ -1017,7 +947,6 @@ namespace IxviVex
         /// <param name="POSTCODE">Postcode</param>
         /// <param name="COUNTRY">Country</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Address_SingleLine(
             string ADDRESS1, 
             string ADDRESS2, 
@@ -1093,7 +1022,6 @@ namespace IxviVex
         /// <param name="STATE">State</param>
         /// <param name="POSTCODE">Postcode</param>
         /// <param name="COUNTRY">Country</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Format_Address_CommaSeparated(
             string ADDRESS1,
             string ADDRESS2,
@@ -1159,7 +1087,6 @@ namespace IxviVex
         /// <param name="_StringValue">string to parse</param>
         /// <param name="_DefaultValue">value to return if parse fails</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int convert_StringToInt(string _StringValue, int _DefaultValue)
         {
             int convertedVal;
@@ -1174,7 +1101,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STR"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal? ExtractDollarValue(string STR)
         {
             string val = string.Empty;
@@ -1218,7 +1144,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="STR"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static double? ExtractDollarValue_AsDouble(string STR)
         {
             string val = string.Empty;
@@ -1253,7 +1178,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal? ExtractDollarValue(string STR, out string STR_WITHOUTDOLLAR)
         {
             STR_WITHOUTDOLLAR = String.Empty;
@@ -1309,7 +1233,6 @@ namespace IxviVex
         /// <param name="_StringValue">string to parse</param>
         /// <param name="_DefaultValue">value to return if parse fails</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal convert_StringToDecimal(string _StringValue, decimal _DefaultValue)
         {
             decimal convertedVal;
@@ -1322,7 +1245,6 @@ namespace IxviVex
             return convertedVal;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDecimalValue(decimal _Value)
         {
             // Zero is shown as an empty string, not as 0.
@@ -1330,7 +1252,6 @@ namespace IxviVex
             else return _Value;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDateValue(DateTime _Value)
         {
             // MinValue and MaxValue are treated as "no date" and shown as empty.
@@ -1338,21 +1259,18 @@ namespace IxviVex
             else return _Value.ToString("yyyy-MM-dd");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatDateTimeValue(DateTime _Value)
         {
             if ((_Value == DateTime.MinValue) || (_Value == DateTime.MaxValue)) { return String.Empty; }
             else return _Value.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object formatTimeValue(DateTime _Value)
         {
             if ((_Value == DateTime.MinValue) || (_Value == DateTime.MaxValue)) { return String.Empty; }
             else return _Value.ToShortTimeString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string formatTimeValue(TimeSpan _Value)
         {
             var rvalue = "";
@@ -1375,7 +1293,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="_EmailAddress">string or integer to validate</param>
         /// <returns>true if email address is empty or valid</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool validate_EmailAddress(object _EmailAddress)
         {
             // Null or empty input counts as valid. The pattern is not anchored, so any text that
@@ -1392,7 +1309,6 @@ namespace IxviVex
 
         #region Details Field Methods
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string clean_Details(string formattedText)
         {
             if (!string.IsNullOrWhiteSpace(formattedText))
@@ -1416,7 +1332,6 @@ namespace IxviVex
         /// The return value is true only when a conversion happened. htmlRemoved is true for HTML,
         /// false for RTF and null when the text was returned as is.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool PlainTextDetails(string formattedText, out string plainText, out bool? htmlRemoved)
         {
             if (!string.IsNullOrWhiteSpace(formattedText))
@@ -1446,7 +1361,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="s">string to title case</param>
         /// <returns>title-cased string</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToProperCase(string s)
         {
             string result;
@@ -1485,7 +1399,6 @@ namespace IxviVex
         /// </summary>
         /// <param name="strText">string to title case</param>
         /// <returns>title-cased string</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToInitialCaps(string strText)
         {
             // Lowercasing first lets ToTitleCase change all-capital words, which it otherwise
@@ -1493,7 +1406,6 @@ namespace IxviVex
             return new CultureInfo("en-US").TextInfo.ToTitleCase(strText.ToLower());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isActForWebInstallation()
         {
             try
@@ -1505,14 +1417,12 @@ namespace IxviVex
             catch { return false; }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool UseHTMLDetails()
         {
             // HTML details are used only when the database major version is 22 or later.
             return actDB.Version.Major >= 22;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string FormatHTMLDetails(string plainText)
         {
             // Blank lines are dropped by the split, the ## markers are removed, and each remaining
@@ -1536,7 +1446,6 @@ namespace IxviVex
             return sb.ToString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setCalendarPermissions(Act.Framework.Users.User USER, Act.Framework.CalendarDelegates.CalendarAccessLevel ACCESSLEVEL)
         {
             Act.Framework.CalendarDelegates.UserCalendarDelegate[]
@@ -1569,25 +1478,20 @@ namespace IxviVex
         /// <param name="USER"></param>
         /// <param name="ACCESSLEVEL"></param>
         /// <param name="DELEGATEARRAY"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setCalendarPermissions(
             Act.Framework.Users.User USER,
             Act.Framework.CalendarDelegates.CalendarAccessLevel ACCESSLEVEL,
             Act.Framework.CalendarDelegates.UserCalendarDelegate[] DELEGATEARRAY
             )
         {
-            Act.Framework.CalendarDelegates.UserCalendarDelegate[]
-                dela;
             Act.Framework.CalendarDelegates.UserCalendarDelegate
                 delc;
             int
                 i;
 
-            dela = DELEGATEARRAY;
-
-            for (i = 0; i < dela.Length; i++)
+            for (i = 0; i < DELEGATEARRAY.Length; i++)
             {
-                delc = dela[i];
+                delc = DELEGATEARRAY[i];
                 // This changes the entries of the caller's array in place before writing it for
                 // USER.
                 if (delc.RoleID == actfwk.Roles.Role_Standard.RoleID)
@@ -1603,13 +1507,10 @@ namespace IxviVex
         ///     grants calendar access to each of the passed in users
         /// </summary>
         /// <param name="USERS"></param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void grantCalendarPermissions(Act.Framework.Users.User[] USERS)
         {
             Act.Framework.CalendarDelegates.UserCalendarDelegate[]
                 existingDELEGATES;
-            Act.Framework.Users.User[]
-                users;
             int
                 i;
             Act.Framework.Users.User
@@ -1619,15 +1520,13 @@ namespace IxviVex
             // every user in USERS.
             existingDELEGATES = actfwk.CalendarDelegates.UserDelegateList();
 
-            users = USERS;
-            for (i = 0; i < users.Length; i++)
+            for (i = 0; i < USERS.Length; i++)
             {
-                user = users[i];
+                user = USERS[i];
                 setCalendarPermissions(user, Act.Framework.CalendarDelegates.CalendarAccessLevel.Free, existingDELEGATES);
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CultureInfo getSystemRegionalSettings()
         {
             // This uses the system default locale, not the current user's regional settings.
@@ -1643,7 +1542,6 @@ namespace IxviVex
         /// <param name="_Value">Value to round</param>
         /// <param name="_Multiple">Multiple to round multiple_steps by</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static decimal MRound(decimal _Value, decimal _Multiple)
         {
             // decimal.Round uses banker's rounding, so MRound(25, 10) gives 20 while MRound(35,

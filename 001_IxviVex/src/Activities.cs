@@ -396,12 +396,12 @@ namespace IxviVex
         public string GetContactNames(Act.Framework.Activities.IActivity activity)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (Act.Framework.Activities.ActivityContact ac in activity.ActivityContacts)
+            foreach (Act.Framework.Activities.ActivityContact contact in activity.ActivityContacts)
             {
                 if (sb.Length > 0)
                     sb.Append(" and ");
 
-                sb.Append(ac.FirstName + " " + ac.LastName);
+                sb.Append(contact.FirstName + " " + contact.LastName);
             }
 
             return sb.ToString();
@@ -476,7 +476,6 @@ namespace IxviVex
                 }
                 catch (Exception)
                 {
-                    ;
                 }
             }
 
@@ -545,7 +544,7 @@ namespace IxviVex
             {
                 // A new activity is filled in below but not saved here. The caller must call
                 // Update for it to persist.
-                act = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(_Type, _StartDateTime, _EndDateTime, _ScheduleFor.ID);
+                act = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _EndDateTime, _ScheduleFor.ID);
             }
 
             act.ActivityContacts.Add(_C);
@@ -604,8 +603,7 @@ namespace IxviVex
                                                                             string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                             bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -625,8 +623,7 @@ namespace IxviVex
                                                                                 string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.SetCompanies(ac.actfwk.Companies.GetCompanyAsCompanyList(_C));
             activityTemplate.Regarding = _Regarding;
@@ -649,8 +646,7 @@ namespace IxviVex
                                                                             string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                             bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate = null;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                     _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetOpportunities(ac.actfwk.Opportunities.GetOpportunityAsOpportunityList(_O));
             if (_LinkToContacts)
@@ -678,8 +674,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Contacts.Contact _C, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes, string _Location)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
@@ -699,8 +694,7 @@ namespace IxviVex
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes,
                                                                                 Act.Framework.Activities.ActivityPriority _Priority, Color? colour)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID));
+            Act.Framework.Activities.ActivityTemplate activityTemplate = ac.actfwk.Activities.CreateActivity(_Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
@@ -720,8 +714,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Contacts.Contact _C, Act.Framework.Opportunities.OpportunityList _Opportunities, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             // A null opportunity list leaves the activity unlinked to opportunities.
             if (_Opportunities != null)
@@ -740,8 +733,7 @@ namespace IxviVex
         public Act.Framework.Activities.ActivityTemplate schedule_Activity(Act.Framework.Groups.Group _G, Act.Framework.Contacts.ContactList _Contacts, Act.Framework.Activities.ActivityType _Type, DateTime _StartDateTime, int _DurationMinutes, string _Regarding, string _Details, Act.Framework.Users.User _ScheduleFor,
                                                                                 bool _isTimeless, bool _hasAlarm, int _AlarmLeadMinutes)
         {
-            Act.Framework.Activities.ActivityTemplate activityTemplate;
-            activityTemplate = (Act.Framework.Activities.ActivityTemplate)actfwk.Activities.CreateActivity(
+            Act.Framework.Activities.ActivityTemplate activityTemplate = actfwk.Activities.CreateActivity(
                                _Type, _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
             activityTemplate.SetGroups(ac.actfwk.Groups.GetGroupAsGroupList(_G));
             // A null contact list falls back to the scheduled-for user's own contact, so the
@@ -880,7 +872,7 @@ namespace IxviVex
             foreach (Act.Framework.Contacts.Contact _c in _Contacts)
             {
                 Act.Framework.Activities.ActivityList activities = actfwk.Activities.GetActivitiesForContact(
-                    actSortCriteria, activityFilters, _c, (Act.Framework.Activities.FirstInstanceRestriction)0);
+                    actSortCriteria, activityFilters, _c, Act.Framework.Activities.FirstInstanceRestriction.Activity);
                 _ = activities.Count;
 
                 foreach (Act.Framework.Activities.Activity activity in activities)
@@ -917,7 +909,7 @@ namespace IxviVex
             foreach (Act.Framework.Contacts.Contact _c in _Contacts)
             {
                 Act.Framework.Activities.ActivityList activities = actfwk.Activities.GetActivitiesForContact(
-                    actSortCriteria, activityFilters, _c, (Act.Framework.Activities.FirstInstanceRestriction)0);
+                    actSortCriteria, activityFilters, _c, Act.Framework.Activities.FirstInstanceRestriction.Activity);
                 _ = activities.Count;
 
                 foreach (Act.Framework.Activities.Activity activity in activities)

@@ -55,7 +55,7 @@ namespace IxviVex
         /// <returns></returns>
         public CriteriaColumn GetCriteriaColumn(MutableEntityFieldDescriptor field)
         {
-            return (CriteriaColumn)actfwk.Lookups.GetCriteriaColumn(field);
+            return actfwk.Lookups.GetCriteriaColumn(field);
         }
 
         public List<string> GetFieldNames()
@@ -249,7 +249,7 @@ namespace IxviVex
         public PhoneNumberFieldDescriptor getPhoneNumberFieldDescriptor(MutableEntityFieldDescriptor fd)
         {
             // The phone descriptor is keyed by "TABLE.COLUMN", built from the field descriptor.
-            return (PhoneNumberFieldDescriptor)ac.actfwk.PhoneManager.GetPhoneNumberFieldDescriptor($"{fd.TableName}.{fd.ColumnName}");
+            return ac.actfwk.PhoneManager.GetPhoneNumberFieldDescriptor($"{fd.TableName}.{fd.ColumnName}");
         }
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace IxviVex
                     }
                     if (o is int)
                     {
-                        return (decimal)((int)o);
+                        return (int)o;
                     }
                     // decimal.TryParse uses the current culture, so "1,5" parses differently
                     // across locales.
@@ -845,9 +845,7 @@ namespace IxviVex
         {
             // if the description can't be found, the value itself is returned
 
-            string value;
-
-            value = getField_String(entity, fd);
+            string value = getField_String(entity, fd);
 
             // If the description can't be found, the value itself is returned. A description is
             // returned only when the value is non-blank, returnListDescription is true and the
@@ -1485,7 +1483,7 @@ namespace IxviVex
                     fd.Attributes[FieldProperty.Mask] = new MaskAttribute(fieldMask);
                     if (dropdownList != null)
                     {
-                        fd.Attributes[FieldProperty.PickListAttribute] = (FieldDescriptorAttribute)dropdownList;
+                        fd.Attributes[FieldProperty.PickListAttribute] = dropdownList;
                     }
                     break;
                 default:
@@ -1730,26 +1728,26 @@ namespace IxviVex
 
         public CompanyList ConvertToCompanyList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             // The same cast rule applies here. The IDs are collected in list order.
             foreach (var meRecord in meList)
             {
-                converter.Add(((MutableEntity)meRecord).ID);
+                ids.Add(((MutableEntity)meRecord).ID);
             }
 
-            return actfwk.Companies.GetCompaniesByID(null, converter.ToArray());
+            return actfwk.Companies.GetCompaniesByID(null, ids.ToArray());
         }
 
         public GroupList ConvertToGroupList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             // The same cast rule applies here. The IDs are collected in list order.
             foreach (var meRecord in meList)
             {
-                converter.Add(((MutableEntity)meRecord).ID);
+                ids.Add(((MutableEntity)meRecord).ID);
             }
 
-            return actfwk.Groups.GetGroupsByID(null, converter.ToArray());
+            return actfwk.Groups.GetGroupsByID(null, ids.ToArray());
         }
 
         /// <summary>
@@ -1759,15 +1757,15 @@ namespace IxviVex
         /// <returns>An OpportunityList object from the given MutableEntityList.</returns>
         public OpportunityList ConvertToOpportunityList(MutableEntityList meList)
         {
-            List<Guid> converter = new List<Guid>();
+            List<Guid> ids = new List<Guid>();
             IEnumerator entities = meList.GetEnumerator();
             // The same cast rule applies here. The IDs are collected in list order.
             while (entities.MoveNext())
             {
                 MutableEntity entity = (MutableEntity)entities.Current;
-                converter.Add(entity.ID);
+                ids.Add(entity.ID);
             }
-            return actfwk.Opportunities.GetOpportunitiesByID(null, converter.ToArray());
+            return actfwk.Opportunities.GetOpportunitiesByID(null, ids.ToArray());
         }
         #endregion
 

@@ -23,7 +23,6 @@ namespace IxviVex
     using Act.Shared.Collections;
     using System.Net.Http;
     using System.Net.Http.Headers;
-    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// Opportunity helper that adds product-line, user-field, note, lookup and sales-process access
@@ -36,7 +35,6 @@ namespace IxviVex
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal TotalDiscount(Opportunity opportunity)
         {
             // Stays zero for a null opportunity or one with no products.
@@ -59,29 +57,24 @@ namespace IxviVex
             return totalDiscount;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Opportunity getOppportunity(Guid _ID)
         {
             // Asks for a single ID and returns the first entry of the result.
             return (Opportunity)actfwk.Opportunities.GetOpportunitiesByID(null, new Guid[1] { _ID })[0];
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Product getProduct(string _Name)
         {
             return actfwk.Products.GetProductByName(_Name);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Product getProductByItemNumber(string _ItemNumber)
         {
             return (Product)actfwk.Products.GetProductByItemNumber(_ItemNumber);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getOpportunityProductFieldDescriptor(string _FieldName)
         {
-            CustomEntityFieldDescriptor fieldDescriptor = null;
             try
             {
                 Act.Framework.ComponentModel.DBFieldDescriptor[] descriptors = actfwk.Products.OpportunityProductManager.GetFieldDescriptors();
@@ -93,8 +86,7 @@ namespace IxviVex
                     if (descriptor.TableName + "." + descriptor.ColumnName == _FieldName
                         || _FieldName.ToLower() == descriptor.DisplayName.ToLower())
                     {
-                        fieldDescriptor = (CustomEntityFieldDescriptor)descriptor;
-                        return fieldDescriptor;
+                        return (CustomEntityFieldDescriptor)descriptor;
                     }
                 }
             }
@@ -104,7 +96,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find requested field descriptor!  Requested Field: {0}", _FieldName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getProductFieldDescriptor(string _FieldName)
         {
             return getSuperProductFieldDescriptor(_FieldName);
@@ -114,7 +105,6 @@ namespace IxviVex
         /// Looks up a custom product field by display name only, case-insensitively. Throws when
         /// nothing matches.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getSuperProductFieldDescriptor(string _FieldName)
         {
             CustomEntityFieldDescriptor[] productFieldDescriptors;
@@ -149,7 +139,6 @@ namespace IxviVex
         /// <summary>
         /// Matches only the exact, case-sensitive "Table.Column" form and never the display name.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CustomEntityFieldDescriptor getProductFieldDescriptor_ByColumnName(string _FieldName)
         {
             CustomEntityFieldDescriptor[] productFieldDescriptors;
@@ -172,7 +161,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getProductField_DateTime(OpportunityProduct _OppProduct, string _FieldName)
         {
             // The name is resolved through the inherited getFieldDescriptor, not through the
@@ -181,7 +169,6 @@ namespace IxviVex
             return this.getProductField_DateTime(_OppProduct, field);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getProductField_DateTime(OpportunityProduct _OppProduct, MutableEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue = null;
@@ -209,13 +196,12 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_String(OpportunityProduct _OppProduct, string _FieldName, bool _LongDateFormat = false)
         {
             CustomEntityFieldDescriptor fieldDescriptor = null;
             object _FieldValue;
             DateTime dateTime;
-            decimal decTime;
+            decimal amount;
 
             // A null product returns an empty string without resolving the field name, so an
             // unknown name does not throw in that case.
@@ -247,10 +233,10 @@ namespace IxviVex
                     }
                     if (fieldDescriptor.ACTFieldType == FieldDataType.Currency && _FieldValue.GetType() == typeof(decimal))
                     {
-                        decTime = (decimal)_FieldValue;
+                        amount = (decimal)_FieldValue;
                         // Currency always shows two decimals. For example, 12.5 becomes "12.50"
                         // and 3.456 becomes "3.46".
-                        return decTime.ToString("0.00");
+                        return amount.ToString("0.00");
                     }
                 }
                 // DBNull and null both fall through to the empty string.
@@ -267,11 +253,9 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_StringHTML(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, string _StringFormat = null)
         {
-            string value;
-            value = this.getProductField_String(_OppProduct, _FieldDescriptor, _StringFormat);
+            string value = this.getProductField_String(_OppProduct, _FieldDescriptor, _StringFormat);
             if (!string.IsNullOrEmpty(value))
             {
                 // Only one replacement is applied. Text that has line breaks keeps any doubled
@@ -289,12 +273,11 @@ namespace IxviVex
             return value;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string getProductField_String(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, string _StringFormat = null)
         {
             object _FieldValue = null;
             DateTime dateTime;
-            decimal decTime;
+            decimal amount;
 
             if (_OppProduct != null && _FieldDescriptor != null)
             {
@@ -319,8 +302,8 @@ namespace IxviVex
                     }
                     else if (_FieldDescriptor.ACTFieldType == FieldDataType.Currency && _FieldValue.GetType() == typeof(decimal))
                     {
-                        decTime = (decimal)_FieldValue;
-                        return decTime.ToString("0.00");
+                        amount = (decimal)_FieldValue;
+                        return amount.ToString("0.00");
                     }
                 }
                 // DBNull and null are both rendered as an empty string.
@@ -332,7 +315,6 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object getProductField(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             if (_FieldDescriptor != null && _OppProduct != null)
@@ -342,19 +324,16 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int? getProductField_IntN(OpportunityProduct oppProduct, string fieldName)
         {
             return this.getProductField_IntN(oppProduct, this.getProductFieldDescriptor(fieldName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int? getProductField_IntN(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             if (_FieldDescriptor != null && _OppProduct != null)
             {
-                object _FieldValue;
-                _FieldValue = _FieldDescriptor.GetValue(_OppProduct);
+                object _FieldValue = _FieldDescriptor.GetValue(_OppProduct);
 
                 if (_FieldValue != null)
                 {
@@ -386,36 +365,28 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName)
         {
-            CustomEntityFieldDescriptor field = null;
-
-            field = this.getProductFieldDescriptor(_FieldName);
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
             return this.getProductField_Decimal(_OppProduct, field);
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal? getProductField_DecimalN(OpportunityProduct _OppProduct, string _FieldName)
         {
-            CustomEntityFieldDescriptor field = null;
-
-            field = this.getProductFieldDescriptor(_FieldName);
-            // The cast never produces null. A missing value comes back as 0, not null.
-            return (decimal?)this.getProductField_Decimal(_OppProduct, field);
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
+            // The result is never null. A missing value comes back as 0, not null.
+            return this.getProductField_Decimal(_OppProduct, field);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, string _FieldName, decimal _DefaultValue)
         {
-            CustomEntityFieldDescriptor field = null;
+            CustomEntityFieldDescriptor field = this.getProductFieldDescriptor(_FieldName);
             decimal? returnValue;
 
-            field = this.getProductFieldDescriptor(_FieldName);
             // returnValue always has a value here, so the default applies only through the inner
             // call.
-            returnValue = (decimal?)(this.getProductField_Decimal(_OppProduct, field, _DefaultValue));
+            returnValue = this.getProductField_Decimal(_OppProduct, field, _DefaultValue);
             if (returnValue.HasValue)
             {
                 return returnValue.Value;
@@ -424,7 +395,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, decimal _DefaultValue)
         {
             object fieldValue = null;
@@ -458,7 +428,6 @@ namespace IxviVex
             return _DefaultValue;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getProductField_Decimal(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue = null;
@@ -489,7 +458,6 @@ namespace IxviVex
             return decimal.Zero;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool getProductField_Bool(OpportunityProduct _OppProduct, string _FieldName)
         {
             CustomEntityFieldDescriptor _FieldDescriptor = null;
@@ -521,7 +489,6 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool getProductField_Bool(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor)
         {
             object fieldValue;
@@ -545,7 +512,6 @@ namespace IxviVex
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int getProductField_Int(OpportunityProduct oppProduct, string fieldname, int defaultValue)
         {
             int? returnValue = getProductField_IntN(oppProduct, fieldname);
@@ -557,7 +523,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int getProductField_Int(OpportunityProduct _OppProduct, CustomEntityFieldDescriptor _FieldDescriptor, int _DefaultValue)
         {
             int? returnValue = this.getProductField_IntN(_OppProduct, _FieldDescriptor);
@@ -570,7 +535,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setProductField(OpportunityProduct _Product, string _FieldName, object _FieldValue)
         {
             try
@@ -579,8 +543,7 @@ namespace IxviVex
                 // by name. If no user matches, nothing changes.
                 if (_FieldName == "Manager" && _FieldValue != null && !string.IsNullOrEmpty(_FieldValue.ToString()))
                 {
-                    Act.Framework.Users.User newUser;
-                    newUser = ac.Users.getUser(null, _FieldValue.ToString(), false);
+                    Act.Framework.Users.User newUser = ac.Users.getUser(null, _FieldValue.ToString(), false);
 
                     if (newUser != null)
                     {
@@ -592,8 +555,7 @@ namespace IxviVex
 
                 // Every other name is resolved by display name, and that lookup throws when the
                 // name is unknown.
-                CustomEntityFieldDescriptor fieldDescriptor = null;
-                fieldDescriptor = this.getSuperProductFieldDescriptor(_FieldName);
+                CustomEntityFieldDescriptor fieldDescriptor = this.getSuperProductFieldDescriptor(_FieldName);
                 if (fieldDescriptor != null)
                 {
                     if (_FieldValue != null)
@@ -615,7 +577,6 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setProductField(OpportunityProduct _Product, CustomEntityFieldDescriptor _FieldDescriptor, object _FieldValue)
         {
             try
@@ -643,7 +604,6 @@ namespace IxviVex
         /// Converts a loosely typed value into the shape the field's Act! type expects before
         /// writing it. Null and empty text always clear the field.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setField(OpportunityProduct _Product, CustomEntityFieldDescriptor _FieldDescriptor, object _FieldValue)
         {
             if (_FieldDescriptor != null)
@@ -668,8 +628,7 @@ namespace IxviVex
                 // name-based setter. A user who is not found leaves the field unchanged.
                 if (_FieldDescriptor.DisplayName == "Manager")
                 {
-                    Act.Framework.Users.User newUser;
-                    newUser = ac.Users.getUser(null, fieldValueStr, false);
+                    Act.Framework.Users.User newUser = ac.Users.getUser(null, fieldValueStr, false);
 
                     if (newUser != null)
                     {
@@ -686,7 +645,6 @@ namespace IxviVex
                     case Act.Framework.Database.FieldDataType.Boolean:
 
                         bool b;
-                        b = false;
 
                         if (bool.TryParse(fieldValueStr.ToString(), out b))
                         {
@@ -864,19 +822,15 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct new_OpportunityProduct(string _Name, decimal _Cost, decimal _Price, decimal _Quantity, Opportunity opportunity = null)
         {
             // Defaults are an empty item number and zero discount.
             return new_OpportunityProduct( _Name, "",_Cost, _Price, _Quantity, decimal.Zero, opportunity);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct new_OpportunityProduct(string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount, Opportunity opportunity = null)
         {
-            OpportunityProduct newOppProd = null;
-
-            newOppProd = actfwk.Products.OpportunityProductManager.CreateCustomEntity();
+            OpportunityProduct newOppProd = actfwk.Products.OpportunityProductManager.CreateCustomEntity();
 
             newOppProd.Name = _Name;
             newOppProd.ItemNumber = _ItemNumber;
@@ -897,26 +851,22 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, decimal _Cost, decimal _Price, decimal _Quantity)
         {
             return this.add_OpportunityProduct(_Opp, _Name, "", _Cost, _Price, _Quantity);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity)
         {
             // Tries up to 5 times in total. Each failure shows a modal message box, so the calling
             // thread blocks until the user dismisses it.
             int retryCount = 0;
-            OpportunityProduct newProduct;
             while (true)
             {
                 try
                 {
                     // Each attempt builds and saves a new product from scratch.
-                    newProduct = this.add_OpportunityProduct(_Opp, _Name, _ItemNumber, _Cost, _Price, _Quantity, decimal.Zero);
-                    return newProduct;
+                    return this.add_OpportunityProduct(_Opp, _Name, _ItemNumber, _Cost, _Price, _Quantity, decimal.Zero);
                 }
                 catch (Exception e)
                 {
@@ -937,20 +887,16 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount)
         {
             return this.add_OpportunityProduct(_Opp, _Name, "", _Cost, _Price, _Quantity, _Discount);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityProduct add_OpportunityProduct(Opportunity _Opp, string _Name, string _ItemNumber, decimal _Cost, decimal _Price, decimal _Quantity, decimal _Discount)
         {
-            OpportunityProduct newOppProduct;
-
             // The product is created without an opportunity so that it is not saved yet. It is
             // attached and then saved once with Update below.
-            newOppProduct = new_OpportunityProduct(_Name, _Cost, _Price, _Quantity);
+            OpportunityProduct newOppProduct = new_OpportunityProduct(_Name, _Cost, _Price, _Quantity);
             newOppProduct.SetOpportunities(actfwk.Opportunities.GetOpportunityAsOpportunityList(_Opp));
 
             newOppProduct.Discount = _Discount;
@@ -962,7 +908,6 @@ namespace IxviVex
             return newOppProduct;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private object getUserFieldValue(Opportunity _Opportunity, int _UserFieldNumber)
         {
             object userfieldValue = null;
@@ -1003,12 +948,9 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal getUserField_Decimal(Opportunity _Opportunity, int _UserFieldNumber)
         {
-            object userFieldValue;
-
-            userFieldValue = this.getUserFieldValue(_Opportunity, _UserFieldNumber);
+            object userFieldValue = this.getUserFieldValue(_Opportunity, _UserFieldNumber);
             if (userFieldValue != null)
             {
                 if (userFieldValue.GetType() == typeof(decimal))
@@ -1020,7 +962,6 @@ namespace IxviVex
             return Convert.ToDecimal(0);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime getUserField_DateTime(Opportunity _Opportunity, int _UserFieldNumber)
         {
             object userFieldValue;
@@ -1043,7 +984,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setUserField(Opportunity _Opportunity, int _UserFieldNumber, object _FieldValue)
         {
 
@@ -1080,7 +1020,6 @@ namespace IxviVex
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDetailsText(Opportunity opportunity)
         {
             NoteSortCriteria[] noteSortCriteria;
@@ -1104,7 +1043,6 @@ namespace IxviVex
             return string.Empty;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Note GetDetailsNote(Opportunity opportunity)
         {
             NoteSortCriteria[] noteSortCriteria;
@@ -1126,7 +1064,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddDetailsNote(Opportunity opportunity, string noteDetails, DateTime? noteDateTime = null)
         {
             // With no time given, the note is dated now.
@@ -1142,7 +1079,6 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesEditedAfter(DateTime _EditDate)
         {
             MutableEntityFieldDescriptor field = this.getFieldDescriptor("EditDate");
@@ -1153,8 +1089,8 @@ namespace IxviVex
                 crit = new Act.Framework.Lookups.Criteria[]{
                     new Act.Framework.Lookups.Criteria(
                         LogicalOperator.None,
-                        (byte)0,
-                        (byte)0,
+                        0,
+                        0,
                         this.actfwk.Lookups.GetCriteriaColumn(field),
                         OperatorEnum.GreaterThan,
                         _EditDate.ToString())
@@ -1166,7 +1102,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesByField(string _SearchFieldName, object _SearchValue)
         {
             MutableEntityFieldDescriptor field = this.getFieldDescriptor(_SearchFieldName);
@@ -1174,7 +1109,6 @@ namespace IxviVex
             return this.getOpportunitiesByField(field, _SearchValue);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.OpportunityList getOpportunitiesByField(MutableEntityFieldDescriptor _SearchField, object _SearchValue)
         {
             if (_SearchField != null)
@@ -1182,8 +1116,8 @@ namespace IxviVex
                 Act.Framework.Lookups.Criteria[] crit = new Act.Framework.Lookups.Criteria[]{
                     new Act.Framework.Lookups.Criteria(
                         LogicalOperator.None,
-                        (byte)0,
-                        (byte)0,
+                        0,
+                        0,
                         this.actfwk.Lookups.GetCriteriaColumn(_SearchField),
                         OperatorEnum.EqualsWord,
                         _SearchValue)
@@ -1195,7 +1129,6 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SortCriteria[] SortByField(string _FieldName)
         {
             return new SortCriteria[]{
@@ -1205,7 +1138,6 @@ namespace IxviVex
 
         public SortCriteria[] SortByCreateDate
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 // A new array is built on each read.
@@ -1216,43 +1148,36 @@ namespace IxviVex
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Contacts.Contact getContact(Opportunity _Opportunity)
         {
-            Act.Framework.Contacts.ContactList contacts = null;
-
             // Returns the first linked contact by contact-name order, or null if there is none.
-            contacts = _Opportunity.GetContacts(this.ac.Contacts.SortBy_ContactName);
+            Act.Framework.Contacts.ContactList contacts = _Opportunity.GetContacts(this.ac.Contacts.SortBy_ContactName);
             if (contacts != null)
             {
                 if (contacts.Count > 0)
                 {
-                    return (Contact)contacts[0];
+                    return contacts[0];
                 }
             }
 
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Companies.Company getCompany(Opportunity _Opportunity)
         {
-            Act.Framework.Companies.CompanyList companies = null;
-
             // Returns the first linked company by company-name order, or null if there is none.
-            companies = _Opportunity.GetCompanies(this.ac.Companies.SortBy_CompanyName);
+            Act.Framework.Companies.CompanyList companies = _Opportunity.GetCompanies(this.ac.Companies.SortBy_CompanyName);
             if (companies != null)
             {
                 if (companies.Count > 0)
                 {
-                    return (Company)companies[0];
+                    return companies[0];
                 }
             }
 
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Act.Framework.Opportunities.Process GetProcess(string processName)
         {
             Act.Framework.Opportunities.Process[] processes;
@@ -1260,8 +1185,7 @@ namespace IxviVex
             processes = (Act.Framework.Opportunities.Process[])(actfwk.StageManager.ActiveProcesses);
             for (counter = 0; counter < processes.Length; counter++)
             {
-                Act.Framework.Opportunities.Process process;
-                process = processes[counter];
+                Act.Framework.Opportunities.Process process = processes[counter];
                 // Only the stored name is trimmed. The comparison is case-sensitive, so the caller
                 // must pass a trimmed name.
                 if (process.Name.Trim() == processName)
@@ -1273,7 +1197,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find process matching the given criteria.  No Process: {0}", processName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processStageNames)
         {
             // Expects "Process/Stage". Segments after the second are ignored, and text without a
@@ -1286,14 +1209,12 @@ namespace IxviVex
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processName, string stageName)
         {
             Act.Framework.Opportunities.Process process = this.GetProcess(processName);
             return this.GetStage(process, stageName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(Act.Framework.Opportunities.Process process, string stageName)
         {
             Stage[] stages;
@@ -1301,13 +1222,11 @@ namespace IxviVex
 
             if (process != null)
             {
-                stages = (Act.Framework.Opportunities.Stage[])(process.Stages);
+                stages = process.Stages;
 
                 for (counter = 0; counter < stages.Length; counter++)
                 {
-                    Stage stage;
-
-                    stage = stages[counter];
+                    Stage stage = stages[counter];
 
                     // Stage names must match exactly, including letter case.
                     if (stage.Name == stageName)
@@ -1318,15 +1237,12 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find the specified stage name.\r\nProcess: {0}\r\nStage: {1}", process.Name, stageName));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(string processName, int stageNumber)
         {
-            Act.Framework.Opportunities.Process process;
-            process = this.GetProcess(processName);
+            Act.Framework.Opportunities.Process process = this.GetProcess(processName);
             return this.GetStage(process, stageNumber);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Stage GetStage(Act.Framework.Opportunities.Process process, int stageNumber)
         {
             Stage[] stages;
@@ -1336,9 +1252,7 @@ namespace IxviVex
                 stages = process.Stages;
                 for (counter = 0; counter < stages.Length; counter++)
                 {
-                    Stage stage;
-
-                    stage = stages[counter];
+                    Stage stage = stages[counter];
 
                     // Matches the stage's Number property, not its position in the array.
                     if (stage.Number == stageNumber)
@@ -1348,7 +1262,6 @@ namespace IxviVex
             throw new Exception(string.Format("Failed to find the specified stage name.\r\nProcess: {0}\r\nStage Number: {1}", process.Name, stageNumber));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string StatusNumberToString(int statusNumber)
         {
             // Maps 0 to Pending, 1 to Lost, 2 to Won and 3 to Canceled. Any other number gives an
@@ -1369,7 +1282,6 @@ namespace IxviVex
             return "";
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OpportunityStatus GetOpportunityStatus(string statusString)
         {
             // Matches exact lowercase strings. Anything unrecognised, including null, gives
