@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
@@ -13,7 +12,6 @@ namespace IxviVex
 {
     public partial class GraphAPI
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task<bool> Delete_Contact(string emailContactId)
         {
             try
@@ -130,7 +128,6 @@ namespace IxviVex
         
         // Batching.
         
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BatchStep NewBatchStep_DeleteContact(string batchId, Contact emailContact)
         {
             /* "https://graph.microsoft.com/v1.0/users/{id | userPrincipalName}/contacts/{id} */
@@ -159,7 +156,6 @@ namespace IxviVex
         /// Builds one JSON batch step that either creates or updates a contact, optionally ordered
         /// after another step through dependsOn.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BatchStep NewBatchStep_CreateContact(string batchId, Contact emailContact, string dependsOn = null, string emailContactId = null)
         {
             // A null or empty emailContactId means a new contact (POST to the collection); any

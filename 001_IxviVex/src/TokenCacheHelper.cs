@@ -16,11 +16,9 @@ namespace IxviVex
         /// </summary>
         public static string CacheFilePath
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + @"msalcache.bin"; }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void BeforeAccessNotification(TokenCacheNotificationArgs args)
         {
             // The same lock guards the read here and the write below, so a load never sees a
@@ -36,7 +34,6 @@ namespace IxviVex
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void AfterAccessNotification(TokenCacheNotificationArgs args)
         {
             // if the access operation resulted in a cache update
@@ -52,7 +49,6 @@ namespace IxviVex
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void EnableSerialization(ITokenCache tokenCache)
         {
             // Both hooks must be registered together; without the after hook tokens are never
