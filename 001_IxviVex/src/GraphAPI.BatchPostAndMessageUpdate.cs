@@ -68,7 +68,7 @@ namespace IxviVex
             finalPatchBack.Append($"]}}");
 
             var resultX = new ResponseHandler(new Serializer());
-            var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), arg0: message.Id), finalPatchBack.ToString());
+            var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), message.Id), finalPatchBack.ToString());
             if (response.IsSuccessStatusCode)
                 return await resultX.HandleResponse<Message>(response);
             else

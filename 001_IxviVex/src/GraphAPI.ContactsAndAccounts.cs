@@ -79,7 +79,7 @@ namespace IxviVex
 		// Function for Anyone - Contact Management
 		public async Task<bool> DeleteContactId(string emailContactId)
 		{
-			string delURL = GetEndPointURL(graphAPIEndpoint_Contacts, true) + "/" + emailContactId;
+			string delURL = GetEndPointURL(graphAPIEndpoint_Contacts, true) + HttpSlash + emailContactId;
 			var resultData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 			HttpResponseMessage response = await DeleteHttpResponseWithToken(delURL);
 			// A null response means the send failed inside DeleteHttpResponseWithToken.

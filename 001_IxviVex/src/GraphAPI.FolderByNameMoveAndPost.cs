@@ -132,7 +132,7 @@ namespace IxviVex
             var requestMessage = new HttpRequestMessage(HttpMethod.Post, url);
 
             // Create the request content
-            requestMessage.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            requestMessage.Content = new StringContent(json, Encoding.UTF8, HttpJson);
 
             // Add Authorisation Header
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);

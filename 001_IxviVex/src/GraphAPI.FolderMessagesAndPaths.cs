@@ -109,7 +109,7 @@ namespace IxviVex
                 {
                     Logging.WriteLine(@"Root Folder : " + mailFolders[0], null, true, false, false);
 
-                    MailFolder rootFolder = await Get_MailFolder(mailFolders[0]); ;
+                    MailFolder rootFolder = await Get_MailFolder(mailFolders[0]);
                     if (rootFolder != null)
                     {
                         foundFolder = rootFolder;
@@ -129,7 +129,7 @@ namespace IxviVex
                                         Logging.Write(String.Format("Child Folder : count [{0}]", childFolders.Count), false, false, false);
                                         // Names are compared without regard to case or surrounding
                                         // spaces. When several children match, the first one wins.
-                                        foundFolder = childFolders.FirstOrDefault(f => f.DisplayName.ToString().ToUpper().Trim() == mailFolders[i].ToString().ToUpper().Trim());
+                                        foundFolder = childFolders.FirstOrDefault(f => f.DisplayName.ToUpper().Trim() == mailFolders[i].ToUpper().Trim());
                                         if (foundFolder != null)
                                         {
                                             tmp = tmp + " => " + foundFolder.DisplayName;
@@ -192,7 +192,7 @@ namespace IxviVex
                     // The server filter is checked again here by comparing names without regard to
                     // case or surrounding spaces. Only the first match is returned, so duplicate
                     // names at the top level cannot be told apart.
-                    MailFolder folder = folders.Value?.FirstOrDefault(f => f.DisplayName.ToString().ToUpper().Trim() == folderName.ToString().ToUpper().Trim()); ;
+                    MailFolder folder = folders.Value?.FirstOrDefault(f => f.DisplayName.ToUpper().Trim() == folderName.ToUpper().Trim());
                     if (folder != null)
                     {
                         Logging.WriteLine(string.Format(@"Folder : Display Name [{0}] found", folderName), false, true, true, false);

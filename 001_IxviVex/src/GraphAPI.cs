@@ -52,8 +52,7 @@ namespace IxviVex
                 // DELETE.
                 LapisTimerHelper.Start();
                 var categoryDeletionRequest =
-                    string.Concat(
-                        graphAPIEndpoint + "/me/contacts/" + emailContactId);
+                    graphAPIEndpoint + "/me/contacts/" + emailContactId;
 
                 // Only a contact carrying more than one category is a candidate for stripping;
                 // with zero or one category, or a null contact, control falls through to a full
@@ -132,14 +131,14 @@ namespace IxviVex
         {
             /* "https://graph.microsoft.com/v1.0/users/{id | userPrincipalName}/contacts/{id} */
             var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}",
-                $"{HttpSlash}", emailContact.Id);
+                HttpSlash, emailContact.Id);
 
             // A DELETE step has no body, yet it carries the same content-type and accept headers
             // as the create step.
             var headers = new Dictionary<string, string>();
 
             headers.Add(HttpContentType, HttpJson);
-            headers.Add("Accept", "application/json");
+            headers.Add("Accept", HttpJson);
 
             return new BatchStep
             {
@@ -168,12 +167,12 @@ namespace IxviVex
 
             // For example, a create posts to the bare contacts endpoint, while an update with id
             // "abc" targets that endpoint plus a slash and "abc".
-            var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}", (create ? string.Empty : string.Concat($"{HttpSlash}", emailContactId)));
+            var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}", (create ? string.Empty : string.Concat(HttpSlash, emailContactId)));
 
             var headers = new Dictionary<string, string>();
 
             headers.Add(HttpContentType, HttpJson);
-            headers.Add("Accept", "application/json");
+            headers.Add("Accept", HttpJson);
 
             var batchStep = new BatchStep();
 

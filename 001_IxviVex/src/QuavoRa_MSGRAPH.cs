@@ -315,7 +315,7 @@ namespace IxviVex
                 int nRequests = 0;
                 string nextLink = null;
 
-                Logging.WriteLine($"{Environment.NewLine}", false);
+                Logging.WriteLine(Environment.NewLine, false);
                 Logging.WriteLine($"Processing folder {parentFolderName}/{folderName}.");
                 Logging.WriteLine($"Last Sync DateTime {user.lastRun}");
 
