@@ -30,7 +30,6 @@ namespace IxviVex
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
                 DateFormatString = "yyyy-MM-ddTHH:mm:ssZ"
             });
-            var result = new ResponseHandler(new Serializer());
             HttpResponseMessage? response = await PostHttpResponseWithToken(url, json);
             if (response != null)
             {
@@ -41,7 +40,7 @@ namespace IxviVex
                 }
                 else
                 {
-                    string error = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                 }
             }
 
@@ -73,7 +72,7 @@ namespace IxviVex
                 return await resultX.HandleResponse<Message>(response);
             else
             {
-                string error = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
             }
             return null;
         }

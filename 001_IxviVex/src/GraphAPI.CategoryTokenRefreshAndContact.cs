@@ -62,12 +62,6 @@ namespace IxviVex
 
                         try
                         {
-                            Microsoft.Graph.OutlookCategory category = new Microsoft.Graph.OutlookCategory
-                            {
-                                DisplayName = displayName,
-                                Color = Microsoft.Graph.CategoryColor.Preset7
-                            };
-
                             // The colour sent is colourPreset, as passed in by the caller.
                             HttpResponseMessage postCategoryResponse = await PostHttpResponseWithToken(
                                 GetEndPointURL(graphAPIEndpoint_Categories),
@@ -205,8 +199,6 @@ namespace IxviVex
         {
             try
             {
-                Contact user;
-
                 // The response is disposed when the block exits, on both the return and the
                 // exception paths.
                 using (HttpResponseMessage createUserResponse = await PostHttpResponseWithToken(
@@ -219,9 +211,7 @@ namespace IxviVex
 
                         await createUserResponse.Content.ReadAsStringAsync();
 
-                        user = await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createUserResponse);
-
-                        return user;
+                        return await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createUserResponse);
                     }
                     else
                     {

@@ -72,7 +72,7 @@ namespace IxviVex
 				return (await contactData.HandleResponse<Contact>(response));
 			}
 
-			var responseString = await response.Content.ReadAsStringAsync();
+			await response.Content.ReadAsStringAsync();
 			return null;
 		}		
 		
@@ -80,7 +80,6 @@ namespace IxviVex
 		public async Task<bool> DeleteContactId(string emailContactId)
 		{
 			string delURL = GetEndPointURL(graphAPIEndpoint_Contacts, true) + HttpSlash + emailContactId;
-			var resultData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 			HttpResponseMessage response = await DeleteHttpResponseWithToken(delURL);
 			// A null response means the send failed inside DeleteHttpResponseWithToken.
 			if (response == null)
@@ -93,7 +92,7 @@ namespace IxviVex
 				return true;
 			}
 
-			string responseString = await response.Content.ReadAsStringAsync();
+			await response.Content.ReadAsStringAsync();
 			return false;
 		}		
 		
@@ -103,9 +102,7 @@ namespace IxviVex
 			GraphApp.ClientId = "YOUR_CLIENT_ID";
 			IEnumerable<IAccount> accounts = await GraphApp.PublicClientApp.GetAccountsAsync();
 			// The user name must match exactly, case included; null if no cached account matches.
-			var result = accounts.FirstOrDefault(x => x.Username == userAccount);
-			
-			return result;
+			return accounts.FirstOrDefault(x => x.Username == userAccount);
 		}
 	}
 }

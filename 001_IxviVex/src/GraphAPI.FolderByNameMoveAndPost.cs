@@ -102,12 +102,11 @@ namespace IxviVex
                 if (response.IsSuccessStatusCode)
                 {
                     var responseHandler = new ResponseHandler(new Serializer());
-                    var item = await responseHandler.HandleResponse<Message>(response);
-                    return item;
+                    return await responseHandler.HandleResponse<Message>(response);
                 }
                 else
                 {
-                    string json = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                     return null;
                 }
             }
@@ -142,8 +141,7 @@ namespace IxviVex
             try
             {
                 // Send request
-                HttpResponseMessage response = await client.SendAsync(requestMessage);
-                return response;
+                return await client.SendAsync(requestMessage);
             }
             catch (Exception ex)
             {

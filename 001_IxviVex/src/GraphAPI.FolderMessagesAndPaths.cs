@@ -159,7 +159,6 @@ namespace IxviVex
                                 }
                             }
                         }
-                        tmp = null;
                     }
                     else
                     {

@@ -87,21 +87,19 @@ namespace IxviVex
         /// </summary>
         public async Task<Site> GetRootSiteOfOrganization()
         {
-            GraphAPI g = this;
-
             Logging.Write($"Get Root Site of the Organization");
 
-            string getSiteEndPoint = GetEndPointURL(g.graphAPIEndpoint_Sites, false) + "/root";
+            string getSiteEndPoint = GetEndPointURL(graphAPIEndpoint_Sites, false) + "/root";
 
             while (true)
             {
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
-                HttpResponseMessage response = await g.GetHttpResponseWithToken(getSiteEndPoint);
+                HttpResponseMessage response = await GetHttpResponseWithToken(getSiteEndPoint);
                 if (response == null)
                     return null;
 
-                string responseAsString = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 Site site = response.IsSuccessStatusCode ? await responseHandler.HandleResponse<Site>(response) : null;
 
@@ -125,23 +123,21 @@ namespace IxviVex
         /// </summary>
         public async Task<List<Site>> GetAllSites()
         {
-            GraphAPI g = this;
-
             Logging.Write($"Get All Sites");
 
             List<Site> retLists = new List<Site>();
 
-            string getSitesEndPoint = GetEndPointURL(g.graphAPIEndpoint_Sites, false);
+            string getSitesEndPoint = GetEndPointURL(graphAPIEndpoint_Sites, false);
 
             do
             {
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
-                HttpResponseMessage response = await g.GetHttpResponseWithToken(getSitesEndPoint);
+                HttpResponseMessage response = await GetHttpResponseWithToken(getSitesEndPoint);
                 if (response == null || !response.IsSuccessStatusCode)
                     return null;
 
-                string responseAsString = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 // A null response here ends the loop like a page without a next link.
                 SiteSitesCollectionResponse siteSitesCollectionResponse = await responseHandler.HandleResponse<SiteSitesCollectionResponse>(response);

@@ -146,8 +146,6 @@ namespace IxviVex
                         url = this.GetNextPageUrl(folderChildrenResponse.AdditionalData);
                     }
                 }
-
-                response = null;
             } while (!string.IsNullOrWhiteSpace(url));
 
             return resultList;
@@ -162,19 +160,15 @@ namespace IxviVex
         /// <returns>Returns the contacts response or null</returns>
         public async Task<UserContactsCollectionResponse> GetUserContacts(string urlParameters)
         {
-            UserContactsCollectionResponse userContactsCollectionResponse = null;
             ResponseHandler responseHandler = new ResponseHandler(new Serializer());
             HttpResponseMessage response = null;
-            String url = null;
-            url = String.Format(this.GetEndPointURL(this.graphAPIEndpoint_Contacts, false), urlParameters);
+            String url = String.Format(this.GetEndPointURL(this.graphAPIEndpoint_Contacts, false), urlParameters);
             response = await this.GetHttpResponseWithToken(url);
             // A null response means the send itself failed; HTTP error statuses still reach the
             // response handler.
             if (response == null)
                 return null;
-            userContactsCollectionResponse =
-                await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
-            return userContactsCollectionResponse;
+            return await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
         }
         #endregion
     }

@@ -85,9 +85,6 @@ namespace IxviVex
         {
             Logging.WriteLine($"GetSingleMessageAsync: messageId=[{messageId}]");
 
-            // Prepare the HTTP response handler.
-            ResponseHandler responseHandler = new ResponseHandler(new Serializer());
-
             // The endpoint string is a format template whose placeholder receives the message id.
             var httpResponse = await GetHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessageValue, true), messageId));
 

@@ -32,9 +32,6 @@ namespace IxviVex
         /// </summary>
         private async Task<UserContactsCollectionResponse> GetUserContacts_Internal(string url, string urlParameters)
         {
-            HttpResponseMessage response = null;
-            Microsoft.Graph.ResponseHandler responseHandler = null;
-
             string myUrl = url;
 
             if ((string.IsNullOrWhiteSpace(myUrl)))
@@ -45,19 +42,18 @@ namespace IxviVex
             // GraphServiceClient._httpProvider.SendAsync() method
             // that just returns a response body to the caller
 
-            responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
-            response = await GetHttpResponseWithToken(myUrl, false);
+            Microsoft.Graph.ResponseHandler responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
+            HttpResponseMessage response = await GetHttpResponseWithToken(myUrl, false);
             if (response == null)
                 return (null);
 
-            string responseBody = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
 
             // A failed send or status yields null rather than an exception, so callers must check
             // for null before reading the collection.
             if (response.IsSuccessStatusCode)
             {
-                UserContactsCollectionResponse x = await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
-                return (x);
+                return await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
             }
             else
             {
@@ -88,7 +84,7 @@ namespace IxviVex
                 if (response == null || !response.IsSuccessStatusCode)
                     return (null);
 
-                string responseBody = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 SiteDrivesCollectionResponse sdcr = await responseHandler.HandleResponse<SiteDrivesCollectionResponse>(response);
                 if (sdcr != null && sdcr.Value != null && sdcr.Value.Count > 0)

@@ -26,8 +26,6 @@ namespace IxviVex
         GraphServiceClient graphClient = null;
         public async Task<bool> Authenticate(string clientId, string tenantId, string[] scopes, string emailAddress, SecureString password)
         {
-            bool success = false;
-
             // The tenant id selects the sign-in authority for the public client. The
             // username-password provider then uses these scopes for every Graph call.
             var publicClientApplication = PublicClientApplicationBuilder.Create(clientId).WithTenantId(tenantId).Build();
@@ -37,10 +35,9 @@ namespace IxviVex
             // Fetching the signed-in user makes the provider acquire a token with the given
             // credentials. A failed sign-in surfaces as an exception from this await, not as a
             // false result.
-            User user = await graphClient.Me.Request().WithUsernamePassword(emailAddress, password).GetAsync();
-            success = true;
+            await graphClient.Me.Request().WithUsernamePassword(emailAddress, password).GetAsync();
 
-            return success;
+            return true;
         }
 
         public async Task<MailFolder> GetEmailInboxSubfolder(string subfolderName)
@@ -169,9 +166,7 @@ namespace IxviVex
 
         public async Task<string> GetEmailDelta(MailFolder mailFolder, Func<Message, bool> processingFunction, bool plainTextBody = false)
         {
-            List<Message> messageList;
-
-            messageList = new List<Message>();
+            List<Message> messageList = new List<Message>();
 
             // The delta query returns the messages added or changed in the folder, 20 per page.
             IMessageDeltaRequest requestDelta = graphClient.Me.MailFolders[mailFolder.Id].Messages.Delta().Request().OrderBy("subject").Top(20);
@@ -297,9 +292,7 @@ namespace IxviVex
         public async Task<Microsoft.Graph.Contact> CreateContacts(Microsoft.Graph.Contact emailContact)
         {
             // Returns the contact as the server stored it, including the Id it assigned.
-            Microsoft.Graph.Contact contact = await graphClient.Me.Contacts.Request().AddAsync(emailContact);
-
-            return contact;
+            return await graphClient.Me.Contacts.Request().AddAsync(emailContact);
         }
     }
 }

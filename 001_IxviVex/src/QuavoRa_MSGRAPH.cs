@@ -42,8 +42,6 @@ namespace IxviVex
         // email sync 
         public async Task<bool> SyncEmailAsync(UserCredentials userMailbox, bool reprocessMessages)
         {
-            bool success = true;
-
             user = userMailbox;
             act.myUser = null;
 
@@ -123,10 +121,9 @@ namespace IxviVex
                 sentItemsAliases.Add("Élément envoyés");
                 sentItemsAliases.Add("Gesendet");
                 sentItemsAliases.Add("Messaggi inviati");
-                MailFolder sentItemsFolder = null;
                 // The well-known name "sentitems" finds the folder whatever its display language,
                 // so it does not depend on the alias list.
-                sentItemsFolder = await apiMSGraph.Get_WellKnownMailFolder("sentitems");
+                MailFolder sentItemsFolder = await apiMSGraph.Get_WellKnownMailFolder("sentitems");
                 if (sentItemsFolder != null)
                     Logging.WriteLine($"Sent Items folder name: {sentItemsFolder.DisplayName}, id: {sentItemsFolder.Id}");
                 else
@@ -194,7 +191,7 @@ namespace IxviVex
                         return false;
                 }
 
-                return success;
+                return true;
 
             }
             catch (Exception ex)
@@ -216,8 +213,7 @@ namespace IxviVex
         {
             if (lastRunDateTime != null && backDateMinutes != null && (int)backDateMinutes > 0)
             {
-                lastRunDateTime = lastRunDateTime.Value.AddMinutes(-1 * (int)backDateMinutes);
-                return lastRunDateTime;
+                return lastRunDateTime.Value.AddMinutes(-1 * (int)backDateMinutes);
             }
             return lastRunDateTime;
         }
@@ -281,8 +277,7 @@ namespace IxviVex
                     return null;
                 }
 
-                var foundFolder = await apiMSGraph.Get_MailFolder(folderToFind);
-                folder = foundFolder;
+                folder = await apiMSGraph.Get_MailFolder(folderToFind);
 
                 if (folder != null)
                     return GetFolder(folder, folderPath, parentPath).Result;
@@ -405,7 +400,6 @@ namespace IxviVex
                         Logging.WriteLine("No continuation requests", false);
                         nextLink = null;
                     }
-                    emails = null;
                     // An empty link ends the paging. Subfolders are visited only after every page
                     // of this folder.
                     if (string.IsNullOrWhiteSpace(nextLink))
