@@ -66,10 +66,10 @@ namespace IxviVex
             finalPatchBack.Append($"\"{newCategory}\"");
             finalPatchBack.Append($"]}}");
 
-            var resultX = new ResponseHandler(new Serializer());
+            var responseHandler = new ResponseHandler(new Serializer());
             var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), message.Id), finalPatchBack.ToString());
             if (response.IsSuccessStatusCode)
-                return await resultX.HandleResponse<Message>(response);
+                return await responseHandler.HandleResponse<Message>(response);
             else
             {
                 await response.Content.ReadAsStringAsync();

@@ -201,17 +201,17 @@ namespace IxviVex
             {
                 // The response is disposed when the block exits, on both the return and the
                 // exception paths.
-                using (HttpResponseMessage createUserResponse = await PostHttpResponseWithToken(
+                using (HttpResponseMessage createContactResponse = await PostHttpResponseWithToken(
                     GetEndPointURL(graphAPIEndpoint_Contacts),
                     JsonConvert.SerializeObject(emailContact)))
                 {
-                    if (createUserResponse != null)
+                    if (createContactResponse != null)
                     {
                         Microsoft.Graph.ResponseHandler responseHandler = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 
-                        await createUserResponse.Content.ReadAsStringAsync();
+                        await createContactResponse.Content.ReadAsStringAsync();
 
-                        return await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createUserResponse);
+                        return await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createContactResponse);
                     }
                     else
                     {

@@ -29,7 +29,7 @@ namespace IxviVex
         public string graphAPIEndpoint_Messages = "/mailFolders/{0}/messages";
         public string graphAPIEndpoint_SingleMessage = "/messages/{0}";
         public string graphAPIEndpoint_SingleMessageValue = "/messages/{0}/$value";
-        public string graphAPIEndpoint_MoveMessageValue = "/messages/{0}/move";
+        public string graphAPIEndpoint_MoveMessage = "/messages/{0}/move";
         public string graphAPIEndpoint_Sites = "/sites";
         public string graphAPIEndpoint_Drives = "/sites/{0}/drives";
         public string AppGraphApiEndpoint => GetEndPointURL("/mail");
@@ -55,7 +55,7 @@ namespace IxviVex
             return Task.FromResult(true);
         }
 
-        public Task<IAccount> GetAccount(string userAccount) => GetAccountsAsync(userAccount);
+        public Task<IAccount> GetAccount(string userAccount) => GetCachedAccountAsync(userAccount);
 
         public Task<bool> ValidateAccessToken() => VerifyTokenGraph();
 
@@ -90,7 +90,7 @@ namespace IxviVex
 
         public Task<List<MailFolder>> Get_MailFolders() => GetMailFoldersAsync();
 
-        public Task<List<MailFolder>> Get_ChildMailFolders(string parentFolderId) => GetMailFolders(parentFolderId);
+        public Task<List<MailFolder>> Get_ChildMailFolders(string parentFolderId) => GetChildMailFoldersAsync(parentFolderId);
 
         /// <summary>One page of a folder's messages since the given date; nextLink, when set, is the page to read.</summary>
         public Task<MailFolderMessagesCollectionResponse> Get_MailMessages(string folderId, string inActCategory, DateTimeOffset? receivedSince, string nextLink, bool isReceived, bool plainTextBody, bool includeAttachments)

@@ -62,14 +62,14 @@ namespace IxviVex
 			});
 			
 			
-			var contactData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
+			var responseHandler = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 			HttpResponseMessage response = await PostHttpResponseWithToken(url, data);
 			// On failure the caller gets null, and the error body read below is not returned.
 			if (response == null)
 				return null;
 			if (response.IsSuccessStatusCode)
 			{
-				return (await contactData.HandleResponse<Contact>(response));
+				return (await responseHandler.HandleResponse<Contact>(response));
 			}
 
 			await response.Content.ReadAsStringAsync();
@@ -97,7 +97,7 @@ namespace IxviVex
 		}		
 		
 		// Function for Anyone
-		public async Task<IAccount> GetAccountsAsync(string userAccount)
+		public async Task<IAccount> GetCachedAccountAsync(string userAccount)
 		{
 			GraphApp.ClientId = "YOUR_CLIENT_ID";
 			IEnumerable<IAccount> accounts = await GraphApp.PublicClientApp.GetAccountsAsync();

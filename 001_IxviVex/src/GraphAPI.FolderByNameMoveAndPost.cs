@@ -91,7 +91,7 @@ namespace IxviVex
                 string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(jsonPayload);
 
                 // Build the move endpoint URL
-                string requestUrl = string.Format(GetEndPointURL(graphAPIEndpoint_MoveMessageValue, true), message.Id);
+                string requestUrl = string.Format(GetEndPointURL(graphAPIEndpoint_MoveMessage, true), message.Id);
 
                 // The payload has the form {"destinationId":"<id>"}, and the message ID is placed
                 // into the endpoint template.

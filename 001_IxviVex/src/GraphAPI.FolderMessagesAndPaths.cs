@@ -113,14 +113,14 @@ namespace IxviVex
                     if (rootFolder != null)
                     {
                         foundFolder = rootFolder;
-                        string tmp = foundFolder.DisplayName;
+                        string searchedPath = foundFolder.DisplayName;
 
                         if (mailFolders.Length > 1)
                         {
                             i = 1;
                             while (true)
                             {
-                                Logging.Write(@"Searching [" + tmp + "] for [" + mailFolders[i] + "] ", null, false, false);
+                                Logging.Write(@"Searching [" + searchedPath + "] for [" + mailFolders[i] + "] ", null, false, false);
                                 List<MailFolder> childFolders = await Get_ChildMailFolders(foundFolder.Id);
                                 if (childFolders != null)
                                 {
@@ -132,7 +132,7 @@ namespace IxviVex
                                         foundFolder = childFolders.FirstOrDefault(f => f.DisplayName.ToUpper().Trim() == mailFolders[i].ToUpper().Trim());
                                         if (foundFolder != null)
                                         {
-                                            tmp = tmp + " => " + foundFolder.DisplayName;
+                                            searchedPath = searchedPath + " => " + foundFolder.DisplayName;
                                             Logging.WriteLine(@" found", false, true, false, false);
                                         }
                                         else
@@ -174,15 +174,15 @@ namespace IxviVex
         {
             // The address is put together from these pieces plus the folder name. A name that
             // contains a quote ends up unescaped inside the filter text.
-            string[] implicitClientEndpoint = new string[] { "mail", "folders", "?$filter=displayname eq '" };
+            string[] folderFilterUrlParts = new string[] { "mail", "folders", "?$filter=displayname eq '" };
             string urlComplement = "'" + "&$select=id,parentFolderID,displayname";
             MailFolderChildFoldersCollectionResponse folders = null;
 
             MailFolder responseResult = null;
             ResponseHandler responseHandler = new ResponseHandler(new Serializer());
             // The "mail" segment of AppGraphApiEndpoint is replaced with
-            // implicitClientEndpoint[0].
-            HttpResponseMessage httpResponse = await GetHttpResponseWithToken(AppGraphApiEndpoint.Replace("mail", implicitClientEndpoint[0]) + implicitClientEndpoint[1] + implicitClientEndpoint[2] + folderName + urlComplement, false, false);
+            // folderFilterUrlParts[0].
+            HttpResponseMessage httpResponse = await GetHttpResponseWithToken(AppGraphApiEndpoint.Replace("mail", folderFilterUrlParts[0]) + folderFilterUrlParts[1] + folderFilterUrlParts[2] + folderName + urlComplement, false, false);
             if (httpResponse.IsSuccessStatusCode)
             {
                 folders = await responseHandler.HandleResponse<MailFolderChildFoldersCollectionResponse>(httpResponse);

@@ -15,7 +15,7 @@ namespace IxviVex
         /// matches, ignoring case; returns null when no page holds a match. Matching stops at the
         /// first hit, so later pages are never fetched.
         /// </summary>
-        public async Task<MailFolder> SearchChildFoldersByFolderName(string folderName)
+        public async Task<MailFolder> SearchMailFoldersByName(string folderName)
         {
             Logging.Write("Searching for mail folder by name '" + folderName + "'");
 
@@ -125,7 +125,7 @@ namespace IxviVex
         {
             Logging.Write($"Get All Sites");
 
-            List<Site> retLists = new List<Site>();
+            List<Site> allSites = new List<Site>();
 
             string getSitesEndPoint = GetEndPointURL(graphAPIEndpoint_Sites, false);
 
@@ -148,7 +148,7 @@ namespace IxviVex
                     {
                         if (siteSitesCollectionResponse.Value.Count > 0)
                         {
-                            retLists.AddRange(siteSitesCollectionResponse.Value);
+                            allSites.AddRange(siteSitesCollectionResponse.Value);
                         }
                     }
                 }
@@ -159,9 +159,9 @@ namespace IxviVex
             } while (!string.IsNullOrEmpty(getSitesEndPoint));
 
             // Example: 1 gives "Found 1 site", 3 gives "Found 3 sites".
-            Logging.WriteLine("Found " + retLists.Count + " site" + ((retLists.Count == 1) ? "" : "s"));
+            Logging.WriteLine("Found " + allSites.Count + " site" + ((allSites.Count == 1) ? "" : "s"));
 
-            return retLists;
+            return allSites;
         }
     }
 }

@@ -89,7 +89,7 @@ namespace IxviVex
             return response;
         }
 
-        public async Task<List<Microsoft.Graph.MailFolder>> GetMailFolders(string parentFolderId)
+        public async Task<List<Microsoft.Graph.MailFolder>> GetChildMailFoldersAsync(string parentFolderId)
         {
             List<Microsoft.Graph.MailFolder> resultList = new List<Microsoft.Graph.MailFolder>();
             ResponseHandler responseHandler = new ResponseHandler(new Serializer());

@@ -86,13 +86,13 @@ namespace IxviVex
 
                 await response.Content.ReadAsStringAsync();
 
-                SiteDrivesCollectionResponse sdcr = await responseHandler.HandleResponse<SiteDrivesCollectionResponse>(response);
-                if (sdcr != null && sdcr.Value != null && sdcr.Value.Count > 0)
-                    drives.AddRange(sdcr.Value);
+                SiteDrivesCollectionResponse drivesPage = await responseHandler.HandleResponse<SiteDrivesCollectionResponse>(response);
+                if (drivesPage != null && drivesPage.Value != null && drivesPage.Value.Count > 0)
+                    drives.AddRange(drivesPage.Value);
 
                 // The loop ends only when NextLink is null or empty, so a page without a link is
                 // the last one, e.g. 3 pages of 200, 200 and 50 drives give 450.
-                myUrl = sdcr?.NextLink;
+                myUrl = drivesPage?.NextLink;
                 if (string.IsNullOrEmpty(myUrl))
                 {
                     // Adds the plural "s" unless exactly one drive was found, so 0 reads "0
@@ -107,7 +107,7 @@ namespace IxviVex
         /// ordinal), or null when none matches or the mailbox has no folders; only the folder list
         /// returned by Get_MailFolders is searched.
         /// </summary>
-        private async Task<MailFolder> GetMailFolderByPath_Local(string folderName)
+        private async Task<MailFolder> GetMailFolderByName_Local(string folderName)
         {
             // Get a list of mail folders.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;

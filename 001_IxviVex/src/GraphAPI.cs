@@ -51,7 +51,7 @@ namespace IxviVex
                 // The timer starts after the GET, so the logged time covers only the PATCH or
                 // DELETE.
                 LapisTimerHelper.Start();
-                var categoryDeletionRequest =
+                var contactRequestUrl =
                     graphAPIEndpoint + "/me/contacts/" + emailContactId;
 
                 // Only a contact carrying more than one category is a candidate for stripping;
@@ -82,13 +82,13 @@ namespace IxviVex
                         contact.Categories = categories;
                         // The whole contact fetched above is sent back, with only its category
                         // list changed.
-                        var emailObj = JsonConvert.SerializeObject(contact);
+                        var contactJson = JsonConvert.SerializeObject(contact);
 
-                        var patchRequest = new HttpRequestMessage(new HttpMethod(HttpPatch), categoryDeletionRequest);
+                        var patchRequest = new HttpRequestMessage(new HttpMethod(HttpPatch), contactRequestUrl);
                         patchRequest.Headers.Authorization =
                             new AuthenticationHeaderValue("bearer", authResult.AccessToken);
 
-                        patchRequest.Content = new StringContent(emailObj, System.Text.Encoding.UTF8, HttpJson);
+                        patchRequest.Content = new StringContent(contactJson, System.Text.Encoding.UTF8, HttpJson);
                         response = await httpClient.SendAsync(patchRequest);
 
                         Logging.Log(response.IsSuccessStatusCode
@@ -106,7 +106,7 @@ namespace IxviVex
                 // This URL targets /me, while the read above goes through Users[...] for the
                 // current profile address, so both must resolve to the same mailbox for the id to
                 // match.
-                response = await httpClient.DeleteAsync(categoryDeletionRequest);
+                response = await httpClient.DeleteAsync(contactRequestUrl);
                 Logging.Log(response.IsSuccessStatusCode
                     ? $"DELETE took {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}"
                     : $"DELETE failed after {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}");

@@ -289,7 +289,7 @@ namespace IxviVex
             return contactsList;
         }
 
-        public async Task<Microsoft.Graph.Contact> CreateContacts(Microsoft.Graph.Contact emailContact)
+        public async Task<Microsoft.Graph.Contact> CreateContact(Microsoft.Graph.Contact emailContact)
         {
             // Returns the contact as the server stored it, including the Id it assigned.
             return await graphClient.Me.Contacts.Request().AddAsync(emailContact);

@@ -81,13 +81,13 @@ namespace IxviVex
             if (!usingMasterAccount)
             {
 
-                bool masterAccountFailed = false;
+                bool categoryCreationFailed = false;
                 // add the system category if necessary
                 if (!string.IsNullOrWhiteSpace(s.inActCategory))
                 {
                     if (!await apiMSGraph.Add_OutlookCategory(s.inActCategory, "preset7"))
                     {
-                        masterAccountFailed = true;
+                        categoryCreationFailed = true;
                     }
                 }
 
@@ -95,11 +95,11 @@ namespace IxviVex
                 {
                     if (!await apiMSGraph.Add_OutlookCategory(s.notInActCategory, "preset4"))
                     {
-                        masterAccountFailed = true;
+                        categoryCreationFailed = true;
                     }
                 }
 
-                if (masterAccountFailed)
+                if (categoryCreationFailed)
                 {
                     Logging.WriteLine("Failed to add actat categories.");
                     if (!usingMasterAccount)
