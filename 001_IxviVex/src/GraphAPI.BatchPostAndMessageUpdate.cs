@@ -30,7 +30,6 @@ namespace IxviVex
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
                 DateFormatString = "yyyy-MM-ddTHH:mm:ssZ"
             });
-            var result = new ResponseHandler(new Serializer());
             HttpResponseMessage? response = await PostHttpResponseWithToken(url, json);
             if (response != null)
             {
@@ -41,7 +40,7 @@ namespace IxviVex
                 }
                 else
                 {
-                    string error = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                 }
             }
 
@@ -67,13 +66,13 @@ namespace IxviVex
             finalPatchBack.Append($"\"{newCategory}\"");
             finalPatchBack.Append($"]}}");
 
-            var resultX = new ResponseHandler(new Serializer());
-            var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), arg0: message.Id), finalPatchBack.ToString());
+            var responseHandler = new ResponseHandler(new Serializer());
+            var response = await PatchHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessage, true), message.Id), finalPatchBack.ToString());
             if (response.IsSuccessStatusCode)
-                return await resultX.HandleResponse<Message>(response);
+                return await responseHandler.HandleResponse<Message>(response);
             else
             {
-                string error = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
             }
             return null;
         }

@@ -62,12 +62,6 @@ namespace IxviVex
 
                         try
                         {
-                            Microsoft.Graph.OutlookCategory category = new Microsoft.Graph.OutlookCategory
-                            {
-                                DisplayName = displayName,
-                                Color = Microsoft.Graph.CategoryColor.Preset7
-                            };
-
                             // The colour sent is colourPreset, as passed in by the caller.
                             HttpResponseMessage postCategoryResponse = await PostHttpResponseWithToken(
                                 GetEndPointURL(graphAPIEndpoint_Categories),
@@ -205,23 +199,19 @@ namespace IxviVex
         {
             try
             {
-                Contact user;
-
                 // The response is disposed when the block exits, on both the return and the
                 // exception paths.
-                using (HttpResponseMessage createUserResponse = await PostHttpResponseWithToken(
+                using (HttpResponseMessage createContactResponse = await PostHttpResponseWithToken(
                     GetEndPointURL(graphAPIEndpoint_Contacts),
                     JsonConvert.SerializeObject(emailContact)))
                 {
-                    if (createUserResponse != null)
+                    if (createContactResponse != null)
                     {
                         Microsoft.Graph.ResponseHandler responseHandler = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 
-                        await createUserResponse.Content.ReadAsStringAsync();
+                        await createContactResponse.Content.ReadAsStringAsync();
 
-                        user = await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createUserResponse);
-
-                        return user;
+                        return await responseHandler.HandleResponse<Microsoft.Graph.Contact>(createContactResponse);
                     }
                     else
                     {

@@ -62,25 +62,24 @@ namespace IxviVex
 			});
 			
 			
-			var contactData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
+			var responseHandler = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
 			HttpResponseMessage response = await PostHttpResponseWithToken(url, data);
 			// On failure the caller gets null, and the error body read below is not returned.
 			if (response == null)
 				return null;
 			if (response.IsSuccessStatusCode)
 			{
-				return (await contactData.HandleResponse<Contact>(response));
+				return (await responseHandler.HandleResponse<Contact>(response));
 			}
 
-			var responseString = await response.Content.ReadAsStringAsync();
+			await response.Content.ReadAsStringAsync();
 			return null;
 		}		
 		
 		// Function for Anyone - Contact Management
 		public async Task<bool> DeleteContactId(string emailContactId)
 		{
-			string delURL = GetEndPointURL(graphAPIEndpoint_Contacts, true) + "/" + emailContactId;
-			var resultData = new Microsoft.Graph.ResponseHandler(new Microsoft.Graph.Serializer());
+			string delURL = GetEndPointURL(graphAPIEndpoint_Contacts, true) + HttpSlash + emailContactId;
 			HttpResponseMessage response = await DeleteHttpResponseWithToken(delURL);
 			// A null response means the send failed inside DeleteHttpResponseWithToken.
 			if (response == null)
@@ -93,19 +92,17 @@ namespace IxviVex
 				return true;
 			}
 
-			string responseString = await response.Content.ReadAsStringAsync();
+			await response.Content.ReadAsStringAsync();
 			return false;
 		}		
 		
 		// Function for Anyone
-		public async Task<IAccount> GetAccountsAsync(string userAccount)
+		public async Task<IAccount> GetCachedAccountAsync(string userAccount)
 		{
 			GraphApp.ClientId = "YOUR_CLIENT_ID";
 			IEnumerable<IAccount> accounts = await GraphApp.PublicClientApp.GetAccountsAsync();
 			// The user name must match exactly, case included; null if no cached account matches.
-			var result = accounts.FirstOrDefault(x => x.Username == userAccount);
-			
-			return result;
+			return accounts.FirstOrDefault(x => x.Username == userAccount);
 		}
 	}
 }

@@ -91,7 +91,7 @@ namespace IxviVex
                 string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(jsonPayload);
 
                 // Build the move endpoint URL
-                string requestUrl = string.Format(GetEndPointURL(graphAPIEndpoint_MoveMessageValue, true), message.Id);
+                string requestUrl = string.Format(GetEndPointURL(graphAPIEndpoint_MoveMessage, true), message.Id);
 
                 // The payload has the form {"destinationId":"<id>"}, and the message ID is placed
                 // into the endpoint template.
@@ -102,12 +102,11 @@ namespace IxviVex
                 if (response.IsSuccessStatusCode)
                 {
                     var responseHandler = new ResponseHandler(new Serializer());
-                    var item = await responseHandler.HandleResponse<Message>(response);
-                    return item;
+                    return await responseHandler.HandleResponse<Message>(response);
                 }
                 else
                 {
-                    string json = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                     return null;
                 }
             }
@@ -132,7 +131,7 @@ namespace IxviVex
             var requestMessage = new HttpRequestMessage(HttpMethod.Post, url);
 
             // Create the request content
-            requestMessage.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            requestMessage.Content = new StringContent(json, Encoding.UTF8, HttpJson);
 
             // Add Authorisation Header
             requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
@@ -142,8 +141,7 @@ namespace IxviVex
             try
             {
                 // Send request
-                HttpResponseMessage response = await client.SendAsync(requestMessage);
-                return response;
+                return await client.SendAsync(requestMessage);
             }
             catch (Exception ex)
             {

@@ -109,18 +109,18 @@ namespace IxviVex
                 {
                     Logging.WriteLine(@"Root Folder : " + mailFolders[0], null, true, false, false);
 
-                    MailFolder rootFolder = await Get_MailFolder(mailFolders[0]); ;
+                    MailFolder rootFolder = await Get_MailFolder(mailFolders[0]);
                     if (rootFolder != null)
                     {
                         foundFolder = rootFolder;
-                        string tmp = foundFolder.DisplayName;
+                        string searchedPath = foundFolder.DisplayName;
 
                         if (mailFolders.Length > 1)
                         {
                             i = 1;
                             while (true)
                             {
-                                Logging.Write(@"Searching [" + tmp + "] for [" + mailFolders[i] + "] ", null, false, false);
+                                Logging.Write(@"Searching [" + searchedPath + "] for [" + mailFolders[i] + "] ", null, false, false);
                                 List<MailFolder> childFolders = await Get_ChildMailFolders(foundFolder.Id);
                                 if (childFolders != null)
                                 {
@@ -129,10 +129,10 @@ namespace IxviVex
                                         Logging.Write(String.Format("Child Folder : count [{0}]", childFolders.Count), false, false, false);
                                         // Names are compared without regard to case or surrounding
                                         // spaces. When several children match, the first one wins.
-                                        foundFolder = childFolders.FirstOrDefault(f => f.DisplayName.ToString().ToUpper().Trim() == mailFolders[i].ToString().ToUpper().Trim());
+                                        foundFolder = childFolders.FirstOrDefault(f => f.DisplayName.ToUpper().Trim() == mailFolders[i].ToUpper().Trim());
                                         if (foundFolder != null)
                                         {
-                                            tmp = tmp + " => " + foundFolder.DisplayName;
+                                            searchedPath = searchedPath + " => " + foundFolder.DisplayName;
                                             Logging.WriteLine(@" found", false, true, false, false);
                                         }
                                         else
@@ -159,7 +159,6 @@ namespace IxviVex
                                 }
                             }
                         }
-                        tmp = null;
                     }
                     else
                     {
@@ -175,15 +174,15 @@ namespace IxviVex
         {
             // The address is put together from these pieces plus the folder name. A name that
             // contains a quote ends up unescaped inside the filter text.
-            string[] implicitClientEndpoint = new string[] { "mail", "folders", "?$filter=displayname eq '" };
+            string[] folderFilterUrlParts = new string[] { "mail", "folders", "?$filter=displayname eq '" };
             string urlComplement = "'" + "&$select=id,parentFolderID,displayname";
             MailFolderChildFoldersCollectionResponse folders = null;
 
             MailFolder responseResult = null;
             ResponseHandler responseHandler = new ResponseHandler(new Serializer());
             // The "mail" segment of AppGraphApiEndpoint is replaced with
-            // implicitClientEndpoint[0].
-            HttpResponseMessage httpResponse = await GetHttpResponseWithToken(AppGraphApiEndpoint.Replace("mail", implicitClientEndpoint[0]) + implicitClientEndpoint[1] + implicitClientEndpoint[2] + folderName + urlComplement, false, false);
+            // folderFilterUrlParts[0].
+            HttpResponseMessage httpResponse = await GetHttpResponseWithToken(AppGraphApiEndpoint.Replace("mail", folderFilterUrlParts[0]) + folderFilterUrlParts[1] + folderFilterUrlParts[2] + folderName + urlComplement, false, false);
             if (httpResponse.IsSuccessStatusCode)
             {
                 folders = await responseHandler.HandleResponse<MailFolderChildFoldersCollectionResponse>(httpResponse);
@@ -192,7 +191,7 @@ namespace IxviVex
                     // The server filter is checked again here by comparing names without regard to
                     // case or surrounding spaces. Only the first match is returned, so duplicate
                     // names at the top level cannot be told apart.
-                    MailFolder folder = folders.Value?.FirstOrDefault(f => f.DisplayName.ToString().ToUpper().Trim() == folderName.ToString().ToUpper().Trim()); ;
+                    MailFolder folder = folders.Value?.FirstOrDefault(f => f.DisplayName.ToUpper().Trim() == folderName.ToUpper().Trim());
                     if (folder != null)
                     {
                         Logging.WriteLine(string.Format(@"Folder : Display Name [{0}] found", folderName), false, true, true, false);

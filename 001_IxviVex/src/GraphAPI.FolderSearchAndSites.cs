@@ -15,7 +15,7 @@ namespace IxviVex
         /// matches, ignoring case; returns null when no page holds a match. Matching stops at the
         /// first hit, so later pages are never fetched.
         /// </summary>
-        public async Task<MailFolder> SearchChildFoldersByFolderName(string folderName)
+        public async Task<MailFolder> SearchMailFoldersByName(string folderName)
         {
             Logging.Write("Searching for mail folder by name '" + folderName + "'");
 
@@ -87,21 +87,19 @@ namespace IxviVex
         /// </summary>
         public async Task<Site> GetRootSiteOfOrganization()
         {
-            GraphAPI g = this;
-
             Logging.Write($"Get Root Site of the Organization");
 
-            string getSiteEndPoint = GetEndPointURL(g.graphAPIEndpoint_Sites, false) + "/root";
+            string getSiteEndPoint = GetEndPointURL(graphAPIEndpoint_Sites, false) + "/root";
 
             while (true)
             {
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
-                HttpResponseMessage response = await g.GetHttpResponseWithToken(getSiteEndPoint);
+                HttpResponseMessage response = await GetHttpResponseWithToken(getSiteEndPoint);
                 if (response == null)
                     return null;
 
-                string responseAsString = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 Site site = response.IsSuccessStatusCode ? await responseHandler.HandleResponse<Site>(response) : null;
 
@@ -125,23 +123,21 @@ namespace IxviVex
         /// </summary>
         public async Task<List<Site>> GetAllSites()
         {
-            GraphAPI g = this;
-
             Logging.Write($"Get All Sites");
 
-            List<Site> retLists = new List<Site>();
+            List<Site> allSites = new List<Site>();
 
-            string getSitesEndPoint = GetEndPointURL(g.graphAPIEndpoint_Sites, false);
+            string getSitesEndPoint = GetEndPointURL(graphAPIEndpoint_Sites, false);
 
             do
             {
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
-                HttpResponseMessage response = await g.GetHttpResponseWithToken(getSitesEndPoint);
+                HttpResponseMessage response = await GetHttpResponseWithToken(getSitesEndPoint);
                 if (response == null || !response.IsSuccessStatusCode)
                     return null;
 
-                string responseAsString = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
                 // A null response here ends the loop like a page without a next link.
                 SiteSitesCollectionResponse siteSitesCollectionResponse = await responseHandler.HandleResponse<SiteSitesCollectionResponse>(response);
@@ -152,7 +148,7 @@ namespace IxviVex
                     {
                         if (siteSitesCollectionResponse.Value.Count > 0)
                         {
-                            retLists.AddRange(siteSitesCollectionResponse.Value);
+                            allSites.AddRange(siteSitesCollectionResponse.Value);
                         }
                     }
                 }
@@ -163,9 +159,9 @@ namespace IxviVex
             } while (!string.IsNullOrEmpty(getSitesEndPoint));
 
             // Example: 1 gives "Found 1 site", 3 gives "Found 3 sites".
-            Logging.WriteLine("Found " + retLists.Count + " site" + ((retLists.Count == 1) ? "" : "s"));
+            Logging.WriteLine("Found " + allSites.Count + " site" + ((allSites.Count == 1) ? "" : "s"));
 
-            return retLists;
+            return allSites;
         }
     }
 }

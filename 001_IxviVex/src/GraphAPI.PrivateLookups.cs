@@ -32,9 +32,6 @@ namespace IxviVex
         /// </summary>
         private async Task<UserContactsCollectionResponse> GetUserContacts_Internal(string url, string urlParameters)
         {
-            HttpResponseMessage response = null;
-            Microsoft.Graph.ResponseHandler responseHandler = null;
-
             string myUrl = url;
 
             if ((string.IsNullOrWhiteSpace(myUrl)))
@@ -45,19 +42,18 @@ namespace IxviVex
             // GraphServiceClient._httpProvider.SendAsync() method
             // that just returns a response body to the caller
 
-            responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
-            response = await GetHttpResponseWithToken(myUrl, false);
+            Microsoft.Graph.ResponseHandler responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
+            HttpResponseMessage response = await GetHttpResponseWithToken(myUrl, false);
             if (response == null)
                 return (null);
 
-            string responseBody = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
 
             // A failed send or status yields null rather than an exception, so callers must check
             // for null before reading the collection.
             if (response.IsSuccessStatusCode)
             {
-                UserContactsCollectionResponse x = await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
-                return (x);
+                return await responseHandler.HandleResponse<UserContactsCollectionResponse>(response);
             }
             else
             {
@@ -88,15 +84,15 @@ namespace IxviVex
                 if (response == null || !response.IsSuccessStatusCode)
                     return (null);
 
-                string responseBody = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
 
-                SiteDrivesCollectionResponse sdcr = await responseHandler.HandleResponse<SiteDrivesCollectionResponse>(response);
-                if (sdcr != null && sdcr.Value != null && sdcr.Value.Count > 0)
-                    drives.AddRange(sdcr.Value);
+                SiteDrivesCollectionResponse drivesPage = await responseHandler.HandleResponse<SiteDrivesCollectionResponse>(response);
+                if (drivesPage != null && drivesPage.Value != null && drivesPage.Value.Count > 0)
+                    drives.AddRange(drivesPage.Value);
 
                 // The loop ends only when NextLink is null or empty, so a page without a link is
                 // the last one, e.g. 3 pages of 200, 200 and 50 drives give 450.
-                myUrl = sdcr?.NextLink;
+                myUrl = drivesPage?.NextLink;
                 if (string.IsNullOrEmpty(myUrl))
                 {
                     // Adds the plural "s" unless exactly one drive was found, so 0 reads "0
@@ -111,7 +107,7 @@ namespace IxviVex
         /// ordinal), or null when none matches or the mailbox has no folders; only the folder list
         /// returned by Get_MailFolders is searched.
         /// </summary>
-        private async Task<MailFolder> GetMailFolderByPath_Local(string folderName)
+        private async Task<MailFolder> GetMailFolderByName_Local(string folderName)
         {
             // Get a list of mail folders.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;

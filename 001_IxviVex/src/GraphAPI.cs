@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
@@ -13,7 +12,6 @@ namespace IxviVex
 {
     public partial class GraphAPI
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task<bool> Delete_Contact(string emailContactId)
         {
             try
@@ -53,9 +51,8 @@ namespace IxviVex
                 // The timer starts after the GET, so the logged time covers only the PATCH or
                 // DELETE.
                 LapisTimerHelper.Start();
-                var categoryDeletionRequest =
-                    string.Concat(
-                        graphAPIEndpoint + "/me/contacts/" + emailContactId);
+                var contactRequestUrl =
+                    graphAPIEndpoint + "/me/contacts/" + emailContactId;
 
                 // Only a contact carrying more than one category is a candidate for stripping;
                 // with zero or one category, or a null contact, control falls through to a full
@@ -85,13 +82,13 @@ namespace IxviVex
                         contact.Categories = categories;
                         // The whole contact fetched above is sent back, with only its category
                         // list changed.
-                        var emailObj = JsonConvert.SerializeObject(contact);
+                        var contactJson = JsonConvert.SerializeObject(contact);
 
-                        var patchRequest = new HttpRequestMessage(new HttpMethod(HttpPatch), categoryDeletionRequest);
+                        var patchRequest = new HttpRequestMessage(new HttpMethod(HttpPatch), contactRequestUrl);
                         patchRequest.Headers.Authorization =
                             new AuthenticationHeaderValue("bearer", authResult.AccessToken);
 
-                        patchRequest.Content = new StringContent(emailObj, System.Text.Encoding.UTF8, HttpJson);
+                        patchRequest.Content = new StringContent(contactJson, System.Text.Encoding.UTF8, HttpJson);
                         response = await httpClient.SendAsync(patchRequest);
 
                         Logging.Log(response.IsSuccessStatusCode
@@ -109,7 +106,7 @@ namespace IxviVex
                 // This URL targets /me, while the read above goes through Users[...] for the
                 // current profile address, so both must resolve to the same mailbox for the id to
                 // match.
-                response = await httpClient.DeleteAsync(categoryDeletionRequest);
+                response = await httpClient.DeleteAsync(contactRequestUrl);
                 Logging.Log(response.IsSuccessStatusCode
                     ? $"DELETE took {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}"
                     : $"DELETE failed after {LapisTimerHelper.LogElapsedTime()}{Environment.NewLine}{Environment.NewLine}Current Status: {response.StatusCode}{Environment.NewLine}{Environment.NewLine}Reason: {response.ReasonPhrase}{Environment.NewLine}{Environment.NewLine}Request Id:{Environment.NewLine}{response.Headers.GetValues("request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}Client Request Id:{Environment.NewLine}{response.Headers.GetValues("client-request-id").FirstOrDefault()}{Environment.NewLine}{Environment.NewLine}");
@@ -130,19 +127,18 @@ namespace IxviVex
         
         // Batching.
         
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BatchStep NewBatchStep_DeleteContact(string batchId, Contact emailContact)
         {
             /* "https://graph.microsoft.com/v1.0/users/{id | userPrincipalName}/contacts/{id} */
             var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}",
-                $"{HttpSlash}", emailContact.Id);
+                HttpSlash, emailContact.Id);
 
             // A DELETE step has no body, yet it carries the same content-type and accept headers
             // as the create step.
             var headers = new Dictionary<string, string>();
 
             headers.Add(HttpContentType, HttpJson);
-            headers.Add("Accept", "application/json");
+            headers.Add("Accept", HttpJson);
 
             return new BatchStep
             {
@@ -159,7 +155,6 @@ namespace IxviVex
         /// Builds one JSON batch step that either creates or updates a contact, optionally ordered
         /// after another step through dependsOn.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public BatchStep NewBatchStep_CreateContact(string batchId, Contact emailContact, string dependsOn = null, string emailContactId = null)
         {
             // A null or empty emailContactId means a new contact (POST to the collection); any
@@ -172,12 +167,12 @@ namespace IxviVex
 
             // For example, a create posts to the bare contacts endpoint, while an update with id
             // "abc" targets that endpoint plus a slash and "abc".
-            var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}", (create ? string.Empty : string.Concat($"{HttpSlash}", emailContactId)));
+            var url = string.Concat($"{HttpGraph}{graphAPIEndpoint_Contacts}", (create ? string.Empty : string.Concat(HttpSlash, emailContactId)));
 
             var headers = new Dictionary<string, string>();
 
             headers.Add(HttpContentType, HttpJson);
-            headers.Add("Accept", "application/json");
+            headers.Add("Accept", HttpJson);
 
             var batchStep = new BatchStep();
 
