@@ -545,7 +545,7 @@ namespace IxviVex
 				{
 					Attachment attachment = null;
 					Logging.WriteLine(Strings.Get(29838) + attachmentFilename, null, true, false, false, null);
-					attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					attachment = al.actfwk.SupplementalFileManager.CreateAttachment(AttachmentMate.History, attachmentFilename, Path.GetFileName(attachmentFilename), false);
 					try
 					{
 						h.Attachment = attachment;
@@ -701,10 +701,10 @@ namespace IxviVex
 							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)text));
 								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
 							}
-							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)item));
 							Logging.Write(fieldName + Strings.Get(31008) + item + Strings.Get(31018), false, false, false);
 						}
 					}
@@ -714,7 +714,7 @@ namespace IxviVex
 					Logging.Write(string.Format(Strings.Get(31030), list2.Count), false, false, false);
 					// Every criterion is built with the same joining operator. The last one gets a
 					// different value because nothing follows it to join to.
-					list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
+					list2[list2.Count - 1].LogicalOperator = LogicalOperator.End;
 					actContacts = al.actfwk.Lookups.LookupContactsReplace(list2.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 					return;
 				}
@@ -797,7 +797,7 @@ namespace IxviVex
 				}
 				foreach (string fieldName2 in searchFieldnames)
 				{
-					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress2));
+					list3.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName2)), OperatorEnum.Equals, (object)emailAddress2));
 					Logging.Write(fieldName2 + Strings.Get(31712) + emailAddress2 + Strings.Get(31722), false, false, false);
 				}
 			}
@@ -805,7 +805,7 @@ namespace IxviVex
 			{
 				Logging.Write(string.Format(Strings.Get(31734), list3.Count), false, false, false);
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
+				list3[list3.Count - 1].LogicalOperator = LogicalOperator.End;
 				actContacts = al.actfwk.Lookups.LookupContactsReplace(list3.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 				return;
 			}
@@ -852,8 +852,8 @@ namespace IxviVex
 				filters = new IFilterCriteria[3]
 				{
 					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)5), (ComparisonFilterCriteria.Operation)0, (object)subject),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)5), ComparisonFilterCriteria.Operation.Equal, (object)subject),
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 			}
 			else
@@ -861,7 +861,7 @@ namespace IxviVex
 				filters = new IFilterCriteria[2]
 				{
 					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 				// With no subject there is nothing to compare on the regarding field. Entities are
 				// instead checked for a history with an empty regarding, and the body is not
@@ -876,7 +876,7 @@ namespace IxviVex
 					List<Guid> list = new List<Guid>();
 					foreach (Company company in (DataList)actCompanies)
 					{
-						val = al.actfwk.Histories.GetHistories(sort, company, (AggregationType)1, filters, false);
+						val = al.actfwk.Histories.GetHistories(sort, company, AggregationType.Union, filters, false);
 						if (flag)
 						{
 							if (val != null && val.Count > 0)
@@ -1050,7 +1050,7 @@ namespace IxviVex
 				try
 				{
 					Logging.Write(Strings.Get(31816) + attachmentFilename + Strings.Get(31858), false, false, false);
-					Attachment attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					Attachment attachment = al.actfwk.SupplementalFileManager.CreateAttachment(AttachmentMate.History, attachmentFilename, Path.GetFileName(attachmentFilename), false);
 					al.actfwk.SupplementalFileManager.AddAttachment(attachment, ((History)actHistory).ID);
 					((History)actHistory).Update();
 					Logging.Successful();
@@ -1107,10 +1107,10 @@ namespace IxviVex
 							if (!string.IsNullOrEmpty(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)text));
 								Logging.Write(fieldName + Strings.Get(31988) + text + Strings.Get(31998), false, false, false);
 							}
-							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)item));
 							Logging.Write(fieldName + Strings.Get(32010) + item + Strings.Get(32020), false, false, false);
 						}
 					}
@@ -1121,7 +1121,7 @@ namespace IxviVex
 					return;
 				}
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
+				list2[list2.Count - 1].LogicalOperator = LogicalOperator.End;
 				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies((SortCriteria[])null);
 				return;
 			}
@@ -1135,7 +1135,7 @@ namespace IxviVex
 				}
 				foreach (string fieldName2 in searchFieldnames)
 				{
-					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress));
+					list3.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName2)), OperatorEnum.Equals, (object)emailAddress));
 					Logging.Write(fieldName2 + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
 				}
 			}
@@ -1146,7 +1146,7 @@ namespace IxviVex
 			}
 			Logging.Write(string.Format(Strings.Get(32164), list3.Count), false, false, false);
 			// As above, the final criterion's joining operator is reset before the lookup.
-			list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
+			list3[list3.Count - 1].LogicalOperator = LogicalOperator.End;
 			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies((SortCriteria[])null);
 		}
 
