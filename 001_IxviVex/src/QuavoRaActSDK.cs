@@ -206,7 +206,7 @@ namespace IxviVex
 		{
 			bool flag = false;
 			htEmailReceived = al.actfwk.Histories.GetHistoryType(s.emailReceivedHistory);
-			if (htEmailReceived != (HistoryType)null)
+			if (htEmailReceived != null)
 			{
 				Logging.WriteLine(Strings.Get(28070) + htEmailReceived.Name + Strings.Get(28146), null, true, false, false, null);
 			}
@@ -216,7 +216,7 @@ namespace IxviVex
 				flag = true;
 			}
 			htEmailSent = al.actfwk.Histories.GetHistoryType(s.emailSentHistory);
-			if (htEmailSent != (HistoryType)null)
+			if (htEmailSent != null)
 			{
 				Logging.WriteLine(Strings.Get(28242) + htEmailSent.Name + Strings.Get(28310), null, true, false, false, null);
 			}
@@ -238,7 +238,7 @@ namespace IxviVex
 		{
 			if (!string.IsNullOrWhiteSpace(actUsername))
 			{
-				myUser = al.Users.getUser(actUsername, (string)null, true);
+				myUser = al.Users.getUser(actUsername, null, true);
 			}
 			// When the name is blank or no user is found, the framework's logged-on user is used
 			// instead. After this method, myUser is never null unless that user is null.
@@ -442,11 +442,11 @@ namespace IxviVex
 				{
 					throw new Exception(Strings.Get(29128));
 				}
-				if (isRecieved && htEmailReceived == (HistoryType)null)
+				if (isRecieved && htEmailReceived == null)
 				{
 					throw new Exception(Strings.Get(29200));
 				}
-				if (!isRecieved && htEmailSent == (HistoryType)null)
+				if (!isRecieved && htEmailSent == null)
 				{
 					throw new Exception(Strings.Get(29290));
 				}
@@ -701,10 +701,10 @@ namespace IxviVex
 							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)text));
+								list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
 							}
-							list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)item));
+							list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(31008) + item + Strings.Get(31018), false, false, false);
 						}
 					}
@@ -778,7 +778,7 @@ namespace IxviVex
 						{
 						}
 					}
-					actContacts = al.actfwk.Contacts.GetContactsByID((SortCriteria[])null, contactIds.ToArray());
+					actContacts = al.actfwk.Contacts.GetContactsByID(null, contactIds.ToArray());
 				}
 				catch (Exception exception)
 				{
@@ -797,7 +797,7 @@ namespace IxviVex
 				}
 				foreach (string fieldName2 in searchFieldnames)
 				{
-					list3.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName2)), OperatorEnum.Equals, (object)emailAddress2));
+					list3.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName2)), OperatorEnum.Equals, emailAddress2));
 					Logging.Write(fieldName2 + Strings.Get(31712) + emailAddress2 + Strings.Get(31722), false, false, false);
 				}
 			}
@@ -851,17 +851,17 @@ namespace IxviVex
 			{
 				filters = new IFilterCriteria[3]
 				{
-					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)5), ComparisonFilterCriteria.Operation.Equal, (object)subject),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
+					new DateFilterCriteria(new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)5), ComparisonFilterCriteria.Operation.Equal, subject),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 			}
 			else
 			{
 				filters = new IFilterCriteria[2]
 				{
-					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
+					new DateFilterCriteria(new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 				// With no subject there is nothing to compare on the regarding field. Entities are
 				// instead checked for a history with an empty regarding, and the body is not
@@ -874,7 +874,7 @@ namespace IxviVex
 				if (actCompanies != null && actCompanies.Count > 0)
 				{
 					List<Guid> list = new List<Guid>();
-					foreach (Company company in (DataList)actCompanies)
+					foreach (Company company in actCompanies)
 					{
 						val = al.actfwk.Histories.GetHistories(sort, company, AggregationType.Union, filters, false);
 						if (flag)
@@ -882,7 +882,7 @@ namespace IxviVex
 							if (val != null && val.Count > 0)
 							{
 								bool found = false;
-								foreach (History history in (DataList)val)
+								foreach (History history in val)
 								{
 									if (string.IsNullOrEmpty(history.Regarding))
 									{
@@ -903,7 +903,7 @@ namespace IxviVex
 						else
 						{
 							bool matched = false;
-							foreach (History history2 in (DataList)val)
+							foreach (History history2 in val)
 							{
 								if (Converters.isEqualHTML(history2.Details, emailBody))
 								{
@@ -951,7 +951,7 @@ namespace IxviVex
 			if (actContacts != null && actContacts.Count > 0)
 			{
 				List<Guid> list2 = new List<Guid>();
-				foreach (Contact contact in (DataList)actContacts)
+				foreach (Contact contact in actContacts)
 				{
 					val = al.actfwk.Histories.GetHistories(sort, contact, filters);
 					if (flag)
@@ -959,7 +959,7 @@ namespace IxviVex
 						if (val != null && val.Count > 0)
 						{
 							bool found2 = false;
-							foreach (History history3 in (DataList)val)
+							foreach (History history3 in val)
 							{
 								if (string.IsNullOrEmpty(history3.Regarding))
 								{
@@ -969,18 +969,18 @@ namespace IxviVex
 							}
 							if (!found2)
 							{
-								list2.Add(((Entity)contact).ID);
+								list2.Add(contact.ID);
 							}
 						}
 					}
 					else if (val == null || val.Count == 0)
 					{
-						list2.Add(((Entity)contact).ID);
+						list2.Add(contact.ID);
 					}
 					else
 					{
 						bool matched2 = false;
-						foreach (History history4 in (DataList)val)
+						foreach (History history4 in val)
 						{
 							if (Converters.isEqualHTML(history4.Details, emailBody))
 							{
@@ -991,7 +991,7 @@ namespace IxviVex
 						}
 						if (!matched2)
 						{
-							list2.Add(((Entity)contact).ID);
+							list2.Add(contact.ID);
 						}
 					}
 				}
@@ -1107,10 +1107,10 @@ namespace IxviVex
 							if (!string.IsNullOrEmpty(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)text));
+								list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(31988) + text + Strings.Get(31998), false, false, false);
 							}
-							list2.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, (object)item));
+							list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(32010) + item + Strings.Get(32020), false, false, false);
 						}
 					}
@@ -1122,7 +1122,7 @@ namespace IxviVex
 				}
 				// As above, the final criterion's joining operator is reset before the lookup.
 				list2[list2.Count - 1].LogicalOperator = LogicalOperator.End;
-				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies((SortCriteria[])null);
+				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies(null);
 				return;
 			}
 			List<Criteria> list3 = new List<Criteria>();
@@ -1135,7 +1135,7 @@ namespace IxviVex
 				}
 				foreach (string fieldName2 in searchFieldnames)
 				{
-					list3.Add(new Criteria(LogicalOperator.Or, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName2)), OperatorEnum.Equals, (object)emailAddress));
+					list3.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName2)), OperatorEnum.Equals, emailAddress));
 					Logging.Write(fieldName2 + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
 				}
 			}
@@ -1147,7 +1147,7 @@ namespace IxviVex
 			Logging.Write(string.Format(Strings.Get(32164), list3.Count), false, false, false);
 			// As above, the final criterion's joining operator is reset before the lookup.
 			list3[list3.Count - 1].LogicalOperator = LogicalOperator.End;
-			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies((SortCriteria[])null);
+			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies(null);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
