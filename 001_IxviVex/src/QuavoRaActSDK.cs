@@ -204,7 +204,7 @@ namespace IxviVex
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void InitialiseDBObjects()
 		{
-			bool flag = false;
+			bool historyMissing = false;
 			htEmailReceived = al.actfwk.Histories.GetHistoryType(s.emailReceivedHistory);
 			if (htEmailReceived != null)
 			{
@@ -213,7 +213,7 @@ namespace IxviVex
 			else
 			{
 				Logging.WriteLine(Strings.Get(28152) + s.emailReceivedHistory + Strings.Get(28236), null, true, false, false, null);
-				flag = true;
+				historyMissing = true;
 			}
 			htEmailSent = al.actfwk.Histories.GetHistoryType(s.emailSentHistory);
 			if (htEmailSent != null)
@@ -223,11 +223,11 @@ namespace IxviVex
 			else
 			{
 				Logging.WriteLine(Strings.Get(28316) + s.emailSentHistory + Strings.Get(28392), null, true, false, false, null);
-				flag = true;
+				historyMissing = true;
 			}
 			// Both history types are looked up before throwing, so that every missing type gets
 			// its own log line.
-			if (flag)
+			if (historyMissing)
 			{
 				throw new Exception(Strings.Get(28398));
 			}
@@ -386,8 +386,8 @@ namespace IxviVex
 				stringBuilder.Append(Strings.Get(28952));
 				for (int j = 0; j < m.CcRecipients.Count(); j++)
 				{
-					Recipient recipient2 = m.CcRecipients.ElementAt(j);
-					if (recipient2 == null || recipient2.EmailAddress == null)
+					Recipient recipient = m.CcRecipients.ElementAt(j);
+					if (recipient == null || recipient.EmailAddress == null)
 					{
 						continue;
 					}
@@ -395,7 +395,7 @@ namespace IxviVex
 					{
 						stringBuilder.Append(Strings.Get(28964));
 					}
-					stringBuilder.Append(recipient2.EmailAddress.Name + Strings.Get(28972) + recipient2.EmailAddress.Address + Strings.Get(28980));
+					stringBuilder.Append(recipient.EmailAddress.Name + Strings.Get(28972) + recipient.EmailAddress.Address + Strings.Get(28980));
 				}
 				stringBuilder.AppendLine();
 			}
@@ -404,8 +404,8 @@ namespace IxviVex
 				stringBuilder.Append(Strings.Get(28986));
 				for (int k = 0; k < m.BccRecipients.Count(); k++)
 				{
-					Recipient recipient3 = m.BccRecipients.ElementAt(k);
-					if (recipient3 == null || recipient3.EmailAddress == null)
+					Recipient recipient = m.BccRecipients.ElementAt(k);
+					if (recipient == null || recipient.EmailAddress == null)
 					{
 						continue;
 					}
@@ -413,7 +413,7 @@ namespace IxviVex
 					{
 						stringBuilder.Append(Strings.Get(29000));
 					}
-					stringBuilder.Append(recipient3.EmailAddress.Name + Strings.Get(29008) + recipient3.EmailAddress.Address + Strings.Get(29016));
+					stringBuilder.Append(recipient.EmailAddress.Name + Strings.Get(29008) + recipient.EmailAddress.Address + Strings.Get(29016));
 				}
 				stringBuilder.AppendLine();
 			}
@@ -472,7 +472,7 @@ namespace IxviVex
 				CompanyList actCompanies = this.actCompanies;
 				Guid empty = Guid.Empty;
 				HistoryType ht = isRecieved ? htEmailReceived : htEmailSent;
-				bool saveAsDefault = false;
+				bool isPrivate = false;
 				DateTime regardingDateTime = date;
 				DateTime notificationDateTime = date;
 				string regarding = subject;
@@ -480,28 +480,28 @@ namespace IxviVex
 				string details = !s.subjectOnly ? bodyText : "";
 				Guid userId = ((User)myUser).ID;
 				// The current user's ID is passed for both user arguments.
-				History val = histories.CreateHistory(actContacts, (GroupList)null, actCompanies, empty, ht, saveAsDefault, regardingDateTime, notificationDateTime, regarding, details, (Attachment)null, ((User)myUser).ID, userId);
+				History history = histories.CreateHistory(actContacts, (GroupList)null, actCompanies, empty, ht, isPrivate, regardingDateTime, notificationDateTime, regarding, details, (Attachment)null, ((User)myUser).ID, userId);
 				Logging.WriteLine(Strings.Get(29558), false, true, false, false, null);
 				// The history must be saved before attaching, because both attach paths use its
 				// ID.
-				val.Update();
+				history.Update();
 				if (!string.IsNullOrWhiteSpace(attachmentFilename) && File.Exists(attachmentFilename))
 				{
-					bool flag = false;
+					bool attached = false;
 					// A configured SQL connection string switches to copying the file into the
 					// database's attachment folder directly. Without one, the framework attachment
 					// API is used.
 					if (string.IsNullOrWhiteSpace(s.sqlConnection))
 					{
-						flag = AttachFile(val, attachmentFilename);
+						attached = AttachFile(history, attachmentFilename);
 					}
 					else
 					{
-						flag = AttachFileSQL(val, attachmentFilename);
+						attached = AttachFileSQL(history, attachmentFilename);
 					}
 					// The temporary file is deleted only on request and after a successful attach. A
 					// delete failure is logged and does not change the true result.
-					if (flag && deleteAttachmentFiles)
+					if (attached && deleteAttachmentFiles)
 					{
 						try
 						{
@@ -520,9 +520,9 @@ namespace IxviVex
 					}
 				}
 			}
-			catch (Exception exception2)
+			catch (Exception ex)
 			{
-				Logging.Write(string.Format(Strings.Get(29724), exception2.GetType(), exception2.Message), null, false, false);
+				Logging.Write(string.Format(Strings.Get(29724), ex.GetType(), ex.Message), null, false, false);
 				Logging.Failed(null);
 				return false;
 			}
@@ -598,7 +598,7 @@ namespace IxviVex
 				string text = new SqlCommand(cmdText, sqlConnection).ExecuteScalar() as string;
 				try
 				{
-					string systemFilename2 = string.Concat(new string[5]
+					string targetPath = string.Concat(new string[5]
 					{
 						Path.GetDirectoryName(text),
 						Strings.Get(30282),
@@ -609,16 +609,16 @@ namespace IxviVex
 					// This picks a file name not yet used in the attachment folder. If the plain
 					// file name is taken, the history ID is added, and then a counter, until a
 					// free name is found.
-					systemFilename2 = getAttachmentFilename(Path.GetDirectoryName(text) + Strings.Get(30348) + Path.GetFileNameWithoutExtension(text) + Strings.Get(30354), systemFilename, systemFilename2, h.ID.ToString(Strings.Get(30414)), 1);
+					targetPath = getAttachmentFilename(Path.GetDirectoryName(text) + Strings.Get(30348) + Path.GetFileNameWithoutExtension(text) + Strings.Get(30354), systemFilename, targetPath, h.ID.ToString(Strings.Get(30414)), 1);
 					if (File.Exists(attachmentFilename))
 					{
-						Logging.WriteLine(Strings.Get(30420) + systemFilename2, null, true, false, false, null);
+						Logging.WriteLine(Strings.Get(30420) + targetPath, null, true, false, false, null);
 					}
 					// File.Copy without overwrite throws if the target exists. The name chosen
 					// above avoids that.
-					File.Copy(attachmentFilename, systemFilename2);
+					File.Copy(attachmentFilename, targetPath);
 					// The file name is escaped because it is formatted straight into the SQL text.
-					string escapedFilename = ActSQL.escapeValue(Path.GetFileName(systemFilename2));
+					string escapedFilename = ActSQL.escapeValue(Path.GetFileName(targetPath));
 					new SqlCommand(string.Format(Strings.Get(30502), escapedFilename, escapedFilename, h.ID), sqlConnection).ExecuteNonQuery();
 					// The connection is closed only on success. On failure it is left to the catch
 					// blocks.
@@ -686,14 +686,14 @@ namespace IxviVex
 			// is set, addresses are ignored entirely.
 			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
 			{
-				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
-				List<Criteria> list2 = new List<Criteria>();
+				List<string> identifiers = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> subjectCriteria = new List<Criteria>();
 				Logging.Write(Strings.Get(30948), false, false, false);
-				if (list != null && list.Count > 0)
+				if (identifiers != null && identifiers.Count > 0)
 				{
 					foreach (string fieldName in searchFieldnames)
 					{
-						foreach (string item in list)
+						foreach (string item in identifiers)
 						{
 							// When a start marker is configured, the identifier is also searched
 							// with the marker put in front. For example, marker "#" and identifier
@@ -701,21 +701,21 @@ namespace IxviVex
 							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
+								subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
 							}
-							list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
+							subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(31008) + item + Strings.Get(31018), false, false, false);
 						}
 					}
 				}
-				if (list2.Count > 0)
+				if (subjectCriteria.Count > 0)
 				{
-					Logging.Write(string.Format(Strings.Get(31030), list2.Count), false, false, false);
+					Logging.Write(string.Format(Strings.Get(31030), subjectCriteria.Count), false, false, false);
 					// Every criterion is built with the same joining operator. The last one gets a
 					// different value because nothing follows it to join to.
-					list2[list2.Count - 1].LogicalOperator = LogicalOperator.End;
-					actContacts = al.actfwk.Lookups.LookupContactsReplace(list2.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+					subjectCriteria[subjectCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+					actContacts = al.actfwk.Lookups.LookupContactsReplace(subjectCriteria.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 					return;
 				}
 				// No identifiers were found in the subject, so the contact list stays null.
@@ -787,26 +787,26 @@ namespace IxviVex
 				}
 				return;
 			}
-			List<Criteria> list3 = new List<Criteria>();
+			List<Criteria> addressCriteria = new List<Criteria>();
 			Logging.Write(Strings.Get(31674), false, false, false);
-			foreach (string emailAddress2 in emailAddresses)
+			foreach (string emailAddress in emailAddresses)
 			{
-				if (string.IsNullOrWhiteSpace(emailAddress2))
+				if (string.IsNullOrWhiteSpace(emailAddress))
 				{
 					continue;
 				}
-				foreach (string fieldName2 in searchFieldnames)
+				foreach (string fieldName in searchFieldnames)
 				{
-					list3.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName2)), OperatorEnum.Equals, emailAddress2));
-					Logging.Write(fieldName2 + Strings.Get(31712) + emailAddress2 + Strings.Get(31722), false, false, false);
+					addressCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, emailAddress));
+					Logging.Write(fieldName + Strings.Get(31712) + emailAddress + Strings.Get(31722), false, false, false);
 				}
 			}
-			if (list3.Count > 0)
+			if (addressCriteria.Count > 0)
 			{
-				Logging.Write(string.Format(Strings.Get(31734), list3.Count), false, false, false);
+				Logging.Write(string.Format(Strings.Get(31734), addressCriteria.Count), false, false, false);
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list3[list3.Count - 1].LogicalOperator = LogicalOperator.End;
-				actContacts = al.actfwk.Lookups.LookupContactsReplace(list3.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+				addressCriteria[addressCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+				actContacts = al.actfwk.Lookups.LookupContactsReplace(addressCriteria.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 				return;
 			}
 			Logging.Write(Strings.Get(31748), null, false, false);
@@ -830,8 +830,8 @@ namespace IxviVex
 			// times are converted to local time before the minute is truncated.
 			DateTimeOffset? dateTimeOffset = isReceived ? m.ReceivedDateTime : m.SentDateTime;
 			DateTimeOffset localTime = dateTimeOffset.Value.ToLocalTime();
-			DateTime sentTime = localTime.DateTime;
-			return AlreadyAttached(sentTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
+			DateTime messageTime = localTime.DateTime;
+			return AlreadyAttached(messageTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -841,7 +841,7 @@ namespace IxviVex
 			existingHistory = null;
 			HistorySortCriteria[] sort = new HistorySortCriteria[0];
 			IFilterCriteria[] filters = null;
-			bool flag = false;
+			bool noSubject = false;
 			int historyTypeId = isReceived ? htEmailReceived.HistoryTypeId : htEmailSent.HistoryTypeId;
 			// The time is cut to the whole minute, and the date filter uses it as both start and
 			// end. For example, 14:37:52.810 becomes 14:37:00. This lets a message match a history
@@ -866,23 +866,23 @@ namespace IxviVex
 				// With no subject there is nothing to compare on the regarding field. Entities are
 				// instead checked for a history with an empty regarding, and the body is not
 				// compared.
-				flag = true;
+				noSubject = true;
 			}
-			HistoryList val = null;
+			HistoryList histories = null;
 			if (linkToCompany)
 			{
 				if (actCompanies != null && actCompanies.Count > 0)
 				{
-					List<Guid> list = new List<Guid>();
+					List<Guid> unmatchedIds = new List<Guid>();
 					foreach (Company company in actCompanies)
 					{
-						val = al.actfwk.Histories.GetHistories(sort, company, AggregationType.Union, filters, false);
-						if (flag)
+						histories = al.actfwk.Histories.GetHistories(sort, company, AggregationType.Union, filters, false);
+						if (noSubject)
 						{
-							if (val != null && val.Count > 0)
+							if (histories != null && histories.Count > 0)
 							{
 								bool found = false;
-								foreach (History history in val)
+								foreach (History history in histories)
 								{
 									if (string.IsNullOrEmpty(history.Regarding))
 									{
@@ -892,36 +892,36 @@ namespace IxviVex
 								}
 								if (!found)
 								{
-									list.Add(((Entity)company).ID);
+									unmatchedIds.Add(((Entity)company).ID);
 								}
 							}
 						}
-						else if (val == null || val.Count == 0)
+						else if (histories == null || histories.Count == 0)
 						{
-							list.Add(((Entity)company).ID);
+							unmatchedIds.Add(((Entity)company).ID);
 						}
 						else
 						{
 							bool matched = false;
-							foreach (History history2 in val)
+							foreach (History history in histories)
 							{
-								if (Converters.isEqualHTML(history2.Details, emailBody))
+								if (Converters.isEqualHTML(history.Details, emailBody))
 								{
-									existingHistory = history2;
+									existingHistory = history;
 									matched = true;
 									break;
 								}
 							}
 							if (!matched)
 							{
-								list.Add(((Entity)company).ID);
+								unmatchedIds.Add(((Entity)company).ID);
 							}
 						}
 					}
 					// If any linked company has no matching history, this returns false. The
 					// caller then creates a new record, even though some companies may already
 					// have one.
-					if (list.Count > 0)
+					if (unmatchedIds.Count > 0)
 					{
 						existingHistory = null;
 						hasAttachment = false;
@@ -937,11 +937,11 @@ namespace IxviVex
 				}
 				// No companies were matched, so every history is searched with the same filters.
 				// The first hit is taken as the existing record.
-				val = al.actfwk.Histories.GetHistories(sort, filters);
-				if (val != null && val.Count > 0)
+				histories = al.actfwk.Histories.GetHistories(sort, filters);
+				if (histories != null && histories.Count > 0)
 				{
-					existingHistory = val[0];
-					hasAttachment = val[0].Attachment != null;
+					existingHistory = histories[0];
+					hasAttachment = histories[0].Attachment != null;
 					return true;
 				}
 				existingHistory = null;
@@ -950,54 +950,54 @@ namespace IxviVex
 			}
 			if (actContacts != null && actContacts.Count > 0)
 			{
-				List<Guid> list2 = new List<Guid>();
+				List<Guid> unmatchedIds = new List<Guid>();
 				foreach (Contact contact in actContacts)
 				{
-					val = al.actfwk.Histories.GetHistories(sort, contact, filters);
-					if (flag)
+					histories = al.actfwk.Histories.GetHistories(sort, contact, filters);
+					if (noSubject)
 					{
-						if (val != null && val.Count > 0)
+						if (histories != null && histories.Count > 0)
 						{
-							bool found2 = false;
-							foreach (History history3 in val)
+							bool found = false;
+							foreach (History history in histories)
 							{
-								if (string.IsNullOrEmpty(history3.Regarding))
+								if (string.IsNullOrEmpty(history.Regarding))
 								{
-									found2 = true;
+									found = true;
 									break;
 								}
 							}
-							if (!found2)
+							if (!found)
 							{
-								list2.Add(contact.ID);
+								unmatchedIds.Add(contact.ID);
 							}
 						}
 					}
-					else if (val == null || val.Count == 0)
+					else if (histories == null || histories.Count == 0)
 					{
-						list2.Add(contact.ID);
+						unmatchedIds.Add(contact.ID);
 					}
 					else
 					{
-						bool matched2 = false;
-						foreach (History history4 in val)
+						bool matched = false;
+						foreach (History history in histories)
 						{
-							if (Converters.isEqualHTML(history4.Details, emailBody))
+							if (Converters.isEqualHTML(history.Details, emailBody))
 							{
-								existingHistory = history4;
-								matched2 = true;
+								existingHistory = history;
+								matched = true;
 								break;
 							}
 						}
-						if (!matched2)
+						if (!matched)
 						{
-							list2.Add(contact.ID);
+							unmatchedIds.Add(contact.ID);
 						}
 					}
 				}
 				// As above, a single contact without a matching history makes the whole message
 				// count as not yet recorded.
-				if (list2.Count > 0)
+				if (unmatchedIds.Count > 0)
 				{
 					existingHistory = null;
 					hasAttachment = false;
@@ -1013,11 +1013,11 @@ namespace IxviVex
 			}
 			// No contacts were matched, so every history is searched with the same filters. The
 			// first hit is taken as the existing record.
-			val = al.actfwk.Histories.GetHistories(sort, filters);
-			if (val != null && val.Count > 0)
+			histories = al.actfwk.Histories.GetHistories(sort, filters);
+			if (histories != null && histories.Count > 0)
 			{
-				existingHistory = val[0];
-				hasAttachment = val[0].Attachment != null;
+				existingHistory = histories[0];
+				hasAttachment = histories[0].Attachment != null;
 				return true;
 			}
 			existingHistory = null;
@@ -1044,7 +1044,7 @@ namespace IxviVex
 			}
 			// Each failed attempt increments the counter. The third failure ends the loop, so at
 			// most three attempts are made.
-			int num2 = 0;
+			int failedAttempts = 0;
 			while (true)
 			{
 				try
@@ -1076,8 +1076,8 @@ namespace IxviVex
 				catch (Exception ex3)
 				{
 					Exception ex4 = ex3;
-					num2++;
-					if (num2 > 2)
+					failedAttempts++;
+					if (failedAttempts > 2)
 					{
 						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex4, true), null, true, false, false, null);
 						return false;
@@ -1095,37 +1095,37 @@ namespace IxviVex
 			actCompanies = null;
 			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
 			{
-				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
-				List<Criteria> list2 = new List<Criteria>();
+				List<string> identifiers = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> subjectCriteria = new List<Criteria>();
 				Logging.Write(Strings.Get(31950), false, false, false);
-				if (list != null && list.Count > 0)
+				if (identifiers != null && identifiers.Count > 0)
 				{
 					foreach (string fieldName in searchFieldnames)
 					{
-						foreach (string item in list)
+						foreach (string item in identifiers)
 						{
 							if (!string.IsNullOrEmpty(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
+								subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(31988) + text + Strings.Get(31998), false, false, false);
 							}
-							list2.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
+							subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(32010) + item + Strings.Get(32020), false, false, false);
 						}
 					}
 				}
-				if (list2.Count <= 0)
+				if (subjectCriteria.Count <= 0)
 				{
 					Logging.Write(Strings.Get(32032), null, false, false);
 					return;
 				}
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list2[list2.Count - 1].LogicalOperator = LogicalOperator.End;
-				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies(null);
+				subjectCriteria[subjectCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(subjectCriteria.ToArray()).GetCompanies(null);
 				return;
 			}
-			List<Criteria> list3 = new List<Criteria>();
+			List<Criteria> addressCriteria = new List<Criteria>();
 			Logging.Write(Strings.Get(32104), false, false, false);
 			foreach (string emailAddress in emailAddresses)
 			{
@@ -1133,21 +1133,21 @@ namespace IxviVex
 				{
 					continue;
 				}
-				foreach (string fieldName2 in searchFieldnames)
+				foreach (string fieldName in searchFieldnames)
 				{
-					list3.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName2)), OperatorEnum.Equals, emailAddress));
-					Logging.Write(fieldName2 + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
+					addressCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, emailAddress));
+					Logging.Write(fieldName + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
 				}
 			}
-			if (list3.Count <= 0)
+			if (addressCriteria.Count <= 0)
 			{
 				Logging.Write(Strings.Get(32178), null, false, false);
 				return;
 			}
-			Logging.Write(string.Format(Strings.Get(32164), list3.Count), false, false, false);
+			Logging.Write(string.Format(Strings.Get(32164), addressCriteria.Count), false, false, false);
 			// As above, the final criterion's joining operator is reset before the lookup.
-			list3[list3.Count - 1].LogicalOperator = LogicalOperator.End;
-			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies(null);
+			addressCriteria[addressCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(addressCriteria.ToArray()).GetCompanies(null);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
