@@ -555,10 +555,9 @@ namespace IxviVex
 					}
 					catch (Exception ex)
 					{
-						Exception exception = ex;
 						string msg2 = Strings.Get(29966) + attachmentFilename;
 						Logging.WriteLine(msg2, null, true, true, false, null);
-						Logging.WriteLine(exception, true, false);
+						Logging.WriteLine(ex, true, false);
 						// If the history update fails, the attachment that was just created is
 						// disposed, so it is not left tied to nothing.
 						attachment.Dispose();
@@ -568,10 +567,9 @@ namespace IxviVex
 			}
 			catch (Exception ex)
 			{
-				Exception exception = ex;
 				string msg = Strings.Get(30014) + attachmentFilename;
 				Logging.WriteLine(msg, null, true, true, false, null);
-				Logging.WriteLine(exception, true, false);
+				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
 			return result;
@@ -628,19 +626,17 @@ namespace IxviVex
 				}
 				catch (Exception ex)
 				{
-					Exception exception = ex;
 					string msg2 = Strings.Get(30808) + attachmentFilename;
 					Logging.WriteLine(msg2, null, true, true, false, null);
-					Logging.WriteLine(exception, true, false);
+					Logging.WriteLine(ex, true, false);
 					result = false;
 				}
 			}
 			catch (Exception ex)
 			{
-				Exception exception = ex;
 				string msg = Strings.Get(30856) + attachmentFilename;
 				Logging.WriteLine(msg, null, true, true, false, null);
-				Logging.WriteLine(exception, true, false);
+				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
 			return result;
@@ -1065,21 +1061,19 @@ namespace IxviVex
 					}
 					catch (Exception ex)
 					{
-						Exception ex2 = ex;
 						Logging.Write(Strings.Get(31864) + attachmentFilename + Strings.Get(31908), null, false, false);
 						Logging.Failed(null);
-						Logging.WriteLine(ex2, true, false);
+						Logging.WriteLine(ex, true, false);
 						return false;
 					}
 					return true;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					Exception ex4 = ex3;
 					failedAttempts++;
 					if (failedAttempts > 2)
 					{
-						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex4, true), null, true, false, false, null);
+						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex, true), null, true, false, false, null);
 						return false;
 					}
 					Logging.WriteLine(Strings.Get(31924), null, true, false, false, null);
