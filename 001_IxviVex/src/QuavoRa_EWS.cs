@@ -12,14 +12,14 @@ namespace IxviVex
 {
     class QuavoRa_EWS
     {
-        private QuavoRaAct vs;
+        private QuavoRaAct actInstance;
         public QuavoRaAct act
         {
             get
-            {return vs;}
+            {return actInstance;}
             set
             {
-                vs = value;
+                actInstance = value;
             }
         }
         QuavoRaSettings s;
@@ -200,22 +200,22 @@ namespace IxviVex
                     string folderName = folders[idx];
                     Logging.WriteLine("Searching folder " + folderName);
 
-                    FolderId wkmailboxfolder = null;
-                    WellKnownFolderName fw = WellKnownFolderName.Inbox;
+                    FolderId mailboxFolderId = null;
+                    WellKnownFolderName wellKnownFolder = WellKnownFolderName.Inbox;
 
                     if (folderName.Equals("Sent Items", StringComparison.CurrentCultureIgnoreCase)
                         || folderName.Equals("SentItems", StringComparison.CurrentCultureIgnoreCase)
                         || folderName.Equals("Sent", StringComparison.CurrentCultureIgnoreCase))
                     {
                         isReceivedEmail = false;
-                        fw = WellKnownFolderName.SentItems;
+                        wellKnownFolder = WellKnownFolderName.SentItems;
                     }
                     else if (folderName.Equals("Archive", StringComparison.CurrentCultureIgnoreCase))
                     {
                         isReceivedEmail = true;
-                        fw = WellKnownFolderName.MsgFolderRoot;
+                        wellKnownFolder = WellKnownFolderName.MsgFolderRoot;
 
-                        Folder folderMsg = apiEWS.GetFolder(new FolderId(fw, myMailbox));
+                        Folder folderMsg = apiEWS.GetFolder(new FolderId(wellKnownFolder, myMailbox));
                         if (s.processSubfolders)
                         {
                             List<Folder> subfoldersChildren = apiEWS.GetSubFolders(folderMsg, true);
@@ -226,27 +226,27 @@ namespace IxviVex
                                 // it falls back to the message root itself.
                                 Folder archiveFolder = subfoldersChildren.FirstOrDefault(x => x.DisplayName == "Archive");
                                 if (archiveFolder != null)
-                                    wkmailboxfolder = archiveFolder.Id;
+                                    mailboxFolderId = archiveFolder.Id;
                             }
                         }
                     }
                     else
                     {
                         isReceivedEmail = true;
-                        fw = WellKnownFolderName.Inbox;
+                        wellKnownFolder = WellKnownFolderName.Inbox;
                     }
 
-                    if (wkmailboxfolder == null)
-                        wkmailboxfolder = new FolderId(fw, myMailbox);
+                    if (mailboxFolderId == null)
+                        mailboxFolderId = new FolderId(wellKnownFolder, myMailbox);
 
-                    Logging.WriteLine(String.Format("Processing emails from folder named [{0}]", wkmailboxfolder.FolderName));
+                    Logging.WriteLine(String.Format("Processing emails from folder named [{0}]", mailboxFolderId.FolderName));
 
                     // inboxAsSentItems makes every folder, including the Inbox, be handled as sent
                     // mail.
                     if (s.inboxAsSentItems)
                         isReceivedEmail = false;
 
-                    if (!ProcessMailBox(wkmailboxfolder, userMailbox.actUsername, isReceivedEmail, reprocessMessages))
+                    if (!ProcessMailBox(mailboxFolderId, userMailbox.actUsername, isReceivedEmail, reprocessMessages))
                         return false;
 
                     // Pauses between folders to spread the load on the server.
@@ -400,11 +400,11 @@ namespace IxviVex
                 Logging.WriteLine();
                 return true;
             }
-            catch (System.IO.IOException I)
+            catch (System.IO.IOException ioException)
             {
                 Logging.WriteLine("I/O exception, Import incomplete!");
-                Logging.WriteLine(I);
-                Logging.WriteLine(I.StackTrace, false);
+                Logging.WriteLine(ioException);
+                Logging.WriteLine(ioException.StackTrace, false);
                 return false;
             }
             catch (Exception e)
@@ -508,11 +508,11 @@ namespace IxviVex
                 Logging.WriteLine();
                 return true;
             }
-            catch (System.IO.IOException I)
+            catch (System.IO.IOException ioException)
             {
                 Logging.WriteLine("I/O exception, Import incomplete!");
-                Logging.WriteLine(I);
-                Logging.WriteLine(I.StackTrace, false);
+                Logging.WriteLine(ioException);
+                Logging.WriteLine(ioException.StackTrace, false);
                 return false;
             }
             catch (Exception e)
@@ -680,18 +680,18 @@ namespace IxviVex
                         Logging.WriteLine(String.Format("  {0} matching Act contacts found.", contactMatches), false);
                     }
 
-                    DateTime DateTime;
+                    DateTime messageDate;
                     if (isReceived)
                     {
-                        DateTime = m.DateTimeReceived;
+                        messageDate = m.DateTimeReceived;
                     }
                     else
                     {
-                        DateTime = m.DateTimeSent;
+                        messageDate = m.DateTimeSent;
                     }
                     // Both the duplicate check and the new history use local time, so they must
                     // stay converted the same way.
-                    DateTime = DateTime.ToLocalTime();
+                    messageDate = messageDate.ToLocalTime();
 
                     string fileName = null;
 
@@ -699,7 +699,7 @@ namespace IxviVex
                     // as already recorded, and this returns true, so the mail is still tagged with
                     // the in-Act category. This is what lets repeat and back-dated runs skip mail.
                     string details = getPlainTextBody(m);
-                    if (act.AlreadyAttached(DateTime, m.Subject, details, isReceived, s.linkToCompanies, out object idHistory, out bool dateAmbiguous))
+                    if (act.AlreadyAttached(messageDate, m.Subject, details, isReceived, s.linkToCompanies, out object existingHistory, out bool hasAttachment))
                     {
                         Logging.WriteLine("  Email History already processed.");
                         return true;
@@ -721,14 +721,14 @@ namespace IxviVex
                     }
 
                     Logging.Write("  Creating new history...");
-                    act.RecordHistory(DateTime, m.Subject, details, fileName, isReceived, true);
+                    act.RecordHistory(messageDate, m.Subject, details, fileName, isReceived, true);
                     Logging.Successful();
                     return true;
                 }
-                catch(Exception I)
+                catch(Exception ex)
                 {
                     Logging.Failed();
-                    Logging.WriteLine(I, true, false);
+                    Logging.WriteLine(ex, true, false);
                     Logging.WriteLine("indexing of email failed");
                     return false;
                 }
