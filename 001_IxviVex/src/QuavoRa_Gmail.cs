@@ -169,14 +169,14 @@ namespace IxviVex
                 try
                 {
                     // Filter to search within emails
-                    var labelFilter = "";
+                    var searchQuery = "";
                     if (user.lastRun.HasValue)
                     {
                         // The query is "after:<seconds>", with a trailing space so more search
                         // terms could follow. For example, a last run of 1,700,000,000 seconds
                         // gives "after:1700000000 ". With no last run the query stays empty and
                         // every non-spam, non-trash message is listed.
-                        labelFilter += "after:" + user.lastRun.Value.ToUnixTimeSeconds() + " ";
+                        searchQuery += "after:" + user.lastRun.Value.ToUnixTimeSeconds() + " ";
                     }
 
                     var outMessages = new List<Message>();
@@ -206,7 +206,7 @@ namespace IxviVex
                     }
 
                     Logging.WriteLine("  Run time: " + user.lastRun);
-                    emailListRequest.Q = labelFilter;
+                    emailListRequest.Q = searchQuery;
 
                     var pageCount = 0;
 
@@ -224,8 +224,8 @@ namespace IxviVex
                             {
                                 // The list response carries only ids, so each message is fetched
                                 // in full to get its headers and labels.
-                                var message2 = service.Users.Messages.Get("me", message.Id).Execute();
-                                if (message2 != null)
+                                var fullMessage = service.Users.Messages.Get("me", message.Id).Execute();
+                                if (fullMessage != null)
                                 {
                                     // A message already carrying the recorded label is skipped, so
                                     // reruns over an overlapping time window do not record it
@@ -233,8 +233,8 @@ namespace IxviVex
                                     // before actLabel.Id is read, because actLabel is only looked
                                     // up or created for a non-blank setting.
                                     if (string.IsNullOrWhiteSpace(s.inActCategory) ||
-                                        message2.LabelIds == null ||
-                                        (!message2.LabelIds.Contains(actLabel.Id)))
+                                        fullMessage.LabelIds == null ||
+                                        (!fullMessage.LabelIds.Contains(actLabel.Id)))
                                     {
                                         // Get my user email domain
                                         if (act.myUser == null)
@@ -244,7 +244,7 @@ namespace IxviVex
                                         }
                                         
                                         DateTime date;
-                                        MessagePartHeader dateAttribute = message2.Payload.Headers.FirstOrDefault(x => x.Name == "Date");
+                                        MessagePartHeader dateAttribute = fullMessage.Payload.Headers.FirstOrDefault(x => x.Name == "Date");
                                         if (dateAttribute != null)
                                         {
                                             // TryParse leaves date at DateTime.MinValue when
@@ -259,8 +259,8 @@ namespace IxviVex
                                             if (date == DateTime.MinValue)
                                             {
                                                 // Invalid date format, get it from InternalDate
-                                                date = Converters.UnixTimeStampToDateTime(message2.InternalDate.Value);
-                                                Logging.WriteLine("Internal Date: " + message2.InternalDate.Value + " (" + date + ")");
+                                                date = Converters.UnixTimeStampToDateTime(fullMessage.InternalDate.Value);
+                                                Logging.WriteLine("Internal Date: " + fullMessage.InternalDate.Value + " (" + date + ")");
 
                                                 // If the converter also returns MinValue, the
                                                 // current time is used so the history entry still
@@ -273,11 +273,11 @@ namespace IxviVex
                                                 }
                                             }
                                         }
-                                        else if (message2.InternalDate != null)
+                                        else if (fullMessage.InternalDate != null)
                                         {
                                             // Invalid date format, get it from InternalDate
-                                            date = Converters.UnixTimeStampToDateTime(message2.InternalDate.Value);
-                                            Logging.WriteLine("Internal Date: " + message2.InternalDate.Value + " (" + date + ")");
+                                            date = Converters.UnixTimeStampToDateTime(fullMessage.InternalDate.Value);
+                                            Logging.WriteLine("Internal Date: " + fullMessage.InternalDate.Value + " (" + date + ")");
                                         }
                                         else
                                         {
@@ -294,7 +294,7 @@ namespace IxviVex
                                         string from = null;
                                         // Header names are compared case-sensitively, so headers
                                         // written as "from" or "TO" are not found.
-                                        MessagePartHeader fromHeader = message2.Payload.Headers.FirstOrDefault(
+                                        MessagePartHeader fromHeader = fullMessage.Payload.Headers.FirstOrDefault(
                                             x => x.Name == "From");
                                         if (fromHeader != null)
                                         {
@@ -308,7 +308,7 @@ namespace IxviVex
 
                                         // Check to email address(es)
                                         List<string> toOut = new List<string>();
-                                        MessagePartHeader toHeader = message2.Payload.Headers.FirstOrDefault(
+                                        MessagePartHeader toHeader = fullMessage.Payload.Headers.FirstOrDefault(
                                             x => x.Name == "To");
                                         
                                         if (toHeader != null)
@@ -325,7 +325,7 @@ namespace IxviVex
                                         }
 
                                         // Check Cc for email address(es)
-                                        MessagePartHeader ccHeader = message2.Payload.Headers.FirstOrDefault(
+                                        MessagePartHeader ccHeader = fullMessage.Payload.Headers.FirstOrDefault(
                                             x => x.Name == "Cc");
                                         if (ccHeader != null)
                                         {
@@ -342,7 +342,7 @@ namespace IxviVex
                                         }
 
                                         // Check Bcc for email address(es)
-                                        MessagePartHeader bccHeader = message2.Payload.Headers.FirstOrDefault(
+                                        MessagePartHeader bccHeader = fullMessage.Payload.Headers.FirstOrDefault(
                                             x => x.Name == "Bcc");
                                         if (bccHeader != null)
                                         {
@@ -359,7 +359,7 @@ namespace IxviVex
                                         }
 
                                         // Subject
-                                        MessagePartHeader subjectHeader = message2.Payload.Headers.FirstOrDefault(
+                                        MessagePartHeader subjectHeader = fullMessage.Payload.Headers.FirstOrDefault(
                                             x => x.Name == "Subject");
                                         // The subject defaults to empty. Only messages labelled
                                         // SENT that lack a Subject header get the "(no subject)"
@@ -370,7 +370,7 @@ namespace IxviVex
                                             subject = subjectHeader.Value;
                                             Logging.WriteLine("  Subject: " + subjectHeader.Value);
                                         }
-                                        else if (message2.LabelIds != null && message2.LabelIds.Contains("SENT") &&
+                                        else if (fullMessage.LabelIds != null && fullMessage.LabelIds.Contains("SENT") &&
                                                 subjectHeader == null)
                                         {
                                             subject = "(no subject)";
@@ -378,8 +378,8 @@ namespace IxviVex
 
                                         // Direction (NOTE: Inbox to Sent Items cannot be determined here)
                                         var isIncoming =
-                                            message2.LabelIds != null &&
-                                            !message2.LabelIds.Contains("SENT") &&
+                                            fullMessage.LabelIds != null &&
+                                            !fullMessage.LabelIds.Contains("SENT") &&
                                             !s.inboxAsSentItems;
                                         
                                         try
@@ -401,21 +401,21 @@ namespace IxviVex
                                         }
 
                                         // PROCESS EMAIL
-                                        var state = ProcessEmail(message2, isIncoming, date, from, toOut, subject);
+                                        var state = ProcessEmail(fullMessage, isIncoming, date, from, toOut, subject);
                                         
                                         // Email recorded in ACT!
                                         if (state == processState.AddedToAct && actLabel != null)
                                         {
                                             // The Modify call is skipped when the label is already
                                             // present, to avoid a redundant API request.
-                                            if (message2.LabelIds == null ||
-                                                !message2.LabelIds.Contains(actLabel.Id))
+                                            if (fullMessage.LabelIds == null ||
+                                                !fullMessage.LabelIds.Contains(actLabel.Id))
                                             {
                                                 // Label it as In ACT!
                                                 Logging.Write("Labeling as " + s.inActCategory);
                                                 var mods = new ModifyMessageRequest();
                                                 mods.AddLabelIds = new List<string> { actLabel.Id };
-                                                if (service.Users.Messages.Modify(mods, "me", message2.Id).Execute() != null)
+                                                if (service.Users.Messages.Modify(mods, "me", fullMessage.Id).Execute() != null)
                                                 {
                                                     Logging.WriteLine(" Labeled.", adjustIndent: false);
                                                 }
@@ -431,14 +431,14 @@ namespace IxviVex
                                         {
                                             // The same guard as above, applied to the not-found
                                             // label.
-                                            if (message2.LabelIds == null ||
-                                               !message2.LabelIds.Contains(notInActLabel.Id))
+                                            if (fullMessage.LabelIds == null ||
+                                               !fullMessage.LabelIds.Contains(notInActLabel.Id))
                                             {
                                                 // Label it as not in act
                                                 Logging.Write("Labeling as " + s.notInActCategory);
                                                 var mods = new ModifyMessageRequest();
                                                 mods.AddLabelIds = new List<string> { notInActLabel.Id };
-                                                if (service.Users.Messages.Modify(mods, "me", message2.Id).Execute() != null)
+                                                if (service.Users.Messages.Modify(mods, "me", fullMessage.Id).Execute() != null)
                                                 {
                                                     Logging.WriteLine(" Labeled.", adjustIndent: false);
                                                 }
@@ -571,7 +571,7 @@ namespace IxviVex
 
                     // Incoming and outgoing mail each use their own setting when matching
                     // contacts.
-                    var searchBothDirections = isReceived ? s.attachToActUsersIncoming : s.attachToActUsers;
+                    var includeUserRecords = isReceived ? s.attachToActUsersIncoming : s.attachToActUsers;
 
                     if (recipient == null || recipient.Count == 0)
                     {
@@ -579,7 +579,7 @@ namespace IxviVex
                     }
 
                     // If user doesn't exist, don't process it.
-                    act.GetActContacts(recipient.ToArray(), s.emailFields, searchBothDirections, s.subjectIdentifierStart, s.subjectIdentifierEnd, subject);
+                    act.GetActContacts(recipient.ToArray(), s.emailFields, includeUserRecords, s.subjectIdentifierStart, s.subjectIdentifierEnd, subject);
                     int contactCount = act.GetContactMatches();
                     if (contactCount == 0)
                     {
@@ -595,12 +595,12 @@ namespace IxviVex
 
                     // Check for Body in either plain text or html format
                     string body = apiGmail.GetEmailBody(m, s.plainTextDetails);
-                    object attachedId = null;
-                    bool attached = false;
+                    object existingHistory = null;
+                    bool hasAttachment = false;
 
                     // The duplicate check runs before any attachment or raw download, so messages
                     // that were already recorded cost no extra API calls or disk writes.
-                    if (!act.AlreadyAttached(date, subject, body, isReceived, s.linkToCompanies, out attachedId, out attached))
+                    if (!act.AlreadyAttached(date, subject, body, isReceived, s.linkToCompanies, out existingHistory, out hasAttachment))
                     {
                         // The temp folder is per message id, so the attachments of different
                         // messages do not collide. It is null when attachments are not wanted.
