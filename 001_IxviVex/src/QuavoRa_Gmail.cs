@@ -30,7 +30,6 @@ namespace IxviVex
         private GmailService service;
 
         private string[] apiScope;
-        private string TokenFolderName;
         private string applicationName;
 
         /// <summary>
@@ -54,7 +53,6 @@ namespace IxviVex
                 GmailService.Scope.GmailModify,
                 GmailService.Scope.GmailLabels,
             };
-            TokenFolderName = "act_temp";
             applicationName = "ACT!Today Gmail Connection";
 
             act = actLibrary;
@@ -78,7 +76,7 @@ namespace IxviVex
 
                 apiGmail = new GmailAPI(applicationName, apiScope);
                 // Authorize Gmail
-                using (var stream = new FileStream("credentials.json", FileMode.Open, FileAccess.Read))
+                using (var stream = new FileStream(GmailAPI.CredentialsFile, FileMode.Open, FileAccess.Read))
                 {
                     // Gmail Account connection token
                     Logging.WriteLine("Retrieving token file");
@@ -90,7 +88,7 @@ namespace IxviVex
                             apiScope,
                             user.emailAddress,
                             CancellationToken.None,
-                            new FileDataStore(TokenFolderName, true))
+                            new FileDataStore(GmailAPI.TokenFolderName, true))
                             .Result;
                     Logging.WriteLine("Stored credential at " + credential.UserId);
                     
