@@ -33,7 +33,7 @@ namespace IxviVex
 			// Any policy error at all rejects the connection. It is only logged here, with the
 			// subject of the rejected certificate.
 			if (sslPolicyErrors != SslPolicyErrors.None)
-				Logging.WriteLine(string.Format("QuavoRa::ValidateServerCertificate -> SSL Certificate Warning for {1}: {0}", (object)sslPolicyErrors, (object)certificate.Subject));
+				Logging.WriteLine(string.Format("QuavoRa::ValidateServerCertificate -> SSL Certificate Warning for {1}: {0}", sslPolicyErrors, certificate.Subject));
 
 			return sslPolicyErrors == SslPolicyErrors.None;
 		}
@@ -41,7 +41,6 @@ namespace IxviVex
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunEWS(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			// This handler is process-wide and is added again on every call, so it applies to all
@@ -105,15 +104,12 @@ namespace IxviVex
 
 			syncer.CloseAct();
 
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunMSGraph(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			Logging.WriteLine("########## QuavoRa MicrosoftGraph BEGIN ##########");
@@ -169,15 +165,12 @@ namespace IxviVex
 			}
 
 			syncer = null;
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunGmail(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			Logging.WriteLine();
@@ -226,9 +219,7 @@ namespace IxviVex
 			}
 
 			syncer = null;
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
