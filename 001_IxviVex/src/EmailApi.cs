@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using System.Net;
-using System.Text;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
@@ -55,13 +54,13 @@ namespace IxviVex
 
             // A productId that is not a Guid (such as a product name) falls back to the fixed
             // assembly Guid.
-            Guid testid = Guid.TryParse(productId, out Guid productGuid) ? productGuid : getCurrentAssemblyGuid();
+            Guid authId = Guid.TryParse(productId, out Guid productGuid) ? productGuid : getCurrentAssemblyGuid();
 
             using (var client = new HttpClient())
             {
                 String url = Environment.GetEnvironmentVariable("IXVIVEX_EMAIL_URL") ?? "https://live.cynenix.com/api/flow/email/sendemail/create/";
 
-                var authenticationString = testid.ToString();
+                var authenticationString = authId.ToString();
                 // The Basic credential is only the Guid text, with no user:password pair, encoded
                 // with the system default code page.
                 var base64EncodedAuthenticationString = Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(authenticationString));
