@@ -9,7 +9,6 @@ namespace IxviVex
 {
     class QuavoRa
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static async Task Main(string[] args)
         {
             // Set only on a failure path, and read in the finally block to decide whether the log
@@ -138,7 +137,6 @@ namespace IxviVex
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CurrentDomain_FirstChanceException(object sender, FirstChanceExceptionEventArgs e)
         {
             // don't do anything (yet) just need to handle to prevent system handler using defaults
@@ -154,7 +152,6 @@ namespace IxviVex
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void AppDomain_UnhandledException(Object sender, UnhandledExceptionEventArgs e)
         {
             string message = String.Format("Unhandled Exception occured - {0}", e.ExceptionObject);

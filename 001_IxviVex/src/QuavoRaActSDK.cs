@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Act.Framework;
 using Act.Framework.ComponentModel;
@@ -52,12 +51,10 @@ namespace IxviVex
 
 		public object myUser
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return currentUser;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				currentUser = value;
@@ -66,12 +63,10 @@ namespace IxviVex
 
 		public QuavoRaSettings s
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return quavoRaSettings;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				quavoRaSettings = value;
@@ -80,7 +75,6 @@ namespace IxviVex
 
 		private ActLibrary al
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// The library is opened on first access, and the history types are loaded then.
@@ -118,12 +112,10 @@ namespace IxviVex
 
 		private ContactList actContacts
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return contactList;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				contactList = value;
@@ -132,19 +124,16 @@ namespace IxviVex
 
 		private CompanyList actCompanies
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return companyList;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				companyList = value;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public QuavoRaActSDK(QuavoRaSettings settings)
 		{
 			s = settings;
@@ -158,7 +147,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void ClearTempFolder()
 		{
 			// A missing or unset folder means there is nothing to clear.
@@ -201,7 +189,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void InitialiseDBObjects()
 		{
 			bool historyMissing = false;
@@ -233,7 +220,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetMyUser(string actUsername)
 		{
 			if (!string.IsNullOrWhiteSpace(actUsername))
@@ -258,13 +244,11 @@ namespace IxviVex
 			myUser = al.actfwk.CurrentUser;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void ClearMyUser()
 		{
 			myUser = null;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetEmailFilename()
 		{
 			// Without a temp folder, the library's temporary path is used. Its directory is
@@ -281,7 +265,6 @@ namespace IxviVex
 			return text;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetAttachmentFilename(string filename)
 		{
 			if (!string.IsNullOrWhiteSpace(tempFolder))
@@ -293,7 +276,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(filename);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetAttachmentZipFilename()
 		{
 			if (!string.IsNullOrWhiteSpace(tempFolder))
@@ -303,7 +285,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(string.Format(Strings.Get(28764), Guid.NewGuid()));
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetSingleAttachmentFilename(string fileExtension)
 		{
 			Guid guid = Guid.NewGuid();
@@ -318,7 +299,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(string.Format(Strings.Get(28844), Guid.NewGuid(), fileExtension));
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool RecordHistory(Message m, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
 			// The time is the one AlreadyAttached looks for; .Value throws InvalidOperationException
@@ -336,7 +316,6 @@ namespace IxviVex
 			return RecordHistory(dt, m.Subject, text, attachmentFilename, isRecieved, deleteAttachmentFiles);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string FormatRecordDetails(Message m)
 		{
 			string text = m.Body.Content;
@@ -347,7 +326,6 @@ namespace IxviVex
 			return text;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetEmailHeaderText(Message m)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
@@ -426,7 +404,6 @@ namespace IxviVex
 			return stringBuilder.ToString();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool RecordHistory(DateTime date, string subject, string bodyText, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
 			try
@@ -529,7 +506,6 @@ namespace IxviVex
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool AttachFile(History h, string attachmentFilename)
 		{
 			bool result = false;
@@ -575,7 +551,6 @@ namespace IxviVex
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool AttachFileSQL(History h, string attachmentFilename)
 		{
 			bool result = false;
@@ -648,7 +623,6 @@ namespace IxviVex
 		/// ends at the first name that does not exist. An empty historyId always takes the second
 		/// branch.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string getAttachmentFilename(string path, string baseFilename, string newFilename, string historyId, int number)
 		{
 			if (!File.Exists(newFilename))
@@ -672,7 +646,6 @@ namespace IxviVex
 			}), historyId, number);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetActContacts(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
 		{
 			// The result is cleared first, so a message with no matches never reuses the contacts
@@ -808,7 +781,6 @@ namespace IxviVex
 			Logging.Write(Strings.Get(31748), null, false, false);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetContactMatches()
 		{
 			// Returns zero for a null list as well as an empty one.
@@ -819,7 +791,6 @@ namespace IxviVex
 			return 0;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AlreadyAttached(Message m, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
 		{
 			// Received mail is matched on its received time and sent mail on its sent time. Both
@@ -830,7 +801,6 @@ namespace IxviVex
 			return AlreadyAttached(messageTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AlreadyAttached(DateTime date, string subject, string emailBody, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
 		{
 			if (s.subjectOnly) emailBody = "";
@@ -1021,7 +991,6 @@ namespace IxviVex
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void OpenActDatabase()
 		{
 			// Reading al forces the database to open and the history types to load. This reports
@@ -1029,7 +998,6 @@ namespace IxviVex
 			ActLibrary actLibrary = al;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AttachToHistory(object actHistory, string attachmentFilename, bool deleteAttachmentFiles = false)
 		{
 			// Nothing is attempted for a non-history object or a missing file, and false is
@@ -1081,7 +1049,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetActCompanies(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
 		{
 			// The result is cleared first, so a message with no matches never reuses the companies
@@ -1144,7 +1111,6 @@ namespace IxviVex
 			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(addressCriteria.ToArray()).GetCompanies(null);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetCompanyMatches()
 		{
 			// Returns zero for a null list as well as an empty one.

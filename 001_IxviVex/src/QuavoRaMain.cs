@@ -14,7 +14,6 @@ namespace IxviVex
 {
 	internal class QuavoRaMain
 	{
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool Run(QuavoRaAct act, string settingsFilename, QuavoRaSettings settings)
 		{
 			// OAuth takes precedence, so Microsoft Graph is used even when useGmail is also set.
@@ -27,7 +26,6 @@ namespace IxviVex
 				return RunGmail(act, settingsFilename).Result;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
 			// Any policy error at all rejects the connection. It is only logged here, with the
@@ -38,7 +36,6 @@ namespace IxviVex
 			return sslPolicyErrors == SslPolicyErrors.None;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunEWS(QuavoRaAct act, string settingsFilename)
 		{
 			bool hasErrors = false;
@@ -107,7 +104,6 @@ namespace IxviVex
 			return !hasErrors;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunMSGraph(QuavoRaAct act, string settingsFilename)
 		{
 			bool hasErrors = false;
@@ -168,7 +164,6 @@ namespace IxviVex
 			return !hasErrors;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunGmail(QuavoRaAct act, string settingsFilename)
 		{
 			bool hasErrors = false;
@@ -333,7 +328,6 @@ namespace IxviVex
 			return false;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static List<string> GetSubjectLineIdentifiers(string startString, string endString, string emailSubject)
 		{
 			List<string> _identifiers = new List<string>();
