@@ -513,8 +513,7 @@ namespace IxviVex
 			{
 				if (!File.Exists(attachmentFilename))
 				{
-					string msg = Strings.Get(29760) + attachmentFilename;
-					Logging.WriteLine(msg, null, true, true, false, null);
+					Logging.WriteLine(Strings.Get(29760) + attachmentFilename, null, true, true, false, null);
 					result = false;
 				}
 				else
@@ -531,8 +530,7 @@ namespace IxviVex
 					}
 					catch (Exception ex)
 					{
-						string msg2 = Strings.Get(29966) + attachmentFilename;
-						Logging.WriteLine(msg2, null, true, true, false, null);
+						Logging.WriteLine(Strings.Get(29966) + attachmentFilename, null, true, true, false, null);
 						Logging.WriteLine(ex, true, false);
 						// If the history update fails, the attachment that was just created is
 						// disposed, so it is not left tied to nothing.
@@ -543,8 +541,7 @@ namespace IxviVex
 			}
 			catch (Exception ex)
 			{
-				string msg = Strings.Get(30014) + attachmentFilename;
-				Logging.WriteLine(msg, null, true, true, false, null);
+				Logging.WriteLine(Strings.Get(30014) + attachmentFilename, null, true, true, false, null);
 				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
@@ -558,8 +555,7 @@ namespace IxviVex
 			{
 				if (!File.Exists(attachmentFilename))
 				{
-					string msg = Strings.Get(30062) + attachmentFilename;
-					Logging.WriteLine(msg, null, true, true, false, null);
+					Logging.WriteLine(Strings.Get(30062) + attachmentFilename, null, true, true, false, null);
 					return false;
 				}
 				string systemFilename = Path.GetFileName(attachmentFilename);
@@ -601,16 +597,14 @@ namespace IxviVex
 				}
 				catch (Exception ex)
 				{
-					string msg2 = Strings.Get(30808) + attachmentFilename;
-					Logging.WriteLine(msg2, null, true, true, false, null);
+					Logging.WriteLine(Strings.Get(30808) + attachmentFilename, null, true, true, false, null);
 					Logging.WriteLine(ex, true, false);
 					result = false;
 				}
 			}
 			catch (Exception ex)
 			{
-				string msg = Strings.Get(30856) + attachmentFilename;
-				Logging.WriteLine(msg, null, true, true, false, null);
+				Logging.WriteLine(Strings.Get(30856) + attachmentFilename, null, true, true, false, null);
 				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
@@ -995,7 +989,7 @@ namespace IxviVex
 		{
 			// Reading al forces the database to open and the history types to load. This reports
 			// connection errors early.
-			ActLibrary actLibrary = al;
+			_ = al;
 		}
 
 		public bool AttachToHistory(object actHistory, string attachmentFilename, bool deleteAttachmentFiles = false)
