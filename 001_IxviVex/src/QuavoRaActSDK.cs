@@ -154,20 +154,20 @@ namespace IxviVex
 			{
 				return;
 			}
-			string[] array = Directory.GetFiles(tempFolder);
-			if (array == null || array.Length == 0)
+			string[] files = Directory.GetFiles(tempFolder);
+			if (files == null || files.Length == 0)
 			{
 				return;
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			int num = 0;
-			for (int i = 0; i < array.Length; i++)
+			int deleted = 0;
+			for (int i = 0; i < files.Length; i++)
 			{
-				string path = array[i];
+				string path = files[i];
 				try
 				{
 					File.Delete(path);
-					num++;
+					deleted++;
 				}
 				catch (Exception exception)
 				{
@@ -177,10 +177,10 @@ namespace IxviVex
 					stringBuilder.AppendLine(Path.GetFileName(path) + Strings.Get(27822) + Logging.InnerExceptionMessage(exception, true));
 				}
 			}
-			if (num > 0)
+			if (deleted > 0)
 			{
 				// The plural suffix is added for any count other than one.
-				Logging.WriteLine(string.Format(Strings.Get(27832), num, (num == 1) ? "" : Strings.Get(27940)), null, true, false, false, null);
+				Logging.WriteLine(string.Format(Strings.Get(27832), deleted, (deleted == 1) ? "" : Strings.Get(27940)), null, true, false, false, null);
 			}
 			if (stringBuilder.Length > 0)
 			{
