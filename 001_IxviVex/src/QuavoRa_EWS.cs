@@ -540,11 +540,9 @@ namespace IxviVex
 
         private void ProcessEmailMessage(Item mailItem, string actUsername, bool isReceivedEmail)
         {
-            Item specificItem = mailItem;
-
-            if (specificItem is EmailMessage)
+            if (mailItem is EmailMessage)
             {
-                EmailMessage em = specificItem as EmailMessage;
+                EmailMessage em = mailItem as EmailMessage;
 
                 if (em == null || em.Sender == null)
                     return;

@@ -177,8 +177,6 @@ namespace IxviVex
                         searchQuery += "after:" + user.lastRun.Value.ToUnixTimeSeconds() + " ";
                     }
 
-                    var outMessages = new List<Message>();
-
                     //Define parameters of request.
                     var emailListRequest = service.Users.Messages.List("me");
                     emailListRequest.IncludeSpamTrash = false;
