@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Act.Framework;
 using Act.Framework.ComponentModel;
@@ -52,12 +51,10 @@ namespace IxviVex
 
 		public object myUser
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return currentUser;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				currentUser = value;
@@ -66,12 +63,10 @@ namespace IxviVex
 
 		public QuavoRaSettings s
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return quavoRaSettings;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				quavoRaSettings = value;
@@ -80,7 +75,6 @@ namespace IxviVex
 
 		private ActLibrary al
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// The library is opened on first access, and the history types are loaded then.
@@ -118,12 +112,10 @@ namespace IxviVex
 
 		private ContactList actContacts
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return contactList;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				contactList = value;
@@ -132,19 +124,16 @@ namespace IxviVex
 
 		private CompanyList actCompanies
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return companyList;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				companyList = value;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public QuavoRaActSDK(QuavoRaSettings settings)
 		{
 			s = settings;
@@ -158,7 +147,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void ClearTempFolder()
 		{
 			// A missing or unset folder means there is nothing to clear.
@@ -166,20 +154,20 @@ namespace IxviVex
 			{
 				return;
 			}
-			string[] array = Directory.GetFiles(tempFolder);
-			if (array == null || array.Length == 0)
+			string[] files = Directory.GetFiles(tempFolder);
+			if (files == null || files.Length == 0)
 			{
 				return;
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			int num = 0;
-			for (int i = 0; i < array.Length; i++)
+			int deleted = 0;
+			for (int i = 0; i < files.Length; i++)
 			{
-				string path = array[i];
+				string path = files[i];
 				try
 				{
 					File.Delete(path);
-					num++;
+					deleted++;
 				}
 				catch (Exception exception)
 				{
@@ -189,10 +177,10 @@ namespace IxviVex
 					stringBuilder.AppendLine(Path.GetFileName(path) + Strings.Get(27822) + Logging.InnerExceptionMessage(exception, true));
 				}
 			}
-			if (num > 0)
+			if (deleted > 0)
 			{
 				// The plural suffix is added for any count other than one.
-				Logging.WriteLine(string.Format(Strings.Get(27832), num, (num == 1) ? "" : Strings.Get(27940)), null, true, false, false, null);
+				Logging.WriteLine(string.Format(Strings.Get(27832), deleted, (deleted == 1) ? "" : Strings.Get(27940)), null, true, false, false, null);
 			}
 			if (stringBuilder.Length > 0)
 			{
@@ -201,44 +189,42 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void InitialiseDBObjects()
 		{
-			bool flag = false;
+			bool historyMissing = false;
 			htEmailReceived = al.actfwk.Histories.GetHistoryType(s.emailReceivedHistory);
-			if (htEmailReceived != (HistoryType)null)
+			if (htEmailReceived != null)
 			{
 				Logging.WriteLine(Strings.Get(28070) + htEmailReceived.Name + Strings.Get(28146), null, true, false, false, null);
 			}
 			else
 			{
 				Logging.WriteLine(Strings.Get(28152) + s.emailReceivedHistory + Strings.Get(28236), null, true, false, false, null);
-				flag = true;
+				historyMissing = true;
 			}
 			htEmailSent = al.actfwk.Histories.GetHistoryType(s.emailSentHistory);
-			if (htEmailSent != (HistoryType)null)
+			if (htEmailSent != null)
 			{
 				Logging.WriteLine(Strings.Get(28242) + htEmailSent.Name + Strings.Get(28310), null, true, false, false, null);
 			}
 			else
 			{
 				Logging.WriteLine(Strings.Get(28316) + s.emailSentHistory + Strings.Get(28392), null, true, false, false, null);
-				flag = true;
+				historyMissing = true;
 			}
 			// Both history types are looked up before throwing, so that every missing type gets
 			// its own log line.
-			if (flag)
+			if (historyMissing)
 			{
 				throw new Exception(Strings.Get(28398));
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetMyUser(string actUsername)
 		{
 			if (!string.IsNullOrWhiteSpace(actUsername))
 			{
-				myUser = al.Users.getUser(actUsername, (string)null, true);
+				myUser = al.Users.getUser(actUsername, null, true);
 			}
 			// When the name is blank or no user is found, the framework's logged-on user is used
 			// instead. After this method, myUser is never null unless that user is null.
@@ -258,13 +244,11 @@ namespace IxviVex
 			myUser = al.actfwk.CurrentUser;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void ClearMyUser()
 		{
 			myUser = null;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetEmailFilename()
 		{
 			// Without a temp folder, the library's temporary path is used. Its directory is
@@ -281,7 +265,6 @@ namespace IxviVex
 			return text;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetAttachmentFilename(string filename)
 		{
 			if (!string.IsNullOrWhiteSpace(tempFolder))
@@ -293,7 +276,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(filename);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetAttachmentZipFilename()
 		{
 			if (!string.IsNullOrWhiteSpace(tempFolder))
@@ -303,7 +285,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(string.Format(Strings.Get(28764), Guid.NewGuid()));
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetSingleAttachmentFilename(string fileExtension)
 		{
 			Guid guid = Guid.NewGuid();
@@ -318,7 +299,6 @@ namespace IxviVex
 			return ActLibrary.getTempFileName(string.Format(Strings.Get(28844), Guid.NewGuid(), fileExtension));
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool RecordHistory(Message m, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
 			// The time is the one AlreadyAttached looks for; .Value throws InvalidOperationException
@@ -336,7 +316,6 @@ namespace IxviVex
 			return RecordHistory(dt, m.Subject, text, attachmentFilename, isRecieved, deleteAttachmentFiles);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string FormatRecordDetails(Message m)
 		{
 			string text = m.Body.Content;
@@ -347,7 +326,6 @@ namespace IxviVex
 			return text;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetEmailHeaderText(Message m)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
@@ -386,8 +364,8 @@ namespace IxviVex
 				stringBuilder.Append(Strings.Get(28952));
 				for (int j = 0; j < m.CcRecipients.Count(); j++)
 				{
-					Recipient recipient2 = m.CcRecipients.ElementAt(j);
-					if (recipient2 == null || recipient2.EmailAddress == null)
+					Recipient recipient = m.CcRecipients.ElementAt(j);
+					if (recipient == null || recipient.EmailAddress == null)
 					{
 						continue;
 					}
@@ -395,7 +373,7 @@ namespace IxviVex
 					{
 						stringBuilder.Append(Strings.Get(28964));
 					}
-					stringBuilder.Append(recipient2.EmailAddress.Name + Strings.Get(28972) + recipient2.EmailAddress.Address + Strings.Get(28980));
+					stringBuilder.Append(recipient.EmailAddress.Name + Strings.Get(28972) + recipient.EmailAddress.Address + Strings.Get(28980));
 				}
 				stringBuilder.AppendLine();
 			}
@@ -404,8 +382,8 @@ namespace IxviVex
 				stringBuilder.Append(Strings.Get(28986));
 				for (int k = 0; k < m.BccRecipients.Count(); k++)
 				{
-					Recipient recipient3 = m.BccRecipients.ElementAt(k);
-					if (recipient3 == null || recipient3.EmailAddress == null)
+					Recipient recipient = m.BccRecipients.ElementAt(k);
+					if (recipient == null || recipient.EmailAddress == null)
 					{
 						continue;
 					}
@@ -413,7 +391,7 @@ namespace IxviVex
 					{
 						stringBuilder.Append(Strings.Get(29000));
 					}
-					stringBuilder.Append(recipient3.EmailAddress.Name + Strings.Get(29008) + recipient3.EmailAddress.Address + Strings.Get(29016));
+					stringBuilder.Append(recipient.EmailAddress.Name + Strings.Get(29008) + recipient.EmailAddress.Address + Strings.Get(29016));
 				}
 				stringBuilder.AppendLine();
 			}
@@ -426,7 +404,6 @@ namespace IxviVex
 			return stringBuilder.ToString();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool RecordHistory(DateTime date, string subject, string bodyText, string attachmentFilename, bool isRecieved, bool deleteAttachmentFiles = true)
 		{
 			try
@@ -442,11 +419,11 @@ namespace IxviVex
 				{
 					throw new Exception(Strings.Get(29128));
 				}
-				if (isRecieved && htEmailReceived == (HistoryType)null)
+				if (isRecieved && htEmailReceived == null)
 				{
 					throw new Exception(Strings.Get(29200));
 				}
-				if (!isRecieved && htEmailSent == (HistoryType)null)
+				if (!isRecieved && htEmailSent == null)
 				{
 					throw new Exception(Strings.Get(29290));
 				}
@@ -472,7 +449,7 @@ namespace IxviVex
 				CompanyList actCompanies = this.actCompanies;
 				Guid empty = Guid.Empty;
 				HistoryType ht = isRecieved ? htEmailReceived : htEmailSent;
-				bool saveAsDefault = false;
+				bool isPrivate = false;
 				DateTime regardingDateTime = date;
 				DateTime notificationDateTime = date;
 				string regarding = subject;
@@ -480,28 +457,28 @@ namespace IxviVex
 				string details = !s.subjectOnly ? bodyText : "";
 				Guid userId = ((User)myUser).ID;
 				// The current user's ID is passed for both user arguments.
-				History val = histories.CreateHistory(actContacts, (GroupList)null, actCompanies, empty, ht, saveAsDefault, regardingDateTime, notificationDateTime, regarding, details, (Attachment)null, ((User)myUser).ID, userId);
+				History history = histories.CreateHistory(actContacts, (GroupList)null, actCompanies, empty, ht, isPrivate, regardingDateTime, notificationDateTime, regarding, details, (Attachment)null, ((User)myUser).ID, userId);
 				Logging.WriteLine(Strings.Get(29558), false, true, false, false, null);
 				// The history must be saved before attaching, because both attach paths use its
 				// ID.
-				val.Update();
+				history.Update();
 				if (!string.IsNullOrWhiteSpace(attachmentFilename) && File.Exists(attachmentFilename))
 				{
-					bool flag = false;
+					bool attached = false;
 					// A configured SQL connection string switches to copying the file into the
 					// database's attachment folder directly. Without one, the framework attachment
 					// API is used.
 					if (string.IsNullOrWhiteSpace(s.sqlConnection))
 					{
-						flag = AttachFile(val, attachmentFilename);
+						attached = AttachFile(history, attachmentFilename);
 					}
 					else
 					{
-						flag = AttachFileSQL(val, attachmentFilename);
+						attached = AttachFileSQL(history, attachmentFilename);
 					}
 					// The temporary file is deleted only on request and after a successful attach. A
 					// delete failure is logged and does not change the true result.
-					if (flag && deleteAttachmentFiles)
+					if (attached && deleteAttachmentFiles)
 					{
 						try
 						{
@@ -520,16 +497,15 @@ namespace IxviVex
 					}
 				}
 			}
-			catch (Exception exception2)
+			catch (Exception ex)
 			{
-				Logging.Write(string.Format(Strings.Get(29724), exception2.GetType(), exception2.Message), null, false, false);
+				Logging.Write(string.Format(Strings.Get(29724), ex.GetType(), ex.Message), null, false, false);
 				Logging.Failed(null);
 				return false;
 			}
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool AttachFile(History h, string attachmentFilename)
 		{
 			bool result = false;
@@ -537,15 +513,14 @@ namespace IxviVex
 			{
 				if (!File.Exists(attachmentFilename))
 				{
-					string msg = Strings.Get(29760) + attachmentFilename;
-					Logging.WriteLine(msg, null, true, true, false, null);
+					Logging.WriteLine(Strings.Get(29760) + attachmentFilename, null, true, true, false, null);
 					result = false;
 				}
 				else
 				{
 					Attachment attachment = null;
 					Logging.WriteLine(Strings.Get(29838) + attachmentFilename, null, true, false, false, null);
-					attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					attachment = al.actfwk.SupplementalFileManager.CreateAttachment(AttachmentMate.History, attachmentFilename, Path.GetFileName(attachmentFilename), false);
 					try
 					{
 						h.Attachment = attachment;
@@ -555,10 +530,8 @@ namespace IxviVex
 					}
 					catch (Exception ex)
 					{
-						Exception exception = ex;
-						string msg2 = Strings.Get(29966) + attachmentFilename;
-						Logging.WriteLine(msg2, null, true, true, false, null);
-						Logging.WriteLine(exception, true, false);
+						Logging.WriteLine(Strings.Get(29966) + attachmentFilename, null, true, true, false, null);
+						Logging.WriteLine(ex, true, false);
 						// If the history update fails, the attachment that was just created is
 						// disposed, so it is not left tied to nothing.
 						attachment.Dispose();
@@ -568,16 +541,13 @@ namespace IxviVex
 			}
 			catch (Exception ex)
 			{
-				Exception exception = ex;
-				string msg = Strings.Get(30014) + attachmentFilename;
-				Logging.WriteLine(msg, null, true, true, false, null);
-				Logging.WriteLine(exception, true, false);
+				Logging.WriteLine(Strings.Get(30014) + attachmentFilename, null, true, true, false, null);
+				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool AttachFileSQL(History h, string attachmentFilename)
 		{
 			bool result = false;
@@ -585,8 +555,7 @@ namespace IxviVex
 			{
 				if (!File.Exists(attachmentFilename))
 				{
-					string msg = Strings.Get(30062) + attachmentFilename;
-					Logging.WriteLine(msg, null, true, true, false, null);
+					Logging.WriteLine(Strings.Get(30062) + attachmentFilename, null, true, true, false, null);
 					return false;
 				}
 				string systemFilename = Path.GetFileName(attachmentFilename);
@@ -598,7 +567,7 @@ namespace IxviVex
 				string text = new SqlCommand(cmdText, sqlConnection).ExecuteScalar() as string;
 				try
 				{
-					string systemFilename2 = string.Concat(new string[5]
+					string targetPath = string.Concat(new string[5]
 					{
 						Path.GetDirectoryName(text),
 						Strings.Get(30282),
@@ -609,16 +578,16 @@ namespace IxviVex
 					// This picks a file name not yet used in the attachment folder. If the plain
 					// file name is taken, the history ID is added, and then a counter, until a
 					// free name is found.
-					systemFilename2 = getAttachmentFilename(Path.GetDirectoryName(text) + Strings.Get(30348) + Path.GetFileNameWithoutExtension(text) + Strings.Get(30354), systemFilename, systemFilename2, h.ID.ToString(Strings.Get(30414)), 1);
+					targetPath = getAttachmentFilename(Path.GetDirectoryName(text) + Strings.Get(30348) + Path.GetFileNameWithoutExtension(text) + Strings.Get(30354), systemFilename, targetPath, h.ID.ToString(Strings.Get(30414)), 1);
 					if (File.Exists(attachmentFilename))
 					{
-						Logging.WriteLine(Strings.Get(30420) + systemFilename2, null, true, false, false, null);
+						Logging.WriteLine(Strings.Get(30420) + targetPath, null, true, false, false, null);
 					}
 					// File.Copy without overwrite throws if the target exists. The name chosen
 					// above avoids that.
-					File.Copy(attachmentFilename, systemFilename2);
+					File.Copy(attachmentFilename, targetPath);
 					// The file name is escaped because it is formatted straight into the SQL text.
-					string escapedFilename = ActSQL.escapeValue(Path.GetFileName(systemFilename2));
+					string escapedFilename = ActSQL.escapeValue(Path.GetFileName(targetPath));
 					new SqlCommand(string.Format(Strings.Get(30502), escapedFilename, escapedFilename, h.ID), sqlConnection).ExecuteNonQuery();
 					// The connection is closed only on success. On failure it is left to the catch
 					// blocks.
@@ -628,19 +597,15 @@ namespace IxviVex
 				}
 				catch (Exception ex)
 				{
-					Exception exception = ex;
-					string msg2 = Strings.Get(30808) + attachmentFilename;
-					Logging.WriteLine(msg2, null, true, true, false, null);
-					Logging.WriteLine(exception, true, false);
+					Logging.WriteLine(Strings.Get(30808) + attachmentFilename, null, true, true, false, null);
+					Logging.WriteLine(ex, true, false);
 					result = false;
 				}
 			}
 			catch (Exception ex)
 			{
-				Exception exception = ex;
-				string msg = Strings.Get(30856) + attachmentFilename;
-				Logging.WriteLine(msg, null, true, true, false, null);
-				Logging.WriteLine(exception, true, false);
+				Logging.WriteLine(Strings.Get(30856) + attachmentFilename, null, true, true, false, null);
+				Logging.WriteLine(ex, true, false);
 				result = false;
 			}
 			return result;
@@ -652,7 +617,6 @@ namespace IxviVex
 		/// ends at the first name that does not exist. An empty historyId always takes the second
 		/// branch.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string getAttachmentFilename(string path, string baseFilename, string newFilename, string historyId, int number)
 		{
 			if (!File.Exists(newFilename))
@@ -676,7 +640,6 @@ namespace IxviVex
 			}), historyId, number);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetActContacts(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
 		{
 			// The result is cleared first, so a message with no matches never reuses the contacts
@@ -686,14 +649,14 @@ namespace IxviVex
 			// is set, addresses are ignored entirely.
 			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
 			{
-				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
-				List<Criteria> list2 = new List<Criteria>();
+				List<string> identifiers = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> subjectCriteria = new List<Criteria>();
 				Logging.Write(Strings.Get(30948), false, false, false);
-				if (list != null && list.Count > 0)
+				if (identifiers != null && identifiers.Count > 0)
 				{
 					foreach (string fieldName in searchFieldnames)
 					{
-						foreach (string item in list)
+						foreach (string item in identifiers)
 						{
 							// When a start marker is configured, the identifier is also searched
 							// with the marker put in front. For example, marker "#" and identifier
@@ -701,21 +664,21 @@ namespace IxviVex
 							if (!string.IsNullOrWhiteSpace(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(30986) + text + Strings.Get(30996), false, false, false);
 							}
-							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(31008) + item + Strings.Get(31018), false, false, false);
 						}
 					}
 				}
-				if (list2.Count > 0)
+				if (subjectCriteria.Count > 0)
 				{
-					Logging.Write(string.Format(Strings.Get(31030), list2.Count), false, false, false);
+					Logging.Write(string.Format(Strings.Get(31030), subjectCriteria.Count), false, false, false);
 					// Every criterion is built with the same joining operator. The last one gets a
 					// different value because nothing follows it to join to.
-					list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
-					actContacts = al.actfwk.Lookups.LookupContactsReplace(list2.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+					subjectCriteria[subjectCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+					actContacts = al.actfwk.Lookups.LookupContactsReplace(subjectCriteria.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 					return;
 				}
 				// No identifiers were found in the subject, so the contact list stays null.
@@ -778,7 +741,7 @@ namespace IxviVex
 						{
 						}
 					}
-					actContacts = al.actfwk.Contacts.GetContactsByID((SortCriteria[])null, contactIds.ToArray());
+					actContacts = al.actfwk.Contacts.GetContactsByID(null, contactIds.ToArray());
 				}
 				catch (Exception exception)
 				{
@@ -787,32 +750,31 @@ namespace IxviVex
 				}
 				return;
 			}
-			List<Criteria> list3 = new List<Criteria>();
+			List<Criteria> addressCriteria = new List<Criteria>();
 			Logging.Write(Strings.Get(31674), false, false, false);
-			foreach (string emailAddress2 in emailAddresses)
+			foreach (string emailAddress in emailAddresses)
 			{
-				if (string.IsNullOrWhiteSpace(emailAddress2))
+				if (string.IsNullOrWhiteSpace(emailAddress))
 				{
 					continue;
 				}
-				foreach (string fieldName2 in searchFieldnames)
+				foreach (string fieldName in searchFieldnames)
 				{
-					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((ContactFieldDescriptor)al.Contacts.GetContactFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress2));
-					Logging.Write(fieldName2 + Strings.Get(31712) + emailAddress2 + Strings.Get(31722), false, false, false);
+					addressCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Contacts.GetContactFieldDescriptor(fieldName)), OperatorEnum.Equals, emailAddress));
+					Logging.Write(fieldName + Strings.Get(31712) + emailAddress + Strings.Get(31722), false, false, false);
 				}
 			}
-			if (list3.Count > 0)
+			if (addressCriteria.Count > 0)
 			{
-				Logging.Write(string.Format(Strings.Get(31734), list3.Count), false, false, false);
+				Logging.Write(string.Format(Strings.Get(31734), addressCriteria.Count), false, false, false);
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
-				actContacts = al.actfwk.Lookups.LookupContactsReplace(list3.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
+				addressCriteria[addressCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+				actContacts = al.actfwk.Lookups.LookupContactsReplace(addressCriteria.ToArray(), true, includeUserRecords).GetContacts((SortCriteria[])null);
 				return;
 			}
 			Logging.Write(Strings.Get(31748), null, false, false);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetContactMatches()
 		{
 			// Returns zero for a null list as well as an empty one.
@@ -823,25 +785,23 @@ namespace IxviVex
 			return 0;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AlreadyAttached(Message m, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
 		{
 			// Received mail is matched on its received time and sent mail on its sent time. Both
 			// times are converted to local time before the minute is truncated.
 			DateTimeOffset? dateTimeOffset = isReceived ? m.ReceivedDateTime : m.SentDateTime;
 			DateTimeOffset localTime = dateTimeOffset.Value.ToLocalTime();
-			DateTime sentTime = localTime.DateTime;
-			return AlreadyAttached(sentTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
+			DateTime messageTime = localTime.DateTime;
+			return AlreadyAttached(messageTime, m.Subject, FormatRecordDetails(m), isReceived, linkToCompany, out existingHistory, out hasAttachment);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AlreadyAttached(DateTime date, string subject, string emailBody, bool isReceived, bool linkToCompany, out object existingHistory, out bool hasAttachment)
 		{
 			if (s.subjectOnly) emailBody = "";
 			existingHistory = null;
 			HistorySortCriteria[] sort = new HistorySortCriteria[0];
 			IFilterCriteria[] filters = null;
-			bool flag = false;
+			bool noSubject = false;
 			int historyTypeId = isReceived ? htEmailReceived.HistoryTypeId : htEmailSent.HistoryTypeId;
 			// The time is cut to the whole minute, and the date filter uses it as both start and
 			// end. For example, 14:37:52.810 becomes 14:37:00. This lets a message match a history
@@ -851,38 +811,38 @@ namespace IxviVex
 			{
 				filters = new IFilterCriteria[3]
 				{
-					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)5), (ComparisonFilterCriteria.Operation)0, (object)subject),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+					new DateFilterCriteria(new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)5), ComparisonFilterCriteria.Operation.Equal, subject),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 			}
 			else
 			{
 				filters = new IFilterCriteria[2]
 				{
-					new DateFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
-					new ComparisonFilterCriteria((PropertyDescriptor)new HistoryFieldDescriptor((HistoryField)2), (ComparisonFilterCriteria.Operation)0, (object)historyTypeId)
+					new DateFilterCriteria(new HistoryFieldDescriptor((HistoryField)14), minuteStart, minuteStart),
+					new ComparisonFilterCriteria(new HistoryFieldDescriptor((HistoryField)2), ComparisonFilterCriteria.Operation.Equal, (object)historyTypeId)
 				};
 				// With no subject there is nothing to compare on the regarding field. Entities are
 				// instead checked for a history with an empty regarding, and the body is not
 				// compared.
-				flag = true;
+				noSubject = true;
 			}
-			HistoryList val = null;
+			HistoryList histories = null;
 			if (linkToCompany)
 			{
 				if (actCompanies != null && actCompanies.Count > 0)
 				{
-					List<Guid> list = new List<Guid>();
-					foreach (Company company in (DataList)actCompanies)
+					List<Guid> unmatchedIds = new List<Guid>();
+					foreach (Company company in actCompanies)
 					{
-						val = al.actfwk.Histories.GetHistories(sort, company, (AggregationType)1, filters, false);
-						if (flag)
+						histories = al.actfwk.Histories.GetHistories(sort, company, AggregationType.Union, filters, false);
+						if (noSubject)
 						{
-							if (val != null && val.Count > 0)
+							if (histories != null && histories.Count > 0)
 							{
 								bool found = false;
-								foreach (History history in (DataList)val)
+								foreach (History history in histories)
 								{
 									if (string.IsNullOrEmpty(history.Regarding))
 									{
@@ -892,36 +852,36 @@ namespace IxviVex
 								}
 								if (!found)
 								{
-									list.Add(((Entity)company).ID);
+									unmatchedIds.Add(((Entity)company).ID);
 								}
 							}
 						}
-						else if (val == null || val.Count == 0)
+						else if (histories == null || histories.Count == 0)
 						{
-							list.Add(((Entity)company).ID);
+							unmatchedIds.Add(((Entity)company).ID);
 						}
 						else
 						{
 							bool matched = false;
-							foreach (History history2 in (DataList)val)
+							foreach (History history in histories)
 							{
-								if (Converters.isEqualHTML(history2.Details, emailBody))
+								if (Converters.isEqualHTML(history.Details, emailBody))
 								{
-									existingHistory = history2;
+									existingHistory = history;
 									matched = true;
 									break;
 								}
 							}
 							if (!matched)
 							{
-								list.Add(((Entity)company).ID);
+								unmatchedIds.Add(((Entity)company).ID);
 							}
 						}
 					}
 					// If any linked company has no matching history, this returns false. The
 					// caller then creates a new record, even though some companies may already
 					// have one.
-					if (list.Count > 0)
+					if (unmatchedIds.Count > 0)
 					{
 						existingHistory = null;
 						hasAttachment = false;
@@ -937,11 +897,11 @@ namespace IxviVex
 				}
 				// No companies were matched, so every history is searched with the same filters.
 				// The first hit is taken as the existing record.
-				val = al.actfwk.Histories.GetHistories(sort, filters);
-				if (val != null && val.Count > 0)
+				histories = al.actfwk.Histories.GetHistories(sort, filters);
+				if (histories != null && histories.Count > 0)
 				{
-					existingHistory = val[0];
-					hasAttachment = val[0].Attachment != null;
+					existingHistory = histories[0];
+					hasAttachment = histories[0].Attachment != null;
 					return true;
 				}
 				existingHistory = null;
@@ -950,54 +910,54 @@ namespace IxviVex
 			}
 			if (actContacts != null && actContacts.Count > 0)
 			{
-				List<Guid> list2 = new List<Guid>();
-				foreach (Contact contact in (DataList)actContacts)
+				List<Guid> unmatchedIds = new List<Guid>();
+				foreach (Contact contact in actContacts)
 				{
-					val = al.actfwk.Histories.GetHistories(sort, contact, filters);
-					if (flag)
+					histories = al.actfwk.Histories.GetHistories(sort, contact, filters);
+					if (noSubject)
 					{
-						if (val != null && val.Count > 0)
+						if (histories != null && histories.Count > 0)
 						{
-							bool found2 = false;
-							foreach (History history3 in (DataList)val)
+							bool found = false;
+							foreach (History history in histories)
 							{
-								if (string.IsNullOrEmpty(history3.Regarding))
+								if (string.IsNullOrEmpty(history.Regarding))
 								{
-									found2 = true;
+									found = true;
 									break;
 								}
 							}
-							if (!found2)
+							if (!found)
 							{
-								list2.Add(((Entity)contact).ID);
+								unmatchedIds.Add(contact.ID);
 							}
 						}
 					}
-					else if (val == null || val.Count == 0)
+					else if (histories == null || histories.Count == 0)
 					{
-						list2.Add(((Entity)contact).ID);
+						unmatchedIds.Add(contact.ID);
 					}
 					else
 					{
-						bool matched2 = false;
-						foreach (History history4 in (DataList)val)
+						bool matched = false;
+						foreach (History history in histories)
 						{
-							if (Converters.isEqualHTML(history4.Details, emailBody))
+							if (Converters.isEqualHTML(history.Details, emailBody))
 							{
-								existingHistory = history4;
-								matched2 = true;
+								existingHistory = history;
+								matched = true;
 								break;
 							}
 						}
-						if (!matched2)
+						if (!matched)
 						{
-							list2.Add(((Entity)contact).ID);
+							unmatchedIds.Add(contact.ID);
 						}
 					}
 				}
 				// As above, a single contact without a matching history makes the whole message
 				// count as not yet recorded.
-				if (list2.Count > 0)
+				if (unmatchedIds.Count > 0)
 				{
 					existingHistory = null;
 					hasAttachment = false;
@@ -1013,11 +973,11 @@ namespace IxviVex
 			}
 			// No contacts were matched, so every history is searched with the same filters. The
 			// first hit is taken as the existing record.
-			val = al.actfwk.Histories.GetHistories(sort, filters);
-			if (val != null && val.Count > 0)
+			histories = al.actfwk.Histories.GetHistories(sort, filters);
+			if (histories != null && histories.Count > 0)
 			{
-				existingHistory = val[0];
-				hasAttachment = val[0].Attachment != null;
+				existingHistory = histories[0];
+				hasAttachment = histories[0].Attachment != null;
 				return true;
 			}
 			existingHistory = null;
@@ -1025,15 +985,13 @@ namespace IxviVex
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void OpenActDatabase()
 		{
 			// Reading al forces the database to open and the history types to load. This reports
 			// connection errors early.
-			ActLibrary actLibrary = al;
+			_ = al;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AttachToHistory(object actHistory, string attachmentFilename, bool deleteAttachmentFiles = false)
 		{
 			// Nothing is attempted for a non-history object or a missing file, and false is
@@ -1044,13 +1002,13 @@ namespace IxviVex
 			}
 			// Each failed attempt increments the counter. The third failure ends the loop, so at
 			// most three attempts are made.
-			int num2 = 0;
+			int failedAttempts = 0;
 			while (true)
 			{
 				try
 				{
 					Logging.Write(Strings.Get(31816) + attachmentFilename + Strings.Get(31858), false, false, false);
-					Attachment attachment = al.actfwk.SupplementalFileManager.CreateAttachment((AttachmentMate)2, attachmentFilename, Path.GetFileName(attachmentFilename), false);
+					Attachment attachment = al.actfwk.SupplementalFileManager.CreateAttachment(AttachmentMate.History, attachmentFilename, Path.GetFileName(attachmentFilename), false);
 					al.actfwk.SupplementalFileManager.AddAttachment(attachment, ((History)actHistory).ID);
 					((History)actHistory).Update();
 					Logging.Successful();
@@ -1065,21 +1023,19 @@ namespace IxviVex
 					}
 					catch (Exception ex)
 					{
-						Exception ex2 = ex;
 						Logging.Write(Strings.Get(31864) + attachmentFilename + Strings.Get(31908), null, false, false);
 						Logging.Failed(null);
-						Logging.WriteLine(ex2, true, false);
+						Logging.WriteLine(ex, true, false);
 						return false;
 					}
 					return true;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					Exception ex4 = ex3;
-					num2++;
-					if (num2 > 2)
+					failedAttempts++;
+					if (failedAttempts > 2)
 					{
-						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex4, true), null, true, false, false, null);
+						Logging.WriteLine(Strings.Get(31914) + Logging.InnerExceptionMessage(ex, true), null, true, false, false, null);
 						return false;
 					}
 					Logging.WriteLine(Strings.Get(31924), null, true, false, false, null);
@@ -1087,7 +1043,6 @@ namespace IxviVex
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetActCompanies(string[] emailAddresses, string[] searchFieldnames, bool includeUserRecords, string subjectIdentifierStart, string subjectIdentifierEnd, string emailSubject)
 		{
 			// The result is cleared first, so a message with no matches never reuses the companies
@@ -1095,37 +1050,37 @@ namespace IxviVex
 			actCompanies = null;
 			if (!string.IsNullOrWhiteSpace(subjectIdentifierStart) || !string.IsNullOrWhiteSpace(subjectIdentifierEnd))
 			{
-				List<string> list = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
-				List<Criteria> list2 = new List<Criteria>();
+				List<string> identifiers = QuavoRaMain.GetSubjectLineIdentifiers(subjectIdentifierStart, subjectIdentifierEnd, emailSubject);
+				List<Criteria> subjectCriteria = new List<Criteria>();
 				Logging.Write(Strings.Get(31950), false, false, false);
-				if (list != null && list.Count > 0)
+				if (identifiers != null && identifiers.Count > 0)
 				{
 					foreach (string fieldName in searchFieldnames)
 					{
-						foreach (string item in list)
+						foreach (string item in identifiers)
 						{
 							if (!string.IsNullOrEmpty(s.subjectIdentifierStart))
 							{
 								string text = s.subjectIdentifierStart + item;
-								list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)text));
+								subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, text));
 								Logging.Write(fieldName + Strings.Get(31988) + text + Strings.Get(31998), false, false, false);
 							}
-							list2.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), (OperatorEnum)3, (object)item));
+							subjectCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, item));
 							Logging.Write(fieldName + Strings.Get(32010) + item + Strings.Get(32020), false, false, false);
 						}
 					}
 				}
-				if (list2.Count <= 0)
+				if (subjectCriteria.Count <= 0)
 				{
 					Logging.Write(Strings.Get(32032), null, false, false);
 					return;
 				}
 				// As above, the final criterion's joining operator is reset before the lookup.
-				list2[list2.Count - 1].LogicalOperator = (LogicalOperator)0;
-				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list2.ToArray()).GetCompanies((SortCriteria[])null);
+				subjectCriteria[subjectCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+				actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(subjectCriteria.ToArray()).GetCompanies(null);
 				return;
 			}
-			List<Criteria> list3 = new List<Criteria>();
+			List<Criteria> addressCriteria = new List<Criteria>();
 			Logging.Write(Strings.Get(32104), false, false, false);
 			foreach (string emailAddress in emailAddresses)
 			{
@@ -1133,24 +1088,23 @@ namespace IxviVex
 				{
 					continue;
 				}
-				foreach (string fieldName2 in searchFieldnames)
+				foreach (string fieldName in searchFieldnames)
 				{
-					list3.Add(new Criteria((LogicalOperator)2, (byte)0, (byte)0, al.actfwk.Lookups.GetCriteriaColumn((MutableEntityFieldDescriptor)al.Companies.getFieldDescriptor(fieldName2)), (OperatorEnum)3, (object)emailAddress));
-					Logging.Write(fieldName2 + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
+					addressCriteria.Add(new Criteria(LogicalOperator.Or, 0, 0, al.actfwk.Lookups.GetCriteriaColumn(al.Companies.getFieldDescriptor(fieldName)), OperatorEnum.Equals, emailAddress));
+					Logging.Write(fieldName + Strings.Get(32142) + emailAddress + Strings.Get(32152), false, false, false);
 				}
 			}
-			if (list3.Count <= 0)
+			if (addressCriteria.Count <= 0)
 			{
 				Logging.Write(Strings.Get(32178), null, false, false);
 				return;
 			}
-			Logging.Write(string.Format(Strings.Get(32164), list3.Count), false, false, false);
+			Logging.Write(string.Format(Strings.Get(32164), addressCriteria.Count), false, false, false);
 			// As above, the final criterion's joining operator is reset before the lookup.
-			list3[list3.Count - 1].LogicalOperator = (LogicalOperator)0;
-			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(list3.ToArray()).GetCompanies((SortCriteria[])null);
+			addressCriteria[addressCriteria.Count - 1].LogicalOperator = LogicalOperator.End;
+			actCompanies = al.actfwk.Lookups.LookupCompaniesReplace(addressCriteria.ToArray()).GetCompanies(null);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetCompanyMatches()
 		{
 			// Returns zero for a null list as well as an empty one.

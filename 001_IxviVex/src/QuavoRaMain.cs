@@ -14,7 +14,6 @@ namespace IxviVex
 {
 	internal class QuavoRaMain
 	{
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool Run(QuavoRaAct act, string settingsFilename, QuavoRaSettings settings)
 		{
 			// OAuth takes precedence, so Microsoft Graph is used even when useGmail is also set.
@@ -27,21 +26,18 @@ namespace IxviVex
 				return RunGmail(act, settingsFilename).Result;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
 			// Any policy error at all rejects the connection. It is only logged here, with the
 			// subject of the rejected certificate.
 			if (sslPolicyErrors != SslPolicyErrors.None)
-				Logging.WriteLine(string.Format("QuavoRa::ValidateServerCertificate -> SSL Certificate Warning for {1}: {0}", (object)sslPolicyErrors, (object)certificate.Subject));
+				Logging.WriteLine(string.Format("QuavoRa::ValidateServerCertificate -> SSL Certificate Warning for {1}: {0}", sslPolicyErrors, certificate.Subject));
 
 			return sslPolicyErrors == SslPolicyErrors.None;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunEWS(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			// This handler is process-wide and is added again on every call, so it applies to all
@@ -105,15 +101,11 @@ namespace IxviVex
 
 			syncer.CloseAct();
 
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunMSGraph(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			Logging.WriteLine("########## QuavoRa MicrosoftGraph BEGIN ##########");
@@ -169,15 +161,11 @@ namespace IxviVex
 			}
 
 			syncer = null;
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static async Task<bool> RunGmail(QuavoRaAct act, string settingsFilename)
 		{
-			bool success = false;
 			bool hasErrors = false;
 
 			Logging.WriteLine();
@@ -226,9 +214,7 @@ namespace IxviVex
 			}
 
 			syncer = null;
-			success = !hasErrors;
-
-			return success;
+			return !hasErrors;
 		}
 
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -342,7 +328,6 @@ namespace IxviVex
 			return false;
 		}
 
-		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static List<string> GetSubjectLineIdentifiers(string startString, string endString, string emailSubject)
 		{
 			List<string> _identifiers = new List<string>();
